@@ -1,0 +1,2 @@
+using System;using System.Collections.Generic;using System.ComponentModel;using System.Linq;using System.Text;namespace HelpDesk.BusinessLayer {[Description("Add a tag...")]public class AddTagAction : AutomationAction {public string Tag {get; set;}public override void InitFromDynamicObj(dynamic obj) {Tag = (string) obj.Tag;}public override void Execute(TicketBasicInfo ticket) {TagUtils.TagTicket(Tag, ticket.TicketID, ticket.InstanceID);}}
+}

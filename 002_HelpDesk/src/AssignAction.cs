@@ -1,0 +1,2 @@
+using System;using System.Collections.Generic;using System.ComponentModel;using System.Linq;using System.Text;namespace HelpDesk.BusinessLayer {[Description("Assign to...")]public class AssignAction : AutomationAction {public int UserId {get; set;}public override void InitFromDynamicObj(dynamic obj) {UserId = Convert.ToInt32(obj.UserId);}public override void Execute(TicketBasicInfo ticket) {TicketUtils.AssignTicketToUser(ticket.TicketID, UserId, 0);}}
+}

@@ -1,0 +1,149 @@
+using System;
+using System.Web;
+using System.Web.SessionState;
+using System.DirectoryServices;
+using System.Web.Security;
+using System.Security.Principal;
+using HelpDesk.BusinessLayer;
+using System.Threading;
+
+namespace HelpDesk
+{
+    public class Global : System.Web.HttpApplication
+    {
+        /// <summary>
+        /// 0x80004005 is the generic HRESULT that these HTTP exceptions carry.
+        /// </summary>
+        const int TimedOutExceptionCode = unchecked((int)0x80004005);
+
+        private static string _urlToPing = null;
+
+        private static System.Threading.Timer _mailCheckerTimer;
+        private static Timer _escalationTimer;
+        private static Timer _recurringTimer;        
+        private static TicketAutoCloser _ticketAutoCloser;
+        private static TicketEscalator _ticketEscalator;
+        private static TicketScheduler _ticketScheduler;
+        protected void Application_Start(Object sender, EventArgs e)
+        {
+            // The ping URL is filled in on the first request, because no request context exists at
+            // application start.
+            _urlToPing = null;
+            StartMailChecker();
+            TicketAutoCloser.Start();
+            TicketEscalator.Start();
+            TicketScheduler.Start();
+        }
+        protected void Application_End(Object sender, EventArgs e)
+        {
+            StopMailChecker();
+
+            // At shutdown the app pings itself so that a new request starts the application again.
+            if (_urlToPing != null)
+            {
+                KeepAlive.PingUrl(_urlToPing);
+            }
+        }
+
+
+        protected void Application_Error(object sender, EventArgs e)
+        {
+            Exception exc = Server.GetLastError();
+            // An oversized upload gets a plain text message, and no error report is sent.
+            if (IsMaxRequestExceededEexception(exc))
+            {
+                // Handle it
+                Server.ClearError();
+                Response.Write("You're uploading a file that is too big. Please contact the server admin so he changes the \"maxRequestLength\" settings in .config file");
+                Response.End();
+                return;
+            }
+            ExceptionHandler.SendErrorReport(exc);
+            
+            // This fixes the TypeInitializationException
+            if (exc is TypeInitializationException)
+            {
+                // A failed static initialiser would keep failing for the life of the AppDomain, so
+                // the domain is unloaded to force a fresh start.
+                HttpRuntime.UnloadAppDomain();
+            }
+        }
+
+
+        protected void Application_BeginRequest(Object Sender,EventArgs e)
+        {
+            // This runs only once, on the first request that has a URL.
+            if (_urlToPing == null)
+            {
+                if (HttpContext.Current == null)
+                {
+                    return;
+                }
+
+                if (HttpContext.Current.Request.Url == null)
+                {
+                    return;
+                }
+
+                string appUrl = VariousUtils.GetAndCacheApplicationURL(HttpContext.Current);
+                _urlToPing = appUrl + "ajaxutils.ashx";
+                KeepAlive.Start(_urlToPing);
+            }
+        }
+
+        public void StartMailChecker()
+        {
+            // The mail checker's instance list is reset before the timer starts, so the first
+            // callback works with a fresh set.
+            MailChecker.ResetInstanceCollection();
+
+            TimeSpan interval = TimeSpan.FromSeconds(30);
+            // The timer is stored in a static field so it stays referenced and is not garbage
+            // collected.
+            _mailCheckerTimer = new System.Threading.Timer(
+                                                new TimerCallback(BusinessLayer.MailChecker.OnTimer),
+                                                null,
+                                                interval, // first wait 30 seconds
+                                                interval); // then repeat every 30 seconds
+        }
+
+        public void StopMailChecker()
+        {
+            if (_mailCheckerTimer != null)
+            {
+                // The timer is stopped before disposal so no further callbacks are scheduled.
+                _mailCheckerTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                _mailCheckerTimer.Dispose();
+                _mailCheckerTimer = null;
+            }
+        }
+
+        private static bool IsMaxRequestExceededEexception(Exception e)
+        {
+            Exception inner;
+            
+            HttpUnhandledException uhe = e as HttpUnhandledException;
+            // An unhandled page exception wraps the real HttpException, so the inner one is
+            // examined instead.
+            if (uhe != null && uhe.ErrorCode == TimedOutExceptionCode)
+            {
+                inner = uhe.InnerException;
+            }
+            else
+            {
+                inner = e;
+            }
+
+            HttpException he = inner as HttpException;
+            // A request that is too large is recognised by its error code together with a stack
+            // trace that passes through GetEntireRawContent.
+            if (he != null && he.ErrorCode == TimedOutExceptionCode && he.StackTrace.Contains("GetEntireRawContent"))
+            {
+                return true;
+            }
+            return false;
+
+        }
+        
+    }
+}

@@ -1,0 +1,10 @@
+namespace HelpDesk
+{
+	public partial class HelpDeskSimpleMaster
+	{
+		protected global::System.Web.UI.WebControls.ContentPlaceHolder head;
+		protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+		protected global::System.Web.UI.WebControls.ContentPlaceHolder ContentPlaceHolder1;
+		protected global::System.Web.UI.HtmlControls.HtmlGenericControl spanVersion;
+	}
+}

@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+using HelpDesk.BusinessLayer;
+using System.Linq;
+
+namespace HelpDesk.Models
+{
+	public class NewsModel
+	{
+		public IEnumerable<NewsItem> News { get; private set; }
+		public int CurrentPageNumber { get; private set; }
+		public int PageCount { get; private set; }
+
+		public NewsModel(int page = 0)
+		{
+            News = BusinessLayer.News.GetNewsList(true);
+            CurrentPageNumber = page;
+            // Ten items per page; the +1 adds an empty page when the count is an exact multiple of
+            // 10, e.g. 20 items give 3 pages.
+            PageCount = News.Count() / 10 + 1;
+            News = NorviNix.DBUtils.GetPage(News, 10, CurrentPageNumber);
+		}
+	}
+}

@@ -1,0 +1,2 @@
+using System;using System.Collections.Generic;using System.ComponentModel;using System.Linq;using System.Text;namespace HelpDesk.BusinessLayer {[Description("Reply to the ticket-submitter")]public class NotifySubmitterAction : AutomationAction {public string NotificationText {get; set;}public override void InitFromDynamicObj(dynamic obj) {NotificationText = obj.NotificationText;}public override void Execute(TicketBasicInfo ticket) {TicketComments.AddCommentToTicket(ticket.TicketID, 0, NotificationText, false, false, null, false, null, false, null, null, null);}}
+}

@@ -1,0 +1,2 @@
+using System;using System.Collections.Generic;using System.ComponentModel;using System.Linq;using System.Text;namespace HelpDesk.BusinessLayer {[Description("Set ticket category...")]public class SetCategoryAction : AutomationAction {public int CategoryId {get; set;}public override void InitFromDynamicObj(dynamic obj) {CategoryId = Convert.ToInt32(obj.CategoryId);}public override void Execute(TicketBasicInfo ticket) {TicketUtils.ChangeTicketCategory(ticket.TicketID, CategoryId, 0);}}
+}

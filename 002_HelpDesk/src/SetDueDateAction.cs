@@ -1,0 +1,2 @@
+using System;using System.Collections.Generic;using System.ComponentModel;using System.Linq;using System.Text;namespace HelpDesk.BusinessLayer {[Description("Set due date...")]public class SetDueDateAction : AutomationAction {public int DueDateOffset {get; set;}public override void InitFromDynamicObj(dynamic obj) {DueDateOffset = Convert.ToInt32(obj.DueDateOffset);}public override void Execute(TicketBasicInfo ticket) {TicketUtils.ChangeTicketDueDate(ticket.TicketID, 0, VariousUtils.GetCurrTime(ticket.InstanceID).AddDays(DueDateOffset));}}
+}

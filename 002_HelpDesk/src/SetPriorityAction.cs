@@ -1,0 +1,2 @@
+using System;using System.Collections.Generic;using System.ComponentModel;using System.Linq;using System.Text;namespace HelpDesk.BusinessLayer {[Description("Set ticket priority...")]public class SetPriorityAction : AutomationAction {public TicketPriority Priority {get; set;}public override void InitFromDynamicObj(dynamic obj) {Priority = (TicketPriority) Convert.ToInt32(obj.Priority);}public override void Execute(TicketBasicInfo ticket) {TicketUtils.ChangeTicketPriority(ticket.TicketID, 0, Priority);}}
+}
