@@ -1,4 +1,4 @@
-using System;
+using NorviNix; using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Web;
@@ -176,7 +176,7 @@ namespace HelpDesk
 		{
 			string subject, body;
 			DateTime postedDate;
-			if (News.Get1LatestNewsForLast2Weeks(out subject, out body, out postedDate))
+			if (BusinessLayer.News.Get1LatestNewsForLast2Weeks(out subject, out body, out postedDate))
 			{
 				divNews.Visible = true;
 				

@@ -147,24 +147,24 @@ namespace HelpDesk
 
 		private void GetInfo()
         {
-            // If no user has this ID, info.Value throws InvalidOperationException.
-            BusinessLayer.UserInfo? info = BusinessLayer.User.GetUserInfoById(_editedUserID);
+            // If no user has this ID, info is null and this throws NullReferenceException.
+            BusinessLayer.UserInfo info = BusinessLayer.User.GetUserInfoById(_editedUserID);
 
-            tbUsername.Text = info.Value.Username;
-			tbEmail.Text = info.Value.Email;
-            tbFirstName.Text = info.Value.FirstName;
-			tbLastName.Text = info.Value.LastName;
-			tbNotes.Text = info.Value.Notes;
-            txLocation.Text = info.Value.Location;
-			txPhone.Text = info.Value.Phone;
-			cbIsAdmin.Checked = info.Value.IsAdmin;
-			cbDisabled.Checked = info.Value.Disabled;
-            lnkUser.InnerText = info.Value.Username;
+            tbUsername.Text = info.Username;
+			tbEmail.Text = info.Email;
+            tbFirstName.Text = info.FirstName;
+			tbLastName.Text = info.LastName;
+			tbNotes.Text = info.Notes;
+            txLocation.Text = info.Location;
+			txPhone.Text = info.Phone;
+			cbIsAdmin.Checked = info.IsAdmin;
+			cbDisabled.Checked = info.Disabled;
+            lnkUser.InnerText = info.Username;
             lnkUser.HRef = "ViewUser.aspx?UserID=" + _editedUserID.ToString();
-            cbSendEmail.Checked = info.Value.SendEmail;
-			tbCompany.CompanyName = info.Value.CompanyName;
-			tbCompany.CompanyID = info.Value.CompanyId;
-			llLang.Locale = info.Value.Lang;
+            cbSendEmail.Checked = info.SendEmail;
+			tbCompany.CompanyName = info.CompanyName;
+			tbCompany.CompanyID = info.CompanyId;
+			llLang.Locale = info.Lang;
 		}
 
 		protected void btnDelete_Click(object sender, EventArgs e) {
@@ -226,7 +226,7 @@ namespace HelpDesk
 
 			// Username, email, names, phone and location come from the directory. The remaining
 			// UpdateUser arguments are passed as null or empty.
-			BusinessLayer.ADUtils.GetUserPropertiesFromAD(tbUsername.Text, out email, out firstName, out lastName, out notes, out phone, out location);
+			NorviNix.ADUtils.GetUserPropertiesFromAD(tbUsername.Text, out email, out firstName, out lastName, out notes, out phone, out location);
 
 			BusinessLayer.User.UpdateUser(this._editedUserID, tbUsername.Text, email, firstName, lastName, null, 
                 phone, location, "", null, null, null);

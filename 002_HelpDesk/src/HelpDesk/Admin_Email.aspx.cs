@@ -12,7 +12,7 @@ namespace HelpDesk
             tbEmailSubjectTemplate.ReadOnly = true;
             tbEmailTemplate.ReadOnly = true;
             cbMailCheckerAllowUnregisteredUsers.Enabled = false;
-            divDefaultSMTP.Visible = (Utils.Instance.CurrentInstanceID != 0);
+            divDefaultSMTP.Visible = (HelpDesk.BusinessLayer.Instance.CurrentInstanceID != 0);
             cbSendTechSMSOnNewIssue.Visible = BusinessLayer.SendSms.SmsEnabled;
 
             if (!Page.IsPostBack)
@@ -76,7 +76,7 @@ namespace HelpDesk
             BusinessLayer.Settings.MailCheckerAllowUnregisteredUsers = cbMailCheckerAllowUnregisteredUsers.Checked;
             BusinessLayer.Settings.DontAddCCToSubscribers = cbDontAddCC.Checked;
             BusinessLayer.Settings.SendTechSMSOnNewIssue = cbSendTechSMSOnNewIssue.Checked && BusinessLayer.SendSms.SmsEnabled;
-            BusinessLayer.Settings.UseDefaultSmtp = cbUseDefaultSMTP.Checked && Utils.Instance.CurrentInstanceID != 0;
+            BusinessLayer.Settings.UseDefaultSmtp = cbUseDefaultSMTP.Checked && HelpDesk.BusinessLayer.Instance.CurrentInstanceID != 0;
 
 
             if (!cbUseDefaultSMTP.Checked)
@@ -107,7 +107,7 @@ namespace HelpDesk
         {
             cmd.CommandText = @"SELECT hdCategories.Name, hdCategories.CategoryID, hdSections.Name as Section FROM hdCategories
 				LEFT JOIN hdSections ON hdCategories.SectionID=hdSections.SectionID
-				WHERE hdCategories.InstanceID=" + NorviNix.Instance.CurrentInstanceID + @"
+				WHERE hdCategories.InstanceID=" + HelpDesk.BusinessLayer.Instance.CurrentInstanceID + @"
 				ORDER BY hdSections.Name, hdCategories.Name";
             cn.Open();
             SqlDataReader dr = cmd.ExecuteReader();
@@ -152,7 +152,7 @@ namespace HelpDesk
 
             try
             {
-                BusinessLayer.SendMail.Send(new string[] { sendTo }, "test", "test", BusinessLayer.Settings.FromName, Utils.Instance.CurrentInstanceID, true, null, null);
+                BusinessLayer.SendMail.Send(new string[] { sendTo }, "test", "test", BusinessLayer.Settings.FromName, HelpDesk.BusinessLayer.Instance.CurrentInstanceID, true, null, null);
                 divTestEmail.InnerHtml += "Email sent successfully!";
                 divTestEmail.Style["color"] = "Green";
             }

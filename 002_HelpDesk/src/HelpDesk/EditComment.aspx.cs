@@ -32,7 +32,7 @@ namespace HelpDesk
 
             if (_calledFromKB == true)
             {
-                ActiveMenuElement = MenuElements.KnowledgeBase;
+                ActiveMenuElement = MenuElements.KB;
             }
             else
             {

@@ -1,4 +1,4 @@
-using System;
+using NorviNix; using System;
 using System.Web;
 using System.Web.SessionState;
 using System.Data.SqlClient;

@@ -50,7 +50,11 @@ namespace HelpDesk.BusinessLayer
 		/// <summary>
 		/// A dropdown list box with fixed options
 		/// </summary>
-		SelectionCombo = 3
+		SelectionCombo = 3,
+		/// <summary>
+		/// A check box
+		/// </summary>
+		Checkbox = 4
 	}
 
 	/// <summary>
@@ -106,7 +110,7 @@ namespace HelpDesk.BusinessLayer
 	/// <summary>
 	/// Stores information about the HelpDesk user
 	/// </summary>
-	public struct UserInfo
+	public partial class UserInfo
 	{
 		/// <summary>
 		/// Username (login)

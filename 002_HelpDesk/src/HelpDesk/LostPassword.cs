@@ -46,9 +46,9 @@ namespace HelpDesk
                 string[] to = new string[] { sendTo };
 
                 string siteURL = Request.Url.ToString().ToLower().Replace("lostpassword.aspx", "Login.aspx");
-                string body = string.Format(Resources.various.LostPswBody, dr["UserName"], pswd, siteURL);
+                string body = string.Format(global::Resources.various.LostPswBody, dr["UserName"], pswd, siteURL);
 
-                SendMail.Send(to, Resources.various.LostPswSubj, body, "");
+                SendMail.Send(to, global::Resources.various.LostPswSubj, body, "");
 
                 
                 int userId = Convert.ToInt32(dr["UserID"]);

@@ -1,4 +1,4 @@
-using System;
+using NorviNix; using System;
 using System.Text;
 using System.Data;
 using System.Web.Security;

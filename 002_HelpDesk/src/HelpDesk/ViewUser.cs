@@ -65,7 +65,7 @@ namespace HelpDesk
 
             bool isSelf = _viewedUserID == CurrentUserID;
 
-            UserInfo model = HelpDesk.BusinessLayer.User.GetUserInfoById(_viewedUserID).Value;
+            UserInfo model = HelpDesk.BusinessLayer.User.GetUserInfoById(_viewedUserID);
 
             lblUsername.Text = HttpUtility.HtmlEncode(model.Username);
             lblFirstName.Text = HttpUtility.HtmlEncode(model.FirstName);

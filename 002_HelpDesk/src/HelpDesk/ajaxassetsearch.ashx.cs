@@ -28,7 +28,7 @@ namespace HelpDesk
             using (SqlConnection cn = DBUtils.GetNewConnection())
             {
                 cn.Open();
-                var assets = cn.Query("SELECT TOP 20 ItemID, ModelName as Name FROM hdAssets WHERE InstanceID=@InstanceID AND ModelName LIKE @Name",new {InstanceID = Utils.Instance.CurrentInstanceID, Name = q+"%"});
+                var assets = cn.Query("SELECT TOP 20 ItemID, ModelName as Name FROM hdAssets WHERE InstanceID=@InstanceID AND ModelName LIKE @Name",new {InstanceID = HelpDesk.BusinessLayer.Instance.CurrentInstanceID, Name = q+"%"});
                 cn.Close();
                 foreach (var asset in assets)
                     response.Write(asset.Name + "\r\n");

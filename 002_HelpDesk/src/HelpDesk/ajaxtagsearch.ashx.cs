@@ -29,7 +29,7 @@ namespace HelpDesk
             using (SqlConnection cn = DBUtils.GetNewConnection())
             {
                 cn.Open();
-                var tags = cn.Query<Tag>("SELECT TOP 20 TagID, Name FROM hdTags WHERE InstanceID=@InstanceID AND Name LIKE @Name", new { InstanceID = Utils.Instance.CurrentInstanceID, Name = q + "%" });
+                var tags = cn.Query<Tag>("SELECT TOP 20 TagID, Name FROM hdTags WHERE InstanceID=@InstanceID AND Name LIKE @Name", new { InstanceID = HelpDesk.BusinessLayer.Instance.CurrentInstanceID, Name = q + "%" });
                 cn.Close();
                 foreach (var tag in tags)
                     response.Write(tag.Name+"\r\n");

@@ -18,7 +18,7 @@ namespace HelpDesk.BusinessLayer
 		{
 			// Technicians always bypass the cache because their list includes tech-only articles,
 			// which must never land in the shared end-user entry.
-			if (System.Web.HttpRuntime.Cache["KB" + NorviNix.Instance.CurrentInstanceID] == null || isTech)
+			if (System.Web.HttpRuntime.Cache["KB" + HelpDesk.BusinessLayer.Instance.CurrentInstanceID] == null || isTech)
 			{
 				// The inner join means a category with no articles never appears; TicketCount is
 				// its article count.
@@ -44,19 +44,19 @@ namespace HelpDesk.BusinessLayer
 				{
 					result = connection.Query<TicketCategory>(query, new
 					{
-						InstanceID = NorviNix.Instance.CurrentInstanceID
+						InstanceID = HelpDesk.BusinessLayer.Instance.CurrentInstanceID
 					});
 				}
 
 				// Only the filtered end-user result is cached, for 30 minutes absolute; Add leaves
 				// an existing entry in place.
 				if (!isTech)
-					System.Web.HttpRuntime.Cache.Add("KB" + NorviNix.Instance.CurrentInstanceID, result, null, System.DateTime.Now.AddMinutes(30), Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
+					System.Web.HttpRuntime.Cache.Add("KB" + HelpDesk.BusinessLayer.Instance.CurrentInstanceID, result, null, System.DateTime.Now.AddMinutes(30), Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
 
 				return result;
 			}
 			else
-				return System.Web.HttpRuntime.Cache["KB" + NorviNix.Instance.CurrentInstanceID] as IEnumerable<TicketCategory>;
+				return System.Web.HttpRuntime.Cache["KB" + HelpDesk.BusinessLayer.Instance.CurrentInstanceID] as IEnumerable<TicketCategory>;
 		}
 
 

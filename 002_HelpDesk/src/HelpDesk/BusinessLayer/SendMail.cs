@@ -1,4 +1,4 @@
-using System;
+using NorviNix; using System;
 using System.Configuration;
 using System.Net.Mail;
 using System.Threading;

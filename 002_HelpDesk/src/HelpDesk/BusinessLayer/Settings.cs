@@ -1,4 +1,4 @@
-using System;
+using NorviNix; using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Web;
@@ -75,7 +75,7 @@ namespace HelpDesk.BusinessLayer
         /// Every static accessor goes through here, so a current instance with no settings gives
         /// null and the accessor throws NullReferenceException.
         /// </summary>
-        private static InstanceSettings GetCurrentInstanceSettingsObject()
+        public static InstanceSettings GetCurrentInstanceSettingsObject()
         {
             return GetParticularInstanceSettingsObject(Instance.CurrentInstanceID);
         }

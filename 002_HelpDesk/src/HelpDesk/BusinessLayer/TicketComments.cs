@@ -1,4 +1,4 @@
-using System;
+using NorviNix; using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -7,6 +7,16 @@ namespace HelpDesk.BusinessLayer
 {
 	public static class TicketComments
 	{
+        /// <summary>
+        /// A row of hdCommentTemplates
+        /// </summary>
+        public class CommentTemplate
+        {
+            public int TemplateID { get; set; }
+            public string Name { get; set; }
+            public string Body { get; set; }
+        }
+
         /// <summary>
         /// Add comment to ticket.
         /// If recipientIds param is passed then recipients list of ticket subscribers will be modified.

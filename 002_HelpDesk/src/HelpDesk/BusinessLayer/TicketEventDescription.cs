@@ -27,49 +27,49 @@ namespace HelpDesk.BusinessLayer
 					if (ConfigurationManager.AppSettings["NewIssue"] != null)
 						sEventDescription = ConfigurationManager.AppSettings["NewIssue"];
 					else
-						sEventDescription = Resources.various.NewTicketMsg;
+						sEventDescription = global::Resources.various.NewTicketMsg;
 					break;
 				case TicketEvents.UpdateTicket:
 					if (ConfigurationManager.AppSettings["UpdateIssue"] != null)
 						sEventDescription = ConfigurationManager.AppSettings["UpdateIssue"];
 					else
-						sEventDescription = Resources.various.UpdateTicketMsg;
+						sEventDescription = global::Resources.various.UpdateTicketMsg;
 					break;
 				case TicketEvents.ReopenTicket:
 					if (ConfigurationManager.AppSettings["ReopenIssue"] != null)
 						sEventDescription = ConfigurationManager.AppSettings["ReopenIssue"];
 					else
-						sEventDescription = Resources.various.ReopenTicketMsg;
+						sEventDescription = global::Resources.various.ReopenTicketMsg;
 					break;
 				case TicketEvents.CloseTicket:
 					if (ConfigurationManager.AppSettings["CloseIssue"] != null)
 						sEventDescription = ConfigurationManager.AppSettings["CloseIssue"];
 					else
-						sEventDescription = Resources.various.CloseTicketMsg;
+						sEventDescription = global::Resources.various.CloseTicketMsg;
 					break;
 				case TicketEvents.TakeTicket:
 					if (ConfigurationManager.AppSettings["TakeIssue"] != null)
 						sEventDescription = ConfigurationManager.AppSettings["TakeIssue"];
 					else
-						sEventDescription = Resources.various.TakeTicketMsg;
+						sEventDescription = global::Resources.various.TakeTicketMsg;
 					break;
 				case TicketEvents.AddFile:
 					if (ConfigurationManager.AppSettings["AddFile"] != null)
 						sEventDescription = ConfigurationManager.AppSettings["AddFile"];
 					else
-						sEventDescription = Resources.various.AddFileMsg;
+						sEventDescription = global::Resources.various.AddFileMsg;
 					break;
 				case TicketEvents.DelFile:
 					if (ConfigurationManager.AppSettings["DelFile"] != null)
 						sEventDescription = ConfigurationManager.AppSettings["DelFile"];
 					else
-						sEventDescription = Resources.various.DelFileMsg;
+						sEventDescription = global::Resources.various.DelFileMsg;
 					break;
 				case TicketEvents.TechAssigned:
 					if (ConfigurationManager.AppSettings["TechAssigned"] != null)
 						sEventDescription = ConfigurationManager.AppSettings["TechAssigned"];
 					else
-						sEventDescription = Resources.various.TechAssignedMsg;
+						sEventDescription = global::Resources.various.TechAssignedMsg;
 					break;
 			}
 

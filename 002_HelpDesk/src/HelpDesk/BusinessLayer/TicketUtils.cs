@@ -1,4 +1,4 @@
-namespace HelpDesk.BusinessLayer
+using NorviNix; namespace HelpDesk.BusinessLayer
 {
 	using System;
 	using System.Collections.Generic;
@@ -29,13 +29,13 @@ namespace HelpDesk.BusinessLayer
             switch (priority)
             {
                 case TicketPriority.Low:
-                    priorityDescr = Resources.various.PriorityLow;
+                    priorityDescr = global::Resources.various.PriorityLow;
                     break;
                 case TicketPriority.Normal:
-                    priorityDescr = Resources.various.PriorityNormal;
+                    priorityDescr = global::Resources.various.PriorityNormal;
                     break;
                 case TicketPriority.High:
-                    priorityDescr = Resources.various.PriorityHigh;
+                    priorityDescr = global::Resources.various.PriorityHigh;
                     break;
             }
             return priorityDescr;
@@ -115,7 +115,7 @@ namespace HelpDesk.BusinessLayer
                 cmd.Connection.Close();
             }
 
-            string comment = Resources.various.ChangeCatMsg + ": " + catName;
+            string comment = global::Resources.various.ChangeCatMsg + ": " + catName;
             TicketComments.AddCommentToTicket(ticketId, changerUserId, comment, false, true);
 
             // notify only if the ticket has no assignee
@@ -142,7 +142,7 @@ namespace HelpDesk.BusinessLayer
                 cmd.ExecuteNonQuery();
                 cmd.Connection.Close();
 
-                string comment = Resources.various.ChangePriorityMsg + ": " + GetPriorityDescription(priority);
+                string comment = global::Resources.various.ChangePriorityMsg + ": " + GetPriorityDescription(priority);
                 TicketComments.AddCommentToTicket(ticketId, changerUserId, comment, false, true);
             }
         }
@@ -1032,7 +1032,7 @@ namespace HelpDesk.BusinessLayer
                 cmd.ExecuteNonQuery();
                 cmd.Connection.Close();
 
-                var strDueDate = dueDate == null ? Resources.various.RemoveDueDateMsg : String.Format("{0}: {1}", Resources.various.ChangeDueDateMsg, dueDate.Value.ToShortDateString());
+                var strDueDate = dueDate == null ? global::Resources.various.RemoveDueDateMsg : String.Format("{0}: {1}", global::Resources.various.ChangeDueDateMsg, dueDate.Value.ToShortDateString());
                 TicketComments.AddCommentToTicket(issueId, userId, strDueDate, false, true);
             }
         }

@@ -1,4 +1,4 @@
-using System;
+using NorviNix; using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -409,7 +409,7 @@ namespace HelpDesk.BusinessLayer
 					{
 						// if operation is called for a new windows user, and 
 						// there is an old windows user with this username, we're updating it
-						UserInfo userInfoFromDB = GetUserInfoById(emailUserId).Value;
+						UserInfo userInfoFromDB = GetUserInfoById(emailUserId);
 						if (userInfoFromDB.Username == userInfoFromDB.Email 
 							&& userInfoFromDB.FirstName == ""
 							&& userInfoFromDB.LastName == ""
@@ -470,8 +470,8 @@ namespace HelpDesk.BusinessLayer
 						appPath = "";
 
 					string[] to = new string[] { email };
-					string body = string.Format(Resources.various.WelcomeBody, username, password, appPath);
-					SendMail.Send(to, Resources.various.WelcomeSubj, body, "", instanceId, false);
+					string body = string.Format(global::Resources.various.WelcomeBody, username, password, appPath);
+					SendMail.Send(to, global::Resources.various.WelcomeSubj, body, "", instanceId, false);
 				}
 			}
 
@@ -825,9 +825,9 @@ namespace HelpDesk.BusinessLayer
 			return result;
         }
 
-		public static UserInfo? GetUserInfoById(int userId)
+		public static UserInfo GetUserInfoById(int userId)
 		{
-			UserInfo? ret;
+			UserInfo ret;
 			using (SqlCommand cmd = DBUtils.GetNewCommandObject())
 			{
 				cmd.CommandText =

@@ -141,7 +141,7 @@ namespace HelpDesk.BusinessLayer
 		{
 			var q = string.Format(@"INSERT INTO hdCategoryPermissions (UserID, CategoryID) 
 				SELECT {0} as UserID, CategoryID
-				FROM hdCategories WHERE InstanceID={1} AND CategoryID NOT IN (SELECT CategoryID FROM hdCategoryPermissions WHERE UserID={0})", userId, Utils.Instance.CurrentInstanceID);
+				FROM hdCategories WHERE InstanceID={1} AND CategoryID NOT IN (SELECT CategoryID FROM hdCategoryPermissions WHERE UserID={0})", userId, HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 			
 			using (var cn = DBUtils.GetNewOpenConnection())
 				cn.Execute(q);
@@ -329,7 +329,7 @@ namespace HelpDesk.BusinessLayer
 		{
 			using (var cn = DBUtils.GetNewOpenConnection())
 			{
-				var q = "SELECT hdUsers.UserID, hdUsers.UserName FROM hdUsers WHERE Disabled=0 AND hdUsers.InstanceID=" + Utils.Instance.CurrentInstanceID;
+				var q = "SELECT hdUsers.UserID, hdUsers.UserName FROM hdUsers WHERE Disabled=0 AND hdUsers.InstanceID=" + HelpDesk.BusinessLayer.Instance.CurrentInstanceID;
 
 				foreach (var user in cn.Query<UserInfo>(q))
 				{
@@ -338,7 +338,7 @@ namespace HelpDesk.BusinessLayer
 
 					if (ADUtils.GetUserPropertiesFromAD(user.Username, out email, out firstName, out lastName, out phone, out location, out notFoundAttibutes, out company, out thumbNail, out department))
 					{
-						var companyId = CreateCompany(Utils.Instance.CurrentInstanceID, company);
+						var companyId = CreateCompany(HelpDesk.BusinessLayer.Instance.CurrentInstanceID, company);
 						UpdateUser(user.UserID, user.Username, email, firstName, lastName, null, phone, location, "", null, companyId, department, null, null, null, null);
 
 						if (thumbNail != null)
@@ -393,7 +393,7 @@ namespace HelpDesk.BusinessLayer
 							(SELECT UserID
 							FROM hdCategoryPermissions)
 					)
-					ORDER BY LastName, UserName", new { InstanceID = Utils.Instance.CurrentInstanceID });
+					ORDER BY LastName, UserName", new { InstanceID = HelpDesk.BusinessLayer.Instance.CurrentInstanceID });
 			}
 
 			return res;
@@ -404,7 +404,7 @@ namespace HelpDesk.BusinessLayer
 		public static int AddNewWindowsUser(string username, string email, string firstName, string lastName, string phone, string location, string lang, int instanceId, string company, string department, byte[] jpegPhoto)
 		{
 			//company may be null, it's fine. new companyId may be null - fine too
-			var companyId = CreateCompany(Utils.Instance.CurrentInstanceID, company);
+			var companyId = CreateCompany(HelpDesk.BusinessLayer.Instance.CurrentInstanceID, company);
 
 			if (!string.IsNullOrEmpty(email) && email.Trim() != "")//special case for windows authentication
 			{
@@ -427,7 +427,7 @@ namespace HelpDesk.BusinessLayer
 
 			//new user - just add him to DB
 			var newUserId = UserUtils.AddNewUser(username, string.Empty, email, firstName, lastName, phone, location, "",
-				Utils.Instance.CurrentInstanceID, false, companyId, department);
+				HelpDesk.BusinessLayer.Instance.CurrentInstanceID, false, companyId, department);
 
 			if (jpegPhoto != null) SaveAvatarImageToDB(newUserId, jpegPhoto);
 
@@ -480,7 +480,7 @@ namespace HelpDesk.BusinessLayer
 					{
 						Username = username,
 						Email = email.ToLower(),
-						Password = String.IsNullOrEmpty(password) ? "" : NorviNix.CryptoUtils.MD5Hash(password),
+						Password = String.IsNullOrEmpty(password) ? "" : CryptoUtils.MD5Hash(password),
 						FirstName = firstName ?? "",
 						LastName = lastName ?? "",
 						Phone = phone,
@@ -776,7 +776,7 @@ namespace HelpDesk.BusinessLayer
 			{
 				cmd.CommandText = "SELECT Count(IssueID) FROM hdIssues WHERE InstanceID=@InstanceID and AssignedToUserID=@AssignedToUserID";
 				cmd.Parameters.AddWithValue("@AssignedToUserID", userId);
-				cmd.Parameters.AddWithValue("@InstanceID", Utils.Instance.CurrentInstanceID);
+				cmd.Parameters.AddWithValue("@InstanceID", HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 
 				cmd.Connection.Open();
 
@@ -794,7 +794,7 @@ namespace HelpDesk.BusinessLayer
 			{
 				cmd.CommandText = "SELECT Count(IssueID) FROM hdIssues WHERE InstanceID=@InstanceID and UserID=@UserID";
 				cmd.Parameters.AddWithValue("@UserID", userId);
-				cmd.Parameters.AddWithValue("@InstanceID", Utils.Instance.CurrentInstanceID);
+				cmd.Parameters.AddWithValue("@InstanceID", HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 
 				cmd.Connection.Open();
 

@@ -46,7 +46,7 @@ namespace HelpDesk.Controllers
         {
             if (!VerifySharedSecret(sharedSecret)) return Content("Auth failed: wrong shared secret: " + sharedSecret);
 
-            var t = ViewTicketModel.CreateModel(id, NorviNix.Instance.CurrentInstanceID);
+            var t = ViewTicketModel.CreateModel(id, HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
             if (t == null) return Content("ticket not found");
 
             return Json(t, JsonRequestBehavior.AllowGet);

@@ -144,8 +144,8 @@ namespace HelpDesk.Controllers
 				}
 				try
 				{
-					var companyId = UserUtils.GetOrCreateCompanyByName(Utils.Instance.CurrentInstanceID, companyName);
-					UserUtils.AddNewUser(username, firstname, lastname, email, password, "", "", "", Utils.Instance.CurrentInstanceID, false, companyId, "", null);
+					var companyId = UserUtils.GetOrCreateCompanyByName(HelpDesk.BusinessLayer.Instance.CurrentInstanceID, companyName);
+					UserUtils.AddNewUser(username, firstname, lastname, email, password, "", "", "", HelpDesk.BusinessLayer.Instance.CurrentInstanceID, false, companyId, "", null);
 				}
 				catch (ArgumentException)
 				{
@@ -184,7 +184,7 @@ namespace HelpDesk.Controllers
 
 		private bool IsNewVersionAvailable()
 		{
-			if (Utils.Instance.CurrentInstanceID != 0)
+			if (HelpDesk.BusinessLayer.Instance.CurrentInstanceID != 0)
 				return false;
 
 			if (HttpRuntime.Cache["newVer"] == null)
@@ -278,7 +278,7 @@ namespace HelpDesk.Controllers
 
 		public ActionResult Rules()
 		{
-			var rules = AutomationRule.GetRulesByInstanceId(Utils.Instance.CurrentInstanceID).Where(r => !(string.IsNullOrEmpty(r.RuleName)));
+			var rules = AutomationRule.GetRulesByInstanceId(HelpDesk.BusinessLayer.Instance.CurrentInstanceID).Where(r => !(string.IsNullOrEmpty(r.RuleName)));
 			return View(rules);
 		}
 
@@ -290,13 +290,13 @@ namespace HelpDesk.Controllers
 
 		public ActionResult NewRule()
 		{
-			var newRule = AutomationRule.AddNewRule(Utils.Instance.CurrentInstanceID);
+			var newRule = AutomationRule.AddNewRule(HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 			return RedirectToAction("EditRule", new { id = newRule.RuleID });
 		}
 
 		public ActionResult DeleteRule(int id)
 		{
-			AutomationRule.DeleteRuleById(id, Utils.Instance.CurrentInstanceID);
+			AutomationRule.DeleteRuleById(id, HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 			return RedirectToAction("Rules");
 		}
 		#endregion Rules
@@ -382,7 +382,7 @@ namespace HelpDesk.Controllers
 			var id = 0;
 			if (categoryName != "")
 			{
-				id = TicketUtils.CreateCategory(categoryName, Utils.Instance.CurrentInstanceID, section);
+				id = TicketUtils.CreateCategory(categoryName, HelpDesk.BusinessLayer.Instance.CurrentInstanceID, section);
 			}
 
 			if (id != 0) return RedirectToAction("EditCategory", new { id });
@@ -393,7 +393,7 @@ namespace HelpDesk.Controllers
 		{
 			if (sectionName != "")
 			{
-				TicketUtils.CreateSection(sectionName, Utils.Instance.CurrentInstanceID);
+				TicketUtils.CreateSection(sectionName, HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 			}
 
 			return RedirectToAction("Categories");
@@ -458,12 +458,12 @@ namespace HelpDesk.Controllers
 
 		public ActionResult Billing()
 		{
-			if (Utils.Instance.CurrentInstanceID == 0)
+			if (HelpDesk.BusinessLayer.Instance.CurrentInstanceID == 0)
 			{
 				return RedirectToAction("Index", "Admin");
 			}
 
-			if (Utils.Instance.IsTrial())
+			if (HelpDesk.BusinessLayer.Instance.IsTrial())
 			{
 				return View("BillingTrial");
 			}
@@ -491,7 +491,7 @@ namespace HelpDesk.Controllers
 		{
 			if (!(string.IsNullOrEmpty(field.FieldName)))
 			{
-				CustomFields.AddField(field.FieldName, field.Type, Utils.Instance.CurrentInstanceID, field.ForTechsOnly, field.Mandatory, field.ShowInGrid);
+				CustomFields.AddField(field.FieldName, field.Type, HelpDesk.BusinessLayer.Instance.CurrentInstanceID, field.ForTechsOnly, field.Mandatory, field.ShowInGrid);
 			}
 			return RedirectToAction("ViewCustomFields");
 		}

@@ -1,4 +1,4 @@
-namespace HelpDesk.Controllers
+using NorviNix; namespace HelpDesk.Controllers
 {
 	using System;
 	using System.Collections.Generic;
@@ -36,7 +36,7 @@ namespace HelpDesk.Controllers
 
 		public ActionResult Tag(string id)
 		{
-			var tagId = TagUtils.GetTagID(id, Utils.Instance.CurrentInstanceID);
+			var tagId = TagUtils.GetTagID(id, HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 
 			var model = new KBModel { ActiveTagID = tagId };
 			return View("Index", model);
@@ -72,7 +72,7 @@ namespace HelpDesk.Controllers
 		public ActionResult AddTag(int articleId, string value)
 		{
 			if (!string.IsNullOrEmpty(value))
-				TagUtils.TagKBArticle(value, articleId, Utils.Instance.CurrentInstanceID);
+				TagUtils.TagKBArticle(value, articleId, HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 
 			return Json(new { }, JsonRequestBehavior.AllowGet);
 		}
@@ -80,7 +80,7 @@ namespace HelpDesk.Controllers
 		public ActionResult RemoveTag(int articleId, string value)
 		{
 			if (!string.IsNullOrEmpty(value))
-				TagUtils.UnTagKBArticle(articleId, value, Utils.Instance.CurrentInstanceID);
+				TagUtils.UnTagKBArticle(articleId, value, HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 
 			return Json(new { }, JsonRequestBehavior.AllowGet);
 		}
@@ -166,7 +166,7 @@ namespace HelpDesk.Controllers
 
 				foreach (FileAttachment file in files)
 				{
-					Attachments.AddAttachment(ticketId, UserUtils.CurrentUserID, file, Utils.Instance.CurrentInstanceID, 0);
+					Attachments.AddAttachment(ticketId, UserUtils.CurrentUserID, file, HelpDesk.BusinessLayer.Instance.CurrentInstanceID, 0);
 				}
 			}
 

@@ -265,7 +265,7 @@ namespace HelpDesk.Controllers
             if (!UserUtils.IsTech(UserUtils.CurrentUserID))
                 return Json(new { });
 
-			Assets.AddAssetToTicket(value, ticketId, Instance.CurrentInstanceID);
+			BusinessLayer.Assets.AddAssetToTicket(value, ticketId, Instance.CurrentInstanceID);
 			return Json(new { });
 		}
 
@@ -274,7 +274,7 @@ namespace HelpDesk.Controllers
             if (!UserUtils.IsTech(UserUtils.CurrentUserID))
                 return Json(new { });
 
-			Assets.RemoveAssetFromTicket(value, ticketId, Instance.CurrentInstanceID);
+			BusinessLayer.Assets.RemoveAssetFromTicket(value, ticketId, Instance.CurrentInstanceID);
 			return Json(new { });
 
 		}

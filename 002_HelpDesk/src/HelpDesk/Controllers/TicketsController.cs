@@ -51,7 +51,7 @@ namespace HelpDesk.Controllers
             var attachments = Attachments.GetAttachmentFromPostedFiles(System.Web.HttpContext.Current.Request.Files);
             if (attachments.Any()) //user may choose not to upload any files
             {                
-                var attachId = Attachments.AddAttachment(ticketId, UserUtils.CurrentUserID, attachments[0], NorviNix.Instance.CurrentInstanceID);
+                var attachId = Attachments.AddAttachment(ticketId, UserUtils.CurrentUserID, attachments[0], HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
                 target = VariousUtils.GetAndCacheApplicationURL(System.Web.HttpContext.Current) + "GetAttachment.ashx?FileID=" + attachId; //relative url works only in Framed mode... found the sucker! 
             }
 
@@ -358,7 +358,7 @@ namespace HelpDesk.Controllers
         [HttpGet]
         public ActionResult Search(string query)
         {
-            if (int.TryParse(query, out var ticketId) && TicketUtils.TicketExists(ticketId, NorviNix.Instance.CurrentInstanceID)) //try to 'open', maybe user passed ticketId
+            if (int.TryParse(query, out var ticketId) && TicketUtils.TicketExists(ticketId, HelpDesk.BusinessLayer.Instance.CurrentInstanceID)) //try to 'open', maybe user passed ticketId
             {
                 return RedirectToAction("ViewTicket", "Ticket", new { id = ticketId });
             }
@@ -515,7 +515,7 @@ namespace HelpDesk.Controllers
         [AllowAnonymous]
         public ActionResult RefreshNewTicketCustomFields(int categoryId)
         {
-            return PartialView("_NewTicketFields", CustomFields.GetCustomFields(NorviNix.Instance.CurrentInstanceID, UserUtils.IsCurrentUserTech(), false, categoryId));
+            return PartialView("_NewTicketFields", CustomFields.GetCustomFields(HelpDesk.BusinessLayer.Instance.CurrentInstanceID, UserUtils.IsCurrentUserTech(), false, categoryId));
         }
 
         //new ticket form

@@ -1,4 +1,4 @@
-namespace HelpDesk.Models
+using NorviNix; namespace HelpDesk.Models
 {
     using System.Collections.Generic;
     using System.Data.SqlClient;

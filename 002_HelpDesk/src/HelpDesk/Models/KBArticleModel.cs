@@ -33,7 +33,7 @@ namespace HelpDesk.Models
 					AND ArticleID = @articleId",
 					new
 					{
-						instanceId = NorviNix.Instance.CurrentInstanceID,
+						instanceId = HelpDesk.BusinessLayer.Instance.CurrentInstanceID,
 						articleId = articleId
 					}).FirstOrDefault();
 

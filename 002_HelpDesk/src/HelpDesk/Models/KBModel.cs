@@ -19,7 +19,7 @@ namespace HelpDesk.Models
 			this.Articles = GetArticles(tagid, categoryId);
 
 			//kb tags
-			Tags = TagUtils.GetAllKbTags(NorviNix.Instance.CurrentInstanceID);
+			Tags = TagUtils.GetAllKbTags(HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 		}
 
 
@@ -65,7 +65,7 @@ namespace HelpDesk.Models
 			{
 				return conn.Query<KBArticleModel>(query, new
 				{
-					InstanceID = NorviNix.Instance.CurrentInstanceID,
+					InstanceID = HelpDesk.BusinessLayer.Instance.CurrentInstanceID,
 					CategoryID = categoryId,
 					TagID = tagId,
 				});
@@ -95,7 +95,7 @@ namespace HelpDesk.Models
 				return conn.Query<KBArticleModel>(query, new
 				{
 					CategoryID = catId,
-					InstanceID = NorviNix.Instance.CurrentInstanceID,
+					InstanceID = HelpDesk.BusinessLayer.Instance.CurrentInstanceID,
 				});
 			}
 		}
@@ -108,7 +108,7 @@ namespace HelpDesk.Models
 		{
 			string query = "";
 			var args = new DynamicParameters();
-			args.Add("@InstanceID", NorviNix.Instance.CurrentInstanceID);
+			args.Add("@InstanceID", HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 
 			for (int i = 0; i < array.Length; i++)
 			{

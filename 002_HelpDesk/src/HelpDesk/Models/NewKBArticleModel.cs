@@ -25,7 +25,7 @@ namespace HelpDesk.Models
 		public int CreateArticle(HttpContext context)
 		{
 			int articleId = KBUtils.CreateKBArticle(
-				NorviNix.Instance.CurrentInstanceID,
+				HelpDesk.BusinessLayer.Instance.CurrentInstanceID,
 				UserUtils.CurrentUserID,
 				CategoryID,
 				Subject.Replace("<", "&lt;").Replace(">", "&gt;"),
@@ -36,12 +36,12 @@ namespace HelpDesk.Models
 			// can be tied to its id.
 			HelpDesk.BusinessLayer.Attachments.ExtractTicketlessAttachments(Body,
 						articleId,
-						NorviNix.Instance.CurrentInstanceID);
+						HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 
 			//create kb tags
 			if (!string.IsNullOrEmpty(Tags))
 			{
-				TagUtils.MultitagKbArticle(Tags, NorviNix.Instance.CurrentInstanceID, articleId);
+				TagUtils.MultitagKbArticle(Tags, HelpDesk.BusinessLayer.Instance.CurrentInstanceID, articleId);
 			}
 
 			return articleId;

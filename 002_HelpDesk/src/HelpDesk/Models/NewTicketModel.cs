@@ -84,7 +84,7 @@ namespace HelpDesk.Models
 
             var ticketID = TicketUtils.AddNewTicket(userID, CategoryID, Subject.Replace("<", "&lt;").Replace(">", "&gt;"), Body.Replace("<", "&lt;").Replace(">", "&gt;"), (TicketPriority)PriorityID, Instance.CurrentInstanceID, null, (userID == UserUtils.CurrentUserID) ? (int?)null : (int?)UserUtils.CurrentUserID, null, CustomFields.ReadCustomFieldsFromPostBack(context), null, null, SuppressConfirmation);
 
-            Attachments.ExtractTicketlessAttachments(Body, ticketID, NorviNix.Instance.CurrentInstanceID);
+            Attachments.ExtractTicketlessAttachments(Body, ticketID, HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 
 
             //add the tags, if required

@@ -24,7 +24,7 @@ namespace HelpDesk.Models
                 categoryQ = " AND (hdIssues.CategoryID IN @Categories)";
             IEnumerable<dynamic> rows;
             using(var con = DBUtils.GetNewOpenConnection())
-                rows = con.Query<dynamic>(@"select IssueID, IssueDate, DATEDIFF(mi, IssueDate, StartDate) as ResponseTime, DATEDIFF(mi, IssueDate, ResolvedDate) as ResolutionTime from hdIssues where IssueDate BETWEEN @DateFrom and @DateTo AND InstanceID=@InstanceID" + categoryQ, new { DateFrom = DateFrom, DateTo = DateTo, InstanceID = NorviNix.Instance.CurrentInstanceID, Categories = Categories.ToArray() });
+                rows = con.Query<dynamic>(@"select IssueID, IssueDate, DATEDIFF(mi, IssueDate, StartDate) as ResponseTime, DATEDIFF(mi, IssueDate, ResolvedDate) as ResolutionTime from hdIssues where IssueDate BETWEEN @DateFrom and @DateTo AND InstanceID=@InstanceID" + categoryQ, new { DateFrom = DateFrom, DateTo = DateTo, InstanceID = HelpDesk.BusinessLayer.Instance.CurrentInstanceID, Categories = Categories.ToArray() });
         
             List<DateTime> lst_day = new List<DateTime>();
             // Loops advance from DateFrom with its time of day, stopping at the widened DateTo;

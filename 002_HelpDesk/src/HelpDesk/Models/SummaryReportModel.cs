@@ -14,7 +14,7 @@ namespace HelpDesk.Models
         {
             // Loads the instance's custom fields, with visibility depending on whether the current
             // user is a tech. Search adds a join and a cfN column for each of them.
-            CustomFields = CustomFields.GetCustomFields(Instance.CurrentInstanceID, UserUtils.IsTech(UserUtils.CurrentUserID));
+            CustomFields = HelpDesk.BusinessLayer.CustomFields.GetCustomFields(Instance.CurrentInstanceID, UserUtils.IsTech(UserUtils.CurrentUserID));
             Tickets = Enumerable.Empty<dynamic>().ToList();
 
             //defaults
@@ -77,7 +77,7 @@ namespace HelpDesk.Models
             var customFieldValuesQuery = "";
             foreach (var fieldID in customFieldValues.Keys)
             {
-                var fieldType = CustomFields.GetFieldType(fieldID);
+                var fieldType = HelpDesk.BusinessLayer.CustomFields.GetFieldType(fieldID);
 
                 if (fieldType == CustomFieldType.SelectionCombo)
                 {

@@ -1,4 +1,4 @@
-namespace HelpDesk.Models {
+using NorviNix; namespace HelpDesk.Models {
     using System;
     using System.Collections;
     using System.Collections.Generic;
