@@ -226,7 +226,7 @@ namespace HelpDesk
 
 			// Username, email, names, phone and location come from the directory. The remaining
 			// UpdateUser arguments are passed as null or empty.
-			NorviNix.ADUtils.GetUserPropertiesFromAD(tbUsername.Text, out email, out firstName, out lastName, out notes, out phone, out location);
+			NorviNix.ADUtils.GetUserPropertiesFromAD(tbUsername.Text, out email, out firstName, out lastName, out phone, out location, out notes);
 
 			BusinessLayer.User.UpdateUser(this._editedUserID, tbUsername.Text, email, firstName, lastName, null, 
                 phone, location, "", null, null, null);

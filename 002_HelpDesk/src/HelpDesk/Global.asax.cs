@@ -18,7 +18,6 @@ namespace HelpDesk
 
         private static string _urlToPing = null;
 
-        private static System.Threading.Timer _mailCheckerTimer;
         private static Timer _escalationTimer;
         private static Timer _recurringTimer;        
         private static TicketAutoCloser _ticketAutoCloser;
@@ -91,31 +90,18 @@ namespace HelpDesk
             }
         }
 
+        /// <summary>
+        /// The mail checker's timer lives in MailChecker; these stay for the pages that restart
+        /// it through the application object.
+        /// </summary>
         public void StartMailChecker()
         {
-            // The mail checker's instance list is reset before the timer starts, so the first
-            // callback works with a fresh set.
-            MailChecker.ResetInstanceCollection();
-
-            TimeSpan interval = TimeSpan.FromSeconds(30);
-            // The timer is stored in a static field so it stays referenced and is not garbage
-            // collected.
-            _mailCheckerTimer = new System.Threading.Timer(
-                                                new TimerCallback(BusinessLayer.MailChecker.OnTimer),
-                                                null,
-                                                interval, // first wait 30 seconds
-                                                interval); // then repeat every 30 seconds
+            MailChecker.StartMailChecker();
         }
 
         public void StopMailChecker()
         {
-            if (_mailCheckerTimer != null)
-            {
-                // The timer is stopped before disposal so no further callbacks are scheduled.
-                _mailCheckerTimer.Change(Timeout.Infinite, Timeout.Infinite);
-                _mailCheckerTimer.Dispose();
-                _mailCheckerTimer = null;
-            }
+            MailChecker.StopMailChecker();
         }
 
         private static bool IsMaxRequestExceededEexception(Exception e)

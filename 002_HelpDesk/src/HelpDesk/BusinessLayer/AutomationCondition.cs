@@ -97,7 +97,7 @@ namespace HelpDesk.BusinessLayer
         {
             try
             {
-                var fields = CustomFields.GetFieldValues(ticket.TicketID, false, true, false);       // Get custom field values of a ticket
+                var fields = CustomFields.GetFieldValueList(ticket.TicketID, false, true, false);       // Get custom field values of a ticket
                 // Both sides are lower-cased, so "True" matches "true". First() throws when the
                 // ticket lacks the field, and a null value or null FieldValue throws too; all of
                 // these land in the catch.

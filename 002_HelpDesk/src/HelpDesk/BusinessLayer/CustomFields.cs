@@ -2,7 +2,9 @@ using NorviNix; using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Linq;
 using System.Text;
+using Dapper;
 using System.Web;
 
 namespace HelpDesk.BusinessLayer
@@ -145,6 +147,27 @@ namespace HelpDesk.BusinessLayer
 			return list;
 		}
 
+		/// <summary>
+		/// GetFieldValues as objects: FieldID, FieldName, Type, and Value (the option text for drop-downs
+		/// when mapValuesToOptionsForComboFields is set)
+		/// </summary>
+		public static IEnumerable<CustomField> GetFieldValueList(int issueId, bool returnUnsetFields, bool showTechsOnlyAlso, bool mapValuesToOptionsForComboFields = false)
+		{
+			var list = new List<CustomField>();
+			foreach (DataRow dr in GetFieldValues(issueId, returnUnsetFields, showTechsOnlyAlso, mapValuesToOptionsForComboFields).Rows)
+			{
+				object value = mapValuesToOptionsForComboFields ? dr["ValueWithOption"] : dr["Value"];
+				list.Add(new CustomField
+				{
+					FieldID = Convert.ToInt32(dr["FieldID"]),
+					FieldName = dr["FieldName"].ToString(),
+					Type = (CustomFieldType)Convert.ToInt32(dr["Type"]),
+					Value = value is DBNull ? null : value
+				});
+			}
+			return list;
+		}
+
 		#endregion
 
 
@@ -171,6 +194,27 @@ namespace HelpDesk.BusinessLayer
 
 
 		#region field list
+
+		/// <summary>
+		/// Adds a field at the end of the instance's field order
+		/// </summary>
+		public static int AddField(string fieldName, CustomFieldType fieldType, int instanceId, bool techsOnly, bool mandatory, bool showInGrid)
+		{
+			int orderByNumber;
+			using (var cn = DBUtils.GetNewOpenConnection())
+				orderByNumber = cn.Query<int>("SELECT ISNULL(MAX(OrderByNumber), 0) + 1 FROM hdCustomFields WHERE InstanceID=@InstanceID",
+					new { InstanceID = instanceId }).First();
+
+			int fieldId = AddField(fieldName, fieldType, instanceId, techsOnly, mandatory, orderByNumber);
+			SetShowInGrid(fieldId, showInGrid);
+			return fieldId;
+		}
+
+		private static void SetShowInGrid(int fieldId, bool showInGrid)
+		{
+			using (var cn = DBUtils.GetNewOpenConnection())
+				cn.Execute("UPDATE hdCustomFields SET ShowInGrid=@ShowInGrid WHERE FieldID=@FieldID", new { ShowInGrid = showInGrid, FieldID = fieldId });
+		}
 
 		public static int AddField(string fieldName, CustomFieldType fieldType, int instanceId, bool techsOnly, bool mandatory, int orderByNumber)
 		{
@@ -238,6 +282,12 @@ namespace HelpDesk.BusinessLayer
 			cmd.Connection.Close();
 		}
 
+		public static void EditFieldOption(int optionId, string optionValue)
+		{
+			using (var cn = DBUtils.GetNewOpenConnection())
+				cn.Execute("UPDATE hdCustomFieldOptions SET OptionValue=@OptionValue WHERE OptionID=@OptionID", new { OptionValue = optionValue, OptionID = optionId });
+		}
+
 		/// <summary>
 		/// Deletes a field option, but doesn't delete the field itself
 		/// </summary>
@@ -281,6 +331,16 @@ namespace HelpDesk.BusinessLayer
 			cmd.Connection.Close();
 
 			return list;
+		}
+
+		/// <summary>
+		/// GetFieldOptions as objects
+		/// </summary>
+		public static IEnumerable<CustomFieldOption> GetFieldOptionList(int fieldId)
+		{
+			using (var cn = DBUtils.GetNewOpenConnection())
+				return cn.Query<CustomFieldOption>("SELECT OptionID, FieldID, OptionValue FROM hdCustomFieldOptions WHERE FieldID=@FieldID ORDER BY OptionValue",
+					new { FieldID = fieldId });
 		}
 
 		public static CustomFieldType GetFieldType(int fieldId)
@@ -329,6 +389,27 @@ namespace HelpDesk.BusinessLayer
 			cmd.Connection.Close();
 
 			return dt;
+		}
+
+		/// <summary>
+		/// Fields of an instance in their order. onlyShowInGrid keeps the fields marked to be shown in
+		/// ticket grids. A category (not null or 0) keeps the fields linked to it in CustomFieldCategories
+		/// and the fields linked to no category.
+		/// </summary>
+		public static IEnumerable<CustomFieldInfo> GetCustomFields(int instanceId, bool showTechsOnlyAlso, bool onlyShowInGrid = false, int? categoryId = null)
+		{
+			string q = "SELECT FieldID, Type, FieldName, ForTechsOnly, Mandatory, OrderByNumber, ShowInGrid FROM hdCustomFields WHERE InstanceID=@InstanceID";
+			if (!showTechsOnlyAlso)
+				q += " AND ForTechsOnly=0";
+			if (onlyShowInGrid)
+				q += " AND ShowInGrid=1";
+			if (categoryId.HasValue && categoryId.Value != 0)
+				q += @" AND (FieldID NOT IN (SELECT FieldID FROM CustomFieldCategories)
+					OR FieldID IN (SELECT FieldID FROM CustomFieldCategories WHERE CategoryID=@CategoryID))";
+			q += " ORDER BY OrderByNumber";
+
+			using (var cn = DBUtils.GetNewOpenConnection())
+				return cn.Query<CustomFieldInfo>(q, new { InstanceID = instanceId, CategoryID = categoryId ?? 0 });
 		}
 
 		#endregion //field list
@@ -482,6 +563,19 @@ namespace HelpDesk.BusinessLayer
 
 		#endregion //input adapters
 
+
+		/// <summary>
+		/// Updates a field and keeps its place in the order
+		/// </summary>
+		public static void UpdateCustomField(int fieldId, string name, CustomFieldType type, bool techsOnly, bool mandatory, bool showInGrid)
+		{
+			int orderNum;
+			using (var cn = DBUtils.GetNewOpenConnection())
+				orderNum = cn.Query<int>("SELECT OrderByNumber FROM hdCustomFields WHERE FieldID=@FieldID", new { FieldID = fieldId }).FirstOrDefault();
+
+			UpdateCustomField(fieldId, name, type, techsOnly, orderNum, mandatory);
+			SetShowInGrid(fieldId, showInGrid);
+		}
 
 		public static void UpdateCustomField(int fieldId, string name, CustomFieldType type, bool techsOnly, int orderNum, bool mandatory)
 		{

@@ -16,6 +16,42 @@ namespace HelpDesk.BusinessLayer
         static Dictionary<int, int> _instanceErrorsCounters = null;
         static bool _isMultiInstance;
         static int _multiInstanceCounter;
+        private static System.Threading.Timer _mailCheckerTimer;
+
+        /// <summary>
+        /// Starts (or restarts) the timer that checks the mailboxes of all instances; OnTimer runs
+        /// every 30 seconds and checks each instance when its own interval has passed.
+        /// </summary>
+        public static void StartMailChecker()
+        {
+            // A running timer is stopped first, so restarting after a settings change leaves one
+            // timer.
+            StopMailChecker();
+
+            // The mail checker's instance list is reset before the timer starts, so the first
+            // callback works with a fresh set.
+            ResetInstanceCollection();
+
+            TimeSpan interval = TimeSpan.FromSeconds(30);
+            // The timer is stored in a static field so it stays referenced and is not garbage
+            // collected.
+            _mailCheckerTimer = new System.Threading.Timer(
+                                                new System.Threading.TimerCallback(OnTimer),
+                                                null,
+                                                interval, // first wait 30 seconds
+                                                interval); // then repeat every 30 seconds
+        }
+
+        public static void StopMailChecker()
+        {
+            if (_mailCheckerTimer != null)
+            {
+                // The timer is stopped before disposal so no further callbacks are scheduled.
+                _mailCheckerTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                _mailCheckerTimer.Dispose();
+                _mailCheckerTimer = null;
+            }
+        }
 
         public static void OnTimer(object state)
         {
@@ -341,6 +377,9 @@ namespace HelpDesk.BusinessLayer
                 ticketId = TicketUtils.AddNewTicket(userId, newIssuesCategoryID, subject, body, priority == MailPriority.High ? TicketPriority.High : TicketPriority.Normal, instanceId.Value, attachments);
 
                 // add all to-recipients as subscribers, but only if the user already exists in helpdesk
+                // (none when the instance is set not to add the other recipients of the mail)
+                if (recipients == null || Settings.GetParticularInstanceSettingsObject(instanceId.Value).DontAddCCToSubscribers)
+                    recipients = Enumerable.Empty<string>();
                 foreach (var recipient in recipients)
                 {
                     var recipientId = User.GetUserIDByEmail(recipient, instanceId.Value);
@@ -440,6 +479,65 @@ namespace HelpDesk.BusinessLayer
             var recipients = DeriveRecipientList(toAddresses, ccAddresses, ownEmail);
             ProcessEmail(msg.Headers.From.Address, msg.Headers.Subject, body, attachments, instanceId, 
                 allowEmailsFromUnregisteredUsers, newIssuesCategoryID, isHtml, recipients, msg.Headers.Importance);
+        }
+
+        /// <summary>
+        /// Processes one e-mail handed over already parsed (e.g. posted to the API) like a message
+        /// fetched from a mailbox. With no instanceId the instance is taken from the ticket number
+        /// in the subject, and a message without one is dropped. The instance's mail checker
+        /// settings decide whether unknown senders are registered and, unless newIssuesCategoryId
+        /// is given, the category of new tickets.
+        /// </summary>
+        public static void ProcessEmailObject(LumiSoft.Net.Mail.Mail_Message msg, int? instanceId, string ownEmail, int? newIssuesCategoryId)
+        {
+            var from = msg.From.FirstOrDefault();
+            string fromAddress = from != null ? from.Address : "";
+            string fromName = from != null ? from.DisplayName : null;
+            if (IsUselessMessage(fromAddress, fromName, msg.Subject, msg.Header))
+                return;
+
+            if (!instanceId.HasValue)
+            {
+                int ticketId = ExtractTicketIdFromSubject(msg.Subject ?? "");
+                if (ticketId != 0)
+                    instanceId = TicketUtils.GetInstanceIdByTicketId(ticketId);
+            }
+
+            bool allowEmailsFromUnregisteredUsers = false;
+            int newIssuesCategoryID = newIssuesCategoryId ?? 0;
+            if (instanceId.HasValue)
+            {
+                Settings.InstanceSettings instanceSettings = Settings.GetParticularInstanceSettingsObject(instanceId.Value);
+                if (instanceSettings != null)
+                {
+                    allowEmailsFromUnregisteredUsers = instanceSettings.MailCheckerAllowUnregisteredUsers;
+                    newIssuesCategoryID = newIssuesCategoryId ?? instanceSettings.MailCheckerNewIssuesCategoryID;
+                }
+            }
+
+            // We need to know whether or not body is HTML of plain text - load the right one into body variable
+            bool isHtml = false;
+            string body = "";
+            if (!string.IsNullOrEmpty(msg.BodyHtmlText))
+            {
+                isHtml = true;
+                body = msg.BodyHtmlText;
+            }
+            else if (msg.BodyText != null)
+            {
+                body = msg.BodyText;
+            }
+
+            // attached files, and images sent inline or embedded in the HTML body
+            var files = msg.GetAttachments(false, false).ToList();
+            files.AddRange(msg.GetAttachments(true, true).Where(att => !files.Contains(att) && att.ContentType.StartsWith("image/")));
+            var attachments = files.Select(att => new TicketAttachment(att.FileName, att.Data)).ToList();
+
+            var ccAddresses = msg.Cc.Select(x => x.Address);
+            var toAddresses = msg.To.Select(x => x.Address);
+            var recipients = DeriveRecipientList(toAddresses, ccAddresses, ownEmail ?? "");
+            ProcessEmail(fromAddress, msg.Subject ?? "", body, attachments, instanceId,
+                allowEmailsFromUnregisteredUsers, newIssuesCategoryID, isHtml, recipients, msg.Importance);
         }
 
         #endregion

@@ -6,6 +6,9 @@ using System.Transactions;
 using HelpDesk;
 using HelpDesk.BusinessLayer;
 using System.Data.SqlClient;
+using System.Collections.Generic;
+using System.Linq;
+using Dapper;
 
 namespace HelpDesk.BusinessLayer
 {
@@ -66,6 +69,35 @@ namespace HelpDesk.BusinessLayer
             reader.Close();
             cmd.Connection.Close();
             return dt;
+        }
+
+        /// <summary>
+        /// Gets a list of all news articles of the current instance as typed items, newest first
+        /// </summary>
+        /// <param name="withBody">Specify whether to include the Body field in the results (Body is null otherwise)</param>
+        public static IEnumerable<NewsItem> GetNewsItems(bool withBody)
+        {
+            using (SqlConnection cn = DBUtils.GetNewOpenConnection())
+            {
+                return cn.Query<NewsItem>("SELECT NewsID, NewsDate, Subject" + (withBody ? ", Body" : "") +
+                    " FROM hdNews WHERE InstanceID=@InstanceID ORDER BY NewsID DESC",
+                    new { InstanceID = Instance.CurrentInstanceID }).ToList();
+            }
+        }
+
+        /// <summary>
+        /// Deletes a news article of the current instance
+        /// </summary>
+        /// <param name="newsId">ID of the news article to delete</param>
+        public static void DeleteNews(int newsId)
+        {
+            SqlCommand cmd = DBUtils.GetNewCommandObject();
+            cmd.CommandText = "DELETE FROM hdNews WHERE NewsID=@NewsID AND InstanceID=@InstanceID";
+            cmd.Parameters.AddWithValue("@NewsID", newsId);
+            cmd.Parameters.AddWithValue("@InstanceID", Instance.CurrentInstanceID);
+            cmd.Connection.Open();
+            cmd.ExecuteNonQuery();
+            cmd.Connection.Close();
         }
 
         /// <summary>

@@ -11,9 +11,10 @@ namespace HelpDesk.BusinessLayer
 	public static class SendMail
 	{
 		/// <summary>
-		/// Smart one-liner sender
+		/// Smart one-liner sender. A non-empty fromOverride (e.g. the FromAddress of a ticket's
+		/// category) replaces the sender address the instance's settings give.
 		/// </summary>
-		public static void Send(string[] to, string subject, string body, string fromName, int? instanceId = null, bool sendSyncronously = false, List<Attachment> attachments = null)
+		public static void Send(string[] to, string subject, string body, string fromName, int? instanceId = null, bool sendSyncronously = false, List<Attachment> attachments = null, string fromOverride = null)
 		{
 			// With no recipients this returns before any settings are read.
 			if (to == null || to.Length == 0)
@@ -61,6 +62,8 @@ namespace HelpDesk.BusinessLayer
 				useSSL = instanceSettings.SMTPUseSSL;
 				fromAddress = instanceSettings.FromAddress;
 			}
+			if (!string.IsNullOrEmpty(fromOverride))
+				fromAddress = fromOverride;
 
 			// The instance's sender name replaces the caller's when that setting is on or when the
 			// caller gave none.
@@ -94,6 +97,7 @@ namespace HelpDesk.BusinessLayer
 				asm.SendSynchronously();
 			}
 		}
+	}
 
 		#region Async
 
@@ -109,6 +113,25 @@ namespace HelpDesk.BusinessLayer
 			private string _subject, _fromEmail, _fromName, _body, _replyto;
 			private bool _htmlBody;
 			private List<Attachment> _attachments;
+
+			/// <summary>
+			/// True when the string is an e-mail address System.Net.Mail accepts, with or without
+			/// a display name ("John <john@example.com>").
+			/// </summary>
+			public static bool MailAddressTryParse(string address)
+			{
+				if (string.IsNullOrWhiteSpace(address))
+					return false;
+				try
+				{
+					new MailAddress(address);
+					return true;
+				}
+				catch (FormatException)
+				{
+					return false;
+				}
+			}
 
 			public AsyncSendMail(string smtpServerAddress, bool smtpAuthentication, string smtpLogin, string smtpPassword, int smtpPort,
 				bool smtpUseSSL, string[] recipients, string from, string fromName, string subject, string body,
@@ -259,5 +282,4 @@ namespace HelpDesk.BusinessLayer
 
 		#endregion
 
-	}
 }

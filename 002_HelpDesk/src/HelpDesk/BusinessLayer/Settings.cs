@@ -15,6 +15,14 @@ namespace HelpDesk.BusinessLayer
     {
         public const string DefaultEmailSubjectTemplate = "#Subject#";
         public const string DefaultEmailTemplate = "#What_Happened#\r\n            \r\nWHO DID THIS: #Originator#\r\n\r\n---\r\n\r\n#URL#\r\nTICKET SUBJECT: #Subject#\r\nTICKET BODY: #Body#\r\n\r\nTICKET CATEGORY: #Category#\r\nTICKET PRIORITY: #Priority#\r\nTICKET STATUS: #Status#\r\nFROM: #From# #Company#\r\n#Custom_Fields#\r\n\r\n#Most_recent_message#\r\n---\r\nNOTE: When replying to this email please leave the subject-line intact.";
+        // Defaults of the other templates; the placeholders are those of DefaultEmailTemplate, and
+        // the welcome message has #username#, #password# and #URL# (see UserUtils.AddNewUser).
+        public const string DefaultNewIssueEmailSubject = DefaultEmailSubjectTemplate;
+        public const string DefaultNewIssueEmailTemplate = DefaultEmailTemplate;
+        public const string DefaultNewIssueConfirmationSubj = "#Subject#";
+        public const string DefaultNewIssueConfirmationBody = "Your ticket has been received and will be looked at shortly.\r\n\r\nTICKET SUBJECT: #Subject#\r\n#URL#";
+        public const string DefaultWelcomeEmailSubj = "Your help desk account";
+        public const string DefaultWelcomeEmailBody = "An account has been created for you in the help desk.\r\n\r\nUsername: #username#\r\nPassword: #password#\r\n\r\n#URL#";
 
         static Settings()
         {
@@ -313,6 +321,28 @@ namespace HelpDesk.BusinessLayer
 
             public bool UseFromNameForUserOriginatedMsgs { get; set; }
 
+            public bool SendAdminEmailOnNewIssue { get; set; }
+
+            public bool SendTechSMSOnNewIssue { get; set; }
+
+            public bool NotifyAllTechsOnReply { get; set; }
+
+            public bool DontAddCCToSubscribers { get; set; }
+
+            public bool SameCompanyUserPermission { get; set; }
+
+            public string NewIssueEmailSubject { get; set; }
+
+            public string NewIssueEmailTemplate { get; set; }
+
+            public string NewIssueConfirmationSubj { get; set; }
+
+            public string NewIssueConfirmationBody { get; set; }
+
+            public string WelcomeEmailSubj { get; set; }
+
+            public string WelcomeEmailBody { get; set; }
+
             public List<MailServerSettings> MailServers { get; set; }
 
             #endregion
@@ -412,6 +442,17 @@ namespace HelpDesk.BusinessLayer
                 CRMSharedKey = myReader["CRMSharedKey"].ToString();
                 DontSendEscalationToSubmitter = (bool)myReader["DontSendEscalationToSubmitter"];
                 UseFromNameForUserOriginatedMsgs = (bool)myReader["UseFromNameForUserOriginatedMsgs"];
+                SendAdminEmailOnNewIssue = (bool)myReader["SendAdminEmailOnNewIssue"];
+                SendTechSMSOnNewIssue = (bool)myReader["SendTechSMSOnNewIssue"];
+                NotifyAllTechsOnReply = (bool)myReader["NotifyAllTechsOnReply"];
+                DontAddCCToSubscribers = (bool)myReader["DontAddCCToSubscribers"];
+                SameCompanyUserPermission = (bool)myReader["SameCompanyUserPermission"];
+                NewIssueEmailSubject = myReader["NewIssueEmailSubject"].ToString();
+                NewIssueEmailTemplate = myReader["NewIssueEmailTemplate"].ToString();
+                NewIssueConfirmationSubj = myReader["NewIssueConfirmationSubj"].ToString();
+                NewIssueConfirmationBody = myReader["NewIssueConfirmationBody"].ToString();
+                WelcomeEmailSubj = myReader["WelcomeEmailSubj"].ToString();
+                WelcomeEmailBody = myReader["WelcomeEmailBody"].ToString();
                 
 
                 // These fallbacks run after all columns are read, because ToString on DBNull gives
@@ -420,6 +461,12 @@ namespace HelpDesk.BusinessLayer
                 if (FromName.Trim() == string.Empty) FromName = "Support Team";
                 if (_emailTemplate.Trim() == string.Empty) _emailTemplate = Settings.DefaultEmailTemplate;
                 if (_emailSubjectTemplate.Trim() == string.Empty) _emailSubjectTemplate = Settings.DefaultEmailSubjectTemplate;
+                if (NewIssueEmailSubject.Trim() == string.Empty) NewIssueEmailSubject = Settings.DefaultNewIssueEmailSubject;
+                if (NewIssueEmailTemplate.Trim() == string.Empty) NewIssueEmailTemplate = Settings.DefaultNewIssueEmailTemplate;
+                if (NewIssueConfirmationSubj.Trim() == string.Empty) NewIssueConfirmationSubj = Settings.DefaultNewIssueConfirmationSubj;
+                if (NewIssueConfirmationBody.Trim() == string.Empty) NewIssueConfirmationBody = Settings.DefaultNewIssueConfirmationBody;
+                if (WelcomeEmailSubj.Trim() == string.Empty) WelcomeEmailSubj = Settings.DefaultWelcomeEmailSubj;
+                if (WelcomeEmailBody.Trim() == string.Empty) WelcomeEmailBody = Settings.DefaultWelcomeEmailBody;
 
 
                 // The first reader must be closed before the next ExecuteReader on the same
@@ -523,7 +570,18 @@ namespace HelpDesk.BusinessLayer
                     CRMBaseUrl=@CRMBaseUrl,
                     CRMSharedKey=@CRMSharedKey,
 					DontSendEscalationToSubmitter=@DontSendEscalationToSubmitter,
-					UseFromNameForUserOriginatedMsgs=@UseFromNameForUserOriginatedMsgs
+					UseFromNameForUserOriginatedMsgs=@UseFromNameForUserOriginatedMsgs,
+                    SendAdminEmailOnNewIssue=@SendAdminEmailOnNewIssue,
+                    SendTechSMSOnNewIssue=@SendTechSMSOnNewIssue,
+                    NotifyAllTechsOnReply=@NotifyAllTechsOnReply,
+                    DontAddCCToSubscribers=@DontAddCCToSubscribers,
+                    SameCompanyUserPermission=@SameCompanyUserPermission,
+                    NewIssueEmailSubject=@NewIssueEmailSubject,
+                    NewIssueEmailTemplate=@NewIssueEmailTemplate,
+                    NewIssueConfirmationSubj=@NewIssueConfirmationSubj,
+                    NewIssueConfirmationBody=@NewIssueConfirmationBody,
+                    WelcomeEmailSubj=@WelcomeEmailSubj,
+                    WelcomeEmailBody=@WelcomeEmailBody
                     WHERE InstanceID=" + _instanceId;
                 // Parameter order does not matter here because SqlClient binds by name, and every
                 // @name in the UPDATE text must have a parameter or the command fails.
@@ -577,6 +635,17 @@ namespace HelpDesk.BusinessLayer
                 cmd.Parameters.AddWithValue("@CRMRootUrl", CRMRootUrl);
                 cmd.Parameters.AddWithValue("@CRMSharedKey", CRMSharedKey);
                 cmd.Parameters.AddWithValue("@UseFromNameForUserOriginatedMsgs", UseFromNameForUserOriginatedMsgs);
+                cmd.Parameters.AddWithValue("@SendAdminEmailOnNewIssue", SendAdminEmailOnNewIssue);
+                cmd.Parameters.AddWithValue("@SendTechSMSOnNewIssue", SendTechSMSOnNewIssue);
+                cmd.Parameters.AddWithValue("@NotifyAllTechsOnReply", NotifyAllTechsOnReply);
+                cmd.Parameters.AddWithValue("@DontAddCCToSubscribers", DontAddCCToSubscribers);
+                cmd.Parameters.AddWithValue("@SameCompanyUserPermission", SameCompanyUserPermission);
+                cmd.Parameters.AddWithValue("@NewIssueEmailSubject", DBUtils.NullToDBNull(NewIssueEmailSubject));
+                cmd.Parameters.AddWithValue("@NewIssueEmailTemplate", DBUtils.NullToDBNull(NewIssueEmailTemplate));
+                cmd.Parameters.AddWithValue("@NewIssueConfirmationSubj", DBUtils.NullToDBNull(NewIssueConfirmationSubj));
+                cmd.Parameters.AddWithValue("@NewIssueConfirmationBody", DBUtils.NullToDBNull(NewIssueConfirmationBody));
+                cmd.Parameters.AddWithValue("@WelcomeEmailSubj", DBUtils.NullToDBNull(WelcomeEmailSubj));
+                cmd.Parameters.AddWithValue("@WelcomeEmailBody", DBUtils.NullToDBNull(WelcomeEmailBody));
                 // The logo is typed explicitly as varbinary(max) (size -1) so large images are not
                 // cut and a null logo can be sent as DBNull with a known type, which AddWithValue
                 // cannot infer.
@@ -620,6 +689,44 @@ namespace HelpDesk.BusinessLayer
                 }
             }
 
+        }
+
+        /// <summary>
+        /// Puts every e-mail template of the current instance back to its default and saves the
+        /// settings.
+        /// </summary>
+        public static void ResetEmailTemplatesToDefault()
+        {
+            InstanceSettings settings = GetCurrentInstanceSettingsObject();
+            settings.EmailTemplate = DefaultEmailTemplate;
+            settings.EmailSubjectTemplate = DefaultEmailSubjectTemplate;
+            settings.NewIssueEmailSubject = DefaultNewIssueEmailSubject;
+            settings.NewIssueEmailTemplate = DefaultNewIssueEmailTemplate;
+            settings.NewIssueConfirmationSubj = DefaultNewIssueConfirmationSubj;
+            settings.NewIssueConfirmationBody = DefaultNewIssueConfirmationBody;
+            settings.WelcomeEmailSubj = DefaultWelcomeEmailSubj;
+            settings.WelcomeEmailBody = DefaultWelcomeEmailBody;
+            settings.UpdateSettings();
+        }
+
+        /// <summary>
+        /// Date of the newest ticket of the current instance, read from hdIssues on every call;
+        /// DateTime.MinValue when it has none. Ticket lists compare it with the value they saw
+        /// last to tell whether new tickets arrived.
+        /// </summary>
+        public static DateTime LatestTicketDate
+        {
+            get
+            {
+                using (SqlConnection cn = new SqlConnection(DBUtils._connStr))
+                using (SqlCommand cmd = new SqlCommand("SELECT MAX(IssueDate) FROM hdIssues WHERE InstanceID=@InstanceID", cn))
+                {
+                    cmd.Parameters.AddWithValue("@InstanceID", Instance.CurrentInstanceID);
+                    cn.Open();
+                    object result = cmd.ExecuteScalar();
+                    return result is DateTime ? (DateTime)result : DateTime.MinValue;
+                }
+            }
         }
 
         #region Public accessor Properties
@@ -924,6 +1031,72 @@ namespace HelpDesk.BusinessLayer
 			get { return GetCurrentInstanceSettingsObject().UseFromNameForUserOriginatedMsgs; }
 			set { GetCurrentInstanceSettingsObject().UseFromNameForUserOriginatedMsgs = value; }
 		}
+
+        public static bool SendAdminEmailOnNewIssue
+        {
+            get { return GetCurrentInstanceSettingsObject().SendAdminEmailOnNewIssue; }
+            set { GetCurrentInstanceSettingsObject().SendAdminEmailOnNewIssue = value; }
+        }
+
+        public static bool SendTechSMSOnNewIssue
+        {
+            get { return GetCurrentInstanceSettingsObject().SendTechSMSOnNewIssue; }
+            set { GetCurrentInstanceSettingsObject().SendTechSMSOnNewIssue = value; }
+        }
+
+        public static bool NotifyAllTechsOnReply
+        {
+            get { return GetCurrentInstanceSettingsObject().NotifyAllTechsOnReply; }
+            set { GetCurrentInstanceSettingsObject().NotifyAllTechsOnReply = value; }
+        }
+
+        public static bool DontAddCCToSubscribers
+        {
+            get { return GetCurrentInstanceSettingsObject().DontAddCCToSubscribers; }
+            set { GetCurrentInstanceSettingsObject().DontAddCCToSubscribers = value; }
+        }
+
+        public static bool SameCompanyUserPermission
+        {
+            get { return GetCurrentInstanceSettingsObject().SameCompanyUserPermission; }
+            set { GetCurrentInstanceSettingsObject().SameCompanyUserPermission = value; }
+        }
+
+        public static string NewIssueEmailSubject
+        {
+            get { return GetCurrentInstanceSettingsObject().NewIssueEmailSubject; }
+            set { GetCurrentInstanceSettingsObject().NewIssueEmailSubject = value; }
+        }
+
+        public static string NewIssueEmailTemplate
+        {
+            get { return GetCurrentInstanceSettingsObject().NewIssueEmailTemplate; }
+            set { GetCurrentInstanceSettingsObject().NewIssueEmailTemplate = value; }
+        }
+
+        public static string NewIssueConfirmationSubj
+        {
+            get { return GetCurrentInstanceSettingsObject().NewIssueConfirmationSubj; }
+            set { GetCurrentInstanceSettingsObject().NewIssueConfirmationSubj = value; }
+        }
+
+        public static string NewIssueConfirmationBody
+        {
+            get { return GetCurrentInstanceSettingsObject().NewIssueConfirmationBody; }
+            set { GetCurrentInstanceSettingsObject().NewIssueConfirmationBody = value; }
+        }
+
+        public static string WelcomeEmailSubj
+        {
+            get { return GetCurrentInstanceSettingsObject().WelcomeEmailSubj; }
+            set { GetCurrentInstanceSettingsObject().WelcomeEmailSubj = value; }
+        }
+
+        public static string WelcomeEmailBody
+        {
+            get { return GetCurrentInstanceSettingsObject().WelcomeEmailBody; }
+            set { GetCurrentInstanceSettingsObject().WelcomeEmailBody = value; }
+        }
 
 
         # endregion

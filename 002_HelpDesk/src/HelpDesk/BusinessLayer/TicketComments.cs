@@ -2,6 +2,7 @@ using NorviNix; using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using Dapper;
 
 namespace HelpDesk.BusinessLayer
 {
@@ -21,13 +22,15 @@ namespace HelpDesk.BusinessLayer
         /// Add comment to ticket.
         /// If recipientIds param is passed then recipients list of ticket subscribers will be modified.
         /// It will contain recipientIds' list merged with previous ticket subscribers list.
+        /// Recipients and emailHeaders, when given, are stored with the comment (hdComments.Recipients, EmailHeaders).
+        /// Returns false when no comment was added (empty comment or no such ticket).
         /// </summary>
-        public static void AddCommentToTicket(int issueID, int fromUserId, string comment, bool forTechsOnly,
-                                                    bool suppressNotification, List<int> recipientIds, bool suppressLastUpdatedWrite, int? originatorUserId, bool isSystem = false, List<TicketAttachment> attachments = null)
+        public static bool AddCommentToTicket(int issueID, int fromUserId, string comment, bool forTechsOnly = false,
+                                                    bool suppressNotification = false, List<int> recipientIds = null, bool suppressLastUpdatedWrite = false, int? originatorUserId = null, bool isSystem = false, List<TicketAttachment> attachments = null, string recipients = null, string emailHeaders = null)
 		{
 			if (string.IsNullOrEmpty(comment))
 			{
-				return;
+				return false;
 			}
 
 			int insertedCommentId, instanceId;
@@ -45,7 +48,7 @@ namespace HelpDesk.BusinessLayer
 				{
 					rd.Close();
 					conn.Close();
-					return;
+					return false;
 				}
 				instanceId = Convert.ToInt32(rd["InstanceID"]);
 			    int originatorId = Convert.ToInt32(rd["UserID"]);
@@ -106,6 +109,16 @@ namespace HelpDesk.BusinessLayer
 			    cmd.Parameters.AddWithValue("@IsSystem", isSystem);
 				insertedCommentId = Convert.ToInt32(cmd.ExecuteScalar());
 
+				if (recipients != null || emailHeaders != null)
+				{
+					cmd.CommandText = "UPDATE hdComments SET Recipients=@Recipients, EmailHeaders=@EmailHeaders WHERE CommentID=@CommentID";
+					cmd.Parameters.Clear();
+					cmd.Parameters.AddWithValue("@Recipients", (object)recipients ?? DBNull.Value);
+					cmd.Parameters.AddWithValue("@EmailHeaders", (object)emailHeaders ?? DBNull.Value);
+					cmd.Parameters.AddWithValue("@CommentID", insertedCommentId);
+					cmd.ExecuteNonQuery();
+				}
+
                 // Update date of last ticket modification
                 // Mark issue as unread by opposite party
                 if (!suppressLastUpdatedWrite)
@@ -153,6 +166,17 @@ namespace HelpDesk.BusinessLayer
                                         insertedCommentId,
                                         attachments);
 			}
+			return true;
+		}
+
+        /// <summary>
+        /// Same as above; commentsDisabled tells whether the comment could not be added.
+        /// </summary>
+        public static void AddCommentToTicket(int issueID, int fromUserId, string comment, bool forTechsOnly,
+                                                    bool suppressNotification, List<int> recipientIds, bool suppressLastUpdatedWrite, int? originatorUserId, out bool commentsDisabled, bool isSystem = false, List<TicketAttachment> attachments = null, string recipients = null, string emailHeaders = null)
+		{
+			commentsDisabled = !AddCommentToTicket(issueID, fromUserId, comment, forTechsOnly, suppressNotification, recipientIds,
+				suppressLastUpdatedWrite, originatorUserId, isSystem, attachments, recipients, emailHeaders);
 		}
 
         public static void UpdateCommentByID(int commentId, string comment, bool techsOnly, bool hideFromKB)
@@ -187,6 +211,20 @@ namespace HelpDesk.BusinessLayer
             cmd.Parameters.AddWithValue("@Body", message);
             cmd.ExecuteNonQuery();
             cmd.Connection.Close();
+        }
+
+        public static void SaveCommentTemplate(string name, string body, int instanceId)
+        {
+            using (var conn = DBUtils.GetNewOpenConnection())
+                conn.Execute("INSERT INTO hdCommentTemplates (InstanceID, Name, Body) VALUES (@InstanceID, @Name, @Body)",
+                    new { InstanceID = instanceId, Name = name, Body = body });
+        }
+
+        public static IEnumerable<CommentTemplate> GetCommentTemplateList(int instanceId)
+        {
+            using (var conn = DBUtils.GetNewOpenConnection())
+                return conn.Query<CommentTemplate>("SELECT TemplateID, Name, Body FROM hdCommentTemplates WHERE InstanceID=@InstanceID",
+                    new { InstanceID = instanceId });
         }
 
         public static DataTable GetCommentTemplates(int instanceId)

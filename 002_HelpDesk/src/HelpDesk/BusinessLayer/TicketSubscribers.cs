@@ -2,6 +2,7 @@ using NorviNix; using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using Dapper;
 
 
 namespace HelpDesk.BusinessLayer
@@ -134,6 +135,34 @@ namespace HelpDesk.BusinessLayer
 			{
 				subscribers.Add(Convert.ToInt32(dr["UserID"]));
 			}
+
+			return subscribers;
+		}
+
+		public static List<int> GetTicketSubscribersIds(int issueId)
+		{
+			using (SqlCommand cmd = DBUtils.GetNewCommandObject())
+				return GetTicketSubscribersIds(issueId, cmd);
+		}
+
+		/// <summary>
+		/// Subscribers of a ticket with IsTech set for administrators and users with category permissions.
+		/// An open connection stays open; a closed one is opened and closed here.
+		/// </summary>
+		public static IEnumerable<UserInfo> GetTicketSubscribersWithTechStatus(int issueId, SqlConnection conn)
+		{
+			bool wasOpen = conn.State == ConnectionState.Open;
+			if (!wasOpen) conn.Open();
+
+			var subscribers = conn.Query<UserInfo>(@"SELECT hdUsers.UserID, hdUsers.UserName, hdUsers.FirstName, hdUsers.LastName, hdUsers.Email,
+					CAST(CASE WHEN hdUsers.IsAdministrator=1 OR EXISTS (SELECT UserID FROM hdCategoryPermissions WHERE hdCategoryPermissions.UserID=hdUsers.UserID)
+						THEN 1 ELSE 0 END AS bit) AS IsTech
+				FROM hdIssueSubscribers
+				INNER JOIN hdUsers ON hdUsers.UserID = hdIssueSubscribers.UserID
+				WHERE hdIssueSubscribers.IssueID=@IssueID
+				ORDER BY hdUsers.UserName", new { IssueID = issueId });
+
+			if (!wasOpen) conn.Close();
 
 			return subscribers;
 		}

@@ -7,6 +7,7 @@ using NorviNix; namespace HelpDesk.BusinessLayer
 	using System.Linq;
 	using System.Web;
 	using System.Web.UI;
+	using Dapper;
 
     /// <summary>
     /// Ticket operations over the hdIssues table and its dependent tables. Each method opens and
@@ -317,10 +318,19 @@ using NorviNix; namespace HelpDesk.BusinessLayer
         /// Assigns ticket to user
         /// </summary>
         /// <param name="ticketId">ticket id</param>
-        /// <param name="assigneeId"></param>
-        public static void AssignTicketToUser(int ticketId, int assigneeId)
+        /// <param name="assigneeId">assignee id; 0 removes the assignee</param>
+        /// <param name="changerUserId">user who assigns (the current user when not given; 0 for the system)</param>
+        public static void AssignTicketToUser(int ticketId, int assigneeId, int? changerUserId = null)
         {
             string assigneeName;
+            int changerId = changerUserId ?? User.CurrentUserID;
+
+            if (assigneeId == 0)
+            {
+                using (var conn = DBUtils.GetNewOpenConnection())
+                    conn.Execute("UPDATE hdIssues SET AssignedToUserID=NULL WHERE IssueID=@IssueID", new { IssueID = ticketId });
+                return;
+            }
 
             using (SqlCommand cmd = DBUtils.GetNewCommandObject())
             {
@@ -349,12 +359,12 @@ using NorviNix; namespace HelpDesk.BusinessLayer
             }
 
             string comment = TicketEventDescription.GetEventDescription(TicketEvents.TechAssigned) + " " + assigneeName;
-            TicketComments.AddCommentToTicket(ticketId, User.CurrentUserID, comment, false, true);
+            TicketComments.AddCommentToTicket(ticketId, changerId, comment, false, true);
 
             // notify assignee if he is not taking the ticket he just made a submitt
-            if (Settings.EmailNotificationsEnabled && User.CurrentUserID != assigneeId)
+            if (Settings.EmailNotificationsEnabled && changerId != assigneeId)
             {
-                SendNotifications.Send(ticketId, comment, NotificationType.TechnicianAssigned, User.CurrentUserID);
+                SendNotifications.Send(ticketId, comment, NotificationType.TechnicianAssigned, changerId);
             }
         }
 
@@ -677,7 +687,8 @@ using NorviNix; namespace HelpDesk.BusinessLayer
         /// </summary>
         /// <param name="ticketId">ticket id</param>
         /// <param name="userId">user id</param>
-        public static void TakeoverTicket(int ticketId, int userId)
+        /// <param name="instanceId">instance whose time is used for the start date (server time when not given)</param>
+        public static void TakeoverTicket(int ticketId, int userId, int? instanceId = null)
         {
             using (SqlCommand cmd = DBUtils.GetNewCommandObject())
             {
@@ -688,9 +699,9 @@ using NorviNix; namespace HelpDesk.BusinessLayer
                 cmd.CommandText = @"UPDATE hdIssues SET StatusID = 2, AssignedToUserID = @AssignedToUserID, StartDate=IsNull(StartDate,@curdate)
 				WHERE IssueID = @IssueID";
                 cmd.Parameters.AddWithValue("@AssignedToUserID", userId);
-                // This uses the parameterless current time, not an instance-specific time as the
-                // other methods do.
-                cmd.Parameters.AddWithValue("@curdate", VariousUtils.GetCurrTime());
+                // Without an instance this uses the parameterless current time, not an
+                // instance-specific time as the other methods do.
+                cmd.Parameters.AddWithValue("@curdate", instanceId.HasValue ? VariousUtils.GetCurrTime(instanceId.Value) : VariousUtils.GetCurrTime());
                 cmd.Parameters.AddWithValue("@IssueID", ticketId);
 
                 cmd.ExecuteNonQuery();
@@ -806,7 +817,7 @@ using NorviNix; namespace HelpDesk.BusinessLayer
         /// <param name="forTechsOnly">Whether or not the comment can be viewed by the submitter</param>
         /// <param name="suppressNotification">Suppress email notification</param>
         [Obsolete("use TicketComments.AddCommentToTicket")]
-        public static void AddCommentToIssue(int issueID, int fromUserId, string comment, bool forTechsOnly, bool suppressNotification, List<int> recipientIds, bool suppressLastUpdatedWrite, int? originatorUserId, bool isSystem = false)
+        public static void AddCommentToIssue(int issueID, int fromUserId, string comment, bool forTechsOnly, bool suppressNotification, List<int> recipientIds, bool suppressLastUpdatedWrite, int? originatorUserId = null, bool isSystem = false)
         {
             TicketComments.AddCommentToTicket(issueID, fromUserId, comment, forTechsOnly, suppressNotification, 
                 recipientIds, suppressLastUpdatedWrite, originatorUserId, isSystem);
@@ -842,11 +853,22 @@ using NorviNix; namespace HelpDesk.BusinessLayer
             // Works outside a request by using the instance's configured URL rather than the
             // current HttpContext.
             string url = VariousUtils.GetApplicationURL(instanceId);
-            if (url == null)
+            if (string.IsNullOrEmpty(url))
                 return "";
             Uri appUrl = new Uri(url);
             Uri resultUri = new Uri(appUrl, "ViewIssue.aspx?IssueID=" + issueID);
             return resultUri.ToString();
+        }
+
+        /// <summary>
+        /// Ticket URL for an instance; a comment id other than 0 adds the comment's anchor
+        /// </summary>
+        public static string GetIssueUrl(int issueID, int instanceId, int commentId)
+        {
+            string url = GetIssueUrl(issueID, instanceId);
+            if (url == "" || commentId == 0)
+                return url;
+            return url + "#comment" + commentId;
         }
         #endregion
 
@@ -1035,6 +1057,430 @@ using NorviNix; namespace HelpDesk.BusinessLayer
                 var strDueDate = dueDate == null ? global::Resources.various.RemoveDueDateMsg : String.Format("{0}: {1}", global::Resources.various.ChangeDueDateMsg, dueDate.Value.ToShortDateString());
                 TicketComments.AddCommentToTicket(issueId, userId, strDueDate, false, true);
             }
+        }
+
+        /// <summary>
+        /// Adds new ticket to system, with the options of the new-ticket form
+        /// </summary>
+        /// <param name="submittedByUserId">user who submitted the ticket on behalf of userId (null if userId did)</param>
+        /// <param name="dueDate">due date, or null</param>
+        /// <param name="customFields">custom field values by field id, or null</param>
+        /// <param name="recipients">recipients of the message the ticket came from, stored with its first comment</param>
+        /// <param name="emailHeaders">headers of the message the ticket came from, stored with its first comment</param>
+        /// <param name="suppressConfirmation">true not to send the new-ticket confirmation to the submitter</param>
+        /// <returns>ticket id</returns>
+        public static int AddNewTicket(int userId, int categoryId, string subject, string body, TicketPriority priority, int instanceId, List<TicketAttachment> attachments,
+            int? submittedByUserId, DateTime? dueDate, Dictionary<int, object> customFields, string recipients, string emailHeaders, bool suppressConfirmation)
+        {
+            int issueId = AddNewTicket(userId, categoryId, subject, body, priority, instanceId, attachments);
+            if (issueId == 0)
+            {
+                return 0;
+            }
+
+            using (var conn = DBUtils.GetNewOpenConnection())
+            {
+                if (submittedByUserId.HasValue)
+                {
+                    conn.Execute("INSERT INTO hdOnBehalfIssues (IssueID, SubmittedByUserID) VALUES (@IssueID, @SubmittedByUserID)",
+                        new { IssueID = issueId, SubmittedByUserID = submittedByUserId.Value });
+                    TicketSubscribers.AddSubscriber(issueId, submittedByUserId.Value);
+                }
+
+                if (dueDate.HasValue)
+                {
+                    conn.Execute("UPDATE hdIssues SET DueDate=@DueDate WHERE IssueID=@IssueID", new { DueDate = dueDate.Value, IssueID = issueId });
+                }
+
+                if (recipients != null || emailHeaders != null)
+                {
+                    conn.Execute(@"UPDATE hdComments SET Recipients=@Recipients, EmailHeaders=@EmailHeaders
+                        WHERE CommentID=(SELECT MIN(CommentID) FROM hdComments WHERE IssueID=@IssueID)",
+                        new { Recipients = recipients, EmailHeaders = emailHeaders, IssueID = issueId });
+                }
+            }
+
+            if (customFields != null)
+            {
+                foreach (var field in customFields)
+                {
+                    CustomFields.SetFieldValue(issueId, field.Key, field.Value);
+                }
+            }
+
+            if (!suppressConfirmation)
+            {
+                SendNewTicketConfirmation(issueId, userId, subject, body, instanceId);
+            }
+
+            return issueId;
+        }
+
+        /// <summary>
+        /// Sends the submitter the instance's new-ticket confirmation (NewIssueConfirmationSubj/Body, where
+        /// #Subject#, #Body# and #URL# are replaced), when notifications are on and a template is set.
+        /// The subject carries "#Ticket#id:" so that replies by mail go to the ticket.
+        /// </summary>
+        private static void SendNewTicketConfirmation(int issueId, int userId, string subject, string body, int instanceId)
+        {
+            string confirmSubj = Settings.NewIssueConfirmationSubj;
+            string confirmBody = Settings.NewIssueConfirmationBody;
+            if (!Settings.GetParticularInstanceSettingsObject(instanceId).EmailNotificationsEnabled
+                || string.IsNullOrEmpty(confirmSubj) || string.IsNullOrEmpty(confirmBody))
+            {
+                return;
+            }
+
+            string email;
+            using (var conn = DBUtils.GetNewOpenConnection())
+                email = conn.Query<string>("SELECT Email FROM hdUsers WHERE UserID=@UserID", new { UserID = userId }).FirstOrDefault();
+            if (string.IsNullOrEmpty(email) || email.Trim() == "")
+            {
+                return;
+            }
+
+            string url = GetIssueUrl(issueId, instanceId);
+            confirmSubj = confirmSubj.Replace("#Subject#", subject).Replace("#URL#", url);
+            confirmBody = confirmBody.Replace("#Subject#", subject).Replace("#Body#", body).Replace("#URL#", url);
+            SendMail.Send(new[] { email }, "#Ticket#" + issueId + ": " + confirmSubj, confirmBody, "", instanceId);
+        }
+
+        /// <summary>
+        /// Gets the main fields of a ticket
+        /// </summary>
+        /// <returns>the ticket, or null if there is no such ticket</returns>
+        public static TicketBasicInfo GetTicketBasicInfo(int ticketId)
+        {
+            using (var conn = DBUtils.GetNewOpenConnection())
+            {
+                return conn.Query<TicketBasicInfo>(@"SELECT IssueID AS TicketID, InstanceID, UserID, CategoryID, StatusID, Subject,
+                        IssueDate, DueDate, LastUpdated, Priority
+                    FROM hdIssues WHERE IssueID=@IssueID", new { IssueID = ticketId }).FirstOrDefault();
+            }
+        }
+
+        /// <summary>
+        /// Checks that a ticket exists in an instance
+        /// </summary>
+        public static bool TicketExists(int ticketId, int instanceId)
+        {
+            using (var conn = DBUtils.GetNewOpenConnection())
+            {
+                return conn.Query<int>("SELECT COUNT(IssueID) FROM hdIssues WHERE IssueID=@IssueID AND InstanceID=@InstanceID",
+                    new { IssueID = ticketId, InstanceID = instanceId }).First() > 0;
+            }
+        }
+
+        /// <summary>
+        /// True if the user is an administrator or has permissions for the category
+        /// </summary>
+        public static bool IsTechInCategory(int userId, int categoryId)
+        {
+            using (var conn = DBUtils.GetNewOpenConnection())
+            {
+                return conn.Query<int>(@"SELECT COUNT(UserID) FROM hdUsers WHERE UserID=@UserID
+                    AND (IsAdministrator=1 OR UserID IN (SELECT UserID FROM hdCategoryPermissions WHERE CategoryID=@CategoryID))",
+                    new { UserID = userId, CategoryID = categoryId }).First() > 0;
+            }
+        }
+
+        /// <summary>
+        /// Sets a ticket's status and logs the status name as a system comment (no notification)
+        /// </summary>
+        public static void ChangeStatus(int ticketId, int statusId, int userId)
+        {
+            string statusName;
+            using (var conn = DBUtils.GetNewOpenConnection())
+            {
+                conn.Execute("UPDATE hdIssues SET StatusID=@StatusID WHERE IssueID=@IssueID", new { StatusID = statusId, IssueID = ticketId });
+                statusName = conn.Query<string>("SELECT Name FROM hdStatus WHERE StatusID=@StatusID", new { StatusID = statusId }).FirstOrDefault();
+            }
+            TicketComments.AddCommentToTicket(ticketId, userId, statusName, false, true, null, false, null, true, null);
+        }
+
+        /// <summary>
+        /// Copies a ticket (submitter, category, subject, body, priority, custom field values and tags) to a new ticket
+        /// </summary>
+        /// <returns>the new ticket id, 0 if there is no such ticket</returns>
+        public static int CloneTicket(int ticketId)
+        {
+            var ticket = GetTicketBasicInfo(ticketId);
+            if (ticket == null)
+            {
+                return 0;
+            }
+
+            string body;
+            using (var conn = DBUtils.GetNewOpenConnection())
+                body = conn.Query<string>("SELECT Body FROM hdIssues WHERE IssueID=@IssueID", new { IssueID = ticketId }).FirstOrDefault() ?? "";
+
+            int newId = AddNewTicket(ticket.UserID, ticket.CategoryID, ticket.Subject, body, ticket.Priority, ticket.InstanceID);
+            if (newId == 0)
+            {
+                return 0;
+            }
+
+            using (var conn = DBUtils.GetNewOpenConnection())
+            {
+                conn.Execute(@"INSERT INTO hdCustomFieldValues (IssueID, FieldID, Value)
+                    SELECT @NewIssueID, FieldID, Value FROM hdCustomFieldValues WHERE IssueID=@IssueID", new { NewIssueID = newId, IssueID = ticketId });
+                conn.Execute(@"INSERT INTO hdIssueTags (TagID, IssueID)
+                    SELECT TagID, @NewIssueID FROM hdIssueTags WHERE IssueID=@IssueID", new { NewIssueID = newId, IssueID = ticketId });
+            }
+            return newId;
+        }
+
+        /// <summary>
+        /// Removes the link between two tickets, whichever way it was stored
+        /// </summary>
+        public static void UnlinkTickets(int ticketId, int linkedTicketId)
+        {
+            using (var conn = DBUtils.GetNewOpenConnection())
+            {
+                conn.Execute(@"DELETE FROM hdLinkedIssues WHERE (Issue1ID=@Issue1ID AND Issue2ID=@Issue2ID) OR (Issue1ID=@Issue2ID AND Issue2ID=@Issue1ID)",
+                    new { Issue1ID = ticketId, Issue2ID = linkedTicketId });
+            }
+        }
+
+        /// <summary>
+        /// Gets the ticket's assignee
+        /// </summary>
+        /// <returns>assignee id, or null if the ticket has none</returns>
+        public static int? GetTicketAssigneeId(int ticketId)
+        {
+            int? assigneeId;
+            using (var conn = DBUtils.GetNewOpenConnection())
+                assigneeId = conn.Query<int?>("SELECT AssignedToUserID FROM hdIssues WHERE IssueID=@IssueID", new { IssueID = ticketId }).FirstOrDefault();
+            return assigneeId == 0 ? null : assigneeId;
+        }
+
+        /// <summary>
+        /// Gets the date of the ticket's last modification (DateTime.MinValue if there is no such ticket)
+        /// </summary>
+        public static DateTime GetTicketLastUpdated(int ticketId)
+        {
+            using (var conn = DBUtils.GetNewOpenConnection())
+                return conn.Query<DateTime?>("SELECT LastUpdated FROM hdIssues WHERE IssueID=@IssueID", new { IssueID = ticketId }).FirstOrDefault() ?? DateTime.MinValue;
+        }
+
+        /// <summary>
+        /// Clears the "waiting for reply" marks a ticket shows to technicians
+        /// </summary>
+        public static void RemoveBadges(int ticketId)
+        {
+            using (var conn = DBUtils.GetNewOpenConnection())
+                conn.Execute("UPDATE hdIssues SET UpdatedByUser=0, UpdatedForTechView=0 WHERE IssueID=@IssueID", new { IssueID = ticketId });
+        }
+
+        /// <summary>
+        /// Updates the current user's view history of a ticket (nothing outside a request or for anonymous users)
+        /// </summary>
+        public static void UpdateViewHistory(int ticketId, HttpContext context)
+        {
+            if (context == null || context.Session == null)
+            {
+                return;
+            }
+            int userId = UserUtils.CurrentUserID;
+            if (userId == 0)
+            {
+                return;
+            }
+            using (SqlCommand cmd = DBUtils.GetNewCommandObject())
+            {
+                UpdateViewHistory(cmd, userId, ticketId);
+            }
+        }
+
+        /// <summary>
+        /// Gets linked (related) tickets, with TicketID, Subject and StatusID
+        /// </summary>
+        public static IEnumerable<TicketBasicInfo> GetLinkedTickets(int ticketId, SqlConnection conn)
+        {
+            bool externalConnOpen = (conn.State == ConnectionState.Open);
+            if (!externalConnOpen)
+            {
+                conn.Open();
+            }
+
+            var tickets = conn.Query<TicketBasicInfo>(@"SELECT hdIssues.IssueID AS TicketID, hdIssues.Subject, hdIssues.StatusID
+				FROM hdLinkedIssues
+				INNER JOIN hdIssues on hdLinkedIssues.Issue2ID = hdIssues.IssueID or hdLinkedIssues.Issue1ID = hdIssues.IssueID
+				WHERE (hdLinkedIssues.Issue1ID=@IssueID OR hdLinkedIssues.Issue2ID=@IssueID) AND hdIssues.IssueID<>@IssueID", new { IssueID = ticketId });
+
+            if (!externalConnOpen)
+            {
+                conn.Close();
+            }
+            return tickets;
+        }
+
+        /// <summary>
+        /// Gets the categories of an instance (-1 for the current one) in display order. The permission
+        /// kinds are for the current user; administrators have every permission.
+        /// </summary>
+        public static IEnumerable<TicketCategory> GetCategories(int instanceId, CategoriesListType type)
+        {
+            if (instanceId == -1)
+            {
+                instanceId = Instance.CurrentInstanceID;
+            }
+
+            string q = @"SELECT hdCategories.CategoryID, hdCategories.Name, hdCategories.SectionID, hdSections.Name AS Section,
+					ISNULL(hdSections.Name + ' \ ','') + hdCategories.Name AS NameWithSection, ISNULL(hdSections.OrderByNumber, -10000) AS SectionOrder,
+					hdCategories.ForTechsOnly
+				FROM hdCategories
+				LEFT JOIN hdSections ON hdCategories.SectionID=hdSections.SectionID
+				WHERE hdCategories.InstanceID=@InstanceID";
+
+            int userId = 0;
+            bool isAdmin = false;
+            if (type != CategoriesListType.AllCategories && type != CategoriesListType.NonTechCategoriesOnly)
+            {
+                userId = UserUtils.CurrentUserID;
+                isAdmin = userId != 0 && UserHelpers.IsCurrentUserAdmin();
+            }
+
+            switch (type)
+            {
+                case CategoriesListType.NonTechCategoriesOnly:
+                    q += " AND hdCategories.ForTechsOnly=0";
+                    break;
+                case CategoriesListType.NonTechOrWithPermissions:
+                    q += " AND (hdCategories.ForTechsOnly=0 OR @IsAdmin=1 OR hdCategories.CategoryID IN (SELECT CategoryID FROM hdCategoryPermissions WHERE UserID=@UserID))";
+                    break;
+                case CategoriesListType.WithPermissionsOnly:
+                    q += " AND (@IsAdmin=1 OR hdCategories.CategoryID IN (SELECT CategoryID FROM hdCategoryPermissions WHERE UserID=@UserID))";
+                    break;
+            }
+            q += " ORDER BY SectionOrder, hdSections.SectionID, hdCategories.OrderByNumber";
+
+            using (var conn = DBUtils.GetNewOpenConnection())
+            {
+                return conn.Query<TicketCategory>(q, new { InstanceID = instanceId, UserID = userId, IsAdmin = isAdmin });
+            }
+        }
+
+        /// <summary>
+        /// Gets the sections of the current instance in display order
+        /// </summary>
+        public static IEnumerable<TicketSection> GetSections()
+        {
+            using (var conn = DBUtils.GetNewOpenConnection())
+            {
+                return conn.Query<TicketSection>("SELECT SectionID, Name FROM hdSections WHERE InstanceID=@InstanceID ORDER BY OrderByNumber",
+                    new { InstanceID = Instance.CurrentInstanceID });
+            }
+        }
+
+        /// <summary>
+        /// Gets the statuses of the current instance: the three built-in ones and the instance's own
+        /// </summary>
+        public static IEnumerable<TicketStatus> GetAvailableStatuses()
+        {
+            using (var conn = DBUtils.GetNewOpenConnection())
+            {
+                return conn.Query<TicketStatus>("SELECT StatusID, Name, ButtonCaption FROM hdStatus WHERE StatusID<4 OR InstanceID=@InstanceID ORDER BY StatusID",
+                    new { InstanceID = Instance.CurrentInstanceID });
+            }
+        }
+
+        /// <summary>
+        /// Creates a category at the end of the order
+        /// </summary>
+        /// <returns>the new category id</returns>
+        public static int CreateCategory(string name, int instanceId, int? sectionId)
+        {
+            using (var conn = DBUtils.GetNewOpenConnection())
+            {
+                return conn.Query<int>(@"INSERT INTO hdCategories (Name, InstanceID, SectionID, OrderByNumber)
+                    SELECT @Name, @InstanceID, @SectionID, ISNULL(MAX(OrderByNumber), 0) + 1 FROM hdCategories WHERE InstanceID=@InstanceID
+                    SELECT CAST(SCOPE_IDENTITY() as int)", new { Name = name, InstanceID = instanceId, SectionID = sectionId }).First();
+            }
+        }
+
+        /// <summary>
+        /// Deletes a category with all its tickets, its permissions and its custom field links
+        /// </summary>
+        public static void DeleteCategory(int categoryId)
+        {
+            List<int> ticketIds;
+            using (var conn = DBUtils.GetNewOpenConnection())
+                ticketIds = conn.Query<int>("SELECT IssueID FROM hdIssues WHERE CategoryID=@CategoryID", new { CategoryID = categoryId }).ToList();
+
+            foreach (int ticketId in ticketIds)
+            {
+                DeleteIssue(ticketId);
+            }
+
+            using (var conn = DBUtils.GetNewOpenConnection())
+            {
+                conn.Execute("DELETE FROM hdCategoryPermissions WHERE CategoryID=@CategoryID", new { CategoryID = categoryId });
+                conn.Execute("DELETE FROM CustomFieldCategories WHERE CategoryID=@CategoryID", new { CategoryID = categoryId });
+                conn.Execute("DELETE FROM hdCategories WHERE CategoryID=@CategoryID", new { CategoryID = categoryId });
+            }
+        }
+
+        /// <summary>
+        /// Creates a section at the end of the order
+        /// </summary>
+        /// <returns>the new section id</returns>
+        public static int CreateSection(string name, int instanceId)
+        {
+            using (var conn = DBUtils.GetNewOpenConnection())
+            {
+                return conn.Query<int>(@"INSERT INTO hdSections (Name, InstanceID, OrderByNumber)
+                    SELECT @Name, @InstanceID, ISNULL(MAX(OrderByNumber), 0) + 1 FROM hdSections WHERE InstanceID=@InstanceID
+                    SELECT CAST(SCOPE_IDENTITY() as int)", new { Name = name, InstanceID = instanceId }).First();
+            }
+        }
+
+        /// <summary>
+        /// Deletes a section; its categories stay, without a section
+        /// </summary>
+        public static void DeleteSection(int sectionId)
+        {
+            using (var conn = DBUtils.GetNewOpenConnection())
+            {
+                conn.Execute("UPDATE hdCategories SET SectionID=NULL WHERE SectionID=@SectionID", new { SectionID = sectionId });
+                conn.Execute("DELETE FROM hdSections WHERE SectionID=@SectionID", new { SectionID = sectionId });
+            }
+        }
+
+        /// <summary>
+        /// Creates a first ticket, from the current user, in an instance that has none
+        /// </summary>
+        /// <returns>true if a ticket was created</returns>
+        public static bool CreateWelcomeTickets()
+        {
+            int userId = UserUtils.CurrentUserID;
+            int instanceId = Instance.CurrentInstanceID;
+            if (userId == 0)
+            {
+                return false;
+            }
+
+            int? categoryId;
+            using (var conn = DBUtils.GetNewOpenConnection())
+            {
+                if (conn.Query<int>("SELECT COUNT(IssueID) FROM hdIssues WHERE InstanceID=@InstanceID", new { InstanceID = instanceId }).First() > 0)
+                {
+                    return false;
+                }
+                categoryId = conn.Query<int?>("SELECT TOP 1 CategoryID FROM hdCategories WHERE InstanceID=@InstanceID ORDER BY OrderByNumber, CategoryID",
+                    new { InstanceID = instanceId }).FirstOrDefault();
+            }
+            if (categoryId == null)
+            {
+                return false;
+            }
+
+            string body = "Welcome to your help desk.\n\n"
+                + "This is a sample ticket. Users submit tickets from the web form or by e-mail; technicians reply, "
+                + "take tickets over, assign them and close them when they are resolved.\n\n"
+                + "Categories, technicians' permissions, e-mail settings and custom fields are set up on the Admin tab.\n\n"
+                + "You can close or delete this ticket at any time.";
+            return AddNewTicket(userId, categoryId.Value, "Welcome to the help desk", body, TicketPriority.Normal, instanceId) != 0;
         }
         #endregion
     }

@@ -434,7 +434,8 @@ namespace HelpDesk.BusinessLayer
 			return newUserId;
 		}
 
-		public static int AddNewUser(string username, string password, string email, string firstName, string lastName, string phone, string location, string lang, int instanceId, bool sendWelcomeEmail, int? companyId, string department = "", bool? isAdmin = null)
+		//userCompanyname: company to put the user in (found or created by name) when companyId is not given
+		public static int AddNewUser(string username, string password, string email, string firstName, string lastName, string phone, string location, string lang, int instanceId, bool sendWelcomeEmail, int? companyId = null, string department = "", bool? isAdmin = null, string userCompanyname = "")
 		{
 
 			if (UserHelpers.GetUserIDByUsername(username, instanceId) != 0) //username check
@@ -449,6 +450,9 @@ namespace HelpDesk.BusinessLayer
 			}
 
 			int userID = 0;
+
+			if (companyId == null && !string.IsNullOrEmpty(userCompanyname) && userCompanyname.Trim() != "")
+				companyId = GetOrCreateCompanyByName(instanceId, userCompanyname);
 
 			using (SqlConnection cn = DBUtils.GetNewOpenConnection())
 			{

@@ -104,6 +104,69 @@ namespace HelpDesk.BusinessLayer
 			return res;
 		}
 
+		/// <summary>
+		/// The same rendering on a connection of the caller's, open or closed; it is left as it was.
+		/// </summary>
+		public static string RenderLastIssueCommentsForAReport(int issueId, int numberOfComments, SqlConnection conn)
+		{
+			bool wasOpen = conn.State == ConnectionState.Open;
+			if (!wasOpen) conn.Open();
+			try
+			{
+				using (SqlCommand cmd = new SqlCommand { Connection = conn })
+				{
+					return RenderLastIssueCommentsForAReport(issueId, numberOfComments, cmd);
+				}
+			}
+			finally
+			{
+				if (!wasOpen) conn.Close();
+			}
+		}
+
+		/// <summary>
+		/// Parses the posted form for checkboxes named prefix + id with the value "1"
+		/// (e.g. cbDel15=1) and returns their ids.
+		/// </summary>
+		public static List<int> GetCheckedIdsAfterPostback(HttpRequest request, string checkboxPrefix)
+		{
+			List<int> result = new List<int>();
+			foreach (string key in request.Form.Keys)
+			{
+				if (key != null && key.StartsWith(checkboxPrefix))
+				{
+					int id = 0;
+					if (int.TryParse(key.Substring(checkboxPrefix.Length), out id) && request.Form[checkboxPrefix + id] == "1")
+					{
+						result.Add(id);
+					}
+				}
+			}
+			return result;
+		}
+
+		private static readonly System.Text.RegularExpressions.Regex _bbCodeImg = new System.Text.RegularExpressions.Regex(
+			@"\[img\](.*?)\[/img\]", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
+
+		/// <summary>
+		/// The editor sends the address inside [img]...[/img] HTML-encoded (e.g. "&amp;amp;" between
+		/// query parameters); this decodes those addresses and leaves the rest of the text as it is.
+		/// </summary>
+		public static string DecodeBbCodeImgs(this string s)
+		{
+			if (string.IsNullOrEmpty(s))
+				return s;
+			return _bbCodeImg.Replace(s, m => "[img]" + HttpUtility.HtmlDecode(m.Groups[1].Value) + "[/img]");
+		}
+
+		/// <summary>
+		/// Version of the help desk assembly, e.g. "1.0.0.0".
+		/// </summary>
+		public static string GetVersion()
+		{
+			return System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+		}
+
 		public static int? GetCategorySectionId(int categoryId)
 		{
 			SqlCommand cmd = DBUtils.GetNewCommandObject();

@@ -167,7 +167,7 @@ namespace HelpDesk.Controllers
                     }
                     else if (oldstatus == (int)TicketStatusHardCoded.Closed)
                     {
-                        TicketUtils.ReOpenTicket(id, UserUtils.CurrentUserID, false);
+                        TicketUtils.ReOpenIssue(id, UserUtils.CurrentUserID, false);
                     }
                     else
                     {
@@ -257,7 +257,7 @@ namespace HelpDesk.Controllers
         [HttpGet, APIAuthorize]
         public ActionResult CommentTemplates()
         {
-            var templates = TicketComments.GetCommentTemplates(Instance.CurrentInstanceID);
+            var templates = TicketComments.GetCommentTemplateList(Instance.CurrentInstanceID);
             foreach (var template in templates)
             {
                 template.Body = System.Web.HttpUtility.UrlDecode(template.Body);

@@ -145,7 +145,7 @@ namespace HelpDesk.Controllers
 				try
 				{
 					var companyId = UserUtils.GetOrCreateCompanyByName(HelpDesk.BusinessLayer.Instance.CurrentInstanceID, companyName);
-					UserUtils.AddNewUser(username, firstname, lastname, email, password, "", "", "", HelpDesk.BusinessLayer.Instance.CurrentInstanceID, false, companyId, "", null);
+					UserUtils.AddNewUser(username, password, email, firstname, lastname, "", "", "", HelpDesk.BusinessLayer.Instance.CurrentInstanceID, false, companyId, "", null);
 				}
 				catch (ArgumentException)
 				{

@@ -20,7 +20,7 @@ namespace HelpDesk.Models
         /// </summary>
         public AdminNewsModel()
         {
-            News = HelpDesk.BusinessLayer.News.GetNewsList(false);
+            News = HelpDesk.BusinessLayer.News.GetNewsItems(false);
         }
     }
 }

@@ -16,7 +16,7 @@ namespace HelpDesk.Models
         public CustomFieldOptionsModel(int fieldId)
         {
             FieldId = fieldId;
-            Options = CustomFields.GetFieldOptions(fieldId);
+            Options = CustomFields.GetFieldOptionList(fieldId);
         }
     }
 }

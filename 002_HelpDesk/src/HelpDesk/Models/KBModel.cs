@@ -12,10 +12,16 @@ namespace HelpDesk.Models
 		public IEnumerable<TicketCategory> Categories { get; private set; }
 		public IEnumerable<Tag> Tags { get; private set; }
 
+		// Setting either one (as KBController does in object initializers) reloads the articles.
+		public int? ActiveCategoryID { get { return activeCategoryID; } set { activeCategoryID = value; Articles = GetArticles(activeTagID, value); } }
+		public int? ActiveTagID { get { return activeTagID; } set { activeTagID = value; Articles = GetArticles(value, activeCategoryID); } }
+		private int? activeCategoryID, activeTagID;
+
 
 		public KBModel(int? tagid = null, int? categoryId = null)
 		{
 			Categories = KBUtils.GetKBCategories(UserUtils.IsCurrentUserTech());
+			activeTagID = tagid; activeCategoryID = categoryId;
 			this.Articles = GetArticles(tagid, categoryId);
 
 			//kb tags

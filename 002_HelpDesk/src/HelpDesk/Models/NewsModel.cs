@@ -12,7 +12,7 @@ namespace HelpDesk.Models
 
 		public NewsModel(int page = 0)
 		{
-            News = BusinessLayer.News.GetNewsList(true);
+            News = BusinessLayer.News.GetNewsItems(true);
             CurrentPageNumber = page;
             // Ten items per page; the +1 adds an empty page when the count is an exact multiple of
             // 10, e.g. 20 items give 3 pages.

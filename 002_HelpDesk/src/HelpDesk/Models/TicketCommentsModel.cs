@@ -73,7 +73,7 @@ namespace HelpDesk.Models
                 // Tells the view whether the current user already follows this ticket.
                 IsSubscriberOfThisIssue = Subscribers.Select(x=>x.UserID).Contains(UserUtils.CurrentUserID);
 
-                Templates = TicketComments.GetCommentTemplates(Instance.CurrentInstanceID);
+                Templates = TicketComments.GetCommentTemplateList(Instance.CurrentInstanceID);
             }
         }
     }

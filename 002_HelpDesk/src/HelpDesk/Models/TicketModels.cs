@@ -136,7 +136,7 @@ using NorviNix; namespace HelpDesk.Models {
 
         public void Reopen() {
             StatusID = ((int)TicketStatusBaseType.InProgress);
-            TicketUtils.ReOpenTicket(TicketID, UserUtils.CurrentUserID, false);
+            TicketUtils.ReOpenIssue(TicketID, UserUtils.CurrentUserID, false);
         }
 
         public void Close() {
