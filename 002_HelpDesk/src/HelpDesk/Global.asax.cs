@@ -6,6 +6,8 @@ using System.Web.Security;
 using System.Security.Principal;
 using HelpDesk.BusinessLayer;
 using System.Threading;
+using System.Web.Mvc;
+using System.Web.Routing;
 
 namespace HelpDesk
 {
@@ -28,11 +30,22 @@ namespace HelpDesk
             // The ping URL is filled in on the first request, because no request context exists at
             // application start.
             _urlToPing = null;
+            RegisterRoutes(RouteTable.Routes);
             StartMailChecker();
             TicketAutoCloser.Start();
             TicketEscalator.Start();
             TicketScheduler.Start();
         }
+        /// <summary>
+        /// The MVC screens: {controller}/{action}/{id}, with ViewTicket reached by ticketId as well as by id
+        /// </summary>
+        public static void RegisterRoutes(RouteCollection routes)
+        {
+            routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
+            routes.MapRoute("ViewTicket", "Ticket/ViewTicket/{ticketId}", new { controller = "Ticket", action = "ViewTicket" });
+            routes.MapRoute("Default", "{controller}/{action}/{id}", new { controller = "Tickets", action = "Index", id = UrlParameter.Optional });
+        }
+
         protected void Application_End(Object sender, EventArgs e)
         {
             StopMailChecker();

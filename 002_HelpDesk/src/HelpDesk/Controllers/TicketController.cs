@@ -165,7 +165,7 @@ namespace HelpDesk.Controllers
 			KBUtils.PublishTicketToKB(ticketId, Instance.CurrentInstanceID, false);
 			var ticket = ViewTicketModel.CreateModel(ticketId, Instance.CurrentInstanceID);
 
-			return JavaScript("window.location='" + Url.Action("View", "KB", new { path = ticketId + "-"}) + "';");
+			return JavaScript("window.location='" + Url.Action("View", "KB", new { id = ticketId + "-"}) + "';");
 		}
 
 		public ActionResult PublishToKBForTechs(int ticketId)
