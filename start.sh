@@ -2,10 +2,14 @@
 # Starts the site on http://127.0.0.1:8080/ with what it needs: bash start.sh (Ctrl-C stops everything).
 # The SQL Server stand-in listens on 127.0.0.1:1433, the SMTP receiver on 127.0.0.1:2525 (mail lands in .run/mail),
 # and the site is served from a copy in .run/site by Mono's fastcgi server behind nginx.
+# HELPDESK_RUN, HELPDESK_PORT, HELPDESK_SQL_PORT and HELPDESK_SMTP_PORT choose another folder and other ports.
 set -euo pipefail
 cd "$(dirname "$0")"
 root=$PWD
 run=${HELPDESK_RUN:-$root/.run}
+web_port=${HELPDESK_PORT:-8080}
+sql_port=${HELPDESK_SQL_PORT:-1433}
+smtp_port=${HELPDESK_SMTP_PORT:-2525}
 export MONO_IOMAP=all
 mkdir -p "$run/data" "$run/nginx" "$run/mail"
 dotnet build stubs/SqlServer -nologo -v q
@@ -17,19 +21,19 @@ rsync -a --delete --exclude obj --exclude web.config 002_HelpDesk/src/HelpDesk/ 
 
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null' EXIT
-dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll "$run/data" 1433 & pids+=($!)
-/usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$run/mail" & pids+=($!)
-until (echo > /dev/tcp/127.0.0.1/1433) 2>/dev/null; do sleep 0.5; done
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll "$run/data" $sql_port & pids+=($!)
+/usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:$smtp_port -c aiosmtpd.handlers.Mailbox "$run/mail" & pids+=($!)
+until (echo > /dev/tcp/127.0.0.1/$sql_port) 2>/dev/null; do sleep 0.5; done
 
 if grep -q 'data source=(local)\\;' "$run/site/web.config"; then
   # First start: what the setup form's "new database" option does, run without its window
   password=$(head -c 12 /dev/urandom | base64 | tr -dc 'a-zA-Z0-9')
   csharp -r:System.Data.dll -r:001_HDCustomAction/src/HDCustomAction/bin/HDCustomAction.exe <<CS
-var cn = new System.Data.SqlClient.SqlConnection("data source=127.0.0.1;initial catalog=master;user id=sa;password=sa");
+var cn = new System.Data.SqlClient.SqlConnection("data source=127.0.0.1,$sql_port;initial catalog=master;user id=sa;password=sa");
 HDCustomAction.SqlScriptHelper.ExecuteScript(cn, System.IO.File.ReadAllText("$run/site/sql/CreateEmptyDB.sql").Replace("HDPassword1", "$password"));
 HDCustomAction.SqlScriptHelper.ExecuteScript(cn, "use JitbitHelpDesk\ngo\n" + System.IO.File.ReadAllText("$run/site/sql/CreateTables.sql"));
 CS
-  sed -i "s/data source=(local)\\\\;/data source=127.0.0.1;/; s/password=HDPassword1\"/password=$password\"/" "$run/site/web.config"
+  sed -i "s/data source=(local)\\\\;/data source=127.0.0.1,$sql_port;/; s/password=HDPassword1\"/password=$password\"/" "$run/site/web.config"
 fi
 
 cat > "$run/nginx/nginx.conf" <<NGINX
@@ -43,10 +47,10 @@ http {
   fastcgi_temp_path $run/nginx;
   client_max_body_size 20m;
   server {
-    listen 127.0.0.1:8080;
+    listen 127.0.0.1:$web_port;
     location / {
       root $run/site;
-      fastcgi_pass 127.0.0.1:9080;
+      fastcgi_pass 127.0.0.1:$((web_port + 1000));
       include /etc/nginx/fastcgi_params;
       fastcgi_param PATH_INFO "";
       fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
@@ -54,7 +58,7 @@ http {
   }
 }
 NGINX
-fastcgi-mono-server4 /applications=/:"$run/site" /socket=tcp:127.0.0.1:9080 & pids+=($!)
+fastcgi-mono-server4 /applications=/:"$run/site" /socket=tcp:127.0.0.1:$((web_port + 1000)) & pids+=($!)
 nginx -c "$run/nginx/nginx.conf" & pids+=($!)
-echo "HelpDesk: http://127.0.0.1:8080/ (admin / admin)"
+echo "HelpDesk: http://127.0.0.1:$web_port/ (admin / admin)"
 wait
