@@ -5,7 +5,7 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build stubs/SqlServer -nologo -v q
 dotnet build 001_HDCustomAction/src/HDCustomAction -nologo -v q
-dotnet build tests/HelpDesk.Tests -nologo -v q
+flock /tmp/site-build.lock dotnet build tests/HelpDesk.Tests -nologo -v q
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 result=$(mktemp -d)/TestResult.xml
 set +e
