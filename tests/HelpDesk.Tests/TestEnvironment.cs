@@ -41,6 +41,12 @@ namespace HelpDesk.Tests
                 var messages = SetupFormDriver.Run(SitePath, SqlServerName, "rbForms", "btnNext", "rbNewDB", "btnNext");
                 if (!messages.Contains("Success: Database created successfully."))
                     throw new Exception("the setup form did not create the database: " + string.Join(" | ", messages));
+                // the program's own code that tests call in this process (timers, mail) finds the same database and the site's
+                // global resources, and the API's shared secret is set as an existing installation has it (this demo build's
+                // settings screen can't set it)
+                AppDomain.CurrentDomain.AssemblyResolve += (s, e) => e.Name.Split(',')[0] == "App_GlobalResources" ? typeof(TestEnvironment).Assembly : null;
+                System.Configuration.ConfigurationManager.ConnectionStrings.Add(new System.Configuration.ConnectionStringSettings("DBConnectionString", ConnectionString));
+                Execute("UPDATE hdSettings SET AutoLoginSharedSecret=@p0 WHERE InstanceID=0", SharedSecret);
             }
             catch
             {
@@ -76,6 +82,133 @@ namespace HelpDesk.Tests
                 cn.Open();
                 return cmd.ExecuteScalar();
             }
+        }
+
+        /// <summary>Runs parameterised SQL (@p0, @p1, ... are the values) on the site's database; returns the first value.</summary>
+        public static object Execute(string sql, params object[] values)
+        {
+            using (var cn = new SqlConnection(ConnectionString))
+            using (var cmd = new SqlCommand(sql, cn))
+            {
+                for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
+                cn.Open();
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        /// <summary>hdSettings.AutoLoginSharedSecret of the site's database.</summary>
+        public const string SharedSecret = "shared-secret-of-the-tests";
+
+        /// <summary>The SMTP receiver (Debian's aiosmtpd) on 127.0.0.1; started on first use.</summary>
+        public static int SmtpPort
+        {
+            get
+            {
+                lock (processes)
+                    if (smtpPort == 0)
+                    {
+                        int port = FreePort();
+                        Start($"exec /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:{port} -c aiosmtpd.handlers.Mailbox {Path.Combine(Root, "smtp")}", "smtp.log", port);
+                        smtpPort = port;
+                    }
+                return smtpPort;
+            }
+        }
+        static int smtpPort;
+
+        /// <summary>
+        /// The messages the SMTP receiver has got so far, each as its headers (the receiver adds the envelope as X-MailFrom
+        /// and X-RcptTo), a blank line and its decoded text.
+        /// </summary>
+        public static List<string> ReceivedMail()
+        {
+            string dir = Path.Combine(Root, "smtp", "new");
+            return (Directory.Exists(dir) ? Directory.GetFiles(dir) : new string[0]).Select(f => MimeKit.MimeMessage.Load(f))
+                .Select(m => string.Join("\n", m.Headers.Select(h => h.Field + ": " + h.Value)) + "\n\n" + (m.TextBody ?? m.HtmlBody)).ToList();
+        }
+
+        /// <summary>Waits up to 20 s for the first message at the SMTP receiver that has all these strings; null when none comes.</summary>
+        public static string WaitForMail(params string[] parts)
+        {
+            for (int i = 0; i < 200; i++)
+            {
+                var found = ReceivedMail().FirstOrDefault(m => parts.All(m.Contains));
+                if (found != null) return found;
+                Thread.Sleep(100);
+            }
+            return null;
+        }
+
+        /// <summary>Mailboxes of dovecot's passwd-file, each with the password MailboxPassword.</summary>
+        public static readonly string[] Mailboxes = { "pop@localhost", "imap@localhost" };
+        public const string MailboxPassword = "mailbox-password";
+
+        /// <summary>Dovecot (POP3 and IMAP, plain text, on 127.0.0.1) with a private config; started on first use.</summary>
+        public static int Pop3Port { get { StartDovecot(); return pop3Port; } }
+        public static int ImapPort { get { StartDovecot(); return imapPort; } }
+        static int pop3Port, imapPort;
+
+        static void StartDovecot()
+        {
+            lock (processes)
+            {
+                if (pop3Port != 0) return;
+                string dir = Path.Combine(Root, "dovecot"), mail = Path.Combine(Root, "mail");
+                Directory.CreateDirectory(dir);
+                Directory.CreateDirectory(mail);
+                File.WriteAllLines(Path.Combine(dir, "users"), Mailboxes.Select(u => u + ":{PLAIN}" + MailboxPassword));
+                int pop3 = FreePort(), imap = FreePort();
+                // mail is read and written as nobody (dovecot refuses root), in maildirs under the run's folder
+                File.WriteAllText(Path.Combine(dir, "dovecot.conf"), $@"base_dir = {dir}/run
+state_dir = {dir}/state
+log_path = {dir}/dovecot.log
+protocols = pop3 imap
+listen = 127.0.0.1
+ssl = no
+disable_plaintext_auth = no
+mail_location = maildir:{mail}/%u
+passdb {{
+  driver = passwd-file
+  args = {dir}/users
+}}
+userdb {{
+  driver = static
+  args = uid=nobody gid=nogroup home={mail}/%u
+}}
+service pop3-login {{
+  inet_listener pop3 {{
+    port = {pop3}
+  }}
+  inet_listener pop3s {{
+    port = 0
+  }}
+}}
+service imap-login {{
+  inet_listener imap {{
+    port = {imap}
+  }}
+  inet_listener imaps {{
+    port = 0
+  }}
+}}
+");
+                Process.Start("chown", "nobody:nogroup " + mail).WaitForExit();
+                Start($"exec dovecot -F -c {dir}/dovecot.conf", "dovecot.out", pop3);
+                pop3Port = pop3;
+                imapPort = imap;
+            }
+        }
+
+        /// <summary>Delivers a message (MIME text) to a mailbox of dovecot, as a new file of its maildir (LF line ends).</summary>
+        public static void DeliverMail(string mailbox, string mime)
+        {
+            StartDovecot();
+            string dir = Path.Combine(Root, "mail", mailbox);
+            foreach (var sub in new[] { "tmp", "new", "cur" }) Directory.CreateDirectory(Path.Combine(dir, sub));
+            string name = Guid.NewGuid().ToString("N") + ".test";
+            File.WriteAllText(Path.Combine(dir, "tmp", name), mime.Replace("\r\n", "\n"));
+            File.Move(Path.Combine(dir, "tmp", name), Path.Combine(dir, "new", name));
+            Process.Start("chown", "-R nobody:nogroup " + dir).WaitForExit();
         }
 
         /// <summary>http://127.0.0.1:PORT/ of the copied site; started on first use.</summary>

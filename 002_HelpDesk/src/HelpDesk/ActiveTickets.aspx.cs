@@ -19,7 +19,7 @@ namespace HelpDesk
 	{
 		#region Constants
 		const int GRID_COLUMNS_STANDARD_COUNT = 9;
-		const int DATASOURCE_COLUMNS_STANDARD_COUNT = 18;
+		const int DATASOURCE_COLUMNS_STANDARD_COUNT = 20;
 		const int PAGE_SIZE = 50;
 		#endregion
 
@@ -111,7 +111,7 @@ namespace HelpDesk
             }
 
 			liUnanswered.Visible = liUnclosedAssigned.Visible = (IsAdmin || IsTech);
-			ddlUsers.Visible = IsAdmin;
+			btnAssign.Visible = ddlUsers.Visible = IsAdmin;
 			cbUnassigned.Visible = IsAdmin;
             liSubmitted.Visible = liUnanswered.Visible;
 

@@ -172,7 +172,7 @@ namespace HelpDesk
 			if (!deleted)
 				lblErrorDeleting.Visible = true;
 
-			Response.Redirect("AdminUsers.aspx", true);
+			Response.Redirect("~/Admin/Users", true);
 		}
 
 		protected void btnChangePassword_Click(object sender, EventArgs e)
@@ -209,7 +209,7 @@ namespace HelpDesk
 			if (reloadSettings)
 				BusinessLayer.User.ReloadUserSettings();
 
-			Response.Redirect("AdminUsers.aspx", true);
+			Response.Redirect("~/Admin/Users", true);
 		}
 
 		/// <summary>

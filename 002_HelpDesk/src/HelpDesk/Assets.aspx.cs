@@ -233,7 +233,8 @@ namespace HelpDesk
             int typeID = int.Parse(ddlTypes.SelectedItem.Value);
             int manufacturerID = int.Parse(ddlManufacturers.SelectedValue);
             int supplierID = int.Parse(ddlSuppliers.SelectedValue);
-            int quantity = int.Parse(tbQuantity.Text);
+            int quantity;
+            if (!int.TryParse(tbQuantity.Text, out quantity)) return;
             HelpDesk.BusinessLayer.Assets.UpdateAssetItem(itemID, tbModelName.Text, manufacturerID, typeID, supplierID, quantity, tbSerialNumber.Text, tbLocation.Text, tbComments.Text);
             gridAssets.EditItemIndex = -1;
             BindAssets();
@@ -298,7 +299,8 @@ namespace HelpDesk
                 supplierID = int.Parse(ddlSuppliersNew.SelectedValue);
             }
 
-            int amount = int.Parse(tbQuantity.Text);
+            int amount;
+            if (!int.TryParse(tbQuantity.Text, out amount)) return;
             HelpDesk.BusinessLayer.Assets.AddAssetItem(tbModelName.Text, manufacturerID, typeID, supplierID, amount, tbNewSerialNumber.Text, tbNewLocation.Text, tbNewComments.Text);
 
             tbModelName.Text = "";

@@ -58,7 +58,7 @@ namespace HelpDesk
                 }
                 GetAllTicketInfo();
             }
-            btnAddComment.Text += " (ctrl+enter)";
+            if (!IsPostBack) btnAddComment.Text += " (ctrl+enter)";
         }
         private void GetAllTicketInfo()
         {
@@ -306,6 +306,7 @@ namespace HelpDesk
                 if (dt.Rows.Count > 0)
                 {
                     ddlTemplates.Visible = true;
+                    while (ddlTemplates.Items.Count > 1) ddlTemplates.Items.RemoveAt(1); // keeps the markup's blank first item
                     // keep templates in UI
                     foreach (DataRow r in dt.Rows)
                     {
@@ -454,7 +455,7 @@ namespace HelpDesk
                 body = body.Replace("<", "&lt;").Replace(">", "&gt;");
                 // save attachments in a list of TicketAttachments
                 List<TicketAttachment> attachments = null;
-                if (Request.Files.Count > 0)
+                if (Request.Files.Count > 0 && Request.Files[0].ContentLength > 0)
                 {
                     attachments = new List<TicketAttachment>(1);
                     HttpPostedFile file = Request.Files[0];

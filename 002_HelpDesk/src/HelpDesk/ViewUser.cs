@@ -131,7 +131,7 @@ namespace HelpDesk
             if (IsAdmin)
                 lnkEdit.HRef = "AdminEditUser.aspx?UserID=" + _viewedUserID;
             else if (isSelf)
-                lnkEdit.HRef = "EditProfile.aspx";
+                lnkEdit.HRef = "~/User/Profile";
             else
                 lnkEdit.Visible = false;
         }

@@ -110,6 +110,53 @@ namespace HelpDesk.BusinessLayer {
 			if (rule != null)
 				DeleteRule(rule);
 		}
+		/// <summary>
+		/// Runs the instance's rules of one trigger for a ticket (a new or a closed one). A rule that
+		/// throws is logged and the others still run.
+		/// </summary>
+		public static void ProcessRules(int ticketId, int instanceId, TriggerType type) {
+			foreach (var rule in GetRulesByInstanceId(instanceId).Where(r => r.Type == type).ToList()) {
+				try {
+					rule.ProcessRule(ticketId);
+				}
+				catch (Exception e) {
+					ExceptionHandler.LogException("Error in automation rule " + rule.RuleID, e);
+				}
+			}
+		}
+		/// <summary>
+		/// The hourly pass for the TicketOverdue and TicketNotUpdated rules, over the open tickets of
+		/// each rule's instance (for TicketOverdue, those whose due date has passed). The automation
+		/// logs written by ProcessRule keep a rule from firing twice for one ticket.
+		/// </summary>
+		public static void ProcessOverdueAndNotUpdatedRules() {
+			try {
+				foreach (var rule in GetAllRules().Where(r => r.Type == TriggerType.TicketOverdue || r.Type == TriggerType.TicketNotUpdated)) {
+					try {
+						List<int> ticketIds;
+						using (var dbConn = DBUtils.GetNewOpenConnection()) {
+							ticketIds = dbConn.Query<int>("SELECT IssueID FROM hdIssues WHERE InstanceID=@InstanceID AND StatusID<>3" +
+								(rule.Type == TriggerType.TicketOverdue ? " AND DueDate < @Now" : ""),
+								new { InstanceID = rule.InstanceID, Now = VariousUtils.GetCurrTime(rule.InstanceID) }).ToList();
+						}
+						foreach (var ticketId in ticketIds) {
+							try {
+								rule.ProcessRule(ticketId);
+							}
+							catch (Exception e) {
+								ExceptionHandler.LogException("Error in automation rule " + rule.RuleID + ", ticket " + ticketId, e);
+							}
+						}
+					}
+					catch (Exception e) {
+						ExceptionHandler.LogException("Error in automation rule " + rule.RuleID, e);
+					}
+				}
+			}
+			catch (Exception e) {
+				ExceptionHandler.LogException("Error in automation rules job", e);
+			}
+		}
 		public void ProcessRule(int ticketId) {
 			var ticketInfo = TicketUtils.GetTicketBasicInfo(ticketId);
 			this.ProcessRule(ticketInfo);

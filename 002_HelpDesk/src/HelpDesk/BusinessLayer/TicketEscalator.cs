@@ -71,6 +71,7 @@ namespace HelpDesk.BusinessLayer
 				_checkInProgress = true;
 
 				FindAndEscalateIssues();
+				AutomationRule.ProcessOverdueAndNotUpdatedRules();
 
 				_checkInProgress = false;
 			}

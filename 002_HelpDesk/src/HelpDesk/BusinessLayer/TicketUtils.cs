@@ -172,7 +172,7 @@ using NorviNix; namespace HelpDesk.BusinessLayer
         /// <param name="priority">ticket priority</param>
         /// <param name="instanceId">instance id</param>
         /// <returns>ticket id</returns>
-        public static int AddNewTicket(int userId, int categoryId, string subject, string body, TicketPriority priority, int instanceId, List<TicketAttachment> attachments = null)
+        public static int AddNewTicket(int userId, int categoryId, string subject, string body, TicketPriority priority, int instanceId, List<TicketAttachment> attachments = null, bool processRules = true)
         {
             // check if create method called from API method
             if (userId == 0)
@@ -231,6 +231,8 @@ using NorviNix; namespace HelpDesk.BusinessLayer
                 string notification = TicketEventDescription.GetEventDescription(TicketEvents.NewTicket) + " - " + subject + "\n" + body;
                 SendNotifications.Send(issueId, notification, NotificationType.NewIssueCreated, userId, attachments: attachments);
             }
+            if (processRules)
+                AutomationRule.ProcessRules(issueId, instanceId, TriggerType.TicketCreated);
             return issueId;
         }
 
@@ -680,6 +682,7 @@ using NorviNix; namespace HelpDesk.BusinessLayer
             // disables close notifications.
             TicketComments.AddCommentToTicket(ticketId, userIdClosed, comment, false, suppressNotification || Settings.GetParticularInstanceSettingsObject(instanceId.Value).DisableCloseNotification,
                 null, false, userIdClosed);
+            AutomationRule.ProcessRules(ticketId, instanceId.Value, TriggerType.TicketClosed);
         }
 
         /// <summary>
@@ -1072,7 +1075,7 @@ using NorviNix; namespace HelpDesk.BusinessLayer
         public static int AddNewTicket(int userId, int categoryId, string subject, string body, TicketPriority priority, int instanceId, List<TicketAttachment> attachments,
             int? submittedByUserId, DateTime? dueDate, Dictionary<int, object> customFields, string recipients, string emailHeaders, bool suppressConfirmation)
         {
-            int issueId = AddNewTicket(userId, categoryId, subject, body, priority, instanceId, attachments);
+            int issueId = AddNewTicket(userId, categoryId, subject, body, priority, instanceId, attachments, false);
             if (issueId == 0)
             {
                 return 0;
@@ -1113,6 +1116,8 @@ using NorviNix; namespace HelpDesk.BusinessLayer
                 SendNewTicketConfirmation(issueId, userId, subject, body, instanceId);
             }
 
+            // the rules run once the custom fields are set, so that their conditions can see them
+            AutomationRule.ProcessRules(issueId, instanceId, TriggerType.TicketCreated);
             return issueId;
         }
 

@@ -914,7 +914,7 @@ namespace HelpDesk.BusinessLayer
 
 				userInfo = cn.Query<T>(q).FirstOrDefault();
 
-				if (string.IsNullOrEmpty(userInfo.Lang))
+				if (userInfo != null && string.IsNullOrEmpty(userInfo.Lang))
 					userInfo.Lang = Settings.GetParticularInstanceSettingsObject(userInfo.InstanceID).Language;
 			}
 

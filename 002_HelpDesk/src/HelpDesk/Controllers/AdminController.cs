@@ -380,7 +380,7 @@ namespace HelpDesk.Controllers
 		{
 			int? section = (sectionSelect != -1) ? sectionSelect : (int?)null;
 			var id = 0;
-			if (categoryName != "")
+			if (!string.IsNullOrEmpty(categoryName))
 			{
 				id = TicketUtils.CreateCategory(categoryName, HelpDesk.BusinessLayer.Instance.CurrentInstanceID, section);
 			}
@@ -391,7 +391,7 @@ namespace HelpDesk.Controllers
 
 		public ActionResult CreateSection(string sectionName)
 		{
-			if (sectionName != "")
+			if (!string.IsNullOrEmpty(sectionName))
 			{
 				TicketUtils.CreateSection(sectionName, HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 			}

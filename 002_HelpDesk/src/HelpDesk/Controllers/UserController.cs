@@ -156,7 +156,7 @@ namespace HelpDesk.Controllers
 						Instance.CurrentInstanceID,
 						sendWelcomeEmail: true, 
 						companyId: null,			
-						userCompanyname: "");
+						userCompanyname: fromCompanyId_companyname ?? "");
 						
 					//loging here
 					LoginUtils.FormsAuthLogin(model.Username, true, System.Web.HttpContext.Current);
@@ -345,6 +345,7 @@ namespace HelpDesk.Controllers
 			return RedirectToAction("Edit", new { id });
 		}
 
+		[AdminsOnly]
 		public ActionResult AdSync(int id)
 		{
 			string userName = UserUtils.GetUserNameById(id);
@@ -403,6 +404,7 @@ namespace HelpDesk.Controllers
 			 }
 		}
 
+		[AdminsOnly]
 		public ActionResult ChangePassword(int id, string password, string passwordConfirm)
 		{
 			if (password == passwordConfirm && password != "")	//change user password
@@ -492,7 +494,7 @@ namespace HelpDesk.Controllers
 							sendWelcomeEmail: model.SendWelcomeEmail,
 							companyId: model.CompanyId,
 							userCompanyname: "",
-							isAdmin: model.IsAdmin);
+							isAdmin: model.IsAdmin && UserUtils.IsCurrentUserAdmin());
 				}
 				catch (ArgumentException ex)
 				{

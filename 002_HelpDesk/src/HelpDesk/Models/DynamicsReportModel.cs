@@ -17,6 +17,7 @@ namespace HelpDesk.Models
         {
             Categories = new List<int>();
             GroupBy = 1;
+            ChartJsonCreated = ChartJsonClosed = "[]";
         }
 
         public DateTime DateFrom { get; set; }

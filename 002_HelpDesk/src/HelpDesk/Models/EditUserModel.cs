@@ -30,6 +30,14 @@ using NorviNix; namespace HelpDesk.Models
             set { base.Email = value; }
         }
 
+        // UserInfo keeps these as fields, which the model binder does not fill; the form posts them as properties
+        public new string FirstName { get { return base.FirstName; } set { base.FirstName = value; } }
+        public new string LastName { get { return base.LastName; } set { base.LastName = value; } }
+        public new string Phone { get { return base.Phone; } set { base.Phone = value; } }
+        public new string Location { get { return base.Location; } set { base.Location = value; } }
+        public new string Notes { get { return base.Notes; } set { base.Notes = value; } }
+        public new bool SendEmail { get { return base.SendEmail; } set { base.SendEmail = value; } }
+
         public IEnumerable<TicketCategory> AllowedCategories { get; private set; }
 
         public IEnumerable<TicketCategory> DeniedCategories { get; private set; }

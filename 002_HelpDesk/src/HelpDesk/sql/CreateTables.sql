@@ -424,6 +424,17 @@ GO
 INSERT INTO hdCategories (Name, InstanceID, SectionID, ForTechsOnly, OrderByNumber) VALUES ('General issues', 0, NULL, 0, 0)
 GO
 
+-- Asset types, manufacturers and suppliers to file assets under (the Assets page adds assets with
+-- existing ones only).
+INSERT INTO hdAssetTypes (Name, InstanceID) VALUES ('Computer', 0)
+INSERT INTO hdAssetTypes (Name, InstanceID) VALUES ('Monitor', 0)
+INSERT INTO hdAssetTypes (Name, InstanceID) VALUES ('Printer', 0)
+INSERT INTO hdAssetManufacturers (Name, InstanceID) VALUES ('Generic', 0)
+INSERT INTO hdAssetManufacturers (Name, InstanceID) VALUES ('Other', 0)
+INSERT INTO hdAssetSuppliers (Name, InstanceID) VALUES ('Local reseller', 0)
+INSERT INTO hdAssetSuppliers (Name, InstanceID) VALUES ('Online store', 0)
+GO
+
 INSERT INTO hdSettings (InstanceID, Title, Lang, EmailNotificationsEnabled, FromAddress, FromName,
 	SMTPServer, SMTPPort, SMTPAuthRequired, SMTPUseSSL, MailCheckerEnabled, MailCheckerInterval,
 	MailCheckerNewIssuesCategoryID, NewIssuesDefaultCategoryID, MaxAttachSize,

@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="LogoImage.cs" Class="HelpDesk.LogoImage" %>

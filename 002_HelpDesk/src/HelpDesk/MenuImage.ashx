@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="MenuImage.cs" Class="HelpDesk.MenuImage" %>

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="WebService.cs" Class="HelpDesk.WebService" %>

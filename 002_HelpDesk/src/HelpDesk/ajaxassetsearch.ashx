@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="ajaxassetsearch.ashx.cs" Class="HelpDesk.ajaxassetsearch" %>

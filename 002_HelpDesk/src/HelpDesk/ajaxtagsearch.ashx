@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="ajaxtagsearch.ashx.cs" Class="HelpDesk.ajaxtagsearch" %>

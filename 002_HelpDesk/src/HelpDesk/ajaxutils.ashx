@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="ajaxutils.cs" Class="HelpDesk.ajaxutils" %>

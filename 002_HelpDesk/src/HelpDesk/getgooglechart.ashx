@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="DashDown.aspx.cs" Class="HelpDesk.getgooglechart" %>

@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="imgthumbnail.ashx.cs" Class="HelpDesk.imgthumbnail" %>
