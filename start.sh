@@ -16,7 +16,7 @@ dotnet build stubs/SqlServer -nologo -v q
 dotnet build 002_HelpDesk/src/HelpDesk -nologo -v q
 dotnet build 001_HDCustomAction/src/HDCustomAction -nologo -v q
 # A copy, so that setting the site up leaves the tracked web.config template as it is
-rsync -a --delete --exclude obj --exclude web.config 002_HelpDesk/src/HelpDesk/ "$run/site/"
+rsync -a --delete --exclude obj --exclude /web.config 002_HelpDesk/src/HelpDesk/ "$run/site/"
 [ -f "$run/site/web.config" ] || cp 002_HelpDesk/src/HelpDesk/web.config "$run/site/"
 
 pids=()

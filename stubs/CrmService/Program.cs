@@ -57,6 +57,7 @@ static class Program
             writer.WriteStartElement("soap", "Fault", Soap);
             writer.WriteElementString("faultcode", call?.LocalName == "GetCompaniesList" ? "soap:Client" : "soap:Server");
             writer.WriteElementString("faultstring", call?.LocalName == "GetCompaniesList" ? "Invalid shared secret" : "Unknown operation");
+            writer.WriteElementString("detail", "");
             writer.WriteEndElement();
         }
         else

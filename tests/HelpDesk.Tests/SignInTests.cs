@@ -71,8 +71,8 @@ namespace HelpDesk.Tests
             // from an address of its own (the lock-out counts per client address), so the other tests can still sign in
             for (int i = 0; i < 5; i++)
                 Assert.That(SignInFrom("127.0.0.5", "not-the-password"), Does.StartWith("HTTP/1.1 200").And.Contain("problem with your login"));
-            Assert.That(SignInFrom("127.0.0.5", "admin"), Does.Not.StartWith("HTTP/1.1 302").And.Not.Contain("Set-Cookie"), "locked out");
-            Assert.That(SignInFrom("127.0.0.6", "admin"), Does.StartWith("HTTP/1.1 302").And.Contain("Set-Cookie"), "another address is not");
+            Assert.That(SignInFrom("127.0.0.5", "admin"), Does.Not.StartWith("HTTP/1.1 302").And.Not.Contain("AUTH="), "locked out");
+            Assert.That(SignInFrom("127.0.0.6", "admin"), Does.StartWith("HTTP/1.1 302").And.Contain("AUTH="), "another address is not");
         }
 
         // The admin's sign-in sent by hand over a connection from the given loopback address; returns the raw response.

@@ -10,6 +10,7 @@ namespace HelpDesk
     {
         protected void Page_Load(object sender, EventArgs e)
         {
+            if (!IsTech) { Response.Write("Access denied"); Response.End(); }
             ActiveMenuElement = MenuElements.Assets;
             tbNewManufacturer.ReadOnly = true;
             tbNewType.ReadOnly = true;

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="EditComment.aspx.cs" Inherits="HelpDesk.EditComment" MasterPageFile="~/HelpDeskMaster.Master" Title="Edit comment" %>
+<%@ Page Language="C#" AutoEventWireup="true" ValidateRequest="false" CodeBehind="EditComment.aspx.cs" Inherits="HelpDesk.EditComment" MasterPageFile="~/HelpDeskMaster.Master" Title="Edit comment" %>
 <asp:Content ID="Content1" ContentPlaceHolderID="ContentPlaceHolder2" runat="server">
     <h2>Edit comment</h2>
 </asp:Content>

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="newissue.aspx.cs" Inherits="HelpDesk.NewIssue" MasterPageFile="~/HelpDeskMaster.Master" Title="New ticket" %>
+<%@ Page Language="C#" AutoEventWireup="true" ValidateRequest="false" CodeBehind="newissue.aspx.cs" Inherits="HelpDesk.NewIssue" MasterPageFile="~/HelpDeskMaster.Master" Title="New ticket" %>
 <asp:Content ID="Content1" ContentPlaceHolderID="head" runat="server">
     <script type="text/javascript">
         function ShowHideUsers() {

@@ -38,6 +38,7 @@ namespace HelpDesk
 		{
 			var pds = new PagedDataSource();
 			pds.DataSource = BusinessLayer.News.GetNewsList(true).DefaultView;
+			pds.AllowPaging = true;
 
 			int pageNum = 0;
 
@@ -80,7 +81,7 @@ namespace HelpDesk
 			sb.AppendLine("<channel>");
 
 			sb.AppendLine("<title>Helpdesk - News</title>");
-			sb.AppendLine("<link>" + VariousUtils.GetAndCacheApplicationURL(Context) + "/News.aspx</link>");
+			sb.AppendLine("<link>" + VariousUtils.GetAndCacheApplicationURL(Context) + "News.aspx</link>");
 			sb.AppendLine("<description>HelpDesk - Latest News and Announcements</description>");
 			sb.AppendLine("<language>en-us</language>");
 			sb.AppendLine("<docs>http://blogs.law.harvard.edu/tech/rss</docs>");
@@ -99,7 +100,7 @@ namespace HelpDesk
 				i++;
 				sb.AppendLine("<item>");
 				sb.AppendLine(string.Format("<link>{0}</link>", BusinessLayer.News.GetNewsUrl(Convert.ToInt32(dr["NewsID"]), Context)));
-				sb.AppendLine("<title>" + dr["Subject"].ToString() + "</title>");
+				sb.AppendLine("<title>" + System.Security.SecurityElement.Escape(dr["Subject"].ToString()) + "</title>");
 				// The body is converted to HTML and wrapped in CDATA so its markup is not parsed
 				// as feed XML.
 				sb.AppendLine(string.Format("<description><![CDATA[{0}]]></description>", StringUtils.BBCode2HTML(dr["Body"].ToString())));

@@ -3,7 +3,7 @@ using HelpDesk.BusinessLayer;
 
 namespace HelpDesk
 {
-    public class Reports : HDPage
+    public class Reports : HDTechPage
     {
         protected System.Web.UI.WebControls.Label lblTitle;
         protected System.Web.UI.WebControls.Label lblSummary;

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="ViewIssue.aspx.cs" Inherits="HelpDesk.ViewIssue" MasterPageFile="~/HelpDeskMaster.Master" Title="Ticket" %>
+<%@ Page Language="C#" AutoEventWireup="true" ValidateRequest="false" CodeBehind="ViewIssue.aspx.cs" Inherits="HelpDesk.ViewIssue" MasterPageFile="~/HelpDeskMaster.Master" Title="Ticket" %>
 <asp:Content ID="Content1" ContentPlaceHolderID="head" runat="server">
     <script type="text/javascript">
         function Toggle(id, show) {

@@ -165,15 +165,13 @@ namespace HelpDesk.BusinessLayer
         {
             DataTable dt = new DataTable();
             SqlCommand cmd = DBUtils.GetNewCommandObject();
-            // There is no InstanceID filter here, so any existing NewsID returns its row whatever
-            // instance it belongs to.
-            cmd.CommandText = "SELECT NewsID, NewsDate, Subject, Body FROM hdNews WHERE NewsID=" + newsId;
+            cmd.CommandText = "SELECT NewsID, NewsDate, Subject, Body FROM hdNews WHERE NewsID=" + newsId + " AND InstanceID=" + Instance.CurrentInstanceID;
             cmd.Connection.Open();
             SqlDataReader reader = cmd.ExecuteReader();
             dt.Load(reader);
             reader.Close();
             cmd.Connection.Close();
-            // Null means no article has this ID; callers must check before reading columns.
+            // Null means the current instance has no article with this ID; callers must check before reading columns.
             if (dt.Rows.Count == 0) return null;
             return dt.Rows[0];
         }
@@ -189,8 +187,8 @@ namespace HelpDesk.BusinessLayer
             string appUrl = VariousUtils.GetAndCacheApplicationURL(context);
             // An unknown application URL yields an empty string rather than null.
             if (appUrl == null) return "";
-            // For NewsID 42 this appends "/NewsView.aspx?NewsID=42" to the application URL.
-            return appUrl + "/NewsView.aspx?NewsID=" + newsID;
+            // For NewsID 42 this appends "NewsView.aspx?NewsID=42" to the application URL (which ends with "/").
+            return appUrl + "NewsView.aspx?NewsID=" + newsID;
         }
     }
 }

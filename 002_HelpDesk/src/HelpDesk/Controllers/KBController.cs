@@ -52,7 +52,7 @@ using NorviNix; namespace HelpDesk.Controllers
 			if (!UserUtils.IsCurrentUserTech())
 				return null;
 
-			KBUtils.UpdateKBArticle(articleId, subject, VariousUtils.DecodeBbCodeImgs(body), techsOnly);
+			KBUtils.UpdateKBArticle(articleId, subject.Replace("<", "&lt;").Replace(">", "&gt;"), VariousUtils.DecodeBbCodeImgs(body), techsOnly);
 
 			return Json(new { newBody = body.BBCode2HTML() }, JsonRequestBehavior.AllowGet);
 		}

@@ -18,6 +18,7 @@ namespace HelpDesk.Models
 		public int CategoryID { get; set; }
 		public string CategoryName { get; set; }
 		public IEnumerable<Tag> Tags { get; private set; }
+		public IEnumerable<FileAttachment> Attachments { get; private set; }
 
 		/// <summary>
 		/// Returns null when no article with this id exists in the current instance.
@@ -45,6 +46,8 @@ namespace HelpDesk.Models
 
 				// Tags are loaded only once the article is found in this instance.
 				model.Tags = TagUtils.GetKBArticleTags(articleId);
+				// files uploaded to the article (KB/UploadFile) are stored under its id
+				model.Attachments = conn.Query<FileAttachment>("SELECT FileID, IssueID, FileName FROM hdFileAttachments WHERE IssueID=@articleId ORDER BY FileName", new { articleId });
 
 				return model;
 			}

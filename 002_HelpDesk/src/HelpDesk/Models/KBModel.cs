@@ -47,7 +47,7 @@ namespace HelpDesk.Models
 			{
 				query += " AND ForTechsOnly = 0 ";
 			}
-            else if (UserUtils.IsCurrentUserAdmin() && !NorviNix.UserHelpers.IsCurrentUserAdmin())
+            else if (!NorviNix.UserHelpers.IsCurrentUserAdmin())
             {
                 string allowedCategories = TicketUtils.GetAllowedCategoriesStringForCurrentTech();
                 // The allowed category list is inserted as text into the IN clause, so it must be
@@ -90,7 +90,7 @@ namespace HelpDesk.Models
 				{
 					query += " AND ForTechsOnly = 0 ";
 				}
-				else if (UserUtils.IsCurrentUserAdmin() && !NorviNix.UserHelpers.IsCurrentUserAdmin())
+				else if (!NorviNix.UserHelpers.IsCurrentUserAdmin())
 				{
 					string allowedCategories = TicketUtils.GetAllowedCategoriesStringForCurrentTech();
 					query += string.Format(" AND (ForTechsOnly = 0 OR KBArticles.CategoryID IN ({0})) ", allowedCategories);

@@ -14,9 +14,8 @@ namespace HelpDesk.Models
 		{
             News = BusinessLayer.News.GetNewsItems(true);
             CurrentPageNumber = page;
-            // Ten items per page; the +1 adds an empty page when the count is an exact multiple of
-            // 10, e.g. 20 items give 3 pages.
-            PageCount = News.Count() / 10 + 1;
+            // Ten items per page, e.g. 20 items give 2 pages.
+            PageCount = (News.Count() + 9) / 10;
             News = NorviNix.DBUtils.GetPage(News, 10, CurrentPageNumber);
 		}
 	}
