@@ -18,12 +18,14 @@ namespace HelpDesk.Tests
     {
         static readonly HttpClient http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
         const string Secret = "sharedSecret=" + TestEnvironment.SharedSecret;
+        const string FormsCookie = @"\.(MONO|ASPX)AUTH="; // the forms sign-in cookie: Mono's name or .NET's
 
         static HttpResponseMessage Get(string path, string user = null, string password = null) => Send(HttpMethod.Get, path, user, password);
 
         static HttpResponseMessage Send(HttpMethod method, string path, string user = null, string password = null, Dictionary<string, string> form = null)
         {
             var request = new HttpRequestMessage(method, TestEnvironment.BaseUrl + path);
+            request.Headers.UserAgent.ParseAdd("HelpDesk.Tests/1.0"); // as apps and browsers send one
             if (user != null) request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password)));
             if (form != null) request.Content = new FormUrlEncodedContent(form);
             return http.SendAsync(request).Result;
@@ -38,7 +40,7 @@ namespace HelpDesk.Tests
             using (var client = new TcpClient(new IPEndPoint(IPAddress.Parse(address), 0)))
             {
                 client.Connect(IPAddress.Loopback, port);
-                var request = Encoding.ASCII.GetBytes($"GET /{path} HTTP/1.0\r\nHost: 127.0.0.1:{port}\r\n\r\n");
+                var request = Encoding.ASCII.GetBytes($"GET /{path} HTTP/1.0\r\nHost: 127.0.0.1:{port}\r\nUser-Agent: HelpDesk.Tests/1.0\r\n\r\n");
                 client.GetStream().Write(request, 0, request.Length);
                 return new StreamReader(client.GetStream()).ReadToEnd();
             }
@@ -257,8 +259,8 @@ namespace HelpDesk.Tests
             var response = Get($"User/AutoLogin?username=auto-user&pswHash={hash}");
 
             Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.Redirect));
-            Assert.That(response.Headers.GetValues("Set-Cookie"), Has.Some.StartsWith(".ASPXAUTH="));
-            Assert.That(GetFrom("127.0.0.4", "User/AutoLogin?username=auto-user&pswHash=0123456789abcdef0123456789abcdef"), Does.Contain("Invalid parameters").And.Not.Contain(".ASPXAUTH="));
+            Assert.That(response.Headers.GetValues("Set-Cookie"), Has.Some.Match(FormsCookie));
+            Assert.That(GetFrom("127.0.0.4", "User/AutoLogin?username=auto-user&pswHash=0123456789abcdef0123456789abcdef"), Does.Contain("Invalid parameters").And.Not.Match(FormsCookie));
         }
 
         [Test]
@@ -268,7 +270,7 @@ namespace HelpDesk.Tests
 
             var response = Get($"User/AutoLogin?username=auto-new&email=auto-new@localhost&userHash={hash}&FirstName=Otto");
 
-            Assert.That(response.Headers.GetValues("Set-Cookie"), Has.Some.StartsWith(".ASPXAUTH="));
+            Assert.That(response.Headers.GetValues("Set-Cookie"), Has.Some.Match(FormsCookie));
             Assert.That(TestEnvironment.Execute("SELECT FirstName FROM hdUsers WHERE UserName='auto-new' AND Email='auto-new@localhost'"), Is.EqualTo("Otto"));
         }
     }

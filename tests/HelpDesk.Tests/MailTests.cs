@@ -53,6 +53,14 @@ namespace HelpDesk.Tests
             }
         }
 
+        [OneTimeTearDown]
+        public void TurnMailCheckerOff()
+        {
+            var settings = Settings.GetParticularInstanceSettingsObject(0);
+            settings.MailCheckerEnabled = false; // a site started later doesn't read the test mailboxes as well
+            settings.UpdateSettings();
+        }
+
         [Test]
         public void NewTicketMailsTechniciansAndAdminsAndConfirmsToTheSubmitter()
         {
@@ -82,6 +90,30 @@ namespace HelpDesk.Tests
             Assert.That(TestEnvironment.WaitForMail("We are replacing a switch", "X-RcptTo: tc-user@localhost"), Is.Not.Null);
             System.Threading.Thread.Sleep(1000);
             Assert.That(TestEnvironment.ReceivedMail().Where(m => m.Contains("Internal: the switch is old") && m.Contains("tc-user@localhost")), Is.Empty);
+        }
+
+        [Test]
+        public void AssigningMailsTheTechnician()
+        {
+            int tech = NewUser("as-tech", tech: true);
+            int id = TicketUtils.AddNewTicket(NewUser("as-user"), 1, "Desk lamp broken", "", TicketPriority.Normal, 0);
+
+            TicketUtils.AssignTicketToUser(id, tech, 1);
+
+            Assert.That(TestEnvironment.WaitForMail("#Ticket#" + id + ":", "X-RcptTo: as-tech@localhost"), Is.Not.Null);
+        }
+
+        [Test]
+        public void NewUserGetsTheWelcomeMailAndALostPasswordANewOne()
+        {
+            int user = UserUtils.AddNewUser("wm-user", "first-password", "wm-user@localhost", "", "", "", "", "", 0, true);
+            Assert.That(TestEnvironment.WaitForMail("X-RcptTo: wm-user@localhost", "Username: wm-user", "Password: first-password"), Is.Not.Null);
+
+            Assert.That(new HelpDesk.Models.LostPasswordModel { Email = "wm-user@localhost" }.ResetPsw("http://127.0.0.1/User/Login"), Is.True);
+
+            string mail = TestEnvironment.WaitForMail("X-RcptTo: wm-user@localhost", "Username: wm-user", "New password: ");
+            string password = System.Text.RegularExpressions.Regex.Match(mail, "New password: (\\S+)").Groups[1].Value;
+            Assert.That(TestEnvironment.Execute("SELECT Password FROM hdUsers WHERE UserID=@p0", user), Is.EqualTo(CryptoUtils.MD5Hash(password)), "the mailed password signs in");
         }
 
         [Test]
@@ -159,6 +191,18 @@ screen log
             Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdIssueSubscribers WHERE IssueID=@p0 AND UserID=@p1", id, colleague), Is.EqualTo(1), "Cc subscribed");
             Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdComments WHERE IssueID=@p0 AND Body LIKE '%Any news?%'", old), Is.EqualTo(1));
             Assert.That(Directory.GetFiles(Mailbox("imap@localhost"), "*.test", SearchOption.AllDirectories), Is.Empty, "deleted from the mailbox");
+        }
+
+        [Test]
+        public void ImapMailboxIsStillReadAfterManyChecks()
+        {
+            int sender = NewUser("imap-many");
+            for (int i = 0; i < 12; i++) MailChecker.OnTimer(null); // six minutes of the timer
+            TestEnvironment.DeliverMail("imap@localhost", "From: imap-many@localhost\nTo: imap@localhost\nSubject: After many checks\n\nStill there?\n");
+
+            MailChecker.OnTimer(null);
+
+            Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdIssues WHERE Subject='After many checks' AND UserID=@p0", sender), Is.EqualTo(1));
         }
 
         [Test]

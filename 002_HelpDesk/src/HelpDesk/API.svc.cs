@@ -36,6 +36,7 @@ namespace HelpDesk
             var response = WebOperationContext.Current.OutgoingResponse;
             response.StatusCode = System.Net.HttpStatusCode.Redirect;
             response.Location = url;
+            response.SuppressEntityBody = true; // an empty body would make Mono's WCF fail
         }
 
         [OperationContract]
@@ -71,7 +72,7 @@ namespace HelpDesk
 
         [OperationContract]
         [WebGet(ResponseFormat = WebMessageFormat.Json)]
-        public void SetCustomFieldValue(string sharedSecret, int ticketId, int fieldId, object fieldValue)
+        public void SetCustomFieldValue(string sharedSecret, int ticketId, int fieldId, string fieldValue)
         {
             Redirect(VirtualPathUtility.ToAbsolute(String.Format("~/API/SetCustomFieldValue?sharedSecret={0}&ticketId={1}&fieldId={2}&fieldValue={3}", HttpUtility.UrlEncode(sharedSecret), ticketId, fieldId, HttpUtility.UrlEncode(Convert.ToString(fieldValue)))));
         }

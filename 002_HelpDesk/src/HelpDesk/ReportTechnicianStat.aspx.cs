@@ -65,12 +65,8 @@ namespace HelpDesk
 
             SqlDataReader dr = cmd.ExecuteReader();
 
-            // With no rows the grid is not rebound and keeps whatever view state restored.
-            if (dr.HasRows)
-            {
-                gridIssues.DataSource = dr;
-                gridIssues.DataBind();
-            }
+            gridIssues.DataSource = dr;
+            gridIssues.DataBind();
 
             cn.Close();
         }

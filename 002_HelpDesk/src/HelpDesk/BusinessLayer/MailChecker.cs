@@ -297,6 +297,7 @@ namespace HelpDesk.BusinessLayer
                     LogMailCheckerError(instanceId, ex);
                 }
             }
+            imap4Client.Disconnect(); // an open session per check would soon reach the server's connection limit
         }
 
         static void ProcessEmail(
@@ -484,7 +485,8 @@ namespace HelpDesk.BusinessLayer
         /// <summary>
         /// Processes one e-mail handed over already parsed (e.g. posted to the API) like a message
         /// fetched from a mailbox. With no instanceId the instance is taken from the ticket number
-        /// in the subject, and a message without one is dropped. The instance's mail checker
+        /// in the subject, or else is the instance of the current request (the API the message was
+        /// posted to); outside a request a message without one is dropped. The instance's mail checker
         /// settings decide whether unknown senders are registered and, unless newIssuesCategoryId
         /// is given, the category of new tickets.
         /// </summary>
@@ -501,6 +503,8 @@ namespace HelpDesk.BusinessLayer
                 int ticketId = ExtractTicketIdFromSubject(msg.Subject ?? "");
                 if (ticketId != 0)
                     instanceId = TicketUtils.GetInstanceIdByTicketId(ticketId);
+                else if (HttpContext.Current != null)
+                    instanceId = Instance.CurrentInstanceID; // posted to this instance's API, with its shared secret
             }
 
             bool allowEmailsFromUnregisteredUsers = false;

@@ -89,7 +89,7 @@ namespace HelpDesk.Controllers
         /// <summary> 
         /// [ver 5.0] Set value for custom field (for this ticketid) 
         /// </summary>
-        public ActionResult SetCustomFieldValue(string sharedSecret, int ticketId, int fieldId, object fieldValue)
+        public ActionResult SetCustomFieldValue(string sharedSecret, int ticketId, int fieldId, string fieldValue)
         {
             if (!VerifySharedSecret(sharedSecret)) return new HttpUnauthorizedResult("Auth failed: wrong shared secret: " + sharedSecret);
 

@@ -265,13 +265,13 @@ namespace HelpDesk.Controllers
         }
 
         //triggered by click on "GetMore"
-        public ActionResult GetMore(string mode, int? categoryId, int? sectionId, int? statusId, int? fromUserId, int? fromCompanyId, int? handledByUserId, string tag, DateTime? dateFrom, DateTime? dateTo, int numTicketsShown,int sortBy)
+        public ActionResult GetMore(string mode, int? categoryId, int? sectionId, int? statusId, int? fromUserId, int? fromCompanyId, int? handledByUserId, string tag, DateTime? dateFrom, DateTime? dateTo, int numTicketsShown,int sortBy, bool cbUnassigned = false)
         {
             //HACK: to make the CSS work properly, set the tab column highlighted
             ListMode modeAsEnum = (ListMode)Enum.Parse(typeof(ListMode), mode ?? "Unclosed");
             ViewBag.ActiveTabIndex = (int)modeAsEnum;
 
-            var model = new TicketsModel(modeAsEnum, categoryId, sectionId, statusId, fromUserId, fromCompanyId, handledByUserId, tag, dateFrom, dateTo, sortBy, false, numTicketsShown, hiddenColumns: GetHiddenColumns());
+            var model = new TicketsModel(modeAsEnum, categoryId, sectionId, statusId, fromUserId, fromCompanyId, handledByUserId, tag, dateFrom, dateTo, sortBy, cbUnassigned, numTicketsShown, hiddenColumns: GetHiddenColumns());
 
             return Json(new { html = RenderRazorViewToString("_TicketRow", model.Grid), hasMore = model.ShowMoreButton }); //json
         }

@@ -125,6 +125,8 @@ namespace HelpDesk.Controllers
 		[HttpPost]
 		public ActionResult Register(RegisterUserModel model, string llLang, string fromCompanyId_companyname)
 		{
+			if (!Settings.AllowUserRegistration) return new EmptyResult();//self-register disabled, as on the form
+
 			model.Lang = llLang;
 
 			if (ModelState.IsValid)

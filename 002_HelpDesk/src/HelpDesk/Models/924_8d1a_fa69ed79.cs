@@ -70,7 +70,8 @@ using NorviNix; namespace HelpDesk.Models
                     //send email
                     var emails = new[] { this.Email };
 
-                    string mailBody = string.Format(LangStrings.LostPswBody, users.First().UserName, newpsw, " " + loginUrlForEmail + " ");
+                    // LangStrings.LostPswBody has a place for the user name only; this text (the WebForms page's) carries the new password
+                    string mailBody = string.Format(global::Resources.various.LostPswBody, users.First().UserName, newpsw, " " + loginUrlForEmail + " ");
                     SendMail.Send(emails, LangStrings.LostPswSubj, mailBody, Settings.FromName);
 
                     //change passwd

@@ -389,9 +389,9 @@ namespace HelpDesk.Models
 					};
 
 				// Compares the full row count with the end of the requested page. Example: 120
-				// rows, _shownRows 50: 120 >= 100, so the button shows; with _shownRows 100 it is
-				// hidden. Exactly 100 rows also shows it, though the next page is empty.
-				ShowMoreButton = Grid.Tickets.Count() >= _shownRows + PAGE_SIZE;
+				// rows, _shownRows 50: 120 > 100, so the button shows; with _shownRows 100 it is
+				// hidden, as it is with exactly 100 rows.
+				ShowMoreButton = Grid.Tickets.Count() > _shownRows + PAGE_SIZE;
 
 				// Paging is done in memory over the full result, so every matching row is fetched
 				// on each request.
