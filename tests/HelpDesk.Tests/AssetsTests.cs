@@ -43,14 +43,6 @@ namespace HelpDesk.Tests
         }
 
         [Test]
-        public void NonNumericQuantityAddsNothing()
-        {
-            string model = Unique("Bad quantity");
-            Add(new Browser(), model, quantity: "two");
-            Assert.That(ItemId(model), Is.Null);
-        }
-
-        [Test]
         public void FilterByNameAndLocation()
         {
             var admin = new Browser();

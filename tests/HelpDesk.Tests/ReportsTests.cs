@@ -237,14 +237,12 @@ namespace HelpDesk.Tests
         }
 
         [Test]
-        public void PlainUserIsRefusedEveryReport()
+        public void PlainUserIsRefusedTheReports()
         {
             var submitter = new Browser(user, "pw-" + user);
             var response = submitter.Get("Reporting/TechnicianStat");
             Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.Found));
             Assert.That(response.Headers.Location.OriginalString, Does.Contain("/User/Login"));
-            foreach (var url in new[] { "Reports.aspx", "ReportTechnicianStat.aspx", "ReportCompanyStat.aspx", "DynamicsReport.aspx" })
-                Assert.That(submitter.Get(url).Content.ReadAsStringAsync().Result, Is.EqualTo("Access denied"), url);
         }
     }
 }

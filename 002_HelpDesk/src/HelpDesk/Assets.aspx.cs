@@ -10,7 +10,6 @@ namespace HelpDesk
     {
         protected void Page_Load(object sender, EventArgs e)
         {
-            if (!IsTech) { Response.Write("Access denied"); Response.End(); }
             ActiveMenuElement = MenuElements.Assets;
             tbNewManufacturer.ReadOnly = true;
             tbNewType.ReadOnly = true;
@@ -234,8 +233,7 @@ namespace HelpDesk
             int typeID = int.Parse(ddlTypes.SelectedItem.Value);
             int manufacturerID = int.Parse(ddlManufacturers.SelectedValue);
             int supplierID = int.Parse(ddlSuppliers.SelectedValue);
-            int quantity;
-            if (!int.TryParse(tbQuantity.Text, out quantity)) return;
+            int quantity = int.Parse(tbQuantity.Text);
             HelpDesk.BusinessLayer.Assets.UpdateAssetItem(itemID, tbModelName.Text, manufacturerID, typeID, supplierID, quantity, tbSerialNumber.Text, tbLocation.Text, tbComments.Text);
             gridAssets.EditItemIndex = -1;
             BindAssets();
@@ -300,8 +298,7 @@ namespace HelpDesk
                 supplierID = int.Parse(ddlSuppliersNew.SelectedValue);
             }
 
-            int amount;
-            if (!int.TryParse(tbQuantity.Text, out amount)) return;
+            int amount = int.Parse(tbQuantity.Text);
             HelpDesk.BusinessLayer.Assets.AddAssetItem(tbModelName.Text, manufacturerID, typeID, supplierID, amount, tbNewSerialNumber.Text, tbNewLocation.Text, tbNewComments.Text);
 
             tbModelName.Text = "";

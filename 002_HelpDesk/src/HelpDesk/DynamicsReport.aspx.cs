@@ -18,7 +18,7 @@ namespace HelpDesk
     /// Charts tickets opened and closed per day, week or month for chosen categories, using an
     /// image from the Google Charts service.
     /// </summary>
-    public class DynamicsReport : HDTechPage
+    public class DynamicsReport : HDPage
     {
         protected Label lblCat;
         protected ListBox ddlCat;

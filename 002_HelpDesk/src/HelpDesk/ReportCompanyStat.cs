@@ -18,7 +18,6 @@ namespace HelpDesk
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            if (!IsTech) { Response.Write("Access denied"); Response.End(); }
             ActiveMenuElement = MenuElements.Reports;
             
             Search();

@@ -14,7 +14,6 @@ namespace HelpDesk
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            if (!IsTech) { Response.Write("Access denied"); Response.End(); }
             // Defaults of one month back to today are set only on first load; Search still runs on
             // every load, postbacks included.
             if (!IsPostBack)

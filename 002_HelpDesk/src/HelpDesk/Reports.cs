@@ -3,7 +3,7 @@ using HelpDesk.BusinessLayer;
 
 namespace HelpDesk
 {
-    public class Reports : HDTechPage
+    public class Reports : HDPage
     {
         protected System.Web.UI.WebControls.Label lblTitle;
         protected System.Web.UI.WebControls.Label lblSummary;

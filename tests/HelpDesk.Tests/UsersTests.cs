@@ -1,0 +1,455 @@
+// Issue 9: users and companies in both generations (registration, lost password, own profile, user admin, profiles,
+// companies with the CRM link, the CRM id lookup of WebService.asmx), over HTTP against the copied site, with the CRM web
+// service stand-in of stubs/CrmService and TestEnvironment's SMTP receiver.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
+using HelpDesk.BusinessLayer;
+using NUnit.Framework;
+
+namespace HelpDesk.Tests
+{
+    public class UsersTests
+    {
+        const string P = "ctl00$ContentPlaceHolder1$";
+        const string CrmSecret = "crm-secret-of-the-tests";
+        static readonly string suffix = Guid.NewGuid().ToString("N").Substring(0, 6);
+        static Process crm;
+        static Settings.InstanceSettings settings;
+        static string originalTitle;
+
+        /// <summary>A visitor of the copied site that keeps its cookies and posts WebForms pages back; anonymous until it signs in.</summary>
+        class Visitor
+        {
+            readonly HttpClient http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false })
+            { BaseAddress = new Uri(TestEnvironment.BaseUrl) };
+
+            public Visitor(string user = null, string password = null)
+            {
+                if (user != null)
+                    Assert.That(Post("User/Login", "Username", user, "Password", password, "RememberMe", "false").StatusCode, Is.EqualTo(HttpStatusCode.Found), "signs in: " + user);
+            }
+
+            public HttpResponseMessage Get(string url) => http.GetAsync(url).Result;
+
+            public string Page(string url)
+            {
+                var response = Get(url);
+                string page = response.Content.ReadAsStringAsync().Result;
+                Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.OK), url + ": " + Regex.Match(page, "exceptionMessage\">([^<]*)").Groups[1].Value);
+                return page;
+            }
+
+            public HttpResponseMessage Post(string url, params string[] fields) =>
+                http.PostAsync(url, new FormUrlEncodedContent(Enumerable.Range(0, fields.Length / 2).Select(i => new KeyValuePair<string, string>(fields[2 * i], fields[2 * i + 1])))).Result;
+
+            public HttpResponseMessage Upload(string url, string field, string fileName, string content)
+            {
+                var form = new MultipartFormDataContent();
+                form.Add(new StringContent(content), field, fileName);
+                return http.PostAsync(url, form).Result;
+            }
+
+            /// <summary>Posts the page back as a browser would: its hidden fields, text boxes and selected options, then the fields given.</summary>
+            public HttpResponseMessage PostBack(string url, string page, params string[] fields)
+            {
+                var values = new Dictionary<string, string>();
+                foreach (Match m in Regex.Matches(page, "<input type=\"(?:hidden|text)\"[^>]*>"))
+                    values[Regex.Match(m.Value, "name=\"([^\"]+)\"").Groups[1].Value] = WebUtility.HtmlDecode(Regex.Match(m.Value, "value=\"([^\"]*)\"").Groups[1].Value);
+                foreach (Match m in Regex.Matches(page, "<select name=\"([^\"]+)\".*?</select>", RegexOptions.Singleline))
+                {
+                    var option = Regex.Match(m.Value, "<option selected=\"selected\" value=\"([^\"]*)\"");
+                    if (!option.Success) option = Regex.Match(m.Value, "<option value=\"([^\"]*)\"");
+                    if (option.Success) values[m.Groups[1].Value] = WebUtility.HtmlDecode(option.Groups[1].Value);
+                }
+                for (int i = 0; i < fields.Length; i += 2) values[fields[i]] = fields[i + 1];
+                return Post(url, values.SelectMany(v => new[] { v.Key, v.Value }).ToArray());
+            }
+
+            /// <summary>Reads the code of the captcha image shown to this visitor, as a person does.</summary>
+            public string Captcha()
+            {
+                using (var image = new Bitmap(new MemoryStream(Get("CaptchaImage.ashx").Content.ReadAsByteArrayAsync().Result)))
+                    return ReadCaptcha(image);
+            }
+        }
+
+        /// <summary>
+        /// Matches each glyph of the codes' alphabet, drawn in the sans-serif bold the image uses, in each of the six places
+        /// of the code; the best match has the most of its dark pixels dark in the image and the fewest light.
+        /// </summary>
+        static string ReadCaptcha(Bitmap image)
+        {
+            Func<Color, bool> dark = c => c.A > 128 && c.R + c.G + c.B < 300;
+            var glyphs = new Dictionary<char, List<Point>>();
+            using (var font = new Font(FontFamily.GenericSansSerif, 24, FontStyle.Bold, GraphicsUnit.Pixel))
+                foreach (char ch in "ABCDEFGHJKLMNPQRSTUVWXYZ23456789")
+                    using (var glyph = new Bitmap(40, 40))
+                    using (var g = Graphics.FromImage(glyph))
+                    {
+                        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                        g.Clear(Color.White);
+                        g.DrawString(ch.ToString(), font, Brushes.Black, 0, 0);
+                        glyphs[ch] = (from x in Enumerable.Range(0, 40) from y in Enumerable.Range(0, 40) where dark(glyph.GetPixel(x, y)) select new Point(x, y)).ToList();
+                    }
+            var mask = new bool[image.Width, image.Height];
+            for (int x = 0; x < image.Width; x++)
+                for (int y = 0; y < image.Height; y++) mask[x, y] = dark(image.GetPixel(x, y));
+            Func<int, int, bool> at = (x, y) => x >= 0 && y >= 0 && x < image.Width && y < image.Height && mask[x, y];
+            Func<List<Point>, int, int, int> score = (points, x0, y0) => points.Count(p => at(x0 + p.X, y0 + p.Y)) - 4 * points.Count(p => !at(x0 + p.X, y0 + p.Y));
+            return new string(Enumerable.Range(0, 6).Select(i => glyphs.OrderByDescending(gl =>
+                (from dx in Enumerable.Range(-2, 5) from y0 in Enumerable.Range(4, 18) select score(gl.Value, 8 + i * 24 + dx, y0)).Max()).First().Key).ToArray());
+        }
+
+        /// <summary>
+        /// Saves the settings and restarts the site's application, which reads its settings once; a new title tells when
+        /// the restarted one answers.
+        /// </summary>
+        static void Apply()
+        {
+            settings.Title = "Help Desk " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            settings.UpdateSettings();
+            File.SetLastWriteTimeUtc(Path.Combine(TestEnvironment.SitePath, "web.config"), DateTime.UtcNow);
+            for (int i = 0; i < 240 && !new Visitor().Get("User/Login").Content.ReadAsStringAsync().Result.Contains(settings.Title); i++) Thread.Sleep(500);
+            Assert.That(new Visitor().Page("User/Login"), Does.Contain(settings.Title), "the site restarted");
+        }
+
+        static void Registration(bool on)
+        {
+            if (settings.AllowUserRegistration == on) return;
+            settings.AllowUserRegistration = on;
+            Apply();
+        }
+
+        /// <summary>
+        /// Mail goes to the SMTP receiver; the CRM stand-in serves its companies with its own key, set in the database as an
+        /// existing installation has it (this demo build's settings screen shows it read-only); registration is off.
+        /// </summary>
+        [OneTimeSetUp]
+        public void Configure()
+        {
+            string dir = Path.Combine(TestEnvironment.Repo, "stubs/CrmService"), dll = Path.Combine(dir, "bin/Debug/net10.0/CrmService.dll");
+            if (!File.Exists(dll)) Process.Start("dotnet", "build " + dir + " -nologo -v q").WaitForExit();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            crm = Process.Start(new ProcessStartInfo("dotnet", $"{dll} {port} {CrmSecret}") { UseShellExecute = false, RedirectStandardOutput = true });
+            crm.StandardOutput.ReadLine();
+
+            settings = MailTests.MailToReceiver();
+            originalTitle = settings.Title;
+            settings.AllowUserRegistration = false;
+            settings.CRMRootUrl = "http://127.0.0.1:" + port + "/crm/";
+            settings.CRMSharedKey = CrmSecret;
+            Apply();
+        }
+
+        [OneTimeTearDown]
+        public void Restore()
+        {
+            if (crm != null && !crm.HasExited) crm.Kill();
+            settings.Title = originalTitle;
+            settings.UpdateSettings();
+        }
+
+        static string Unique(string name) => name + suffix + Guid.NewGuid().ToString("N").Substring(0, 4);
+        static int UserId(string name) => Convert.ToInt32(TestEnvironment.Execute("SELECT COUNT(*) FROM hdUsers WHERE UserName=@p0", name)) == 0
+            ? 0 : Convert.ToInt32(TestEnvironment.Execute("SELECT UserID FROM hdUsers WHERE UserName=@p0", name));
+        static int NewUser(string name, int? companyId = null) =>
+            UserUtils.AddNewUser(name, "pw-" + name, name + "@localhost", "First " + name, "Last", "", "", "", 0, false, companyId);
+        static int NewCompany(string name, int? crmId = null) =>
+            Convert.ToInt32(TestEnvironment.Execute("INSERT INTO hdCompanies (Name, InstanceID, CRMID) VALUES (@p0, 0, @p1) SELECT @@IDENTITY", name, crmId));
+        static string Text(HttpResponseMessage response) => response.Content.ReadAsStringAsync().Result;
+
+        // ---- J4 self-registration ----
+
+        [Test, Order(1)]
+        public void RegistrationOffRefusesBothForms()
+        {
+            Registration(false);
+            var visitor = new Visitor();
+            string name = Unique("off");
+            Assert.That(Text(visitor.Get("Register.aspx")), Is.Empty);
+            Assert.That(Text(visitor.Get("User/Register")), Is.Empty);
+            Assert.That(Text(visitor.Post("User/Register", "Username", name, "Email", name + "@localhost", "Password", "secret1", "PasswordConfirm", "secret1", "Captcha", "ABCDEF")), Is.Empty);
+            Assert.That(UserId(name), Is.EqualTo(0));
+        }
+
+        [Test]
+        public void RegisterSignsTheNewUserInAndMailsTheWelcome()
+        {
+            Registration(true);
+            var visitor = new Visitor();
+            string name = Unique("reg"), company = Unique("RegCo ");
+            visitor.Page("User/Register");
+            var response = visitor.Post("User/Register", "Username", name, "Email", name + "@localhost", "Password", "secret1", "PasswordConfirm", "secret1",
+                "Captcha", visitor.Captcha(), "FirstName", "Regina", "llLang", "", "fromCompanyId_companyname", company);
+            Assert.That(response.Headers.Location?.OriginalString, Is.EqualTo("/Tickets/New"), Regex.Match(Text(response), "validation-summary-errors\">(.*?)</div>", RegexOptions.Singleline).Value);
+            Assert.That(visitor.Page("User/Profile"), Does.Contain("value=\"" + name + "\""), "signed in as the new user");
+            Assert.That(TestEnvironment.Execute("SELECT hdCompanies.Name FROM hdUsers JOIN hdCompanies ON hdCompanies.CompanyID=hdUsers.CompanyID WHERE UserName=@p0", name), Is.EqualTo(company));
+            Assert.That(TestEnvironment.WaitForMail("X-RcptTo: " + name + "@localhost", "Username: " + name, "Password: secret1"), Is.Not.Null, "welcome mail");
+        }
+
+        [Test]
+        public void RegisterAspxSignsTheNewUserInAndMailsTheWelcome()
+        {
+            Registration(true);
+            var visitor = new Visitor();
+            string name = Unique("wreg");
+            string page = visitor.Page("Register.aspx");
+            var response = visitor.PostBack("Register.aspx", page, P + "txUsername", name, P + "txEmail", name + "@localhost", P + "txPsw", "secret2",
+                P + "txConfirmPsw", "secret2", P + "txImgCode", visitor.Captcha(), P + "btnRegister", "Register");
+            Assert.That(response.Headers.Location?.OriginalString, Is.EqualTo("/NewIssue.aspx"), Regex.Match(Text(response), "color:Red;\">[^<]*").Value);
+            Assert.That(visitor.Page("User/Profile"), Does.Contain("value=\"" + name + "\""), "signed in as the new user");
+            Assert.That(TestEnvironment.WaitForMail("X-RcptTo: " + name + "@localhost", "Username: " + name, "Password: secret2"), Is.Not.Null, "welcome mail");
+        }
+
+        [Test]
+        public void TakenUserNameIsRefused()
+        {
+            Registration(true);
+            var visitor = new Visitor();
+            visitor.Page("User/Register");
+            string page = Text(visitor.Post("User/Register", "Username", "admin", "Email", Unique("taken") + "@localhost", "Password", "secret1", "PasswordConfirm", "secret1", "Captcha", visitor.Captcha()));
+            Assert.That(page, Does.Contain("Username &#39;admin&#39; already taken"));
+
+            page = visitor.Page("Register.aspx");
+            page = Text(visitor.PostBack("Register.aspx", page, P + "txUsername", "admin", P + "txEmail", Unique("taken") + "@localhost", P + "txPsw", "secret1",
+                P + "txConfirmPsw", "secret1", P + "txImgCode", visitor.Captcha(), P + "btnRegister", "Register"));
+            Assert.That(page, Does.Contain("This username is already taken."));
+            Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdUsers WHERE UserName='admin'"), Is.EqualTo(1));
+        }
+
+        [Test]
+        public void UnequalPasswordsAreRefused()
+        {
+            Registration(true);
+            var visitor = new Visitor();
+            string name = Unique("psw");
+            visitor.Page("User/Register");
+            string page = Text(visitor.Post("User/Register", "Username", name, "Email", name + "@localhost", "Password", "secret1", "PasswordConfirm", "secret9", "Captcha", visitor.Captcha()));
+            Assert.That(page, Does.Contain("The password and confirmation password do not match."));
+
+            page = visitor.Page("Register.aspx");
+            page = Text(visitor.PostBack("Register.aspx", page, P + "txUsername", name, P + "txEmail", name + "@localhost", P + "txPsw", "secret1",
+                P + "txConfirmPsw", "secret9", P + "txImgCode", visitor.Captcha(), P + "btnRegister", "Register"));
+            Assert.That(page, Does.Contain("The passwords do not match."));
+            Assert.That(UserId(name), Is.EqualTo(0));
+        }
+
+        // ---- J5 lost password ----
+
+        static string NewPasswordMailedTo(string name)
+        {
+            string mail = TestEnvironment.WaitForMail("X-RcptTo: " + name + "@localhost", "New password: ");
+            Assert.That(mail, Is.Not.Null, "password mail");
+            return Regex.Match(mail, @"New password: (\S+)").Groups[1].Value;
+        }
+
+        [Test]
+        public void LostPasswordMailsANewPasswordThatSignsIn()
+        {
+            string name = Unique("lost");
+            NewUser(name);
+            Assert.That(Text(new Visitor().Post("User/LostPassword", "Email", name + "@localhost")), Does.Contain("Success. An email has been sent."));
+            Assert.That(new Visitor(name, NewPasswordMailedTo(name)).Page("User/Profile"), Does.Contain("value=\"" + name + "\""));
+        }
+
+        [Test]
+        public void LostPasswordAspxMailsANewPasswordThatSignsIn()
+        {
+            string name = Unique("wlost");
+            NewUser(name);
+            var visitor = new Visitor();
+            string page = Text(visitor.PostBack("LostPassword.aspx", visitor.Page("LostPassword.aspx"), P + "tbEmail", name + "@localhost", P + "btnSend", "Send"));
+            Assert.That(page, Does.Contain("A new password has been sent to your email."));
+            Assert.That(new Visitor(name, NewPasswordMailedTo(name)).Page("User/Profile"), Does.Contain("value=\"" + name + "\""));
+        }
+
+        [Test]
+        public void UnknownEmailIsRefused()
+        {
+            var visitor = new Visitor();
+            Assert.That(Text(visitor.Post("User/LostPassword", "Email", "nobody" + suffix + "@localhost")), Does.Contain("Email not found"));
+            string page = Text(visitor.PostBack("LostPassword.aspx", visitor.Page("LostPassword.aspx"), P + "tbEmail", "nobody" + suffix + "@localhost", P + "btnSend", "Send"));
+            Assert.That(page, Does.Contain("No user with this email was found.").And.Not.Contain("A new password has been sent"));
+        }
+
+        // ---- J6 own profile ----
+
+        [Test]
+        public void OwnProfileSavesAndANewUserNameStaysSignedIn()
+        {
+            string name = Unique("prof"), renamed = Unique("renamed");
+            int id = NewUser(name);
+            var user = new Visitor(name, "pw-" + name);
+            var response = user.Post("User/Profile", "Username", renamed, "Email", name + "@localhost", "FirstName", "Pat", "LastName", "Doe", "Phone", "555-0101",
+                "Location", "Room 7", "fromCompanyId_companyname", Unique("ProfCo "), "llLang", "", "SendEmail", "false");
+            Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.OK));
+            string page = user.Page("User/Profile");
+            Assert.That(page, Does.Contain("value=\"" + renamed + "\"").And.Contain("value=\"555-0101\""));
+            Assert.That(TestEnvironment.Execute("SELECT FirstName + '|' + Phone + '|' + Location FROM hdUsers WHERE UserID=@p0", id), Is.EqualTo("Pat|555-0101|Room 7"));
+            Assert.That(page, Does.Not.Contain("name=\"role\""), "no admin fields on the own profile");
+        }
+
+        // ---- J24 user admin ----
+
+        [Test]
+        public void AdminImportsExportsAndBulkDeletesUsers()
+        {
+            var admin = new Visitor("admin", "admin");
+            string first = Unique("csva"), second = Unique("csvb"), company = Unique("CsvCo ");
+            var response = admin.Upload("Admin/UsersUploadCsv", "file", "users.csv",
+                $"{first},Ann,Able,{first}@localhost,pw-{first},{company}\r\n{second},Ben,Baker,{second}@localhost,pw-{second},{company}\r\n");
+            Assert.That(response.Headers.Location?.OriginalString, Is.EqualTo("/Admin/Users"));
+            new Visitor(first, "pw-" + first);
+
+            string csv = Text(admin.Get("Admin/UsersCsv"));
+            Assert.That(csv, Does.Contain($"{first},{first}@localhost,Ann,Able,{company}").And.Contain($"{second},{second}@localhost,Ben,Baker,{company}"));
+            Assert.That(admin.Page("Admin/Users?listMode=1&sort=Email"), Does.Contain("name=\"cbDel" + UserId("admin") + "\""));
+
+            Assert.That(admin.Post("Admin/BulkDeleteUsers", "cbDel" + UserId(first), "1").Headers.Location?.OriginalString, Is.EqualTo("/Admin/Users"));
+            Assert.That(UserId(first), Is.EqualTo(0));
+            Assert.That(UserId(second), Is.Not.EqualTo(0));
+        }
+
+        [Test]
+        public void UserSearchFindsUsersByCompany()
+        {
+            string company = Unique("FindCo ");
+            string name = Unique("found");
+            NewUser(name, NewCompany(company));
+            var admin = new Visitor("admin", "admin");
+            string page = Text(admin.PostBack("UserSearch.aspx", admin.Page("UserSearch.aspx"), P + "tbSearch", company, P + "btnSearch", "Search"));
+            Assert.That(page, Does.Contain("<a href='ViewUser.aspx?UserID=" + UserId(name) + "'>" + name + "</a>"));
+        }
+
+        // ---- J25 create a user ----
+
+        [Test]
+        public void AdminCreatesUsersInBothGenerations()
+        {
+            var admin = new Visitor("admin", "admin");
+            string wf = Unique("wnew"), mvc = Unique("mnew");
+            var response = admin.PostBack("AdminCreateUser.aspx", admin.Page("AdminCreateUser.aspx"), P + "tbUsername", wf, P + "tbEmail", wf + "@localhost",
+                P + "tbFirstName", "Web", P + "tbLastName", "Forms", P + "tbPassword", "pw-" + wf, P + "btnCreate", "Create");
+            Assert.That(response.Headers.Location?.OriginalString, Is.EqualTo("/AdminEditUser.aspx?UserID=" + UserId(wf)));
+
+            response = admin.Post("User/New", "Username", mvc, "Email", mvc + "@localhost", "Password", "pw-" + mvc, "FirstName", "Em", "LastName", "Vee",
+                "fromCompanyId_companyname", Unique("NewCo "), "SendWelcomeEmail", "true", "SendWelcomeEmail", "false");
+            Assert.That(response.Headers.Location?.OriginalString, Is.EqualTo("/User/Edit/" + UserId(mvc)));
+            Assert.That(TestEnvironment.WaitForMail("X-RcptTo: " + mvc + "@localhost", "Username: " + mvc), Is.Not.Null, "welcome mail");
+            new Visitor(wf, "pw-" + wf);
+            new Visitor(mvc, "pw-" + mvc);
+        }
+
+        // ---- J26 edit a user ----
+
+        [Test]
+        public void AdminEditsAUserRolePermissionsAndPassword()
+        {
+            string name = Unique("edit");
+            int id = NewUser(name);
+            var admin = new Visitor("admin", "admin");
+            Assert.That(admin.Post("User/Edit/" + id, "Username", name, "Email", name + "@localhost", "FirstName", "Ed", "LastName", "It", "Phone", "1", "Location", "",
+                "fromCompanyId_companyname", "", "llLang", "", "SendEmail", "true", "Notes", "VIP", "role", "tech", "IsManager", "false").StatusCode, Is.EqualTo(HttpStatusCode.OK));
+            Assert.That(UserUtils.IsTech(id), Is.True, "a technician of every category");
+            Assert.That(admin.Get("User/DelCategoryPermission/" + id + "?categoryId=1").StatusCode, Is.EqualTo(HttpStatusCode.Found));
+            Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdCategoryPermissions WHERE UserID=@p0 AND CategoryID=1", id), Is.EqualTo(0));
+
+            Assert.That(admin.Post("User/ChangePassword/" + id, "password", "changed1", "passwordConfirm", "changed1").StatusCode, Is.EqualTo(HttpStatusCode.OK));
+            new Visitor(name, "changed1");
+            Assert.That(admin.Post("User/Disable/" + id).StatusCode, Is.EqualTo(HttpStatusCode.Found));
+            Assert.That(TestEnvironment.Execute("SELECT Disabled FROM hdUsers WHERE UserID=@p0", id), Is.EqualTo(true));
+        }
+
+        [Test]
+        public void AdminEditUserAspxSavesAndGrantsWithTheTrialButtonsOff()
+        {
+            string name = Unique("wedit");
+            int id = NewUser(name);
+            var admin = new Visitor("admin", "admin");
+            string page = admin.Page("AdminEditUser.aspx?UserID=" + id);
+            Assert.That(Regex.Match(page, "<input[^>]*name=\"ctl00\\$ContentPlaceHolder1\\$btnDelete\"[^>]*>").Value, Does.Contain("disabled"));
+            Assert.That(Regex.Match(page, "<input[^>]*name=\"ctl00\\$ContentPlaceHolder1\\$btnChangePassword\"[^>]*>").Value, Does.Contain("disabled"));
+            var response = admin.PostBack("AdminEditUser.aspx?UserID=" + id, page, P + "txPhone", "777", P + "tbNotes", "from the page", P + "btnSave", "Save");
+            Assert.That(response.Headers.Location?.OriginalString, Is.EqualTo("/Admin/Users"));
+            Assert.That(TestEnvironment.Execute("SELECT Phone + '|' + Notes FROM hdUsers WHERE UserID=@p0", id), Is.EqualTo("777|from the page"));
+
+            page = admin.Page("AdminEditUser.aspx?UserID=" + id);
+            admin.PostBack("AdminEditUser.aspx?UserID=" + id, page, "__EVENTTARGET", P + "btnAddAll", "__EVENTARGUMENT", "");
+            Assert.That(UserUtils.IsTech(id), Is.True);
+        }
+
+        [Test]
+        public void PlainUserCannotChangeAnotherUsersPassword()
+        {
+            string name = Unique("plain");
+            NewUser(name);
+            var user = new Visitor(name, "pw-" + name);
+            object before = TestEnvironment.Execute("SELECT Password FROM hdUsers WHERE UserName='admin'");
+            var response = user.Post("User/ChangePassword/" + UserId("admin"), "password", "taken1", "passwordConfirm", "taken1");
+            Assert.That(response.Headers.Location?.OriginalString, Does.Contain("/User/Login"));
+            Assert.That(TestEnvironment.Execute("SELECT Password FROM hdUsers WHERE UserName='admin'"), Is.EqualTo(before));
+        }
+
+        // ---- J27 user profiles ----
+
+        [Test]
+        public void ProfileShowsContactsToTechsOnly()
+        {
+            string name = Unique("view");
+            int id = NewUser(name);
+            Assert.That(new Visitor().Page("User/View/" + id), Does.Contain(name).And.Contain("******").And.Not.Contain(name + "@localhost"));
+            var admin = new Visitor("admin", "admin");
+            Assert.That(admin.Page("User/View/" + id), Does.Contain("mailto:" + name + "@localhost"));
+            Assert.That(admin.Page("ViewUser.aspx?UserID=" + id), Does.Contain("mailto:" + name + "@localhost"));
+            Assert.That(new Visitor().Page("User/View/999999"), Is.EqualTo("User not found"));
+
+            Assert.That(Text(admin.Post("User/UserInfoJson", "userId", id.ToString())), Does.Contain("\"Username\":\"" + name + "\""));
+            Assert.That(admin.Post("User/SaveNotesFromPopup", "userId", id.ToString(), "notes", "likes tea").StatusCode, Is.EqualTo(HttpStatusCode.OK));
+            Assert.That(TestEnvironment.Execute("SELECT Notes FROM hdUsers WHERE UserID=@p0", id), Is.EqualTo("likes tea"));
+            Assert.That(admin.Get("User/DBAvatar/" + id + "?email=" + name + "@localhost").Headers.Location?.Host, Is.EqualTo("www.gravatar.com"), "no avatar in the database");
+        }
+
+        // ---- J28 companies, J55 CRM id lookup ----
+
+        [Test]
+        public void CompaniesShowTheirUsersAndTheirCrmCompanies()
+        {
+            string linked = Unique("Linked "), gone = Unique("Gone ");
+            int linkedId = NewCompany(linked, 102), goneId = NewCompany(gone, 999);
+            string member = Unique("member"), outsider = Unique("outsider");
+            NewUser(member, linkedId);
+            NewUser(outsider, goneId);
+            var admin = new Visitor("admin", "admin");
+            Assert.That(admin.Page("User/Company/" + linkedId), Does.Contain(">" + member + "</a>"));
+            Assert.That(new Visitor(outsider, "pw-" + outsider).Page("User/Company/" + linkedId), Does.Contain("Access denied").And.Not.Contain(member));
+
+            string page = admin.Page("AdminCompanies.aspx");
+            Assert.That(page, Does.Contain("CompanyView.aspx?CompanyID=102\" target=\"_blank\">Beta Corp</a>"), "the CRM's name of company 102");
+            Assert.That(page, Does.Contain("CompanyView.aspx?CompanyID=999\" target=\"_blank\">???</a>"), "a CRM id the CRM doesn't know");
+        }
+
+        [Test]
+        public void WebServiceMapsACrmIdToTheCompany()
+        {
+            int id = NewCompany(Unique("Mapped "), 4242);
+            var visitor = new Visitor();
+            Func<string, string, string> ask = (secret, crmId) => Text(visitor.Post("WebService.asmx/GetHdIdFromCrmId", "sharedSecret", secret, "crmId", crmId));
+            Assert.That(ask(TestEnvironment.SharedSecret, "4242"), Does.Contain(">" + id + "</int>"));
+            Assert.That(ask(TestEnvironment.SharedSecret, "4243"), Does.Contain(">-1</int>"));
+            Assert.That(ask("wrong", "4242"), Does.Contain("xsi:nil=\"true\""));
+            new Visitor("admin", "admin"); // a good sign-in clears the failed attempt
+        }
+    }
+}
