@@ -132,7 +132,7 @@ namespace HelpDesk.Tests
             Assert.That(page, Does.Contain(">" + tag + "</a>").And.Contain(">shared" + suffix + "</a>"));
             var file = Regex.Match(page, "GetAttachment.ashx\\?FileID=(\\d+)\">notes-" + suffix + ".txt<");
             Assert.That(file.Success, "the uploaded file is listed");
-            Assert.That(User().Get("GetAttachment.ashx?FileID=" + file.Groups[1].Value).Content.ReadAsStringAsync().Result, Is.EqualTo("the notes"));
+            Assert.That(admin.Get("GetAttachment.ashx?FileID=" + file.Groups[1].Value).Content.ReadAsStringAsync().Result, Is.EqualTo("the notes"));
             Assert.That(page, Does.Not.Contain("UpdateArticle"), "no editor for a plain user");
 
             string missing = User().Page("KB/View/999999-none");

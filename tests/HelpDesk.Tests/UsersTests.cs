@@ -137,7 +137,7 @@ namespace HelpDesk.Tests
         public void Configure()
         {
             string dir = Path.Combine(TestEnvironment.Repo, "stubs/CrmService"), dll = Path.Combine(dir, "bin/Debug/net10.0/CrmService.dll");
-            if (!File.Exists(dll)) Process.Start("dotnet", "build " + dir + " -nologo -v q").WaitForExit();
+            if (!File.Exists(dll)) Process.Start(new ProcessStartInfo("dotnet", "build " + dir + " -nologo -v q") { UseShellExecute = false }).WaitForExit();
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;

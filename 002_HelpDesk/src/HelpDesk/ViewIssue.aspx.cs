@@ -53,7 +53,7 @@ namespace HelpDesk
             {
                 if (!TicketUtils.CheckTicketViewPermissionsForCurrentUserId(_issueID, false))
                 {
-                    Response.End();
+                    Response.Redirect("NoAccess.aspx", true);
                     return;
                 }
                 GetAllTicketInfo();

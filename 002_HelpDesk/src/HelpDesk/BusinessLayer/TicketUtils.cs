@@ -171,6 +171,7 @@ using NorviNix; namespace HelpDesk.BusinessLayer
         /// <param name="body">ticket body</param>
         /// <param name="priority">ticket priority</param>
         /// <param name="instanceId">instance id</param>
+        /// <param name="processRules">false when the caller runs the TicketCreated rules itself, once it has set the rest</param>
         /// <returns>ticket id</returns>
         public static int AddNewTicket(int userId, int categoryId, string subject, string body, TicketPriority priority, int instanceId, List<TicketAttachment> attachments = null, bool processRules = true)
         {
