@@ -18,13 +18,14 @@ namespace HelpDesk.Tests
         static readonly string suffix = Guid.NewGuid().ToString("N").Substring(0, 6);
 
         /// <summary>A signed-in visitor of the copied site that keeps its cookies and posts WebForms pages back as a browser does.</summary>
-        internal class Admin
+        internal class Visitor
         {
             readonly HttpClient http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false })
             { BaseAddress = new Uri(TestEnvironment.BaseUrl) };
 
-            public Admin(string user = "admin", string password = "admin")
+            public Visitor(string user = "admin", string password = "admin")
             {
+                http.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (HelpDesk tests)"); // as browsers send one
                 Assert.That(Post("User/Login", "Username", user, "Password", password).StatusCode, Is.EqualTo(HttpStatusCode.Found), "signs in: " + user);
             }
 
@@ -49,7 +50,7 @@ namespace HelpDesk.Tests
                     string tag = m.Value, type = Attr(tag, "type") ?? "text", name = Attr(tag, "name");
                     if (name == null || tag.Contains("disabled=\"disabled\"") || new[] { "submit", "button", "image", "file" }.Contains(type)) continue;
                     if ((type == "checkbox" || type == "radio") && !tag.Contains("checked=\"checked\"")) continue;
-                    form.Add(new KeyValuePair<string, string>(name, Attr(tag, "value") ?? "on"));
+                    form.Add(new KeyValuePair<string, string>(name, Attr(tag, "value") ?? (type == "checkbox" || type == "radio" ? "on" : "")));
                 }
                 foreach (Match m in Regex.Matches(page, "<select\\s[^>]*>.*?</select>", RegexOptions.Singleline))
                 {
@@ -105,7 +106,7 @@ namespace HelpDesk.Tests
         [Test]
         public void AdminHomeOfBothGenerationsLinksEveryScreenWithoutTheUnreachableUpdateLink()
         {
-            var admin = new Admin();
+            var admin = new Visitor();
             string page = admin.Page("Admin.aspx");
             foreach (var link in new[] { "AdminSettings.aspx", "AdminEmail.aspx", "AdminPOPServers.aspx", "AdminCategories.aspx", "AdminCustomStatuses.aspx", "AdminCustomFields.aspx", "AdminWidget.aspx", "Admin/Rules" })
                 Assert.That(page, Does.Contain("href=\"" + link + "\""));
@@ -121,7 +122,7 @@ namespace HelpDesk.Tests
         {
             string name = "adm-user-" + suffix;
             HelpDesk.BusinessLayer.UserUtils.AddNewUser(name, "pw", name + "@localhost", "Not", "Admin", "", "", "", 0, false);
-            var user = new Admin(name, "pw");
+            var user = new Visitor(name, "pw");
             Assert.That(Location(user.Get("AdminSettings.aspx")), Does.EndWith("ActiveTickets.aspx"));
             Assert.That(Location(user.Get("Admin/Rules")), Does.Contain("User/Login"));
         }
@@ -129,7 +130,7 @@ namespace HelpDesk.Tests
         [Test]
         public void GeneralSettingsSaveAndABadColorSavesNothing()
         {
-            var admin = new Admin();
+            var admin = new Visitor();
             string page = admin.Page("AdminSettings.aspx");
             string title = (string)TestEnvironment.Execute("SELECT Title FROM hdSettings WHERE InstanceID=0");
             Assert.That(page, Does.Contain("Design (disabled in demo)"));
@@ -138,7 +139,7 @@ namespace HelpDesk.Tests
             Assert.That(refused, Does.Match("rgxvHeaderColor\" style=\"color:Red;\">bad color"));
             Assert.That(TestEnvironment.Execute("SELECT Title FROM hdSettings WHERE InstanceID=0"), Is.EqualTo(title));
 
-            Ok(admin.PostBack("AdminSettings.aspx", page, P + "tbInstanceDescr", "Desk " + suffix, P + "tbMailCheckerInterval", "7", P + "btnSave", "Save"), "save");
+            System.IO.File.WriteAllText("/tmp/settings-save.html", Ok(admin.PostBack("AdminSettings.aspx", page, P + "tbInstanceDescr", "Desk " + suffix, P + "tbMailCheckerInterval", "7", P + "btnSave", "Save"), "save"));
             Assert.That(TestEnvironment.Execute("SELECT Title FROM hdSettings WHERE InstanceID=0"), Is.EqualTo("Desk " + suffix));
             Assert.That(TestEnvironment.Execute("SELECT MailCheckerInterval FROM hdSettings WHERE InstanceID=0"), Is.EqualTo(420));
             Assert.That(admin.Page("AdminSettings.aspx"), Does.Contain("value=\"Desk " + suffix + "\""));
@@ -149,7 +150,7 @@ namespace HelpDesk.Tests
         [Test]
         public void GeneralSettingsSendATestEmailOverSmtp()
         {
-            var admin = new Admin();
+            var admin = new Visitor();
             string page = admin.Page("AdminSettings.aspx");
             string result = Ok(admin.PostBack("AdminSettings.aspx", page, P + "tbSMTPServer", "127.0.0.1", P + "tbSMTPPort", TestEnvironment.SmtpPort.ToString(),
                 P + "hiddenTestEmail", "settings-test-" + suffix + "@localhost", P + "btnTestSMTP", "Send a test email"), "test email");
@@ -160,7 +161,7 @@ namespace HelpDesk.Tests
         [Test]
         public void EmailSettingsSaveAndSendATestEmail()
         {
-            var admin = new Admin();
+            var admin = new Visitor();
             string page = admin.Page("AdminEmail.aspx");
             Assert.That(page, Does.Contain("Email templates (disabled in demo)"));
             Assert.That(page, Does.Match("<textarea[^>]*readonly=\"ReadOnly\"[^>]*tbEmailTemplate"));
@@ -178,7 +179,7 @@ namespace HelpDesk.Tests
         [Test]
         public void IncomingMailServersTestAddAndDeleteAMailbox()
         {
-            var admin = new Admin();
+            var admin = new Visitor();
             string page = admin.Page("AdminPOPServers.aspx");
             string port = TestEnvironment.Pop3Port.ToString();
             string login = "pop-admin-" + suffix;
@@ -194,22 +195,23 @@ namespace HelpDesk.Tests
             string bad = Ok(admin.PostBack("AdminPOPServers.aspx", page, P + "tbHostName", "127.0.0.1", P + "tbPort", "pop", P + "tbLogin", login,
                 P + "tbPassword", "x", P + "btnAdd", "Add"), "bad port");
             Assert.That(bad, Does.Contain("the port is a number"));
-            Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdPOPServers WHERE Login=@p0", login), Is.EqualTo(0));
+            Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdPOPServers WHERE POPLogin=@p0", login), Is.EqualTo(0));
 
             string added = Ok(admin.PostBack("AdminPOPServers.aspx", page, P + "rbType", "IMAP", P + "tbHostName", "127.0.0.1", P + "tbPort", port, P + "tbLogin", login,
                 P + "tbPassword", "x", P + "btnAdd", "Add"), "add");
-            Assert.That(TestEnvironment.Execute("SELECT IsImap FROM hdPOPServers WHERE Login=@p0 AND Port=@p1", login, int.Parse(port)), Is.True);
+            Assert.That(TestEnvironment.Execute("SELECT IsImap FROM hdPOPServers WHERE POPLogin=@p0 AND Port=@p1", login, int.Parse(port)), Is.True);
             Assert.That(added, Does.Contain(login));
 
             string page2 = admin.Page("AdminPOPServers.aspx");
-            Ok(admin.PostBack("AdminPOPServers.aspx", page2, "__EVENTTARGET", LinkTarget(page2, login, "Delete"), "__EVENTARGUMENT", ""), "delete");
-            Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdPOPServers WHERE Login=@p0", login), Is.EqualTo(0));
+            System.IO.File.WriteAllText("/tmp/pop-page2.html", page2); System.IO.File.WriteAllText("/tmp/pop-target.txt", LinkTarget(page2, login, "Delete"));
+            System.IO.File.WriteAllText("/tmp/pop-del.html", Ok(admin.PostBack("AdminPOPServers.aspx", page2, "__EVENTTARGET", LinkTarget(page2, login, "Delete"), "__EVENTARGUMENT", ""), "delete"));
+            Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdPOPServers WHERE POPLogin=@p0", login), Is.EqualTo(0));
         }
 
         [Test]
         public void CategoriesSectionsAndTechnicianPermissions()
         {
-            var admin = new Admin();
+            var admin = new Visitor();
             string section = "Section " + suffix, category = "Category " + suffix, wfCategory = "WF category " + suffix;
 
             Location(admin.Post("Admin/CreateSection", "sectionName", section));
@@ -234,7 +236,7 @@ namespace HelpDesk.Tests
         [Test]
         public void CustomFieldsWithTheirCategoriesAndOptions()
         {
-            var admin = new Admin();
+            var admin = new Visitor();
             string name = "Field " + suffix;
             Location(admin.Post("Admin/CreateCustomField", "FieldName", name, "Type", "3", "ShowInGrid", "true"));
             int fieldId = Id("SELECT FieldID FROM hdCustomFields WHERE FieldName=@p0", name);
@@ -264,7 +266,7 @@ namespace HelpDesk.Tests
         [Test]
         public void CustomStatusesAreListedAndAddingStaysDisabled()
         {
-            var admin = new Admin();
+            var admin = new Visitor();
             string page = admin.Page("AdminCustomStatuses.aspx");
             Assert.That(page, Does.Contain("<td>In progress</td>").And.Contain("Add (disabled in trial/demo)"));
             object before = TestEnvironment.Execute("SELECT COUNT(*) FROM hdStatus");
@@ -275,7 +277,7 @@ namespace HelpDesk.Tests
         [Test]
         public void SupportWidgetCodeAndItsScript()
         {
-            var admin = new Admin();
+            var admin = new Visitor();
             string page = admin.Page("AdminWidget.aspx");
             Assert.That(page, Does.Match("/js/support-widget.js&#39;&gt;&lt;/script&gt;|/js/support-widget.js'></script>"));
             Assert.That(admin.Page("Admin/Widget"), Does.Contain("SupportWidget("));
@@ -286,13 +288,13 @@ namespace HelpDesk.Tests
         [Test]
         public void BillingOfTheSelfHostedHelpDeskGoesBackToTheAdminHome()
         {
-            Assert.That(Location(new Admin().Get("Admin/Billing")), Does.EndWith("/Admin"));
+            Assert.That(Location(new Visitor().Get("Admin/Billing")), Does.EndWith("/Admin"));
         }
 
         [Test]
         public void IisAdScriptIsDownloaded()
         {
-            var response = new Admin().Get("Admin/IisAdScript");
+            var response = new Visitor().Get("Admin/IisAdScript");
             string text = Ok(response, "script");
             Assert.That(response.Content.Headers.ContentDisposition?.ToString() ?? string.Join(",", response.Headers.GetValues("Content-Disposition")), Does.Contain("iis_auth.asp"));
             Assert.That(text, Does.Contain("User/AutoLogin?username="));

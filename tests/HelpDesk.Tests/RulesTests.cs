@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using HelpDesk.BusinessLayer;
 using NUnit.Framework;
-using Admin = HelpDesk.Tests.AdminTests.Admin;
+using Visitor = HelpDesk.Tests.AdminTests.Visitor;
 
 namespace HelpDesk.Tests
 {
@@ -17,7 +17,7 @@ namespace HelpDesk.Tests
         static readonly string suffix = Guid.NewGuid().ToString("N").Substring(0, 6);
 
         /// <summary>Makes a rule in the editor and saves it as the editor's form does; returns its id.</summary>
-        static int SaveRule(Admin admin, string name, TriggerType trigger, string conditions, string actions)
+        static int SaveRule(Visitor admin, string name, TriggerType trigger, string conditions, string actions)
         {
             string editor = AdminTests.Location(admin.Get("Admin/NewRule"));
             int id = int.Parse(Regex.Match(editor, @"/Admin/EditRule/(\d+)$").Groups[1].Value);
@@ -28,7 +28,7 @@ namespace HelpDesk.Tests
             return id;
         }
 
-        static int NewTicket(Admin admin, string subject, int categoryId)
+        static int NewTicket(Visitor admin, string subject, int categoryId)
         {
             string location = AdminTests.Location(admin.Post("Tickets/New", "Subject", subject, "Body", "body", "CategoryID", categoryId.ToString(), "PriorityID", "0"));
             return int.Parse(Regex.Match(location, @"(\d+)$").Groups[1].Value);
@@ -43,7 +43,7 @@ namespace HelpDesk.Tests
         [Test]
         public void RuleOnNewTicketsOfACategoryAssignsAndTagsThemAndNoOthers()
         {
-            var admin = new Admin();
+            var admin = new Visitor();
             string category = "Rule category " + suffix, tag = "rule-tag-" + suffix;
             int categoryId = Convert.ToInt32(TestEnvironment.Execute("INSERT INTO hdCategories (Name, InstanceID, ForTechsOnly, OrderByNumber) VALUES (@p0, 0, 0, 9) SELECT @@IDENTITY", category));
             int techId = UserUtils.AddNewUser("rule-tech-" + suffix, "pw", "rule-tech-" + suffix + "@localhost", "Rule", "Tech", "", "", "", 0, false);
@@ -75,7 +75,7 @@ namespace HelpDesk.Tests
         [Test]
         public void RuleOnClosingRepliesToTheSubmitterWhenTheSubjectMatches()
         {
-            var admin = new Admin();
+            var admin = new Visitor();
             string word = "closerule" + suffix, reply = "Closed by the rule " + suffix;
             int rule = SaveRule(admin, "On close " + suffix, TriggerType.TicketClosed,
                 "[{\"ConditionType\":\"SubjectContainsCondition\",\"Text\":\"" + word.ToUpper() + "\"}]",

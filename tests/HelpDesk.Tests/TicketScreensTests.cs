@@ -24,6 +24,7 @@ namespace HelpDesk.Tests
 
             public Client(string user = "admin", string password = "admin")
             {
+                http.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (HelpDesk tests)");
                 if (user != null) Post("User/Login", "Username", user, "Password", password, "RememberMe", "false");
             }
 

@@ -12,7 +12,7 @@
                 <Columns>
                     <asp:BoundColumn DataField="Name" HeaderText="Status" />
                     <asp:BoundColumn DataField="ButtonCaption" HeaderText="Button caption" />
-                    <asp:EditCommandColumn EditText="Edit" UpdateText="Update" CancelText="Cancel" />
+                    <asp:EditCommandColumn EditText="Edit" UpdateText="Update" CancelText="Cancel" CausesValidation="false" />
                 </Columns>
             </asp:DataGrid>
         </ContentTemplate>

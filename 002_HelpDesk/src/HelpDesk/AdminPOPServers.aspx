@@ -31,8 +31,10 @@
                         <ItemTemplate><%# (bool)Eval("IsImap") ? "IMAP" : "POP3" %></ItemTemplate>
                         <EditItemTemplate><asp:CheckBox ID="cbIsImapEdit" runat="server" Text="IMAP" Checked='<%# Eval("IsImap") %>' /></EditItemTemplate>
                     </asp:TemplateColumn>
-                    <asp:EditCommandColumn EditText="Edit" UpdateText="Update" CancelText="Cancel" />
-                    <asp:ButtonColumn CommandName="Delete" Text="Delete" />
+                    <asp:EditCommandColumn EditText="Edit" UpdateText="Update" CancelText="Cancel" CausesValidation="false" />
+                    <asp:TemplateColumn>
+                        <ItemTemplate><asp:LinkButton runat="server" CommandName="Delete" Text="Delete" CausesValidation="false" /></ItemTemplate>
+                    </asp:TemplateColumn>
                 </Columns>
             </asp:DataGrid>
         </ContentTemplate>

@@ -90,6 +90,7 @@ namespace HelpDesk.BusinessLayer
 				DateTime? lastWriteToDatabase = HttpContext.Current.Session["LastSeenWrite"] as DateTime?;
 				if (lastWriteToDatabase == null || lastWriteToDatabase <= DateTime.Now.AddMinutes(-5)) // write last seen info to DB once in 5 minutes
 				{
+					userAgent = userAgent ?? ""; // a client may send no User-Agent
 					if (userAgent.Length > 255)
 						userAgent = userAgent.Substring(0, 255);
 					
