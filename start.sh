@@ -11,7 +11,7 @@ web_port=${HELPDESK_PORT:-8080}
 sql_port=${HELPDESK_SQL_PORT:-1433}
 smtp_port=${HELPDESK_SMTP_PORT:-2525}
 export MONO_IOMAP=all
-mkdir -p "$run/data" "$run/nginx" "$run/mail"
+mkdir -p "$run/data" "$run/nginx" "$run/mail"/{tmp,new,cur}
 dotnet build stubs/SqlServer -nologo -v q
 dotnet build 002_HelpDesk/src/HelpDesk -nologo -v q
 dotnet build 001_HDCustomAction/src/HDCustomAction -nologo -v q
