@@ -139,7 +139,7 @@ namespace HelpDesk.Tests
             Assert.That(refused, Does.Match("rgxvHeaderColor\" style=\"color:Red;\">bad color"));
             Assert.That(TestEnvironment.Execute("SELECT Title FROM hdSettings WHERE InstanceID=0"), Is.EqualTo(title));
 
-            System.IO.File.WriteAllText("/tmp/settings-save.html", Ok(admin.PostBack("AdminSettings.aspx", page, P + "tbInstanceDescr", "Desk " + suffix, P + "tbMailCheckerInterval", "7", P + "btnSave", "Save"), "save"));
+            Ok(admin.PostBack("AdminSettings.aspx", page, P + "tbInstanceDescr", "Desk " + suffix, P + "tbMailCheckerInterval", "7", P + "btnSave", "Save"), "save");
             Assert.That(TestEnvironment.Execute("SELECT Title FROM hdSettings WHERE InstanceID=0"), Is.EqualTo("Desk " + suffix));
             Assert.That(TestEnvironment.Execute("SELECT MailCheckerInterval FROM hdSettings WHERE InstanceID=0"), Is.EqualTo(420));
             Assert.That(admin.Page("AdminSettings.aspx"), Does.Contain("value=\"Desk " + suffix + "\""));
@@ -203,8 +203,7 @@ namespace HelpDesk.Tests
             Assert.That(added, Does.Contain(login));
 
             string page2 = admin.Page("AdminPOPServers.aspx");
-            System.IO.File.WriteAllText("/tmp/pop-page2.html", page2); System.IO.File.WriteAllText("/tmp/pop-target.txt", LinkTarget(page2, login, "Delete"));
-            System.IO.File.WriteAllText("/tmp/pop-del.html", Ok(admin.PostBack("AdminPOPServers.aspx", page2, "__EVENTTARGET", LinkTarget(page2, login, "Delete"), "__EVENTARGUMENT", ""), "delete"));
+            Ok(admin.PostBack("AdminPOPServers.aspx", page2, "__EVENTTARGET", LinkTarget(page2, login, "Delete"), "__EVENTARGUMENT", ""), "delete");
             Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdPOPServers WHERE POPLogin=@p0", login), Is.EqualTo(0));
         }
 
