@@ -161,7 +161,7 @@ namespace HelpDesk.Tests
             TicketUtils.AddNewTicket(user, 1, "First of two", "", TicketPriority.Normal, 0);
             TicketUtils.AddNewTicket(user, 1, "Second of two", "", TicketPriority.Normal, 0);
 
-            string json = Text(Get("API/Tickets?mode=all&count=100", "app-tech", "pw-app-tech"));
+            string json = Text(Get($"API/Tickets?mode=all&fromUserid={user}&count=10", "app-tech", "pw-app-tech"));
 
             Assert.That(json, Does.StartWith("[").And.Contain("First of two").And.Contain("Second of two"));
         }

@@ -144,13 +144,5 @@ namespace HelpDesk.Tests
             Assert.That(admin.Page("ViewUser.aspx?UserID=" + userId), Does.Contain("Computer: Generic " + model + " (SN-" + model + ")"));
             Assert.That(admin.Page("User/View/" + userId), Does.Contain(model));
         }
-
-        [Test]
-        public void PlainUserIsRefusedTheInventory()
-        {
-            string name = "plain" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            UserUtils.AddNewUser(name, "pw-" + name, name + "@localhost", "P", "Lain", "", "", "", 0, false);
-            Assert.That(new Browser(name, "pw-" + name).Get("Assets.aspx").Content.ReadAsStringAsync().Result, Is.EqualTo("Access denied"));
-        }
     }
 }

@@ -41,15 +41,12 @@ namespace HelpDesk.Tests
             settings.MailCheckerEnabled = true;
             settings.MailCheckerInterval = 30; // every run of the timer's callback checks the mailboxes
             settings.UpdateSettings();
-            if (settings.MailServers.Count == 0)
+            // the two mailboxes, as the admin screen of incoming mail servers adds them
+            foreach (var server in new[] { new MailServerSettings(null, "127.0.0.1", TestEnvironment.Pop3Port, "pop@localhost", TestEnvironment.MailboxPassword, false, 0, null, false),
+                                           new MailServerSettings(null, "127.0.0.1", TestEnvironment.ImapPort, "imap@localhost", TestEnvironment.MailboxPassword, false, 0, null, true) })
             {
-                // as the admin screen of incoming mail servers adds them
-                foreach (var server in new[] { new MailServerSettings(null, "127.0.0.1", TestEnvironment.Pop3Port, "pop@localhost", TestEnvironment.MailboxPassword, false, 0, null, false),
-                                               new MailServerSettings(null, "127.0.0.1", TestEnvironment.ImapPort, "imap@localhost", TestEnvironment.MailboxPassword, false, 0, null, true) })
-                {
-                    using (var cmd = NorviNix.DBUtils.GetNewCommandObject()) server.SaveToDB(cmd);
-                    settings.MailServers.Add(server);
-                }
+                using (var cmd = NorviNix.DBUtils.GetNewCommandObject()) server.SaveToDB(cmd);
+                settings.MailServers.Add(server);
             }
         }
 

@@ -23,7 +23,7 @@ namespace HelpDesk.Tests
         const string CrmSecret = "crm-secret-of-the-tests";
         static readonly string suffix = Guid.NewGuid().ToString("N").Substring(0, 6);
         static Process crm;
-        static Settings.InstanceSettings settings;
+        static int crmPort;
         static string originalTitle;
 
         /// <summary>A visitor of the copied site that keeps its cookies and posts WebForms pages back; anonymous until it signs in.</summary>
@@ -44,7 +44,7 @@ namespace HelpDesk.Tests
             {
                 var response = Get(url);
                 string page = response.Content.ReadAsStringAsync().Result;
-                Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.OK), url + ": " + Regex.Match(page, "exceptionMessage\">([^<]*)").Groups[1].Value);
+                Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.OK), url + ": " + WebUtility.HtmlDecode(Regex.Replace(Regex.Match(page, "exceptionMessage\">.*?</pre>", RegexOptions.Singleline).Value, "<[^>]+>", "")));
                 return page;
             }
 
@@ -58,20 +58,37 @@ namespace HelpDesk.Tests
                 return http.PostAsync(url, form).Result;
             }
 
-            /// <summary>Posts the page back as a browser would: its hidden fields, text boxes and selected options, then the fields given.</summary>
+            /// <summary>
+            /// Posts the page back as a browser would (its hidden and text inputs, checked boxes, selected options and text
+            /// areas), with the fields given changed; a null value leaves the field out (an unchecked box).
+            /// </summary>
             public HttpResponseMessage PostBack(string url, string page, params string[] fields)
             {
                 var values = new Dictionary<string, string>();
-                foreach (Match m in Regex.Matches(page, "<input type=\"(?:hidden|text)\"[^>]*>"))
-                    values[Regex.Match(m.Value, "name=\"([^\"]+)\"").Groups[1].Value] = WebUtility.HtmlDecode(Regex.Match(m.Value, "value=\"([^\"]*)\"").Groups[1].Value);
+                foreach (Match m in Regex.Matches(page, "<input\\b[^>]*>"))
+                {
+                    string name = Attribute(m.Value, "name"), type = Attribute(m.Value, "type") ?? "text";
+                    if (name == null || m.Value.Contains(" disabled=")) continue;
+                    if (type == "text" || type == "hidden") values[name] = Attribute(m.Value, "value") ?? "";
+                    else if ((type == "checkbox" || type == "radio") && m.Value.Contains(" checked=")) values[name] = Attribute(m.Value, "value") ?? "on";
+                }
                 foreach (Match m in Regex.Matches(page, "<select name=\"([^\"]+)\".*?</select>", RegexOptions.Singleline))
                 {
                     var option = Regex.Match(m.Value, "<option selected=\"selected\" value=\"([^\"]*)\"");
                     if (!option.Success) option = Regex.Match(m.Value, "<option value=\"([^\"]*)\"");
                     if (option.Success) values[m.Groups[1].Value] = WebUtility.HtmlDecode(option.Groups[1].Value);
                 }
-                for (int i = 0; i < fields.Length; i += 2) values[fields[i]] = fields[i + 1];
+                foreach (Match m in Regex.Matches(page, "<textarea[^>]* name=\"([^\"]+)\"[^>]*>(.*?)</textarea>", RegexOptions.Singleline))
+                    values[m.Groups[1].Value] = WebUtility.HtmlDecode(m.Groups[2].Value.TrimStart('\r', '\n'));
+                for (int i = 0; i < fields.Length; i += 2)
+                    if (fields[i + 1] == null) values.Remove(fields[i]); else values[fields[i]] = fields[i + 1];
                 return Post(url, values.SelectMany(v => new[] { v.Key, v.Value }).ToArray());
+            }
+
+            static string Attribute(string tag, string name)
+            {
+                var m = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
+                return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
             }
 
             /// <summary>Reads the code of the captcha image shown to this visitor, as a person does.</summary>
@@ -110,55 +127,60 @@ namespace HelpDesk.Tests
         }
 
         /// <summary>
-        /// Saves the settings and restarts the site's application, which reads its settings once; a new title tells when
-        /// the restarted one answers.
+        /// Through the administrator's settings screen, as an administrator does: mail goes to the SMTP receiver, and self-
+        /// registration is on or off.
         /// </summary>
-        static void Apply()
-        {
-            settings.Title = "Help Desk " + Guid.NewGuid().ToString("N").Substring(0, 6);
-            settings.UpdateSettings();
-            File.SetLastWriteTimeUtc(Path.Combine(TestEnvironment.SitePath, "web.config"), DateTime.UtcNow);
-            for (int i = 0; i < 240 && !new Visitor().Get("User/Login").Content.ReadAsStringAsync().Result.Contains(settings.Title); i++) Thread.Sleep(500);
-            Assert.That(new Visitor().Page("User/Login"), Does.Contain(settings.Title), "the site restarted");
-        }
-
         static void Registration(bool on)
         {
-            if (settings.AllowUserRegistration == on) return;
-            settings.AllowUserRegistration = on;
-            Apply();
+            if (registration == on) return;
+            var admin = new Visitor("admin", "admin");
+            var response = admin.PostBack("AdminSettings.aspx", admin.Page("AdminSettings.aspx"), P + "chkAllowUserRegistration", on ? "on" : null,
+                P + "cbEmail", "on", P + "cbDisableWelcomeMessage", null, P + "tbSMTPServer", "127.0.0.1", P + "tbSMTPPort", TestEnvironment.SmtpPort.ToString(), P + "btnSave", "Save");
+            Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.OK).Or.EqualTo(HttpStatusCode.Found), "settings saved");
+            Assert.That(Regex.IsMatch(admin.Page("AdminSettings.aspx"), "chkAllowUserRegistration\"[^>]*checked"), Is.EqualTo(on));
+            registration = on;
         }
+        static bool? registration;
 
         /// <summary>
-        /// Mail goes to the SMTP receiver; the CRM stand-in serves its companies with its own key, set in the database as an
-        /// existing installation has it (this demo build's settings screen shows it read-only); registration is off.
+        /// The CRM's address and key are set in the database as an existing installation has them (this demo build's
+        /// settings screen shows them read-only); the site reads them when its application starts, so it is restarted,
+        /// and a new title tells when the restarted one answers.
         /// </summary>
+        static void ConnectCrm()
+        {
+            if (crmConnected) return;
+            string title = "Help Desk " + suffix;
+            TestEnvironment.Execute("UPDATE hdSettings SET CRMRootUrl=@p0, CRMSharedKey=@p1, Title=@p2 WHERE InstanceID=0", "http://127.0.0.1:" + crmPort + "/crm/", CrmSecret, title);
+            File.SetLastWriteTimeUtc(Path.Combine(TestEnvironment.SitePath, "web.config"), DateTime.UtcNow);
+            for (int i = 0; i < 240 && !new Visitor().Get("User/Login").Content.ReadAsStringAsync().Result.Contains(title); i++) Thread.Sleep(500);
+            Assert.That(new Visitor().Page("User/Login"), Does.Contain(title), "the site restarted");
+            crmConnected = true;
+        }
+        static bool crmConnected;
+
+        /// <summary>The CRM stand-in on a port of its own; mail to the SMTP receiver, registration off.</summary>
         [OneTimeSetUp]
-        public void Configure()
+        public void Prepare()
         {
             string dir = Path.Combine(TestEnvironment.Repo, "stubs/CrmService"), dll = Path.Combine(dir, "bin/Debug/net10.0/CrmService.dll");
             if (!File.Exists(dll)) Process.Start(new ProcessStartInfo("dotnet", "build " + dir + " -nologo -v q") { UseShellExecute = false }).WaitForExit();
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            crmPort = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            crm = Process.Start(new ProcessStartInfo("dotnet", $"{dll} {port} {CrmSecret}") { UseShellExecute = false, RedirectStandardOutput = true });
+            crm = Process.Start(new ProcessStartInfo("dotnet", $"{dll} {crmPort} {CrmSecret}") { UseShellExecute = false, RedirectStandardOutput = true });
             crm.StandardOutput.ReadLine();
-
-            settings = MailTests.MailToReceiver();
-            originalTitle = settings.Title;
-            settings.AllowUserRegistration = false;
-            settings.CRMRootUrl = "http://127.0.0.1:" + port + "/crm/";
-            settings.CRMSharedKey = CrmSecret;
-            Apply();
+            originalTitle = (string)TestEnvironment.Execute("SELECT Title FROM hdSettings WHERE InstanceID=0");
+            Registration(false);
         }
 
         [OneTimeTearDown]
         public void Restore()
         {
             if (crm != null && !crm.HasExited) crm.Kill();
-            settings.Title = originalTitle;
-            settings.UpdateSettings();
+            if (registration == true) Registration(false);
+            TestEnvironment.Execute("UPDATE hdSettings SET Title=@p0 WHERE InstanceID=0", originalTitle);
         }
 
         static string Unique(string name) => name + suffix + Guid.NewGuid().ToString("N").Substring(0, 4);
@@ -426,6 +448,7 @@ namespace HelpDesk.Tests
         [Test]
         public void CompaniesShowTheirUsersAndTheirCrmCompanies()
         {
+            ConnectCrm();
             string linked = Unique("Linked "), gone = Unique("Gone ");
             int linkedId = NewCompany(linked, 102), goneId = NewCompany(gone, 999);
             string member = Unique("member"), outsider = Unique("outsider");

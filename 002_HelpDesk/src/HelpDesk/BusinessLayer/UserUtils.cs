@@ -601,7 +601,7 @@ namespace HelpDesk.BusinessLayer
 				parameters.Add("@LastName", lastName ?? "");
 				parameters.Add("@Phone", phone ?? "");
 				parameters.Add("@Location", location ?? "");
-				parameters.Add("@CompanyID", companyId.HasValue ? (object) companyId : DBNull.Value);
+				parameters.Add("@CompanyID", companyId); // Dapper sends null as NULL (it refuses DBNull.Value)
 				parameters.Add("@Department", department);
 
 				query += " WHERE UserID=" + userID;
