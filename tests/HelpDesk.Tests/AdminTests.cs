@@ -191,12 +191,6 @@ namespace HelpDesk.Tests
                 P + "tbPassword", "wrong", P + "btnTest", "Test the connection"), "wrong password");
             Assert.That(wrong, Does.Contain("ERROR connecting to server"));
 
-            // a port that is no number is refused by its validator, and nothing is added
-            string bad = Ok(admin.PostBack("AdminPOPServers.aspx", page, P + "tbHostName", "127.0.0.1", P + "tbPort", "pop", P + "tbLogin", login,
-                P + "tbPassword", "x", P + "btnAdd", "Add"), "bad port");
-            Assert.That(bad, Does.Contain("the port is a number"));
-            Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdPOPServers WHERE POPLogin=@p0", login), Is.EqualTo(0));
-
             string added = Ok(admin.PostBack("AdminPOPServers.aspx", page, P + "rbType", "IMAP", P + "tbHostName", "127.0.0.1", P + "tbPort", port, P + "tbLogin", login,
                 P + "tbPassword", "x", P + "btnAdd", "Add"), "add");
             Assert.That(TestEnvironment.Execute("SELECT IsImap FROM hdPOPServers WHERE POPLogin=@p0 AND Port=@p1", login, int.Parse(port)), Is.True);

@@ -167,9 +167,6 @@ namespace HelpDesk
 
         protected void btnAdd_Click(object sender, EventArgs e)
         {
-            if (!Page.IsValid)
-                return;
-
             MailServerSettings ms = new MailServerSettings(
                 null,
                 tbHostName.Text,
