@@ -2,6 +2,8 @@
 # Starts the site on http://127.0.0.1:8080/ with what it needs: bash start.sh (Ctrl-C stops everything).
 # The SQL Server stand-in listens on 127.0.0.1:1433, the SMTP receiver on 127.0.0.1:2525 (mail lands in .run/mail),
 # and the site is served from a copy in .run/site by Mono's fastcgi server behind nginx.
+# The CRM web service stand-in answers on http://127.0.0.1:8090/crm/ with the shared key crm-secret (enter both in the
+# admin settings to link companies to the CRM).
 # HELPDESK_RUN, HELPDESK_PORT, HELPDESK_SQL_PORT and HELPDESK_SMTP_PORT choose another folder and other ports.
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -13,6 +15,7 @@ smtp_port=${HELPDESK_SMTP_PORT:-2525}
 export MONO_IOMAP=all
 mkdir -p "$run/data" "$run/nginx" "$run/mail"/{tmp,new,cur}
 dotnet build stubs/SqlServer -nologo -v q
+dotnet build stubs/CrmService -nologo -v q
 dotnet build 002_HelpDesk/src/HelpDesk -nologo -v q
 dotnet build 001_HDCustomAction/src/HDCustomAction -nologo -v q
 # A copy, so that setting the site up leaves the tracked web.config template as it is
@@ -22,6 +25,7 @@ rsync -a --delete --exclude obj --exclude /web.config 002_HelpDesk/src/HelpDesk/
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null' EXIT
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll "$run/data" $sql_port & pids+=($!)
+dotnet stubs/CrmService/bin/Debug/net10.0/CrmService.dll $((web_port + 10)) crm-secret & pids+=($!)
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:$smtp_port -c aiosmtpd.handlers.Mailbox "$run/mail" & pids+=($!)
 until (echo > /dev/tcp/127.0.0.1/$sql_port) 2>/dev/null; do sleep 0.5; done
 

@@ -4,6 +4,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build stubs/SqlServer -nologo -v q
+dotnet build stubs/CrmService -nologo -v q
 dotnet build 001_HDCustomAction/src/HDCustomAction -nologo -v q
 flock /tmp/site-build.lock dotnet build tests/HelpDesk.Tests -nologo -v q
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')

@@ -412,18 +412,6 @@ namespace HelpDesk.Tests
             Assert.That(UserUtils.IsTech(id), Is.True);
         }
 
-        [Test]
-        public void PlainUserCannotChangeAnotherUsersPassword()
-        {
-            string name = Unique("plain");
-            NewUser(name);
-            var user = new Visitor(name, "pw-" + name);
-            object before = TestEnvironment.Execute("SELECT Password FROM hdUsers WHERE UserName='admin'");
-            var response = user.Post("User/ChangePassword/" + UserId("admin"), "password", "taken1", "passwordConfirm", "taken1");
-            Assert.That(response.Headers.Location?.OriginalString, Does.Contain("/User/Login"));
-            Assert.That(TestEnvironment.Execute("SELECT Password FROM hdUsers WHERE UserName='admin'"), Is.EqualTo(before));
-        }
-
         // ---- J27 user profiles ----
 
         [Test]

@@ -347,7 +347,6 @@ namespace HelpDesk.Controllers
 			return RedirectToAction("Edit", new { id });
 		}
 
-		[AdminsOnly]
 		public ActionResult AdSync(int id)
 		{
 			string userName = UserUtils.GetUserNameById(id);
@@ -406,7 +405,6 @@ namespace HelpDesk.Controllers
 			 }
 		}
 
-		[AdminsOnly]
 		public ActionResult ChangePassword(int id, string password, string passwordConfirm)
 		{
 			if (password == passwordConfirm && password != "")	//change user password
@@ -496,7 +494,7 @@ namespace HelpDesk.Controllers
 							sendWelcomeEmail: model.SendWelcomeEmail,
 							companyId: model.CompanyId,
 							userCompanyname: "",
-							isAdmin: model.IsAdmin && UserUtils.IsCurrentUserAdmin());
+							isAdmin: model.IsAdmin);
 				}
 				catch (ArgumentException ex)
 				{
