@@ -6,7 +6,7 @@ using System.Net;
 using System.Text.RegularExpressions;
 using HelpDesk.BusinessLayer;
 using NUnit.Framework;
-using Browser = HelpDesk.Tests.ReportsTests.Browser;
+using Browser = HelpDesk.Tests.Visitor;
 
 namespace HelpDesk.Tests
 {

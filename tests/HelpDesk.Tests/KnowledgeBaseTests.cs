@@ -9,50 +9,12 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using HelpDesk.BusinessLayer;
 using NUnit.Framework;
+using Client = HelpDesk.Tests.Visitor;
 
 namespace HelpDesk.Tests
 {
     public class KnowledgeBaseTests
     {
-        /// <summary>A signed-in browser (anonymous when user is null) that keeps its cookies and does not follow redirects.</summary>
-        class Client
-        {
-            readonly HttpClient http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false })
-            { BaseAddress = new Uri(TestEnvironment.BaseUrl) };
-
-            public Client(string user = "admin", string password = "admin")
-            {
-                http.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (HelpDesk tests)");
-                if (user != null) Post("User/Login", "Username", user, "Password", password, "RememberMe", "false");
-            }
-
-            public HttpResponseMessage Get(string url) => http.GetAsync(url).Result;
-
-            public string Page(string url)
-            {
-                var response = Get(url);
-                string page = response.Content.ReadAsStringAsync().Result;
-                Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.OK), url + ": " + Regex.Match(page, "exceptionMessage\">([^<]*)").Groups[1].Value);
-                return page;
-            }
-
-            public HttpResponseMessage Post(string url, params string[] fields) =>
-                http.PostAsync(url, new FormUrlEncodedContent(Enumerable.Range(0, fields.Length / 2)
-                    .Select(i => new KeyValuePair<string, string>(fields[2 * i], fields[2 * i + 1])))).Result;
-
-            /// <summary>Posts a WebForms page back with its hidden fields and the fields given.</summary>
-            public HttpResponseMessage PostBack(string url, string page, params string[] fields) =>
-                Post(url, Regex.Matches(page, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\"").Cast<Match>()
-                    .SelectMany(m => new[] { m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value) }).Concat(fields).ToArray());
-
-            public HttpResponseMessage Upload(string url, string fileName, string text)
-            {
-                var content = new MultipartFormDataContent();
-                content.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(text)), "file", fileName);
-                return http.PostAsync(url, content).Result;
-            }
-        }
-
         static readonly string suffix = Guid.NewGuid().ToString("N").Substring(0, 6);
         static readonly string tech = "kbtech" + suffix, user = "kbuser" + suffix, tag = "kbtag" + suffix;
         static int categoryId, otherCategoryId, publicArticle, techArticle, otherTechArticle;
@@ -124,7 +86,7 @@ namespace HelpDesk.Tests
         public void ViewShowsTheArticleWithItsTagsAndUploadedFile()
         {
             var admin = Admin();
-            var upload = admin.Upload("KB/UploadFile?ticketId=" + publicArticle, "notes-" + suffix + ".txt", "the notes");
+            var upload = admin.Upload("KB/UploadFile?ticketId=" + publicArticle, "file", "notes-" + suffix + ".txt", "the notes");
             Assert.That(upload.Headers.Location.OriginalString, Does.EndWith("/KB/View/" + publicArticle + "-"));
 
             string page = User().Page("KB/View/" + publicArticle + "-public-article");
@@ -194,7 +156,7 @@ namespace HelpDesk.Tests
         public void TicketPublishedFromTheWebFormsTicketPageIsBrowsedViewedAndEdited()
         {
             var admin = Admin();
-            int ticket = new ReportsTests.Browser(user, "pw-" + user).NewTicket("Published " + suffix, categoryId);
+            int ticket = new Visitor(user, "pw-" + user).NewTicket("Published " + suffix, categoryId);
             TestEnvironment.Execute("INSERT INTO hdComments (IssueID, UserID, Body, IsSystem) VALUES (@p0, 1, @p1, 0)", ticket, "Answer [b]" + suffix + "[/b]");
             var published = admin.PostBack("ViewIssue.aspx?IssueID=" + ticket, admin.Page("ViewIssue.aspx?IssueID=" + ticket), "ctl00$ContentPlaceHolder2$btnKB", "Publish to KB");
             Assert.That(published.StatusCode, Is.EqualTo(HttpStatusCode.OK));

@@ -8,67 +8,12 @@ using System.Net.Http;
 using System.Text.RegularExpressions;
 using HelpDesk.BusinessLayer;
 using NUnit.Framework;
+using Browser = HelpDesk.Tests.Visitor;
 
 namespace HelpDesk.Tests
 {
     public class ReportsTests
     {
-        /// <summary>A signed-in visitor of the copied site that keeps its cookies and posts WebForms pages back.</summary>
-        public class Browser
-        {
-            public const string P = "ctl00$ContentPlaceHolder1$";
-            readonly HttpClient http;
-
-            public Browser(string user = "admin", string password = "admin")
-            {
-                http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false })
-                { BaseAddress = new Uri(TestEnvironment.BaseUrl) };
-                http.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (HelpDesk tests)");
-                Post("User/Login", "Username", user, "Password", password, "RememberMe", "false");
-            }
-
-            public HttpResponseMessage Get(string url) => http.GetAsync(url).Result;
-
-            public string Page(string url)
-            {
-                var response = Get(url);
-                string page = response.Content.ReadAsStringAsync().Result;
-                Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.OK), url + ": " + Regex.Match(page, "exceptionMessage\">([^<]*)").Groups[1].Value);
-                return page;
-            }
-
-            public HttpResponseMessage Post(string url, params string[] fields)
-            {
-                var form = new List<KeyValuePair<string, string>>();
-                for (int i = 0; i < fields.Length; i += 2) form.Add(new KeyValuePair<string, string>(fields[i], fields[i + 1]));
-                return http.PostAsync(url, new FormUrlEncodedContent(form)).Result;
-            }
-
-            /// <summary>Posts the page back as a browser would: its hidden fields, text boxes and selected options, then the fields given.</summary>
-            public HttpResponseMessage PostBack(string url, string page, params string[] fields)
-            {
-                var values = new Dictionary<string, string>();
-                foreach (Match m in Regex.Matches(page, "<input type=\"(?:hidden|text)\"[^>]*>"))
-                    values[Regex.Match(m.Value, "name=\"([^\"]+)\"").Groups[1].Value] = WebUtility.HtmlDecode(Regex.Match(m.Value, "value=\"([^\"]*)\"").Groups[1].Value);
-                foreach (Match m in Regex.Matches(page, "<select name=\"([^\"]+)\".*?</select>", RegexOptions.Singleline))
-                {
-                    var option = Regex.Match(m.Value, "<option selected=\"selected\" value=\"([^\"]*)\"");
-                    if (!option.Success) option = Regex.Match(m.Value, "<option value=\"([^\"]*)\"");
-                    if (option.Success) values[m.Groups[1].Value] = WebUtility.HtmlDecode(option.Groups[1].Value);
-                }
-                for (int i = 0; i < fields.Length; i += 2) values[fields[i]] = fields[i + 1];
-                return Post(url, values.SelectMany(v => new[] { v.Key, v.Value }).ToArray());
-            }
-
-            /// <summary>Files a ticket through the site's new-ticket form; returns its number.</summary>
-            public int NewTicket(string subject, int categoryId, params string[] fields)
-            {
-                var response = Post("Tickets/New", new[] { "Subject", subject, "Body", "body of " + subject, "CategoryID", categoryId.ToString(), "PriorityID", "0" }.Concat(fields).ToArray());
-                Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.Found), subject + ": " + Regex.Match(response.Content.ReadAsStringAsync().Result, "exceptionMessage\">([^<]*)").Groups[1].Value);
-                return int.Parse(Regex.Match(response.Headers.Location.OriginalString, @"(\d+)$").Groups[1].Value);
-            }
-        }
-
         /// <summary>The text of a page's table rows, cells joined by "|", e.g. "rtech|Rita|Tech|1|1|1".</summary>
         static List<string> Rows(string page) =>
             Regex.Matches(page, "<tr[^>]*>(.*?)</tr>", RegexOptions.Singleline).Cast<Match>()

@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using HelpDesk.BusinessLayer;
 using NUnit.Framework;
-using Visitor = HelpDesk.Tests.AdminTests.Visitor;
 
 namespace HelpDesk.Tests
 {

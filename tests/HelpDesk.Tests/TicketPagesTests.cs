@@ -12,102 +12,6 @@ namespace HelpDesk.Tests
 {
     public class TicketPagesTests
     {
-        /// <summary>A signed-in (or anonymous) visitor: cookies, and forms posted back as a browser posts them.</summary>
-        class Visitor
-        {
-            readonly CookieContainer cookies = new CookieContainer();
-            readonly HttpClient http, noRedirect;
-            public string Url, Page;
-
-            public Visitor()
-            {
-                http = new HttpClient(new HttpClientHandler { CookieContainer = cookies }) { Timeout = TimeSpan.FromMinutes(5) };
-                noRedirect = new HttpClient(new HttpClientHandler { CookieContainer = cookies, AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(5) };
-            }
-
-            public static Visitor SignedIn(string username, string password)
-            {
-                var v = new Visitor();
-                var r = v.noRedirect.PostAsync(TestEnvironment.BaseUrl + "User/Login", new FormUrlEncodedContent(new Dictionary<string, string> { ["Username"] = username, ["Password"] = password })).Result;
-                Assert.That((int)r.StatusCode, Is.EqualTo(302), "sign-in of " + username);
-                return v;
-            }
-
-            public string Get(string path) => Send(http.GetAsync(TestEnvironment.BaseUrl + path).Result);
-
-            public byte[] GetBytes(string path) => http.GetByteArrayAsync(TestEnvironment.BaseUrl + path).Result;
-
-            public string Post(string path, Dictionary<string, string> fields) =>
-                Send(http.PostAsync(TestEnvironment.BaseUrl + path, new FormUrlEncodedContent(fields)).Result);
-
-            /// <summary>Submits the form of the page last shown (to its own URL) with these fields changed and this button pressed.</summary>
-            public string Submit(string button, params (string name, string value)[] changes)
-            {
-                var fields = FormFields(Page);
-                foreach (var (name, value) in changes)
-                    if (value == null) fields.Remove(FullName(name)); else fields[FullName(name)] = value;
-                fields[FullName(button)] = "1";
-                return Post(Url.Substring(TestEnvironment.BaseUrl.Length), fields);
-            }
-
-            /// <summary>The same, as multipart/form-data with a file in the named file input.</summary>
-            public string SubmitWithFile(string button, string fileInput, string fileName, byte[] data, params (string name, string value)[] changes)
-            {
-                var fields = FormFields(Page);
-                foreach (var (name, value) in changes) fields[FullName(name)] = value;
-                fields[FullName(button)] = "1";
-                var content = new MultipartFormDataContent();
-                foreach (var f in fields) content.Add(new StringContent(f.Value), f.Key);
-                content.Add(new ByteArrayContent(data), FullName(fileInput), fileName);
-                return Send(http.PostAsync(Url, content).Result);
-            }
-
-            string Send(HttpResponseMessage r)
-            {
-                Url = r.RequestMessage.RequestUri.ToString();
-                Page = r.Content.ReadAsStringAsync().Result;
-                Assert.That((int)r.StatusCode, Is.EqualTo(200), Url + "\n" + Page);
-                return Page;
-            }
-
-            // a control's posted name ends with "$" + its ID (the master page prefixes it)
-            // (an image button posts its click point as name.x and name.y)
-            string FullName(string id)
-            {
-                string point = id.EndsWith(".x") || id.EndsWith(".y") ? id.Substring(id.Length - 2) : "";
-                id = id.Substring(0, id.Length - point.Length);
-                return (id.Contains("$") || id == "selCategory" ? id : Regex.Matches(Page, "name=\"([^\"]*\\$" + Regex.Escape(id) + ")\"").Cast<Match>().Select(m => m.Groups[1].Value).FirstOrDefault() ?? id) + point;
-            }
-
-            static Dictionary<string, string> Attributes(string tag) =>
-                Regex.Matches(tag, "([\\w-]+)=(?:\"([^\"]*)\"|'([^']*)')").Cast<Match>()
-                    .GroupBy(m => m.Groups[1].Value.ToLower()).ToDictionary(g => g.Key, g => WebUtility.HtmlDecode(g.First().Groups[2].Success && g.First().Groups[2].Length > 0 ? g.First().Groups[2].Value : g.First().Groups[3].Value));
-
-            /// <summary>What a browser posts of a form: text and hidden inputs, checked boxes, selected options, text areas.</summary>
-            static Dictionary<string, string> FormFields(string page)
-            {
-                var fields = new Dictionary<string, string>();
-                foreach (Match m in Regex.Matches(page, "<input\\b[^>]*>"))
-                {
-                    var a = Attributes(m.Value);
-                    if (!a.ContainsKey("name") || a.ContainsKey("disabled")) continue;
-                    string type = a.ContainsKey("type") ? a["type"].ToLower() : "text";
-                    if (type == "text" || type == "hidden" || type == "password") fields[a["name"]] = a.ContainsKey("value") ? a["value"] : "";
-                    else if ((type == "checkbox" || type == "radio") && a.ContainsKey("checked")) fields[a["name"]] = a.ContainsKey("value") ? a["value"] : "on";
-                }
-                foreach (Match m in Regex.Matches(page, "(<select\\b[^>]*>)(.*?)</select>", RegexOptions.Singleline))
-                {
-                    var a = Attributes(m.Groups[1].Value);
-                    var options = Regex.Matches(m.Groups[2].Value, "<option\\b[^>]*>").Cast<Match>().Select(o => Attributes(o.Value)).ToList();
-                    var chosen = options.FirstOrDefault(o => o.ContainsKey("selected")) ?? options.FirstOrDefault();
-                    if (a.ContainsKey("name") && chosen != null && !a.ContainsKey("multiple")) fields[a["name"]] = chosen["value"];
-                }
-                foreach (Match m in Regex.Matches(page, "(<textarea\\b[^>]*>)(.*?)</textarea>", RegexOptions.Singleline))
-                    fields[Attributes(m.Groups[1].Value)["name"]] = WebUtility.HtmlDecode(m.Groups[2].Value.TrimStart('\r', '\n'));
-                return fields;
-            }
-        }
-
         static string Unique(string text) => text + " " + Guid.NewGuid().ToString("N").Substring(0, 8);
 
         static (int id, string password) NewUser(string name)
@@ -118,12 +22,12 @@ namespace HelpDesk.Tests
         }
 
         static Visitor SignIn((int id, string password) user) =>
-            Visitor.SignedIn((string)TestEnvironment.Execute("SELECT UserName FROM hdUsers WHERE UserID=@p0", user.id), user.password);
+            new Visitor((string)TestEnvironment.Execute("SELECT UserName FROM hdUsers WHERE UserID=@p0", user.id), user.password, true);
 
         /// <summary>Fills and sends the new-ticket form; returns the new ticket's id (from the ticket page it opens).</summary>
         static int SubmitTicket(Visitor v, string subject, string priority = "0")
         {
-            v.Get("NewIssue.aspx");
+            v.Page("NewIssue.aspx");
             v.Submit("btnAdd", ("selCategory", "1"), ("tbSubj", subject), ("tbBody", "It does not work."), ("ddlPriority", priority));
             StringAssert.Contains("ViewIssue.aspx?IssueID=", v.Url);
             return int.Parse(v.Url.Substring(v.Url.IndexOf("IssueID=") + 8));
@@ -137,18 +41,18 @@ namespace HelpDesk.Tests
             var user = NewUser("lister");
             string mine = Unique("Keyboard sticks"), admins = Unique("Server room warm");
             int myTicket = SubmitTicket(SignIn(user), mine);
-            var admin = Visitor.SignedIn("admin", "admin");
+            var admin = new Visitor(follow: true);
             SubmitTicket(admin, admins);
 
-            string list = admin.Get("ActiveTickets.aspx?mode=ShowAll&FromUserID=" + user.id);
+            string list = admin.Page("ActiveTickets.aspx?mode=ShowAll&FromUserID=" + user.id);
             StringAssert.Contains(mine, list);
             StringAssert.Contains("TicketClick(" + myTicket + ")", list);
             StringAssert.DoesNotContain(admins, list);
 
-            admin.Get("ActiveTickets.aspx?mode=ShowAll");
-            StringAssert.Contains(admins, admin.Page);
+            admin.Page("ActiveTickets.aspx?mode=ShowAll");
+            StringAssert.Contains(admins, admin.Last);
             admin.Submit("btnFilterRefresh.x", ("btnFilterRefresh.y", "1"), ("tbDateFrom", DateTime.Now.AddYears(5).ToString("yyyy-MM-dd")));
-            StringAssert.DoesNotContain(admins, admin.Page);
+            StringAssert.DoesNotContain(admins, admin.Last);
         }
 
         [Test]
@@ -158,12 +62,12 @@ namespace HelpDesk.Tests
             var v = SignIn(user);
             string subject = Unique("Printer jams");
             int id = SubmitTicket(v, subject, "1");
-            StringAssert.Contains(subject, v.Page);
+            StringAssert.Contains(subject, v.Last);
             Assert.That(TestEnvironment.Execute("SELECT UserID FROM hdIssues WHERE IssueID=@p0", id), Is.EqualTo(user.id));
             Assert.That(Convert.ToInt32(TestEnvironment.Execute("SELECT Priority FROM hdIssues WHERE IssueID=@p0", id)), Is.EqualTo(1));
 
             int before = Convert.ToInt32(TestEnvironment.Execute("SELECT COUNT(*) FROM hdIssues WHERE UserID=@p0", user.id));
-            v.Get("NewIssue.aspx");
+            v.Page("NewIssue.aspx");
             v.Submit("btnAdd", ("selCategory", "1"), ("tbSubj", ""), ("tbBody", "no subject"));
             StringAssert.EndsWith("NewIssue.aspx", v.Url);
             Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdIssues WHERE UserID=@p0", user.id), Is.EqualTo(before));
@@ -172,8 +76,8 @@ namespace HelpDesk.Tests
         /// <summary>Sets the general settings page's check boxes as an administrator does; returns their previous values.</summary>
         static Dictionary<string, bool> SetSettings(Visitor admin, Dictionary<string, bool> boxes)
         {
-            admin.Get("AdminSettings.aspx");
-            var previous = boxes.Keys.ToDictionary(k => k, k => Regex.IsMatch(admin.Page, "name=\"[^\"]*\\$" + k + "\"[^>]*checked"));
+            admin.Page("AdminSettings.aspx");
+            var previous = boxes.Keys.ToDictionary(k => k, k => Regex.IsMatch(admin.Last, "name=\"[^\"]*\\$" + k + "\"[^>]*checked"));
             admin.Submit("btnSave", boxes.Select(b => (b.Key, b.Value ? "on" : null)).ToArray());
             return previous;
         }
@@ -181,14 +85,14 @@ namespace HelpDesk.Tests
         [Test]
         public void GuestSubmitsTicketAfterTheCaptcha()
         {
-            var admin = Visitor.SignedIn("admin", "admin");
+            var admin = new Visitor(follow: true);
             var previous = SetSettings(admin, new Dictionary<string, bool> { ["cbAllowGuestSubmission"] = true, ["cbDisableCaptcha"] = false });
             try
             {
                 string email = Unique("guest").Replace(" ", "") + "@example.com", subject = Unique("Guest cannot print");
-                var guest = new Visitor();
-                guest.Get("NewIssue.aspx");
-                StringAssert.Contains("CaptchaImage.ashx", guest.Page);
+                var guest = new Visitor(null, follow: true);
+                guest.Page("NewIssue.aspx");
+                StringAssert.Contains("CaptchaImage.ashx", guest.Last);
                 var image = guest.GetBytes("CaptchaImage.ashx");
                 Assert.That(image.Take(4), Is.EqualTo(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }));
                 guest.Submit("btnAdd", ("selCategory", "1"), ("tbEmail", email), ("tbSubj", subject), ("tbBody", "help"), ("tbImgCode", "WRONG1"));
@@ -197,8 +101,8 @@ namespace HelpDesk.Tests
 
                 // the code in the picture can't be read here: the administrator turns the captcha off
                 SetSettings(admin, new Dictionary<string, bool> { ["cbAllowGuestSubmission"] = true, ["cbDisableCaptcha"] = true });
-                guest.Get("NewIssue.aspx");
-                StringAssert.DoesNotContain("CaptchaImage.ashx", guest.Page);
+                guest.Page("NewIssue.aspx");
+                StringAssert.DoesNotContain("CaptchaImage.ashx", guest.Last);
                 guest.Submit("btnAdd", ("selCategory", "1"), ("tbEmail", email), ("tbSubj", subject), ("tbBody", "help"));
                 StringAssert.EndsWith("Thanks.aspx", guest.Url);
                 Assert.That(TestEnvironment.Execute("SELECT hdUsers.Email FROM hdIssues JOIN hdUsers ON hdUsers.UserID=hdIssues.UserID WHERE Subject=@p0", subject), Is.EqualTo(email));
@@ -212,9 +116,9 @@ namespace HelpDesk.Tests
         [Test]
         public void TechCommentsAndTheSubmitterIsMailed()
         {
-            var admin = Visitor.SignedIn("admin", "admin");
-            admin.Get("AdminSettings.aspx");
-            bool mailWasOn = Regex.IsMatch(admin.Page, "name=\"[^\"]*\\$cbEmail\"[^>]*checked");
+            var admin = new Visitor(follow: true);
+            admin.Page("AdminSettings.aspx");
+            bool mailWasOn = Regex.IsMatch(admin.Last, "name=\"[^\"]*\\$cbEmail\"[^>]*checked");
             admin.Submit("btnSave", ("cbEmail", "on"), ("tbSMTPServer", "127.0.0.1"), ("tbSMTPPort", TestEnvironment.SmtpPort.ToString()));
             try
             {
@@ -222,16 +126,16 @@ namespace HelpDesk.Tests
                 var v = SignIn(user);
                 int id = SubmitTicket(v, Unique("Screen flickers"));
 
-                admin.Get("ViewIssue.aspx?IssueID=" + id);
+                admin.Page("ViewIssue.aspx?IssueID=" + id);
                 string comment = Unique("Please update the driver");
                 admin.Submit("btnAddComment", ("tbNewComment", comment));
-                StringAssert.Contains(comment, admin.Page);
-                StringAssert.Contains(comment, v.Get("ViewIssue.aspx?IssueID=" + id));
+                StringAssert.Contains(comment, admin.Last);
+                StringAssert.Contains(comment, v.Page("ViewIssue.aspx?IssueID=" + id));
                 Assert.That(TestEnvironment.WaitForMail("#Ticket#" + id, comment), Is.Not.Null, "notification of the comment");
             }
             finally
             {
-                if (!mailWasOn) { admin.Get("AdminSettings.aspx"); admin.Submit("btnSave", ("cbEmail", null)); }
+                if (!mailWasOn) { admin.Page("AdminSettings.aspx"); admin.Submit("btnSave", ("cbEmail", null)); }
             }
         }
 
@@ -239,18 +143,18 @@ namespace HelpDesk.Tests
         public void TechClosesAndReopensTicket()
         {
             int id = SubmitTicket(SignIn(NewUser("closer")), Unique("Lamp broken"));
-            var admin = Visitor.SignedIn("admin", "admin");
-            admin.Get("ViewIssue.aspx?IssueID=" + id);
+            var admin = new Visitor(follow: true);
+            admin.Page("ViewIssue.aspx?IssueID=" + id);
             admin.Submit("btnTake");
             Assert.That(TestEnvironment.Execute("SELECT AssignedToUserID FROM hdIssues WHERE IssueID=@p0", id), Is.EqualTo(1));
             admin.Submit("btnClose");
             StringAssert.EndsWith("ActiveTickets.aspx", admin.Url);
             Assert.That(Status(id), Is.EqualTo(3));
 
-            admin.Get("ViewIssue.aspx?IssueID=" + id);
+            admin.Page("ViewIssue.aspx?IssueID=" + id);
             admin.Submit("btnReOpen");
             Assert.That(Status(id), Is.Not.EqualTo(3));
-            StringAssert.Contains("$btnClose\"", admin.Page);
+            StringAssert.Contains("$btnClose\"", admin.Last);
         }
 
         [Test]
@@ -259,10 +163,10 @@ namespace HelpDesk.Tests
             var tech = NewUser("tech");
             TestEnvironment.Execute("INSERT INTO hdCategoryPermissions (CategoryID, UserID) VALUES (1, @p0)", tech.id);
             int id = SubmitTicket(SignIn(NewUser("owner")), Unique("Chair squeaks"));
-            var admin = Visitor.SignedIn("admin", "admin");
-            admin.Get("ViewIssue.aspx?IssueID=" + id);
+            var admin = new Visitor(follow: true);
+            admin.Page("ViewIssue.aspx?IssueID=" + id);
             admin.Submit("btnAssign");
-            StringAssert.Contains("value=\"" + tech.id + "\"", admin.Page);
+            StringAssert.Contains("value=\"" + tech.id + "\"", admin.Last);
             admin.Submit("btnSaveAssignee", ("ddlAssignee", tech.id.ToString()));
             Assert.That(TestEnvironment.Execute("SELECT AssignedToUserID FROM hdIssues WHERE IssueID=@p0", id), Is.EqualTo(tech.id));
 
@@ -280,17 +184,17 @@ namespace HelpDesk.Tests
             int commentId = Convert.ToInt32(TestEnvironment.Execute("SELECT MAX(CommentID) FROM hdComments WHERE IssueID=@p0 AND Body='first words'", id));
 
             var other = SignIn(NewUser("stranger"));
-            other.Get($"EditComment.aspx?CommentID={commentId}&IssueID={id}");
-            StringAssert.DoesNotContain("first words", other.Page);
+            other.Page($"EditComment.aspx?CommentID={commentId}&IssueID={id}");
+            StringAssert.DoesNotContain("first words", other.Last);
             StringAssert.EndsWith("NoAccess.aspx", other.Url);
 
-            owner.Get($"EditComment.aspx?CommentID={commentId}&IssueID={id}");
-            StringAssert.Contains("first words", owner.Page);
+            owner.Page($"EditComment.aspx?CommentID={commentId}&IssueID={id}");
+            StringAssert.Contains("first words", owner.Last);
             owner.Submit("btnOK", ("tbComment", "better <words>"));
             StringAssert.Contains("ViewIssue.aspx?IssueID=" + id, owner.Url);
             Assert.That(TestEnvironment.Execute("SELECT Body FROM hdComments WHERE CommentID=@p0", commentId), Is.EqualTo("better &lt;words&gt;"));
 
-            owner.Get($"EditComment.aspx?CommentID={commentId}&IssueID={id}");
+            owner.Page($"EditComment.aspx?CommentID={commentId}&IssueID={id}");
             owner.Submit("btnDel");
             Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdComments WHERE CommentID=@p0", commentId), Is.EqualTo(0));
         }
@@ -298,17 +202,17 @@ namespace HelpDesk.Tests
         [Test]
         public void ScheduleIsShownAndDeletedButNotSavedInTrial()
         {
-            var admin = Visitor.SignedIn("admin", "admin");
+            var admin = new Visitor(follow: true);
             int id = SubmitTicket(admin, Unique("Weekly backup check"));
             TestEnvironment.Execute("INSERT INTO hdIssueSchedule (IssueID, FreqType, FirstRecurrenceDate) VALUES (@p0, 7, @p1)", id, DateTime.Today.AddDays(7));
 
-            admin.Get("TicketSchedule.aspx?TicketID=" + id);
-            StringAssert.Contains("selected=\"selected\" value=\"7\"", admin.Page);
+            admin.Page("TicketSchedule.aspx?TicketID=" + id);
+            StringAssert.Contains("selected=\"selected\" value=\"7\"", admin.Last);
             admin.Submit("btnSave", ("ddlRepeatType", "30"));
-            StringAssert.Contains("not supported in trial/demo version", admin.Page);
+            StringAssert.Contains("not supported in trial/demo version", admin.Last);
             Assert.That(TestEnvironment.Execute("SELECT FreqType FROM hdIssueSchedule WHERE IssueID=@p0", id), Is.EqualTo(7));
 
-            admin.Get("TicketSchedule.aspx?TicketID=" + id);
+            admin.Page("TicketSchedule.aspx?TicketID=" + id);
             admin.Submit("btnDelete");
             StringAssert.Contains("ViewIssue.aspx?IssueID=" + id, admin.Url);
             Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdIssueSchedule WHERE IssueID=@p0", id), Is.EqualTo(0));
@@ -317,10 +221,10 @@ namespace HelpDesk.Tests
         [Test]
         public void SearchFormBindsItsListsAndSearchIsTrialOnly()
         {
-            var admin = Visitor.SignedIn("admin", "admin");
-            admin.Get("Search.aspx");
-            StringAssert.Contains("General issues", admin.Page);
-            StringAssert.Contains(">Closed<", admin.Page);
+            var admin = new Visitor(follow: true);
+            admin.Page("Search.aspx");
+            StringAssert.Contains("General issues", admin.Last);
+            StringAssert.Contains(">Closed<", admin.Last);
             admin.Submit("btnSearch", ("tbQuery", "printer"));
             StringAssert.EndsWith("trial.aspx", admin.Url);
         }
@@ -333,12 +237,12 @@ namespace HelpDesk.Tests
             var data = System.Text.Encoding.ASCII.GetBytes("line 1: error\n");
             owner.SubmitWithFile("btnAddCommentWithUpload", "fileUpload", "error.log", data, ("tbNewComment", "log attached"));
             int fileId = Convert.ToInt32(TestEnvironment.Execute("SELECT FileID FROM hdFileAttachments WHERE IssueID=@p0", id));
-            StringAssert.Contains("GetAttachment.ashx?FileID=" + fileId, owner.Page);
+            StringAssert.Contains("GetAttachment.ashx?FileID=" + fileId, owner.Last);
             Assert.That(owner.GetBytes("GetAttachment.ashx?FileID=" + fileId), Is.EqualTo(data));
 
             var other = SignIn(NewUser("outsider"));
             Assert.That(other.GetBytes("GetAttachment.ashx?FileID=" + fileId), Is.Empty);
-            other.Get("ViewIssue.aspx?IssueID=" + id);
+            other.Page("ViewIssue.aspx?IssueID=" + id);
             StringAssert.EndsWith("NoAccess.aspx", other.Url);
         }
 
@@ -348,7 +252,7 @@ namespace HelpDesk.Tests
             var v = SignIn(NewUser("viewer"));
             string subject = Unique("Recent one");
             int id = SubmitTicket(v, subject);
-            string recent = v.Post("ajaxutils.ashx", new Dictionary<string, string> { ["mode"] = "recent" });
+            string recent = v.Show(v.Post("ajaxutils.ashx", "mode", "recent"));
             StringAssert.Contains("ViewIssue.aspx?IssueID=" + id + "'>" + subject.Substring(0, Math.Min(30, subject.Length)), recent);
         }
     }

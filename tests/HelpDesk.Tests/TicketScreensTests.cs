@@ -11,61 +11,12 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using HelpDesk.BusinessLayer;
 using NUnit.Framework;
+using Client = HelpDesk.Tests.Visitor;
 
 namespace HelpDesk.Tests
 {
     public class TicketScreensTests
     {
-        /// <summary>A browser that keeps its cookies and does not follow redirects; signed in unless user is null.</summary>
-        class Client
-        {
-            readonly HttpClient http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false })
-            { BaseAddress = new Uri(TestEnvironment.BaseUrl), Timeout = TimeSpan.FromMinutes(5) };
-
-            public Client(string user = "admin", string password = "admin")
-            {
-                http.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (HelpDesk tests)");
-                if (user != null) Post("User/Login", "Username", user, "Password", password, "RememberMe", "false");
-            }
-
-            public HttpResponseMessage Get(string url) => http.GetAsync(url).Result;
-
-            public string Page(string url)
-            {
-                var response = Get(url);
-                string page = response.Content.ReadAsStringAsync().Result;
-                Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.OK), url + ": " + Regex.Match(page, "exceptionMessage\">([^<]*)").Groups[1].Value);
-                return page;
-            }
-
-            public HttpResponseMessage Post(string url, params string[] fields) =>
-                http.PostAsync(url, new FormUrlEncodedContent(Enumerable.Range(0, fields.Length / 2)
-                    .Select(i => new KeyValuePair<string, string>(fields[2 * i], fields[2 * i + 1])))).Result;
-
-            /// <summary>Posts as the screens' scripts do (an Ajax request); returns the answer's text.</summary>
-            public string Ajax(string url, params string[] fields)
-            {
-                var request = new HttpRequestMessage(HttpMethod.Post, url)
-                {
-                    Content = new FormUrlEncodedContent(Enumerable.Range(0, fields.Length / 2)
-                        .Select(i => new KeyValuePair<string, string>(fields[2 * i], fields[2 * i + 1])))
-                };
-                request.Headers.Add("X-Requested-With", "XMLHttpRequest");
-                var response = http.SendAsync(request).Result;
-                string text = response.Content.ReadAsStringAsync().Result;
-                Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.OK), url + ": " + Regex.Match(text, "exceptionMessage\">([^<]*)").Groups[1].Value);
-                return text;
-            }
-
-            public HttpResponseMessage Upload(string url, string fileName, string text, params string[] fields)
-            {
-                var content = new MultipartFormDataContent();
-                for (int i = 0; i < fields.Length; i += 2) content.Add(new StringContent(fields[i + 1]), fields[i]);
-                content.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(text)), "file1", fileName);
-                return http.PostAsync(url, content).Result;
-            }
-        }
-
         static readonly string suffix = Guid.NewGuid().ToString("N").Substring(0, 6);
         static readonly string user = "tkuser" + suffix, other = "tkother" + suffix, tech = "tktech" + suffix;
         static int userId, techId;
@@ -277,7 +228,7 @@ namespace HelpDesk.Tests
         {
             var user = User();
             int id = NewTicket(user, "Comment on " + suffix);
-            var response = user.Upload("Ticket/AddComment?ticketId=" + id, "log" + suffix + ".txt", "the log", "tbNewComment", "Here is the log", "inptCommentAndResolve", "false");
+            var response = user.Upload("Ticket/AddComment?ticketId=" + id, "file1", "log" + suffix + ".txt", "the log", "tbNewComment", "Here is the log", "inptCommentAndResolve", "false");
             Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.Found));
             Assert.That(response.Headers.Location.OriginalString, Does.EndWith("/Ticket/ViewTicket/" + id));
             string view = user.Page("Ticket/ViewTicket/" + id);

@@ -26,84 +26,11 @@ namespace HelpDesk.Tests
         static int crmPort;
         static string originalTitle;
 
-        /// <summary>A visitor of the copied site that keeps its cookies and posts WebForms pages back; anonymous until it signs in.</summary>
-        class Visitor
-        {
-            readonly HttpClient http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false })
-            { BaseAddress = new Uri(TestEnvironment.BaseUrl) };
-
-            public Visitor(string user = null, string password = null)
-            {
-                if (user != null)
-                    Assert.That(Post("User/Login", "Username", user, "Password", password, "RememberMe", "false").StatusCode, Is.EqualTo(HttpStatusCode.Found), "signs in: " + user);
-            }
-
-            public HttpResponseMessage Get(string url) => http.GetAsync(url).Result;
-
-            public string Page(string url)
-            {
-                var response = Get(url);
-                string page = response.Content.ReadAsStringAsync().Result;
-                Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.OK), url + ": " + WebUtility.HtmlDecode(Regex.Replace(Regex.Match(page, "exceptionMessage\">.*?</pre>", RegexOptions.Singleline).Value, "<[^>]+>", "")));
-                return page;
-            }
-
-            public HttpResponseMessage Post(string url, params string[] fields) =>
-                http.PostAsync(url, new FormUrlEncodedContent(Enumerable.Range(0, fields.Length / 2).Select(i => new KeyValuePair<string, string>(fields[2 * i], fields[2 * i + 1])))).Result;
-
-            public HttpResponseMessage Upload(string url, string field, string fileName, string content)
-            {
-                var form = new MultipartFormDataContent();
-                form.Add(new StringContent(content), field, fileName);
-                return http.PostAsync(url, form).Result;
-            }
-
-            /// <summary>
-            /// Posts the page back as a browser would (its hidden and text inputs, checked boxes, selected options and text
-            /// areas), with the fields given changed; a null value leaves the field out (an unchecked box).
-            /// </summary>
-            public HttpResponseMessage PostBack(string url, string page, params string[] fields)
-            {
-                var values = new Dictionary<string, string>();
-                foreach (Match m in Regex.Matches(page, "<input\\b[^>]*>"))
-                {
-                    string name = Attribute(m.Value, "name"), type = Attribute(m.Value, "type") ?? "text";
-                    if (name == null || m.Value.Contains(" disabled=")) continue;
-                    if (type == "text" || type == "hidden") values[name] = Attribute(m.Value, "value") ?? "";
-                    else if ((type == "checkbox" || type == "radio") && m.Value.Contains(" checked=")) values[name] = Attribute(m.Value, "value") ?? "on";
-                }
-                foreach (Match m in Regex.Matches(page, "<select name=\"([^\"]+)\".*?</select>", RegexOptions.Singleline))
-                {
-                    var option = Regex.Match(m.Value, "<option selected=\"selected\" value=\"([^\"]*)\"");
-                    if (!option.Success) option = Regex.Match(m.Value, "<option value=\"([^\"]*)\"");
-                    if (option.Success) values[m.Groups[1].Value] = WebUtility.HtmlDecode(option.Groups[1].Value);
-                }
-                foreach (Match m in Regex.Matches(page, "<textarea[^>]* name=\"([^\"]+)\"[^>]*>(.*?)</textarea>", RegexOptions.Singleline))
-                    values[m.Groups[1].Value] = WebUtility.HtmlDecode(m.Groups[2].Value.TrimStart('\r', '\n'));
-                for (int i = 0; i < fields.Length; i += 2)
-                    if (fields[i + 1] == null) values.Remove(fields[i]); else values[fields[i]] = fields[i + 1];
-                return Post(url, values.SelectMany(v => new[] { v.Key, v.Value }).ToArray());
-            }
-
-            static string Attribute(string tag, string name)
-            {
-                var m = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
-                return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
-            }
-
-            /// <summary>Reads the code of the captcha image shown to this visitor, as a person does.</summary>
-            public string Captcha()
-            {
-                using (var image = new Bitmap(new MemoryStream(Get("CaptchaImage.ashx").Content.ReadAsByteArrayAsync().Result)))
-                    return ReadCaptcha(image);
-            }
-        }
-
         /// <summary>
         /// Matches each glyph of the codes' alphabet, drawn in the sans-serif bold the image uses, in each of the six places
         /// of the code; the best match has the most of its dark pixels dark in the image and the fewest light.
         /// </summary>
-        static string ReadCaptcha(Bitmap image)
+        internal static string ReadCaptcha(Bitmap image)
         {
             Func<Color, bool> dark = c => c.A > 128 && c.R + c.G + c.B < 300;
             var glyphs = new Dictionary<char, List<Point>>();
@@ -153,8 +80,8 @@ namespace HelpDesk.Tests
             string title = "Help Desk " + suffix;
             TestEnvironment.Execute("UPDATE hdSettings SET CRMRootUrl=@p0, CRMSharedKey=@p1, Title=@p2 WHERE InstanceID=0", "http://127.0.0.1:" + crmPort + "/crm/", CrmSecret, title);
             File.SetLastWriteTimeUtc(Path.Combine(TestEnvironment.SitePath, "web.config"), DateTime.UtcNow);
-            for (int i = 0; i < 240 && !new Visitor().Get("User/Login").Content.ReadAsStringAsync().Result.Contains(title); i++) Thread.Sleep(500);
-            Assert.That(new Visitor().Page("User/Login"), Does.Contain(title), "the site restarted");
+            for (int i = 0; i < 240 && !new Visitor(null).Get("User/Login").Content.ReadAsStringAsync().Result.Contains(title); i++) Thread.Sleep(500);
+            Assert.That(new Visitor(null).Page("User/Login"), Does.Contain(title), "the site restarted");
             crmConnected = true;
         }
         static bool crmConnected;
@@ -198,7 +125,7 @@ namespace HelpDesk.Tests
         public void RegistrationOffRefusesBothForms()
         {
             Registration(false);
-            var visitor = new Visitor();
+            var visitor = new Visitor(null);
             string name = Unique("off");
             Assert.That(Text(visitor.Get("Register.aspx")), Is.Empty);
             Assert.That(Text(visitor.Get("User/Register")), Is.Empty);
@@ -210,7 +137,7 @@ namespace HelpDesk.Tests
         public void RegisterSignsTheNewUserInAndMailsTheWelcome()
         {
             Registration(true);
-            var visitor = new Visitor();
+            var visitor = new Visitor(null);
             string name = Unique("reg"), company = Unique("RegCo ");
             visitor.Page("User/Register");
             var response = visitor.Post("User/Register", "Username", name, "Email", name + "@localhost", "Password", "secret1", "PasswordConfirm", "secret1",
@@ -225,7 +152,7 @@ namespace HelpDesk.Tests
         public void RegisterAspxSignsTheNewUserInAndMailsTheWelcome()
         {
             Registration(true);
-            var visitor = new Visitor();
+            var visitor = new Visitor(null);
             string name = Unique("wreg");
             string page = visitor.Page("Register.aspx");
             var response = visitor.PostBack("Register.aspx", page, P + "txUsername", name, P + "txEmail", name + "@localhost", P + "txPsw", "secret2",
@@ -239,7 +166,7 @@ namespace HelpDesk.Tests
         public void TakenUserNameIsRefused()
         {
             Registration(true);
-            var visitor = new Visitor();
+            var visitor = new Visitor(null);
             visitor.Page("User/Register");
             string page = Text(visitor.Post("User/Register", "Username", "admin", "Email", Unique("taken") + "@localhost", "Password", "secret1", "PasswordConfirm", "secret1", "Captcha", visitor.Captcha()));
             Assert.That(page, Does.Contain("Username &#39;admin&#39; already taken"));
@@ -255,7 +182,7 @@ namespace HelpDesk.Tests
         public void UnequalPasswordsAreRefused()
         {
             Registration(true);
-            var visitor = new Visitor();
+            var visitor = new Visitor(null);
             string name = Unique("psw");
             visitor.Page("User/Register");
             string page = Text(visitor.Post("User/Register", "Username", name, "Email", name + "@localhost", "Password", "secret1", "PasswordConfirm", "secret9", "Captcha", visitor.Captcha()));
@@ -282,7 +209,7 @@ namespace HelpDesk.Tests
         {
             string name = Unique("lost");
             NewUser(name);
-            Assert.That(Text(new Visitor().Post("User/LostPassword", "Email", name + "@localhost")), Does.Contain("Success. An email has been sent."));
+            Assert.That(Text(new Visitor(null).Post("User/LostPassword", "Email", name + "@localhost")), Does.Contain("Success. An email has been sent."));
             Assert.That(new Visitor(name, NewPasswordMailedTo(name)).Page("User/Profile"), Does.Contain("value=\"" + name + "\""));
         }
 
@@ -291,7 +218,7 @@ namespace HelpDesk.Tests
         {
             string name = Unique("wlost");
             NewUser(name);
-            var visitor = new Visitor();
+            var visitor = new Visitor(null);
             string page = Text(visitor.PostBack("LostPassword.aspx", visitor.Page("LostPassword.aspx"), P + "tbEmail", name + "@localhost", P + "btnSend", "Send"));
             Assert.That(page, Does.Contain("A new password has been sent to your email."));
             Assert.That(new Visitor(name, NewPasswordMailedTo(name)).Page("User/Profile"), Does.Contain("value=\"" + name + "\""));
@@ -300,7 +227,7 @@ namespace HelpDesk.Tests
         [Test]
         public void UnknownEmailIsRefused()
         {
-            var visitor = new Visitor();
+            var visitor = new Visitor(null);
             Assert.That(Text(visitor.Post("User/LostPassword", "Email", "nobody" + suffix + "@localhost")), Does.Contain("Email not found"));
             string page = Text(visitor.PostBack("LostPassword.aspx", visitor.Page("LostPassword.aspx"), P + "tbEmail", "nobody" + suffix + "@localhost", P + "btnSend", "Send"));
             Assert.That(page, Does.Contain("No user with this email was found.").And.Not.Contain("A new password has been sent"));
@@ -419,11 +346,11 @@ namespace HelpDesk.Tests
         {
             string name = Unique("view");
             int id = NewUser(name);
-            Assert.That(new Visitor().Page("User/View/" + id), Does.Contain(name).And.Contain("******").And.Not.Contain(name + "@localhost"));
+            Assert.That(new Visitor(null).Page("User/View/" + id), Does.Contain(name).And.Contain("******").And.Not.Contain(name + "@localhost"));
             var admin = new Visitor("admin", "admin");
             Assert.That(admin.Page("User/View/" + id), Does.Contain("mailto:" + name + "@localhost"));
             Assert.That(admin.Page("ViewUser.aspx?UserID=" + id), Does.Contain("mailto:" + name + "@localhost"));
-            Assert.That(new Visitor().Page("User/View/999999"), Is.EqualTo("User not found"));
+            Assert.That(new Visitor(null).Page("User/View/999999"), Is.EqualTo("User not found"));
 
             Assert.That(Text(admin.Post("User/UserInfoJson", "userId", id.ToString())), Does.Contain("\"Username\":\"" + name + "\""));
             Assert.That(admin.Post("User/SaveNotesFromPopup", "userId", id.ToString(), "notes", "likes tea").StatusCode, Is.EqualTo(HttpStatusCode.OK));
@@ -455,7 +382,7 @@ namespace HelpDesk.Tests
         public void WebServiceMapsACrmIdToTheCompany()
         {
             int id = NewCompany(Unique("Mapped "), 4242);
-            var visitor = new Visitor();
+            var visitor = new Visitor(null);
             Func<string, string, string> ask = (secret, crmId) => Text(visitor.Post("WebService.asmx/GetHdIdFromCrmId", "sharedSecret", secret, "crmId", crmId));
             Assert.That(ask(TestEnvironment.SharedSecret, "4242"), Does.Contain(">" + id + "</int>"));
             Assert.That(ask(TestEnvironment.SharedSecret, "4243"), Does.Contain(">-1</int>"));
