@@ -128,8 +128,10 @@ namespace HelpDesk.Tests
 
             admin.Post("Ticket/AddRelatedAsset", "ticketId", ticket.ToString(), "value", model);
             Assert.That(TestEnvironment.Execute(links, ticket, ItemId(model)), Is.EqualTo(1));
+            Assert.That(admin.Page("Ticket/ViewTicket/" + ticket), Does.Contain("<span>" + model + "</span>"), "the ticket lists its assets");
             admin.Post("Ticket/RemoveRelatedAsset", "ticketId", ticket.ToString(), "value", model);
             Assert.That(TestEnvironment.Execute(links, ticket, ItemId(model)), Is.EqualTo(0));
+            Assert.That(admin.Page("Ticket/ViewTicket/" + ticket), Does.Not.Contain("<span>" + model + "</span>"));
         }
 
         [Test]

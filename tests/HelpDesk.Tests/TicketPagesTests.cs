@@ -48,6 +48,8 @@ namespace HelpDesk.Tests
             StringAssert.Contains(mine, list);
             StringAssert.Contains("TicketClick(" + myTicket + ")", list);
             StringAssert.DoesNotContain(admins, list);
+            StringAssert.Contains("js/sorttable.js", list);
+            StringAssert.Contains("makeSortable", admin.Page("js/sorttable.js"));
 
             admin.Page("ActiveTickets.aspx?mode=ShowAll");
             StringAssert.Contains(admins, admin.Last);
@@ -132,6 +134,17 @@ namespace HelpDesk.Tests
                 StringAssert.Contains(comment, admin.Last);
                 StringAssert.Contains(comment, v.Page("ViewIssue.aspx?IssueID=" + id));
                 Assert.That(TestEnvironment.WaitForMail("#Ticket#" + id, comment), Is.Not.Null, "notification of the comment");
+
+                // a technician of the category (not an admin) still sees the techs-only notes after posting a comment
+                string note = Unique("Driver is known bad");
+                admin.Submit("btnAddComment", ("tbNewComment", note), ("cbTechsOnly", "on"));
+                var tech = NewUser("tech");
+                HelpDesk.BusinessLayer.UserUtils.AddCategoryPermission(tech.id, 1);
+                var t = SignIn(tech);
+                t.Page("ViewIssue.aspx?IssueID=" + id);
+                t.Submit("btnAddComment", ("tbNewComment", Unique("Trying another driver")));
+                StringAssert.Contains(note, t.Last);
+                StringAssert.DoesNotContain(note, v.Page("ViewIssue.aspx?IssueID=" + id));
             }
             finally
             {

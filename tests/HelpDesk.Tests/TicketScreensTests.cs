@@ -81,6 +81,11 @@ namespace HelpDesk.Tests
             Assert.That(Rows(admin.Page("Tickets")), Does.Contain(closed).And.Not.Contain(open), "mode and status come back from the cookies");
             Assert.That(Rows(admin.Page("Tickets?resetFilter=true&categoryId=0")), Does.Contain(closed).And.Contain(open), "reset");
             Assert.That(Rows(admin.Page("Tickets?mode=ShowAll&fromUserId=" + userId)), Does.Not.Contain(open), "tickets from one user");
+
+            // unanswered: new or waiting for a technician, as the tab's count has it; not a taken-over ticket with nothing waiting
+            int waiting = NewTicket(User(), "Waiting " + suffix), taken = NewTicket(User(), "Taken " + suffix);
+            admin.Ajax("Ticket/TakeOver", "ticketId", taken.ToString());
+            Assert.That(Rows(admin.Page("Tickets?mode=Unanswered")), Does.Contain(waiting).And.Not.Contain(taken));
         }
 
         [Test]
@@ -234,7 +239,8 @@ namespace HelpDesk.Tests
             string view = user.Page("Ticket/ViewTicket/" + id);
             Assert.That(view, Does.Contain("Here is the log").And.Contain("log" + suffix + ".txt"));
             int fileId = Convert.ToInt32(Sql("SELECT FileID FROM hdFileAttachments WHERE FileName=@p0", "log" + suffix + ".txt"));
-            Assert.That(view, Does.Contain("GetAttachment.ashx?FileID=" + fileId));
+            Assert.That(view, Does.Contain("GetAttachment.ashx?FileID=" + fileId).And.Contain("'fileId=" + fileId + "'"), "the uploader may delete it");
+            Assert.That(new Client(tech, "pw-" + tech).Page("Ticket/ViewTicket/" + id), Does.Not.Contain("'fileId=" + fileId + "'"), "another technician may not");
 
             // the admin answers for technicians only: the user doesn't see it
             Admin().Ajax("Ticket/AddComment?ticketId=" + id, "tbNewComment", "Internal note " + suffix, "cbTechsOnly", "1");

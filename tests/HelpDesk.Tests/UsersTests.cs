@@ -299,6 +299,15 @@ namespace HelpDesk.Tests
             Assert.That(TestEnvironment.WaitForMail("X-RcptTo: " + mvc + "@localhost", "Username: " + mvc), Is.Not.Null, "welcome mail");
             new Visitor(wf, "pw-" + wf);
             new Visitor(mvc, "pw-" + mvc);
+
+            // made for a new ticket: the ticket form opens on the new user's behalf
+            string owner = Unique("mown");
+            response = admin.Post("User/New?newIssue=1", "Username", owner, "Email", owner + "@localhost", "Password", "pw-" + owner, "FirstName", "Tic", "LastName", "Ket");
+            Assert.That(response.Headers.Location?.OriginalString, Is.EqualTo("/Tickets/New?ownerId=" + UserId(owner)));
+            string form = admin.Page(response.Headers.Location.OriginalString);
+            Assert.That(form, Does.Contain("name=\"OnBehalf\" value=\"true\" checked").And.Contain("Tic Ket"));
+            admin.PostBack("Tickets/New", form, "OnBehalf", "true", "CategoryID", "1", "Subject", "For " + owner, "Body", "x");
+            Assert.That(TestEnvironment.Execute("SELECT UserID FROM hdIssues WHERE Subject=@p0", "For " + owner), Is.EqualTo(UserId(owner)));
         }
 
         // ---- J26 edit a user ----

@@ -485,6 +485,7 @@ namespace HelpDesk
                 else
                 {
                     cn.Open();
+                    _isPerformerInThisCategory = CheckIsPerformerInThisCategory();
                     GetComments();
                     GetSubcribers();
                     GetCommentTemplates();

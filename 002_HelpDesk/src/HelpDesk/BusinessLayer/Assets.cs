@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
@@ -180,6 +181,20 @@ namespace HelpDesk.BusinessLayer
 				cn.Execute(@"IF NOT EXISTS (SELECT ItemID FROM hdAssetIssues WHERE ItemID=@ItemID AND IssueID=@IssueID)
 					INSERT INTO hdAssetIssues (ItemID, IssueID) VALUES (@ItemID, @IssueID)",
 					new { ItemID = itemId.Value, IssueID = ticketId });
+			}
+		}
+
+		/// <summary>
+		/// Model names of the assets related to a ticket, ordered by name
+		/// </summary>
+		public static IEnumerable<string> GetTicketAssets(int ticketId)
+		{
+			using (SqlConnection cn = DBUtils.GetNewOpenConnection())
+			{
+				return cn.Query<string>(@"SELECT hdAssets.ModelName FROM hdAssets
+					INNER JOIN hdAssetIssues ON hdAssetIssues.ItemID=hdAssets.ItemID
+					WHERE hdAssetIssues.IssueID=@IssueID ORDER BY hdAssets.ModelName",
+					new { IssueID = ticketId });
 			}
 		}
 

@@ -522,7 +522,7 @@ namespace HelpDesk.Controllers
         [AllowAnonymous]
         [ValidateInput(false)]
         [HttpGet]
-        public ActionResult New()
+        public ActionResult New(int? ownerId)
         {
             //auto-login as windows user 
             if (NorviNix.ADUtils.IsWindowsAuthentication() && !User.Identity.IsAuthenticated)
@@ -533,7 +533,7 @@ namespace HelpDesk.Controllers
                 return RedirectToAction("Login", "User");
             }
 
-            return View(new NewTicketModel());
+            return View(new NewTicketModel { OnBehalfUserId = ownerId, OnBehalf = ownerId != null });
         }
 
         //new ticket creation        

@@ -271,6 +271,8 @@ namespace HelpDesk.Models
 				sql += " AND (hdIssues.UpdatedByUser=1 OR hdIssues.UpdatedForTechView=1 OR hdIssues.StatusID=1 OR hdIssues.DueDate < @nowdate) ";
 				parameters.Add("@nowdate", VariousUtils.GetCurrTime());
 			}
+			else if (ListMode == ListMode.Unanswered)
+				sql += " AND (hdIssues.UpdatedByUser=1 OR hdIssues.UpdatedForTechView=1 OR hdIssues.StatusID=1) ";
 
 			if (FromUserId != null)
 				sql += " AND hdIssues.UserID=" + FromUserId;
