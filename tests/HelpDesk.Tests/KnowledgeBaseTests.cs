@@ -170,8 +170,8 @@ namespace HelpDesk.Tests
 
             string page = admin.Page("ViewKBIssue.aspx?IssueID=" + ticket);
             string edited = admin.PostBack("ViewKBIssue.aspx?IssueID=" + ticket, page, "ctl00$ContentPlaceHolder1$tbSubject", "Republished " + suffix,
-                "ctl00$ContentPlaceHolder1$tbBody", "Fixed [b]now[/b]", "ctl00$ContentPlaceHolder1$btnEdit", "Save").Content.ReadAsStringAsync().Result;
-            Assert.That(edited, Does.Contain("Republished " + suffix).And.Contain("Fixed <b>now</b>"));
+                "ctl00$ContentPlaceHolder1$tbBody", "Fixed [b]now[/b] for a<b", "ctl00$ContentPlaceHolder1$btnEdit", "Save").Content.ReadAsStringAsync().Result;
+            Assert.That(edited, Does.Contain("Republished " + suffix).And.Contain("Fixed <b>now</b> for a&lt;b"));
             Assert.That(TestEnvironment.Execute("SELECT Subject FROM hdIssues WHERE IssueID=@p0", ticket), Is.EqualTo("Republished " + suffix));
             var deleted = admin.PostBack("ViewKBIssue.aspx?IssueID=" + ticket, page, "ctl00$ContentPlaceHolder2$btnDelKB", "Delete from KB");
             Assert.That(deleted.Headers.Location.OriginalString, Does.EndWith("/trial.aspx"));

@@ -242,11 +242,11 @@ namespace HelpDesk.Tests
             int id = NewUser(name);
             var user = new Visitor(name, "pw-" + name);
             var response = user.Post("User/Profile", "Username", renamed, "Email", name + "@localhost", "FirstName", "Pat", "LastName", "Doe", "Phone", "555-0101",
-                "Location", "Room 7", "fromCompanyId_companyname", Unique("ProfCo "), "llLang", "", "SendEmail", "false");
+                "Location", "Room 7", "fromCompanyId_companyname", Unique("ProfCo "), "llLang", "fr-FR", "SendEmail", "false");
             Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.OK));
             string page = user.Page("User/Profile");
-            Assert.That(page, Does.Contain("value=\"" + renamed + "\"").And.Contain("value=\"555-0101\""));
-            Assert.That(TestEnvironment.Execute("SELECT FirstName + '|' + Phone + '|' + Location FROM hdUsers WHERE UserID=@p0", id), Is.EqualTo("Pat|555-0101|Room 7"));
+            Assert.That(page, Does.Contain("value=\"" + renamed + "\"").And.Contain("value=\"555-0101\"").And.Contain("<option value=\"fr-FR\" selected"));
+            Assert.That(TestEnvironment.Execute("SELECT FirstName + '|' + Phone + '|' + Location + '|' + Lang FROM hdUsers WHERE UserID=@p0", id), Is.EqualTo("Pat|555-0101|Room 7|fr-FR"));
             Assert.That(page, Does.Not.Contain("name=\"role\""), "no admin fields on the own profile");
         }
 
@@ -261,9 +261,10 @@ namespace HelpDesk.Tests
                 $"{first},Ann,Able,{first}@localhost,pw-{first},{company}\r\n{second},Ben,Baker,{second}@localhost,pw-{second},{company}\r\n");
             Assert.That(response.Headers.Location?.OriginalString, Is.EqualTo("/Admin/Users"));
             new Visitor(first, "pw-" + first);
+            TestEnvironment.Execute("UPDATE hdUsers SET Phone='555-0199', Location='Desk 9' WHERE UserName=@p0", first);
 
             string csv = Text(admin.Get("Admin/UsersCsv"));
-            Assert.That(csv, Does.Contain($"{first},{first}@localhost,Ann,Able,{company}").And.Contain($"{second},{second}@localhost,Ben,Baker,{company}"));
+            Assert.That(csv, Does.Contain($"{first},{first}@localhost,Ann,Able,{company},555-0199,Desk 9\r\n").And.Contain($"{second},{second}@localhost,Ben,Baker,{company}"));
             Assert.That(admin.Page("Admin/Users?listMode=1&sort=Email"), Does.Contain("name=\"cbDel" + UserId("admin") + "\""));
 
             Assert.That(admin.Post("Admin/BulkDeleteUsers", "cbDel" + UserId(first), "1").Headers.Location?.OriginalString, Is.EqualTo("/Admin/Users"));
@@ -339,9 +340,9 @@ namespace HelpDesk.Tests
             string page = admin.Page("AdminEditUser.aspx?UserID=" + id);
             Assert.That(Regex.Match(page, "<input[^>]*name=\"ctl00\\$ContentPlaceHolder1\\$btnDelete\"[^>]*>").Value, Does.Contain("disabled"));
             Assert.That(Regex.Match(page, "<input[^>]*name=\"ctl00\\$ContentPlaceHolder1\\$btnChangePassword\"[^>]*>").Value, Does.Contain("disabled"));
-            var response = admin.PostBack("AdminEditUser.aspx?UserID=" + id, page, P + "txPhone", "777", P + "tbNotes", "from the page", P + "btnSave", "Save");
+            var response = admin.PostBack("AdminEditUser.aspx?UserID=" + id, page, P + "txPhone", "777", P + "tbNotes", "from the page", P + "llLang$ddlLang", "de-DE", P + "btnSave", "Save");
             Assert.That(response.Headers.Location?.OriginalString, Is.EqualTo("/Admin/Users"));
-            Assert.That(TestEnvironment.Execute("SELECT Phone + '|' + Notes FROM hdUsers WHERE UserID=@p0", id), Is.EqualTo("777|from the page"));
+            Assert.That(TestEnvironment.Execute("SELECT Phone + '|' + Notes + '|' + Lang FROM hdUsers WHERE UserID=@p0", id), Is.EqualTo("777|from the page|de-DE"));
 
             page = admin.Page("AdminEditUser.aspx?UserID=" + id);
             admin.PostBack("AdminEditUser.aspx?UserID=" + id, page, "__EVENTTARGET", P + "btnAddAll", "__EVENTARGUMENT", "");

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="PageKBIssueDetail.aspx.cs" Inherits="HelpDesk.ViewKBIssue" MasterPageFile="~/HelpDeskMaster.Master" Title="Knowledge Base" %>
+<%@ Page Language="C#" AutoEventWireup="true" ValidateRequest="false" CodeBehind="PageKBIssueDetail.aspx.cs" Inherits="HelpDesk.ViewKBIssue" MasterPageFile="~/HelpDeskMaster.Master" Title="Knowledge Base" %>
 <%@ Import Namespace="HelpDesk.BusinessLayer" %>
 <asp:Content ID="Content1" ContentPlaceHolderID="head" runat="server">
     <script type="text/javascript">

@@ -520,6 +520,12 @@ namespace HelpDesk.BusinessLayer
 					cmd.Parameters.AddWithValue("@Notes", notes);
 				}
 
+				if (!string.IsNullOrEmpty(lang))
+				{
+					cmd.CommandText += ", Lang=@Lang";
+					cmd.Parameters.AddWithValue("@Lang", lang);
+				}
+
 				cmd.Parameters.AddWithValue("@UserName", username);
 				cmd.Parameters.AddWithValue("@FirstName", firstName);
 				cmd.Parameters.AddWithValue("@LastName", lastName);

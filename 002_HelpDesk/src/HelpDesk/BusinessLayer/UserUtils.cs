@@ -588,6 +588,12 @@ namespace HelpDesk.BusinessLayer
 					parameters.Add("@IsManager", isManager);
 				}
 
+				if (!string.IsNullOrEmpty(lang))
+				{
+					query += ", Lang=@Lang";
+					parameters.Add("@Lang", lang);
+				}
+
 				signature = signature ?? "";
 				query += ", Signature=@Signature";
 				parameters.Add("@Signature", signature);

@@ -381,7 +381,7 @@ using NorviNix; namespace HelpDesk.Models {
 
             var query = @"SELECT hdUsers.UserID, hdUsers.UserName, hdUsers.FirstName, hdUsers.LastName,
 					hdUsers.CompanyID, hdCompanies.Name as CompanyName, 
-					hdUsers.Email, hdUsers.SendEmail, hdUsers.LastSeen, hdUsers.Disabled
+					hdUsers.Email, hdUsers.SendEmail, hdUsers.LastSeen, hdUsers.Disabled, hdUsers.Phone, hdUsers.Location
 				FROM hdUsers
 				LEFT JOIN hdCompanies ON hdUsers.CompanyID=hdCompanies.CompanyID
 				WHERE hdUsers.InstanceID=@InstanceID "+ listMode + @"
