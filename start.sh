@@ -36,6 +36,14 @@ if grep -q 'data source=(local)\\;' "$run/site/web.config"; then
 var cn = new System.Data.SqlClient.SqlConnection("data source=127.0.0.1,$sql_port;initial catalog=master;user id=sa;password=sa");
 HDCustomAction.SqlScriptHelper.ExecuteScript(cn, System.IO.File.ReadAllText("$run/site/sql/CreateEmptyDB.sql").Replace("HDPassword1", "$password"));
 HDCustomAction.SqlScriptHelper.ExecuteScript(cn, "use JitbitHelpDesk\ngo\n" + System.IO.File.ReadAllText("$run/site/sql/CreateTables.sql"));
+// mail goes to the SMTP receiver started above
+var db = new System.Data.SqlClient.SqlConnection("data source=127.0.0.1,$sql_port;initial catalog=JitbitHelpDesk;user id=sa;password=sa");
+var smtp = new System.Data.SqlClient.SqlCommand("UPDATE hdSettings SET SMTPServer=@Server, SMTPPort=@Port WHERE InstanceID=0", db);
+{ // a block, so that the shell prints none of the values
+  smtp.Parameters.AddWithValue("@Server", "127.0.0.1");
+  smtp.Parameters.AddWithValue("@Port", $smtp_port);
+  db.Open(); smtp.ExecuteNonQuery(); db.Close();
+}
 CS
   sed -i "s/data source=(local)\\\\;/data source=127.0.0.1,$sql_port;/; s/password=HDPassword1\"/password=$password\"/" "$run/site/web.config"
 fi

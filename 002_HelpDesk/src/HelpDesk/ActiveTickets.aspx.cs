@@ -1,4 +1,5 @@
-using NorviNix; using System;
+using NorviNix;
+using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Web;

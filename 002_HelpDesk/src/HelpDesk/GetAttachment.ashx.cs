@@ -1,4 +1,5 @@
-using NorviNix; using System;
+using NorviNix;
+using System;
 using System.Web;
 using System.Web.SessionState;
 using System.Data.SqlClient;

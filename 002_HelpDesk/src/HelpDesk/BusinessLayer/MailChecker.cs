@@ -1,4 +1,5 @@
-using NorviNix; using System;
+using NorviNix;
+using System;
 using System.Text;
 using System.Net.Mail;
 using System.Web;
