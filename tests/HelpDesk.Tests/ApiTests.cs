@@ -114,6 +114,13 @@ namespace HelpDesk.Tests
 
             Assert.That(Text(Send(HttpMethod.Post, "API/Push", form: form)), Is.EqualTo("OK"));
             Assert.That(TestEnvironment.Execute("SELECT Body FROM hdIssues WHERE Subject='Pushed by mail' AND UserID=@p0", user), Does.Contain("The fax is jammed."));
+
+            // a reply to a ticket merged into another lands on the kept ticket
+            int kept = TicketUtils.AddNewTicket(user, 1, "Kept", "", TicketPriority.Normal, 0), gone = TicketUtils.AddNewTicket(user, 1, "Gone", "", TicketPriority.Normal, 0);
+            TicketUtils.MergeTickets(new List<int> { kept, gone }, 1);
+            form["message"] = "From: api-push-user@localhost\r\nTo: support@localhost\r\nSubject: RE: #Ticket#" + gone + ": Gone\r\n\r\nStill jammed.\r\n";
+            Assert.That(Text(Send(HttpMethod.Post, "API/Push", form: form)), Is.EqualTo("OK"));
+            Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdComments WHERE IssueID=@p0 AND Body LIKE '%Still jammed.%'", kept), Is.EqualTo(1));
         }
 
         [Test]

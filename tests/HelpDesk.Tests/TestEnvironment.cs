@@ -223,7 +223,7 @@ service imap-login {{
                 File.WriteAllText(conf, $@"daemon off; master_process off; pid {temp}/nginx.pid; error_log {temp}/error.log;
 events {{}}
 http {{
-  access_log off; client_body_temp_path {temp}; fastcgi_temp_path {temp}; proxy_temp_path {temp};
+  access_log off; client_max_body_size 20m; client_body_temp_path {temp}; fastcgi_temp_path {temp}; proxy_temp_path {temp};
   uwsgi_temp_path {temp}; scgi_temp_path {temp};
   server {{
     listen 127.0.0.1:{http};

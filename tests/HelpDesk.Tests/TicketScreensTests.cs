@@ -163,6 +163,10 @@ namespace HelpDesk.Tests
             Assert.That(Convert.ToInt32(Sql("SELECT Priority FROM hdIssues WHERE IssueID=@p0", id)), Is.EqualTo(1));
             string view = user.Page("Ticket/ViewTicket/" + id);
             Assert.That(view, Does.Contain("Printer jams " + suffix).And.Contain("Page 3 <b>always</b> jams").And.Contain("printer" + suffix));
+            // one confirmation, though the technicians are notified too
+            Assert.That(TestEnvironment.WaitForMail("#Ticket#" + id + ":", "X-RcptTo: " + TicketScreensTests.user + "@localhost", "has been received"), Is.Not.Null);
+            Thread.Sleep(1000);
+            Assert.That(TestEnvironment.ReceivedMail().Count(m => m.Contains("#Ticket#" + id + ":") && m.Contains("X-RcptTo: " + TicketScreensTests.user + "@localhost")), Is.EqualTo(1));
 
             int before = Convert.ToInt32(Sql("SELECT COUNT(*) FROM hdIssues"));
             var response = user.Post("Tickets/New", "CategoryID", "1", "Subject", "", "Body", "No subject", "PriorityID", "0", "e-mail", "");
@@ -246,6 +250,13 @@ namespace HelpDesk.Tests
             Admin().Ajax("Ticket/AddComment?ticketId=" + id, "tbNewComment", "Internal note " + suffix, "cbTechsOnly", "1");
             Assert.That(Admin().Page("Ticket/ViewTicket/" + id), Does.Contain("Internal note " + suffix));
             Assert.That(user.Page("Ticket/ViewTicket/" + id), Does.Not.Contain("Internal note " + suffix));
+        }
+
+        [Test]
+        public void AFileOverTheRequestLimitGetsThePlainMessage()
+        {
+            var response = Admin().Upload("Tickets/UploadFileIframe", "file", "big.txt", new string('x', 11 * 1024 * 1024));
+            Assert.That(response.Content.ReadAsStringAsync().Result, Does.StartWith("You're uploading a file that is too big"));
         }
 
         [Test]

@@ -136,8 +136,8 @@ namespace HelpDesk
 
             HttpException he = inner as HttpException;
             // A request that is too large is recognised by its error code together with a stack
-            // trace that passes through GetEntireRawContent.
-            if (he != null && he.ErrorCode == TimedOutExceptionCode && he.StackTrace.Contains("GetEntireRawContent"))
+            // trace that passes through the request reader: GetEntireRawContent, or MakeInputStream on Mono.
+            if (he != null && he.ErrorCode == TimedOutExceptionCode && (he.StackTrace.Contains("GetEntireRawContent") || he.StackTrace.Contains("MakeInputStream")))
             {
                 return true;
             }

@@ -486,7 +486,7 @@ namespace HelpDesk.BusinessLayer
         /// <summary>
         /// Processes one e-mail handed over already parsed (e.g. posted to the API) like a message
         /// fetched from a mailbox. With no instanceId the instance is taken from the ticket number
-        /// in the subject, or else is the instance of the current request (the API the message was
+        /// in the subject (or the ticket it was merged into), or else is the instance of the current request (the API the message was
         /// posted to); outside a request a message without one is dropped. The instance's mail checker
         /// settings decide whether unknown senders are registered and, unless newIssuesCategoryId
         /// is given, the category of new tickets.
@@ -503,7 +503,7 @@ namespace HelpDesk.BusinessLayer
             {
                 int ticketId = ExtractTicketIdFromSubject(msg.Subject ?? "");
                 if (ticketId != 0)
-                    instanceId = TicketUtils.GetInstanceIdByTicketId(ticketId);
+                    instanceId = TicketUtils.GetInstanceIdByTicketId(TicketUtils.FindMergedTicketId(ticketId)); // a ticket merged away names the kept one's instance
                 else if (HttpContext.Current != null)
                     instanceId = Instance.CurrentInstanceID; // posted to this instance's API, with its shared secret
             }

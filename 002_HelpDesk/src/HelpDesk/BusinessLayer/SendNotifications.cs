@@ -17,14 +17,14 @@ namespace HelpDesk.BusinessLayer
 	/// Who is notified:
 	/// - NewIssueCreated: the technicians of the ticket's category (SendTechniciansEmailOnNewIssue)
 	///   and the administrators (SendAdminEmailOnNewIssue), with the new-ticket template, plus an
-	///   SMS to their phones when SendTechSMSOnNewIssue is set and SMS is configured; the
-	///   submitter gets the confirmation template unless forTechsOnly.
+	///   SMS to their phones when SendTechSMSOnNewIssue is set and SMS is configured (the
+	///   submitter's confirmation is TicketUtils' own, whether technicians are notified or not).
 	/// - IssueEdited (a comment): the ticket's subscribers and its assignee, and the technicians of
 	///   its category when NotifyAllTechsOnReply is set and the comment comes from a non-technician.
 	/// - TechnicianAssigned: the assignee. CategoryChanged: the technicians of the new category.
 	/// When recipientIds is given, those users are notified instead of the subscribers, assignee or
-	/// category technicians. The user who caused the notification is never mailed about it (except
-	/// for the confirmation of his own new ticket), forTechsOnly notifications reach technicians
+	/// category technicians. The user who caused the notification is never mailed about it,
+	/// forTechsOnly notifications reach technicians
 	/// only and never the ticket's submitter, and disabled users, users who turned e-mail off
 	/// (hdUsers.SendEmail) and users without an address are skipped.
 	/// Subjects carry "#Ticket#[id]: " so that replies by e-mail reach the ticket (see
@@ -160,19 +160,6 @@ namespace HelpDesk.BusinessLayer
 							.Select(r => r.Phone.Trim()).Distinct().ToArray();
 						if (phones.Length > 0)
 							SendSms.Send(phones, "#" + ticketId + ": " + ticket.Subject);
-					}
-
-					// confirmation to the submitter
-					if (!forTechsOnly)
-					{
-						Recipient submitter = GetRecipients(new List<int> { ticket.UserID }, ticket.InstanceID, cn).FirstOrDefault();
-						if (submitter != null && !submitter.Disabled && submitter.SendEmail && AsyncSendMail.MailAddressTryParse(submitter.Email))
-						{
-							string subject = FillTemplate(settings.NewIssueConfirmationSubj, text, originator, url, ticket, true, submitter.IsTech, commentId, cn);
-							string body = FillTemplate(settings.NewIssueConfirmationBody, text, originator, url, ticket, true, submitter.IsTech, commentId, cn);
-							SendMail.Send(new[] { submitter.Email }, TicketSubject(ticketId, subject), body, "", ticket.InstanceID, false,
-								null, ticket.CategoryFromAddress);
-						}
 					}
 				}
 			}

@@ -172,8 +172,9 @@ using NorviNix; namespace HelpDesk.BusinessLayer
         /// <param name="priority">ticket priority</param>
         /// <param name="instanceId">instance id</param>
         /// <param name="processRules">false when the caller runs the TicketCreated rules itself, once it has set the rest</param>
+        /// <param name="suppressConfirmation">true not to send the new-ticket confirmation to the submitter</param>
         /// <returns>ticket id</returns>
-        public static int AddNewTicket(int userId, int categoryId, string subject, string body, TicketPriority priority, int instanceId, List<TicketAttachment> attachments = null, bool processRules = true)
+        public static int AddNewTicket(int userId, int categoryId, string subject, string body, TicketPriority priority, int instanceId, List<TicketAttachment> attachments = null, bool processRules = true, bool suppressConfirmation = false)
         {
             // check if create method called from API method
             if (userId == 0)
@@ -232,6 +233,8 @@ using NorviNix; namespace HelpDesk.BusinessLayer
                 string notification = TicketEventDescription.GetEventDescription(TicketEvents.NewTicket) + " - " + subject + "\n" + body;
                 SendNotifications.Send(issueId, notification, NotificationType.NewIssueCreated, userId, attachments: attachments);
             }
+            if (!suppressConfirmation)
+                SendNewTicketConfirmation(issueId, userId, subject, body, instanceId);
             if (processRules)
                 AutomationRule.ProcessRules(issueId, instanceId, TriggerType.TicketCreated);
             return issueId;
@@ -1076,7 +1079,7 @@ using NorviNix; namespace HelpDesk.BusinessLayer
         public static int AddNewTicket(int userId, int categoryId, string subject, string body, TicketPriority priority, int instanceId, List<TicketAttachment> attachments,
             int? submittedByUserId, DateTime? dueDate, Dictionary<int, object> customFields, string recipients, string emailHeaders, bool suppressConfirmation)
         {
-            int issueId = AddNewTicket(userId, categoryId, subject, body, priority, instanceId, attachments, false);
+            int issueId = AddNewTicket(userId, categoryId, subject, body, priority, instanceId, attachments, false, suppressConfirmation);
             if (issueId == 0)
             {
                 return 0;
@@ -1112,11 +1115,6 @@ using NorviNix; namespace HelpDesk.BusinessLayer
                 }
             }
 
-            if (!suppressConfirmation)
-            {
-                SendNewTicketConfirmation(issueId, userId, subject, body, instanceId);
-            }
-
             // the rules run once the custom fields are set, so that their conditions can see them
             AutomationRule.ProcessRules(issueId, instanceId, TriggerType.TicketCreated);
             return issueId;
@@ -1129,9 +1127,10 @@ using NorviNix; namespace HelpDesk.BusinessLayer
         /// </summary>
         private static void SendNewTicketConfirmation(int issueId, int userId, string subject, string body, int instanceId)
         {
-            string confirmSubj = Settings.NewIssueConfirmationSubj;
-            string confirmBody = Settings.NewIssueConfirmationBody;
-            if (!Settings.GetParticularInstanceSettingsObject(instanceId).EmailNotificationsEnabled
+            Settings.InstanceSettings settings = Settings.GetParticularInstanceSettingsObject(instanceId);
+            string confirmSubj = settings.NewIssueConfirmationSubj;
+            string confirmBody = settings.NewIssueConfirmationBody;
+            if (!settings.EmailNotificationsEnabled
                 || string.IsNullOrEmpty(confirmSubj) || string.IsNullOrEmpty(confirmBody))
             {
                 return;
