@@ -486,10 +486,10 @@ namespace HelpDesk.BusinessLayer
         /// <summary>
         /// Processes one e-mail handed over already parsed (e.g. posted to the API) like a message
         /// fetched from a mailbox. With no instanceId the instance is taken from the ticket number
-        /// in the subject (or the ticket it was merged into), or else is the instance of the current request (the API the message was
-        /// posted to); outside a request a message without one is dropped. The instance's mail checker
-        /// settings decide whether unknown senders are registered and, unless newIssuesCategoryId
-        /// is given, the category of new tickets.
+        /// in the subject (or the ticket it was merged into), or else is the instance of the current
+        /// request (the API the message was posted to); outside a request a message without one is
+        /// dropped. The instance's mail checker settings decide whether unknown senders are
+        /// registered and, unless newIssuesCategoryId is given, the category of new tickets.
         /// </summary>
         public static void ProcessEmailObject(LumiSoft.Net.Mail.Mail_Message msg, int? instanceId, string ownEmail, int? newIssuesCategoryId)
         {
