@@ -70,6 +70,16 @@ namespace HelpDesk.Tests
             Assert.That(techMail, Does.Contain(" admin@localhost").And.Contain("TICKET BODY: It smokes"));
             string confirmation = TestEnvironment.WaitForMail("#Ticket#" + id + ":", "X-RcptTo: nt-user@localhost");
             Assert.That(confirmation, Does.Contain("Your ticket has been received"));
+
+            // the rules of the other ticket mails: from the category's own address, none to a user who turned e-mail off
+            int category = Convert.ToInt32(TestEnvironment.Execute("INSERT INTO hdCategories (Name, InstanceID, ForTechsOnly, OrderByNumber, FromAddress) VALUES ('Fires', 0, 0, 6, 'fires@localhost') SELECT @@IDENTITY"));
+            id = TicketUtils.AddNewTicket(submitter, category, "Desk is on fire", "Smoke", TicketPriority.Normal, 0);
+            Assert.That(TestEnvironment.WaitForMail("#Ticket#" + id + ":", "X-RcptTo: nt-user@localhost"), Does.Contain("X-MailFrom: fires@localhost"));
+            TestEnvironment.Execute("UPDATE hdUsers SET SendEmail=0 WHERE UserID=@p0", submitter);
+            id = TicketUtils.AddNewTicket(submitter, 1, "Chair is on fire", "Smoke", TicketPriority.Normal, 0);
+            Assert.That(TestEnvironment.WaitForMail("#Ticket#" + id + ": Chair is on fire", "nt-tech@localhost"), Is.Not.Null);
+            System.Threading.Thread.Sleep(1000);
+            Assert.That(TestEnvironment.ReceivedMail().Where(m => m.Contains("#Ticket#" + id + ":") && m.Contains("X-RcptTo: nt-user@localhost")), Is.Empty);
         }
 
         [Test]

@@ -1136,10 +1136,15 @@ using NorviNix; namespace HelpDesk.BusinessLayer
                 return;
             }
 
-            string email;
+            // the rules of the other mails about a ticket (SendNotifications): no disabled users, users who
+            // turned e-mail off or addresses that don't parse; sent from the category's FromAddress
+            dynamic submitter;
             using (var conn = DBUtils.GetNewOpenConnection())
-                email = conn.Query<string>("SELECT Email FROM hdUsers WHERE UserID=@UserID", new { UserID = userId }).FirstOrDefault();
-            if (string.IsNullOrEmpty(email) || email.Trim() == "")
+                submitter = conn.Query(@"SELECT hdUsers.Email, hdUsers.SendEmail, hdUsers.Disabled, hdCategories.FromAddress
+                    FROM hdIssues INNER JOIN hdUsers ON hdUsers.UserID=@UserID
+                    LEFT JOIN hdCategories ON hdCategories.CategoryID=hdIssues.CategoryID WHERE hdIssues.IssueID=@IssueID",
+                    new { UserID = userId, IssueID = issueId }).FirstOrDefault();
+            if (submitter == null || submitter.Disabled || !submitter.SendEmail || !AsyncSendMail.MailAddressTryParse(submitter.Email))
             {
                 return;
             }
@@ -1147,7 +1152,8 @@ using NorviNix; namespace HelpDesk.BusinessLayer
             string url = GetIssueUrl(issueId, instanceId);
             confirmSubj = confirmSubj.Replace("#Subject#", subject).Replace("#URL#", url);
             confirmBody = confirmBody.Replace("#Subject#", subject).Replace("#Body#", body).Replace("#URL#", url);
-            SendMail.Send(new[] { email }, "#Ticket#" + issueId + ": " + confirmSubj, confirmBody, "", instanceId);
+            SendMail.Send(new string[] { submitter.Email }, "#Ticket#" + issueId + ": " + confirmSubj, confirmBody, "", instanceId,
+                false, null, submitter.FromAddress);
         }
 
         /// <summary>
