@@ -24,9 +24,9 @@ namespace HelpDesk.BusinessLayer
 	/// - TechnicianAssigned: the assignee. CategoryChanged: the technicians of the new category.
 	/// When recipientIds is given, those users are notified instead of the subscribers, assignee or
 	/// category technicians. The user who caused the notification is never mailed about it,
-	/// forTechsOnly notifications reach technicians
-	/// only and never the ticket's submitter, and disabled users, users who turned e-mail off
-	/// (hdUsers.SendEmail) and users without an address are skipped.
+	/// forTechsOnly notifications reach technicians only and never the ticket's submitter, and
+	/// disabled users, users who turned e-mail off (hdUsers.SendEmail) and users without an
+	/// address are skipped.
 	/// Subjects carry "#Ticket#[id]: " so that replies by e-mail reach the ticket (see
 	/// MailChecker). A category with its own FromAddress sends from that address.
 	/// </summary>
