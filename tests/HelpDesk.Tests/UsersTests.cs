@@ -325,6 +325,14 @@ namespace HelpDesk.Tests
             Assert.That(admin.Get("User/DelCategoryPermission/" + id + "?categoryId=1").StatusCode, Is.EqualTo(HttpStatusCode.Found));
             Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdCategoryPermissions WHERE UserID=@p0 AND CategoryID=1", id), Is.EqualTo(0));
 
+            // another plain user can't set the password nor sync the user from the directory
+            string other = Unique("other");
+            NewUser(other);
+            var plain = new Visitor(other, "pw-" + other);
+            plain.Post("User/ChangePassword/" + id, "password", "taken1", "passwordConfirm", "taken1");
+            new Visitor(name, "pw-" + name);
+            Assert.That(plain.Get("User/AdSync/" + id).StatusCode, Is.Not.EqualTo(HttpStatusCode.OK));
+
             Assert.That(admin.Post("User/ChangePassword/" + id, "password", "changed1", "passwordConfirm", "changed1").StatusCode, Is.EqualTo(HttpStatusCode.OK));
             new Visitor(name, "changed1");
             Assert.That(admin.Post("User/Disable/" + id).StatusCode, Is.EqualTo(HttpStatusCode.Found));
@@ -363,6 +371,9 @@ namespace HelpDesk.Tests
             Assert.That(new Visitor(null).Page("User/View/999999"), Is.EqualTo("User not found"));
 
             Assert.That(Text(admin.Post("User/UserInfoJson", "userId", id.ToString())), Does.Contain("\"Username\":\"" + name + "\""));
+            string other = Unique("viewer");
+            NewUser(other);
+            Assert.That(Text(new Visitor(other, "pw-" + other).Post("User/UserInfoJson", "userId", id.ToString())), Does.Not.Contain(name + "@localhost"));
             Assert.That(admin.Post("User/SaveNotesFromPopup", "userId", id.ToString(), "notes", "likes tea").StatusCode, Is.EqualTo(HttpStatusCode.OK));
             Assert.That(TestEnvironment.Execute("SELECT Notes FROM hdUsers WHERE UserID=@p0", id), Is.EqualTo("likes tea"));
             Assert.That(admin.Get("User/DBAvatar/" + id + "?email=" + name + "@localhost").Headers.Location?.Host, Is.EqualTo("www.gravatar.com"), "no avatar in the database");

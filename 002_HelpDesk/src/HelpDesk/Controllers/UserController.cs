@@ -20,6 +20,7 @@ namespace HelpDesk.Controllers
 	{
 		public ActionResult UserInfoJson(int userId)
 		{
+			if (!UserUtils.IsCurrentUserTech() && userId != UserUtils.CurrentUserID) throw new HttpException(403, "Forbidden");
 			UserInfo info;
 			using (var conn = DBUtils.GetNewOpenConnection())
 			{
@@ -347,6 +348,7 @@ namespace HelpDesk.Controllers
 			return RedirectToAction("Edit", new { id });
 		}
 
+		[AdminsOnly]
 		public ActionResult AdSync(int id)
 		{
 			string userName = UserUtils.GetUserNameById(id);
@@ -405,6 +407,7 @@ namespace HelpDesk.Controllers
 			 }
 		}
 
+		[AdminsOnly]
 		public ActionResult ChangePassword(int id, string password, string passwordConfirm)
 		{
 			if (password == passwordConfirm && password != "")	//change user password
