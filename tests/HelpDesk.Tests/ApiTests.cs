@@ -267,6 +267,7 @@ namespace HelpDesk.Tests
 
             Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.Redirect));
             Assert.That(response.Headers.GetValues("Set-Cookie"), Has.Some.Match(FormsCookie));
+            Assert.That(Get($"User/AutoLogin?username=auto-user&pswHash={hash}&ReturnUrl=http://example.com/").Headers.Location.OriginalString, Does.Not.Contain("example.com"));
             Assert.That(GetFrom("127.0.0.4", "User/AutoLogin?username=auto-user&pswHash=0123456789abcdef0123456789abcdef"), Does.Contain("Invalid parameters").And.Not.Match(FormsCookie));
         }
 

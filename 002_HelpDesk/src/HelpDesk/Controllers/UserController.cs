@@ -546,6 +546,7 @@ namespace HelpDesk.Controllers
 				{
 					url = HttpUtility.UrlDecode(url);
 				}			
+				if (!Url.IsLocalUrl(url)) url = Url.Action("Index", "Tickets");//no leaving the site
 			}
 			else
 			{
