@@ -74,6 +74,9 @@ namespace HelpDesk.Tests
             string id = Text(Get($"API/AddUser?{Secret}&username=api-added&password=pw1&email=api-added@localhost&firstName=Ann&lastName=Added&phone=&location=&sendWelcomeEmail=false"));
 
             Assert.That(TestEnvironment.Execute("SELECT Email FROM hdUsers WHERE UserID=@p0 AND UserName='api-added'", int.Parse(id)), Is.EqualTo("api-added@localhost"));
+
+            id = Text(Get($"API/AddUser?{Secret}&username=api-no-mail&password=pw1&sendWelcomeEmail=false"));
+            Assert.That(TestEnvironment.Execute("SELECT Email FROM hdUsers WHERE UserID=@p0 AND UserName='api-no-mail'", int.Parse(id)), Is.EqualTo(""));
         }
 
         [Test]

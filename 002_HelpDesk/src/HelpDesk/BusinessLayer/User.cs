@@ -401,6 +401,9 @@ namespace HelpDesk.BusinessLayer
 			if (lang == null)
 				lang = "";
 
+			if (email == null)
+				email = "";
+
 			if (!string.IsNullOrEmpty(email) && email.Trim() != "")
 			{
 				int emailUserId = GetUserIDByEmail(email, instanceId);

@@ -441,6 +441,7 @@ namespace HelpDesk.BusinessLayer
 			if (UserHelpers.GetUserIDByUsername(username, instanceId) != 0) //username check
 				throw new ArgumentException(string.Format("Username '{0}' already taken", username));
 			if (lang == null) lang = "";
+			if (email == null) email = "";
 
 			if (!String.IsNullOrEmpty(email) && email.Trim() != "")
 			{
