@@ -33,14 +33,15 @@ namespace HelpDesk.Tests
 
         static string Text(HttpResponseMessage response) => response.Content.ReadAsStringAsync().Result;
 
-        /// <summary>A GET from another loopback address (the site sees it as that client); the whole answer.</summary>
-        static string GetFrom(string address, string path)
+        /// <summary>A GET (a POST of this form, if given) from another loopback address (the site sees it as that client); the whole answer.</summary>
+        static string GetFrom(string address, string path, string form = null)
         {
             int port = new Uri(TestEnvironment.BaseUrl).Port;
             using (var client = new TcpClient(new IPEndPoint(IPAddress.Parse(address), 0)))
             {
                 client.Connect(IPAddress.Loopback, port);
-                var request = Encoding.ASCII.GetBytes($"GET /{path} HTTP/1.0\r\nHost: 127.0.0.1:{port}\r\nUser-Agent: HelpDesk.Tests/1.0\r\n\r\n");
+                var request = Encoding.ASCII.GetBytes((form == null ? "GET" : "POST") + $" /{path} HTTP/1.0\r\nHost: 127.0.0.1:{port}\r\nUser-Agent: HelpDesk.Tests/1.0\r\n"
+                    + (form == null ? "\r\n" : $"Content-Type: application/x-www-form-urlencoded\r\nContent-Length: {form.Length}\r\n\r\n{form}"));
                 client.GetStream().Write(request, 0, request.Length);
                 return new StreamReader(client.GetStream()).ReadToEnd();
             }
@@ -131,7 +132,8 @@ namespace HelpDesk.Tests
         {
             int id = TicketUtils.AddNewTicket(MailTests.NewUser("api-wrong-user"), 1, "Not for strangers", "", TicketPriority.Normal, 0);
 
-            Assert.That(GetFrom("127.0.0.2", $"API/GetTicket/{id}?sharedSecret=guess"), Does.Contain("Auth failed").And.Not.Contain("Not for strangers"));
+            Assert.That(GetFrom("127.0.0.2", $"API/GetTicket/{id}?sharedSecret=%3Cb%3Eguess"), Does.Contain("Auth failed").And.Not.Contain("Not for strangers").And.Not.Contain("<b>guess"));
+            Assert.That(GetFrom("127.0.0.2", "API/Push", "sharedSecret=%3Cb%3Eguess&message=x"), Does.Contain("Auth failed").And.Not.Contain("<b>guess"));
             Assert.That(GetFrom("127.0.0.2", $"API/AddTicketFromEmail?sharedSecret=guess&submitterEmail=api-wrong-user@localhost&categoryId=1&subject=Sneaky&body="), Does.Not.Contain("200 OK"));
             Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdIssues WHERE Subject='Sneaky'"), Is.EqualTo(0));
         }

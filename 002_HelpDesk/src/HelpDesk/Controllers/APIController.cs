@@ -24,7 +24,7 @@ namespace HelpDesk.Controllers
         [HttpPost, ValidateInput(false)]
         public ActionResult Push(string message, string sharedSecret)
         {
-            if (!VerifySharedSecret(sharedSecret)) return Content("Auth failed: wrong shared secret: " + sharedSecret);
+            if (!VerifySharedSecret(sharedSecret)) return Content("Auth failed: wrong shared secret: " + HttpUtility.HtmlEncode(sharedSecret));
             try
             {
                 var mimeMessage = Mail_Message.ParseFromByte(NorviNix.EmailProcessingHelpers.PrepareEmailForParsing(System.Text.Encoding.UTF8.GetBytes(message)));
@@ -44,7 +44,7 @@ namespace HelpDesk.Controllers
         [ValidateInput(false)]
         public ActionResult GetTicket(int id, string sharedSecret)
         {
-            if (!VerifySharedSecret(sharedSecret)) return Content("Auth failed: wrong shared secret: " + sharedSecret);
+            if (!VerifySharedSecret(sharedSecret)) return Content("Auth failed: wrong shared secret: " + HttpUtility.HtmlEncode(sharedSecret));
 
             var t = ViewTicketModel.CreateModel(id, HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
             if (t == null) return Content("ticket not found");
