@@ -203,12 +203,16 @@ namespace HelpDesk.Tests
         public void CommentAddsAComment()
         {
             MailTests.NewUser("app-comment-tech", tech: true);
+            MailTests.NewUser("app-comment-stranger");
             int id = TicketUtils.AddNewTicket(MailTests.NewUser("app-comment-user"), 1, "Scanner jams", "", TicketPriority.Normal, 0);
 
             Send(HttpMethod.Post, "API/Comment", "app-comment-tech", "pw-app-comment-tech",
                 new Dictionary<string, string> { ["id"] = id.ToString(), ["body"] = "Cleaned the rollers" });
+            Send(HttpMethod.Post, "API/Comment", "app-comment-stranger", "pw-app-comment-stranger",
+                new Dictionary<string, string> { ["id"] = id.ToString(), ["body"] = "Not my ticket" });
 
             Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdComments WHERE IssueID=@p0 AND Body='Cleaned the rollers'", id), Is.EqualTo(1));
+            Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdComments WHERE IssueID=@p0 AND Body='Not my ticket'", id), Is.EqualTo(0), "a user who can't see the ticket");
         }
 
         [Test]
@@ -224,7 +228,12 @@ namespace HelpDesk.Tests
         public void SetTicketStatusClosesTheTicket()
         {
             MailTests.NewUser("app-close-tech", tech: true);
+            MailTests.NewUser("app-close-stranger");
             int id = TicketUtils.AddNewTicket(MailTests.NewUser("app-close-user"), 1, "Speaker hum", "", TicketPriority.Normal, 0);
+
+            Send(HttpMethod.Post, "API/SetTicketStatus", "app-close-stranger", "pw-app-close-stranger",
+                new Dictionary<string, string> { ["id"] = id.ToString(), ["statusId"] = "3" });
+            Assert.That(Ticket(id, "StatusID"), Is.Not.EqualTo(3), "a user who can't see the ticket");
 
             Send(HttpMethod.Post, "API/SetTicketStatus", "app-close-tech", "pw-app-close-tech",
                 new Dictionary<string, string> { ["id"] = id.ToString(), ["statusId"] = "3" });

@@ -152,6 +152,9 @@ namespace HelpDesk.Controllers
         [HttpPost, APIAuthorize]
         public void SetTicketStatus(int id, int statusId)
         {
+            if (!TicketUtils.CheckTicketViewPermissionsForCurrentUserId(id))
+                return;
+
             if (statusId == (int)TicketStatusHardCoded.Closed)
             {
                 TicketUtils.CloseIssue(id, UserUtils.CurrentUserID, null, false);
@@ -232,6 +235,9 @@ namespace HelpDesk.Controllers
         [HttpPost, APIAuthorize, ValidateInput(false)]
         public void Comment(int id, string body, bool forTechsOnly = false)
         {
+            if (!TicketUtils.CheckTicketViewPermissionsForCurrentUserId(id))
+                return;
+
             TicketComments.AddCommentToTicket(id, UserUtils.CurrentUserID, body, forTechsOnly, false, TicketSubscribers.GetTicketSubscribersIds(id).ToList(), false, UserUtils.CurrentUserID);
         }
 
