@@ -77,6 +77,7 @@ namespace HelpDesk.Tests
         {
             string category = "KB/Category/" + categoryId + "-kb-cat";
             Assert.That(Admin().Post("KB/ChangeArticlesOrder", "article[]", techArticle.ToString(), "article[]", publicArticle.ToString()).StatusCode, Is.EqualTo(HttpStatusCode.OK));
+            User().Post("KB/ChangeArticlesOrder", "article[]", publicArticle.ToString(), "article[]", techArticle.ToString());
             var order = ArticleLinks(Admin().Page(category));
             Assert.That(order.IndexOf(techArticle), Is.LessThan(order.IndexOf(publicArticle)));
             Admin().Post("KB/ChangeArticlesOrder", "article[]", publicArticle.ToString(), "article[]", techArticle.ToString());
@@ -88,6 +89,7 @@ namespace HelpDesk.Tests
             var admin = Admin();
             var upload = admin.Upload("KB/UploadFile?ticketId=" + publicArticle, "file", "notes-" + suffix + ".txt", "the notes");
             Assert.That(upload.Headers.Location.OriginalString, Does.EndWith("/KB/View/" + publicArticle + "-"));
+            User().Upload("KB/UploadFile?ticketId=" + publicArticle, "file", "user-" + suffix + ".txt", "not mine to add");
 
             string page = User().Page("KB/View/" + publicArticle + "-public-article");
             Assert.That(page, Does.Contain("Public article " + suffix).And.Contain("Body of <b>Public article " + suffix + "</b>"));
@@ -96,6 +98,7 @@ namespace HelpDesk.Tests
             Assert.That(file.Success, "the uploaded file is listed");
             Assert.That(admin.Get("GetAttachment.ashx?FileID=" + file.Groups[1].Value).Content.ReadAsStringAsync().Result, Is.EqualTo("the notes"));
             Assert.That(page, Does.Not.Contain("UpdateArticle"), "no editor for a plain user");
+            Assert.That(page, Does.Not.Contain("user-" + suffix + ".txt"), "a plain user attaches no files");
 
             string missing = User().Page("KB/View/999999-none");
             Assert.That(missing, Does.Contain(WebUtility.HtmlEncode(HelpDesk.Resources.LangStrings.NoTicketsFound)));
@@ -111,11 +114,13 @@ namespace HelpDesk.Tests
             tech.Get("KB/AddTag?articleId=" + article + "&value=new" + suffix);
             tech.Get("KB/RemoveTag?articleId=" + article + "&value=old" + suffix);
             User().Post("KB/UpdateArticle", "articleId", article.ToString(), "subject", "Vandalised", "body", "x", "techsOnly", "true");
+            User().Get("KB/AddTag?articleId=" + article + "&value=user" + suffix);
+            User().Get("KB/RemoveTag?articleId=" + article + "&value=new" + suffix);
 
             Assert.That(TestEnvironment.Execute("SELECT Subject FROM KBArticles WHERE ArticleID=@p0", article), Is.EqualTo("Edited &lt;" + suffix + "&gt;"));
             string page = User().Page("KB/View/" + article + "-");
             Assert.That(page, Does.Contain("Edited &lt;" + suffix + "&gt;").And.Contain("New <i>body</i>"));
-            Assert.That(page, Does.Contain(">new" + suffix + "</a>").And.Not.Contain(">old" + suffix + "</a>"));
+            Assert.That(page, Does.Contain(">new" + suffix + "</a>").And.Not.Contain(">old" + suffix + "</a>").And.Not.Contain(">user" + suffix + "</a>"));
             // this build keeps deleting and moving articles for the full version
             Assert.That(Admin().Get("KB/DeleteArticleFromKB?articleId=" + article).Content.ReadAsStringAsync().Result, Does.Contain("trial.aspx"));
             Assert.That(tech.Post("KB/ChangeCategory", "articleId", article.ToString(), "categoryId", otherCategoryId.ToString()).Content.ReadAsStringAsync().Result, Does.Contain("trial.aspx"));

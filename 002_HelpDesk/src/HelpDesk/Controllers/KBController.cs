@@ -71,6 +71,9 @@ using NorviNix; namespace HelpDesk.Controllers
 
 		public ActionResult AddTag(int articleId, string value)
 		{
+			if (!UserUtils.IsCurrentUserTech())
+				return null;
+
 			if (!string.IsNullOrEmpty(value))
 				TagUtils.TagKBArticle(value, articleId, HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 
@@ -79,6 +82,9 @@ using NorviNix; namespace HelpDesk.Controllers
 
 		public ActionResult RemoveTag(int articleId, string value)
 		{
+			if (!UserUtils.IsCurrentUserTech())
+				return null;
+
 			if (!string.IsNullOrEmpty(value))
 				TagUtils.UnTagKBArticle(articleId, value, HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 
@@ -141,6 +147,9 @@ using NorviNix; namespace HelpDesk.Controllers
 		//KB files upload
 		public ActionResult UploadFile(int ticketId)
 		{
+			if (!UserUtils.IsCurrentUserTech())
+				return null;
+
 			if (Request.Files.Count > 0)
 			{
 				var files = new List<FileAttachment>();
@@ -204,6 +213,9 @@ using NorviNix; namespace HelpDesk.Controllers
 
 		public ActionResult ChangeArticlesOrder()
 		{
+			if (!UserUtils.IsCurrentUserTech())
+				return null;
+
 			var allNewOrder = Request.Form["article[]"].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 			KBModel.ChangeArticlesOrderAfterDragAndDrop(allNewOrder);
 
