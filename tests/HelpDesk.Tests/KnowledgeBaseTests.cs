@@ -102,6 +102,8 @@ namespace HelpDesk.Tests
 
             string missing = User().Page("KB/View/999999-none");
             Assert.That(missing, Does.Contain(WebUtility.HtmlEncode(HelpDesk.Resources.LangStrings.NoTicketsFound)));
+            Assert.That(User().Page("KB/View/" + techArticle + "-"), Does.Not.Contain("Tech article " + suffix), "a plain user reads no techs-only article");
+            Assert.That(Tech().Page("KB/View/" + techArticle + "-"), Does.Contain("Tech article " + suffix));
         }
 
         [Test]
@@ -184,6 +186,11 @@ namespace HelpDesk.Tests
             // the newer ticket screen publishes into the KB's own articles
             Assert.That(admin.Get("Ticket/PublishToKBPublicly?ticketId=" + ticket).Content.ReadAsStringAsync().Result, Does.Contain("/KB/View/" + ticket + "-"));
             Assert.That(reader.Page("KB/View/" + ticket + "-"), Does.Contain("Republished " + suffix));
+
+            // a ticket published for technicians only is shown to them alone
+            TestEnvironment.Execute("UPDATE hdIssues SET KBForTechsOnly=1 WHERE IssueID=@p0", ticket);
+            Assert.That(reader.Page("ViewKBIssue.aspx?IssueID=" + ticket), Does.Not.Contain("Republished " + suffix).And.Not.Contain("Answer <b>" + suffix));
+            Assert.That(admin.Page("ViewKBIssue.aspx?IssueID=" + ticket), Does.Contain("Republished " + suffix));
         }
 
         [Test]

@@ -93,7 +93,7 @@ namespace HelpDesk
                               "WHERE hdIssues.InstanceID=" + Instance.CurrentInstanceID + " " +
                                 "AND hdIssues.IssueID = " + _issueID + " " + "AND hdIssues.PublishToKB=1";
             SqlDataReader drGeneral = cmd.ExecuteReader();
-            bool issueFound = drGeneral.Read();
+            bool issueFound = drGeneral.Read() && (IsTech || !Convert.ToBoolean(drGeneral["KBForTechsOnly"]));
             if (issueFound)
             {
                 string body = drGeneral["Body"].ToString().Trim();

@@ -103,7 +103,7 @@ using NorviNix; namespace HelpDesk.Controllers
 			var articleIdInt = int.Parse(articleId);
 			var model = KBArticleModel.CreateModel(articleIdInt);
 
-			if (model == null)
+			if (model == null || (model.ForTechsOnly && !UserUtils.IsCurrentUserTech()))
 			{
 				ExceptionHandler.RenderErrorPage(LangStrings.NoTicketsFound, false);
 				return null;
