@@ -199,6 +199,7 @@ sealed partial class Session
         F("RAND", a => Random.Shared.NextDouble()); F("PI", a => Math.PI);
         F("NEWID", a => System.Guid.NewGuid().ToString().ToUpperInvariant());
         F("xml_escape", a => a[0] == null ? null : ToStr(a[0]).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\r", "&#x0D;"));
+        F("__xml_value", a => a[0] == null ? null : System.Net.WebUtility.HtmlDecode(Regex.Replace(ToStr(a[0]), "<[^>]*>", "")));
         F("__bit", a => a[0] == null ? null : a[0] is string s && s.Trim().ToLowerInvariant() is "true" or "false" ? (s.Trim().ToLowerInvariant() == "true" ? 1L : 0L) : ToDecCheck(a[0]) != 0 ? 1L : 0L);
         F("__dec", a => a[0] == null ? null : Math.Round(ToDecCheck(a[0]), (int)ToLong(a[1]), MidpointRounding.AwayFromZero) is var m && m == Math.Truncate(m) && Math.Abs(m) < long.MaxValue ? (long)m : (double)m);
         F("__dt", a => a[0] == null ? null : TryDate(a[0], out var d) ? FmtDate(ToLong(a[1]) == 1 ? d.Date : d)

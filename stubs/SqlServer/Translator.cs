@@ -236,6 +236,8 @@ sealed class Translator
         var distinct = fc.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "";
         string Args(int from = 0) => string.Join(", ", ps.Skip(from).Select(Gen));
         var over = fc.OverClause != null ? " " + Gen(fc.OverClause) : "";
+        // (SELECT ... FOR XML PATH(''), TYPE).value('.', ...) -> the text of that xml
+        if (name == "VALUE" && fc.CallTarget is ExpressionCallTarget xml) return $"__xml_value({Gen(xml.Expression)})";
         switch (name)
         {
             case "ISNULL": return $"IFNULL({Args()})";

@@ -164,7 +164,7 @@ namespace HelpDesk.Tests
         {
             var admin = Admin();
             int ticket = new Visitor(user, "pw-" + user).NewTicket("Published " + suffix, categoryId);
-            TestEnvironment.Execute("INSERT INTO hdComments (IssueID, UserID, Body, IsSystem) VALUES (@p0, 1, @p1, 0)", ticket, "Answer [b]" + suffix + "[/b]");
+            TestEnvironment.Execute("INSERT INTO hdComments (IssueID, UserID, Body, IsSystem) VALUES (@p0, 1, @p1, 0)", ticket, "Answer [b]" + suffix + "[/b] Q&A");
             var published = admin.PostBack("ViewIssue.aspx?IssueID=" + ticket, admin.Page("ViewIssue.aspx?IssueID=" + ticket), "ctl00$ContentPlaceHolder2$btnKB", "Publish to KB");
             Assert.That(published.StatusCode, Is.EqualTo(HttpStatusCode.OK));
 
@@ -186,6 +186,7 @@ namespace HelpDesk.Tests
             // the newer ticket screen publishes into the KB's own articles
             Assert.That(admin.Get("Ticket/PublishToKBPublicly?ticketId=" + ticket).Content.ReadAsStringAsync().Result, Does.Contain("/KB/View/" + ticket + "-"));
             Assert.That(reader.Page("KB/View/" + ticket + "-"), Does.Contain("Republished " + suffix));
+            Assert.That(TestEnvironment.Execute("SELECT Body FROM KBArticles WHERE ArticleID=@p0", ticket), Does.Contain("Answer [b]" + suffix + "[/b] Q&A"));
 
             // a ticket published for technicians only is shown to them alone
             TestEnvironment.Execute("UPDATE hdIssues SET KBForTechsOnly=1 WHERE IssueID=@p0", ticket);

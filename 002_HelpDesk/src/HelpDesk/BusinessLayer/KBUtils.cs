@@ -97,7 +97,7 @@ namespace HelpDesk.BusinessLayer
 				connection.Execute(@"
 					INSERT INTO KBArticles (ArticleID, InstanceID, CategoryID, [Subject], Body, ForTechsOnly)
 					SELECT IssueID, InstanceID, CategoryID, [Subject],
-						Body + ISNULL(char(10) + '[hr]' + char(10) + (SELECT body + char(10) + char(10) AS [text()] From hdComments where issueID = hdIssues.IssueID AND IsSystem=0 AND Body<>'' For XML PATH ('')), ''),
+						Body + ISNULL(char(10) + '[hr]' + char(10) + (SELECT body + char(10) + char(10) AS [text()] From hdComments where issueID = hdIssues.IssueID AND IsSystem=0 AND Body<>'' For XML PATH (''), TYPE).value('.', 'nvarchar(max)'), ''),
 						" + (forTechsOnly ? "1" : "0") + @" as ForTechsOnly
 					FROM hdIssues 
 					WHERE IssueID = @IssueID", new { IssueID = ticketId });
