@@ -257,6 +257,24 @@ namespace HelpDesk.Tests
             Assert.That(other.GetBytes("GetAttachment.ashx?FileID=" + fileId), Is.Empty);
             other.Page("ViewIssue.aspx?IssueID=" + id);
             StringAssert.EndsWith("NoAccess.aspx", other.Url);
+            // nor does the page of its own ticket sent back with this ticket's number act on it
+            SubmitTicket(other, Unique("Own log"));
+            other.Url = "ViewIssue.aspx?IssueID=" + id;
+            other.Submit("btnDelete");
+            StringAssert.EndsWith("NoAccess.aspx", other.Url);
+            Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdIssues WHERE IssueID=@p0", id), Is.EqualTo(1));
+        }
+
+        [Test]
+        public void OnlyTechniciansRemoveSubscribers()
+        {
+            var owner = NewUser("followed");
+            int id = SubmitTicket(SignIn(owner), Unique("Mouse lags"));
+            string call = "{\"userId\":" + owner.id + ",\"ticketId\":" + id + "}";
+            SignIn(NewUser("passerby")).PostJson("ViewIssue.aspx/RemoveSubscriber", call);
+            Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdIssueSubscribers WHERE IssueID=@p0 AND UserID=@p1", id, owner.id), Is.EqualTo(1));
+            Assert.That(new Visitor().PostJson("ViewIssue.aspx/RemoveSubscriber", call).StatusCode, Is.EqualTo(HttpStatusCode.OK));
+            Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdIssueSubscribers WHERE IssueID=@p0 AND UserID=@p1", id, owner.id), Is.EqualTo(0));
         }
 
         [Test]

@@ -51,6 +51,9 @@ namespace HelpDesk.Tests
 
         public HttpResponseMessage Post(string url, params string[] fields) => http.PostAsync(url, Form(fields)).Result;
 
+        /// <summary>Calls a page method as the page's script does (JSON in, JSON out).</summary>
+        public HttpResponseMessage PostJson(string url, string json) => http.PostAsync(url, new StringContent(json, System.Text.Encoding.UTF8, "application/json")).Result;
+
         /// <summary>Posts as the screens' scripts do (an Ajax request); returns the answer's text.</summary>
         public string Ajax(string url, params string[] fields)
         {

@@ -50,15 +50,13 @@ namespace HelpDesk
             ddlPriority.Items[1].Text = TicketUtils.GetPriorityDescription(TicketPriority.Normal);
             ddlPriority.Items[2].Text = TicketUtils.GetPriorityDescription(TicketPriority.High);
 
-            if (!IsPostBack)
+            if (!TicketUtils.CheckTicketViewPermissionsForCurrentUserId(_issueID, false))
             {
-                if (!TicketUtils.CheckTicketViewPermissionsForCurrentUserId(_issueID, false))
-                {
-                    Response.Redirect("NoAccess.aspx", true);
-                    return;
-                }
-                GetAllTicketInfo();
+                Response.Redirect("NoAccess.aspx", true);
+                return;
             }
+            if (!IsPostBack)
+                GetAllTicketInfo();
             if (!IsPostBack) btnAddComment.Text += " (ctrl+enter)";
         }
         private void GetAllTicketInfo()
@@ -80,9 +78,12 @@ namespace HelpDesk
             updComments.Update();
 
         }
-        [System.Web.Services.WebMethod]
+        [System.Web.Services.WebMethod(EnableSession = true)]
         public static void RemoveSubscriber(int userId, int ticketId)
         {
+            // as the page: technicians who may see the ticket get the remove links
+            if (!BusinessLayer.User.IsTech(BusinessLayer.User.CurrentUserID) || !TicketUtils.CheckTicketViewPermissionsForCurrentUserId(ticketId, false))
+                return;
             TicketSubscribers.RemoveSubscriber(ticketId, userId);
         }
         private void ControlsVisibility()
