@@ -200,6 +200,14 @@ namespace HelpDesk.Tests
             other.Page($"EditComment.aspx?CommentID={commentId}&IssueID={id}");
             StringAssert.DoesNotContain("first words", other.Last);
             StringAssert.EndsWith("NoAccess.aspx", other.Url);
+            // nor by sending the form of a comment of its own with the owner's comment number
+            int otherTicket = SubmitTicket(other, Unique("Phone mute"));
+            other.Submit("btnAddComment", ("tbNewComment", "own words"));
+            int ownComment = Convert.ToInt32(TestEnvironment.Execute("SELECT MAX(CommentID) FROM hdComments WHERE IssueID=@p0 AND Body='own words'", otherTicket));
+            other.Page($"EditComment.aspx?CommentID={ownComment}&IssueID={otherTicket}");
+            other.Url = $"EditComment.aspx?CommentID={commentId}&IssueID={id}";
+            other.Submit("btnDel");
+            Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdComments WHERE CommentID=@p0", commentId), Is.EqualTo(1));
 
             owner.Page($"EditComment.aspx?CommentID={commentId}&IssueID={id}");
             StringAssert.Contains("first words", owner.Last);

@@ -39,7 +39,7 @@ namespace HelpDesk
                 ActiveMenuElement = MenuElements.Tickets;
             }
 
-            if (!IsPostBack) { GetComment(); }
+            GetComment();
         }
 
         private void GetComment()
@@ -52,10 +52,13 @@ namespace HelpDesk
 
             if (dr.Read())
             {
-                tbComment.Text = dr["Body"].ToString();
                 isComOwner = (Convert.ToInt32(dr["UserID"]) == CurrentUserID);
-                cbTechOnly.Checked = Convert.ToBoolean(dr["ForTechsOnly"]);
-                cbHiddenFromKB.Checked = Convert.ToBoolean(dr["HiddenFromKB"]);
+                if (!IsPostBack)
+                {
+                    tbComment.Text = dr["Body"].ToString();
+                    cbTechOnly.Checked = Convert.ToBoolean(dr["ForTechsOnly"]);
+                    cbHiddenFromKB.Checked = Convert.ToBoolean(dr["HiddenFromKB"]);
+                }
             }
             dr.Close();
 
