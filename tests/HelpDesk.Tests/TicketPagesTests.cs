@@ -125,10 +125,15 @@ namespace HelpDesk.Tests
             try
             {
                 var user = NewUser("commenter");
+                TestEnvironment.Execute("UPDATE hdUsers SET FirstName=@p0, LastName=@p1 WHERE UserID=@p2", "<b>Ann</b>", "O'Neil", user.id);
                 var v = SignIn(user);
                 int id = SubmitTicket(v, Unique("Screen flickers"));
+                v.Submit("btnAddComment", ("tbNewComment", "It flickers at night."));
 
+                // the submitter's name, and the details in the title of its link, are shown as typed
                 admin.Page("ViewIssue.aspx?IssueID=" + id);
+                StringAssert.DoesNotContain("<b>Ann</b>", admin.Last);
+                Assert.That(WebUtility.HtmlDecode(Regex.Match(admin.Last, "onmouseover=\"([^\"]*)\"").Groups[1].Value), Does.Contain("Neil").And.Not.Contain("O'Neil"));
                 string comment = Unique("Please update the driver");
                 admin.Submit("btnAddComment", ("tbNewComment", comment));
                 StringAssert.Contains(comment, admin.Last);

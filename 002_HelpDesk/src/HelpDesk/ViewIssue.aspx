@@ -275,7 +275,7 @@
                             <td colspan="2"><b><%# ((DateTime)Eval("CommentDate")).ToLongDateString() %></b></td>
                         </tr>
                         <tr class="<%# GetCssClassName(Eval("UserName"), Eval("IsSystem")) %>">
-                            <td valign="top"><%# HelpDesk.BusinessLayer.User.GetUserFullName(Eval("UserName"), Eval("FirstName"), Eval("LastName")) %><br /><%# ((DateTime)Eval("CommentDate")).ToShortTimeString() %></td>
+                            <td valign="top"><%# HttpUtility.HtmlEncode(HelpDesk.BusinessLayer.User.GetUserFullName(Eval("UserName"), Eval("FirstName"), Eval("LastName"))) %><br /><%# ((DateTime)Eval("CommentDate")).ToShortTimeString() %></td>
                             <td valign="top" class="<%# GetCommentEditCSSClass(Eval("UserID"), _issueID, Eval("IsSystem")) %>" onclick="<%# GetCommentEditLink(Eval("CommentID"), Eval("UserID"), _issueID, Eval("IsSystem")) %>">
                                 <%# (bool)Eval("ForTechsOnly") ? "<i>(for techs only)</i> " : "" %><%# NorviNix.StringUtils.BBCode2HTML(Eval("Body").ToString()) %>
                                 <asp:Repeater ID="rptCommentFiles" runat="server" Visible="false">

@@ -147,12 +147,15 @@ namespace HelpDesk
             SqlDataReader r = cmd.ExecuteReader();
             if (r.Read())
             {
-                lnkFrom.InnerHtml = BusinessLayer.User.GetUserFullName(r["UserName"], r["FirstName"], r["LastName"]);
+                lnkFrom.InnerHtml = HttpUtility.HtmlEncode(BusinessLayer.User.GetUserFullName(r["UserName"], r["FirstName"], r["LastName"]));
                 lnkFrom.HRef = "ViewUser.aspx?UserID=" + submitterId.ToString();
                 // hidden userInfo
                 lnkFrom.Attributes["onmouseover"] = string.Format("this.title='{0}\\n{1} {2}\\nTel: {3}\\nCompany: {4}\\nEmail: {5}\\nIP: {6}\\nHost: {7}\\nUser-agent: {8}'",
-                                                 r["UserName"].ToString().Replace("\\", "\\\\"), r["FirstName"], r["LastName"], r["Phone"], r["Company"], r["Email"],
-                                                 r["IPAddress"], r["HostName"], r["UserAgent"]);
+                                                 HttpUtility.JavaScriptStringEncode(r["UserName"].ToString()), HttpUtility.JavaScriptStringEncode(r["FirstName"].ToString()),
+                                                 HttpUtility.JavaScriptStringEncode(r["LastName"].ToString()), HttpUtility.JavaScriptStringEncode(r["Phone"].ToString()),
+                                                 HttpUtility.JavaScriptStringEncode(r["Company"].ToString()), HttpUtility.JavaScriptStringEncode(r["Email"].ToString()),
+                                                 HttpUtility.JavaScriptStringEncode(r["IPAddress"].ToString()), HttpUtility.JavaScriptStringEncode(r["HostName"].ToString()),
+                                                 HttpUtility.JavaScriptStringEncode(r["UserAgent"].ToString()));
 
                 string compId = r["CompanyID"].ToString();
                 if (!string.IsNullOrEmpty(compId))
@@ -180,7 +183,7 @@ namespace HelpDesk
             SqlDataReader r = cmd.ExecuteReader();
             if (r.Read())
             {
-                lnkAssignedTo.InnerHtml = BusinessLayer.User.GetUserFullName(r["UserName"], r["FirstName"], r["LastName"]);
+                lnkAssignedTo.InnerHtml = HttpUtility.HtmlEncode(BusinessLayer.User.GetUserFullName(r["UserName"], r["FirstName"], r["LastName"]));
                 lnkAssignedTo.HRef = "ViewUser.aspx?UserID=" + assigneeId.ToString();
             }
             r.Close();
