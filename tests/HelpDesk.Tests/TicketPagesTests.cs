@@ -39,22 +39,36 @@ namespace HelpDesk.Tests
         public void TicketsListFiltersBySubmitterAndDate()
         {
             var user = NewUser("lister");
-            string mine = Unique("Keyboard sticks"), admins = Unique("Server room warm");
-            int myTicket = SubmitTicket(SignIn(user), mine);
-            var admin = new Visitor(follow: true);
-            SubmitTicket(admin, admins);
+            // the user's name and company, as the user typed them, and a column of a custom field with an apostrophe
+            int company = (int)HelpDesk.BusinessLayer.User.CreateCompany(0, Unique("<b>Lister Co</b>"));
+            TestEnvironment.Execute("UPDATE hdUsers SET FirstName=@p0, LastName='Lister', CompanyID=@p1 WHERE UserID=@p2", "<b>Liz</b>", company, user.id);
+            int field = HelpDesk.BusinessLayer.CustomFields.AddField(Unique("Owner's room"), HelpDesk.BusinessLayer.CustomFieldType.Text, 0, false, false, true);
+            try
+            {
+                string mine = Unique("Keyboard sticks"), admins = Unique("Server room warm");
+                int myTicket = SubmitTicket(SignIn(user), mine);
+                var admin = new Visitor(follow: true);
+                SubmitTicket(admin, admins);
 
-            string list = admin.Page("ActiveTickets.aspx?mode=ShowAll&FromUserID=" + user.id);
-            StringAssert.Contains(mine, list);
-            StringAssert.Contains("TicketClick(" + myTicket + ")", list);
-            StringAssert.DoesNotContain(admins, list);
-            StringAssert.Contains("js/sorttable.js", list);
-            StringAssert.Contains("makeSortable", admin.Page("js/sorttable.js"));
+                string list = admin.Page("ActiveTickets.aspx?mode=ShowAll&FromUserID=" + user.id);
+                StringAssert.Contains(mine, list);
+                StringAssert.Contains("TicketClick(" + myTicket + ")", list);
+                StringAssert.DoesNotContain(admins, list);
+                StringAssert.Contains("js/sorttable.js", list);
+                StringAssert.Contains("makeSortable", admin.Page("js/sorttable.js"));
+                StringAssert.Contains("&lt;b&gt;Liz&lt;/b&gt; Lister", list);
+                StringAssert.DoesNotContain("<b>Liz</b>", list);
+                StringAssert.DoesNotContain("<b>Lister Co", admin.Page("ActiveTickets.aspx?mode=ShowAll&FromCompanyID=" + company));
 
-            admin.Page("ActiveTickets.aspx?mode=ShowAll");
-            StringAssert.Contains(admins, admin.Last);
-            admin.Submit("btnFilterRefresh.x", ("btnFilterRefresh.y", "1"), ("tbDateFrom", DateTime.Now.AddYears(5).ToString("yyyy-MM-dd")));
-            StringAssert.DoesNotContain(admins, admin.Last);
+                admin.Page("ActiveTickets.aspx?mode=ShowAll");
+                StringAssert.Contains(admins, admin.Last);
+                admin.Submit("btnFilterRefresh.x", ("btnFilterRefresh.y", "1"), ("tbDateFrom", DateTime.Now.AddYears(5).ToString("yyyy-MM-dd")));
+                StringAssert.DoesNotContain(admins, admin.Last);
+            }
+            finally
+            {
+                HelpDesk.BusinessLayer.CustomFields.DeleteField(field);
+            }
         }
 
         [Test]

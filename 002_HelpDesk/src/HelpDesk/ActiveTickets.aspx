@@ -76,10 +76,10 @@
                     </asp:TemplateColumn>
                     <asp:BoundColumn DataField="IssueDate" HeaderText="Date" DataFormatString="{0:g}" />
                     <asp:TemplateColumn meta:resourcekey="colTechnicianResource1" HeaderText="Technician">
-                        <ItemTemplate><%# HelpDesk.BusinessLayer.User.GetUserFullName(Eval("Technician"), Eval("TechFirstName"), Eval("TechLastName")) %></ItemTemplate>
+                        <ItemTemplate><%# HttpUtility.HtmlEncode(HelpDesk.BusinessLayer.User.GetUserFullName(Eval("Technician"), Eval("TechFirstName"), Eval("TechLastName"))) %></ItemTemplate>
                     </asp:TemplateColumn>
                     <asp:TemplateColumn meta:resourcekey="colFromResource1" HeaderText="From">
-                        <ItemTemplate><a href="ActiveTickets.aspx?FromUserID=<%# Eval("UserID") %>"><%# HelpDesk.BusinessLayer.User.GetUserFullName(Eval("UserName"), Eval("FirstName"), Eval("LastName")) %></a></ItemTemplate>
+                        <ItemTemplate><a href="ActiveTickets.aspx?FromUserID=<%# Eval("UserID") %>"><%# HttpUtility.HtmlEncode(HelpDesk.BusinessLayer.User.GetUserFullName(Eval("UserName"), Eval("FirstName"), Eval("LastName"))) %></a></ItemTemplate>
                     </asp:TemplateColumn>
                     <asp:BoundColumn DataField="LastUpdated" HeaderText="Updated" DataFormatString="{0:g}" />
                     <asp:TemplateColumn HeaderText="Company">

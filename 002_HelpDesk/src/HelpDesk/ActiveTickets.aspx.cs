@@ -87,7 +87,7 @@ namespace HelpDesk
 			{
 				_fromUserId = int.Parse(Request.QueryString["FromUserID"]);
 
-				spanShowFrom.InnerHtml = GetLocalResourceObject("colFromResource1.HeaderText") + " " + BusinessLayer.User.GetUserNameById(_fromUserId.Value, cmd);
+				spanShowFrom.InnerHtml = GetLocalResourceObject("colFromResource1.HeaderText") + " " + HttpUtility.HtmlEncode(BusinessLayer.User.GetUserNameById(_fromUserId.Value, cmd));
 
                 tblShowFrom.Visible = true;
 			}
@@ -98,7 +98,7 @@ namespace HelpDesk
 				string companyName;
 				int? parentCompanyId;
 				BusinessLayer.User.GetCompanyDataById(_fromCompanyId.Value, cmd, out companyName, out parentCompanyId);
-				spanShowFrom.InnerHtml = GetLocalResourceObject("colFromResource1.HeaderText") + " " + VariousUtils.FormatCompanyName(companyName, parentCompanyId);
+				spanShowFrom.InnerHtml = GetLocalResourceObject("colFromResource1.HeaderText") + " " + VariousUtils.FormatCompanyName(HttpUtility.HtmlEncode(companyName), parentCompanyId);
 
 				tblShowFrom.Visible = true;
 			}
@@ -106,7 +106,7 @@ namespace HelpDesk
             {
                 _handledByUserId = int.Parse(Request.QueryString["HandledByUserID"]);
 
-                spanShowFrom.InnerHtml = GetLocalResourceObject("colTechnicianResource1.HeaderText") + " " + BusinessLayer.User.GetUserNameById(_handledByUserId.Value, cmd);
+                spanShowFrom.InnerHtml = GetLocalResourceObject("colTechnicianResource1.HeaderText") + " " + HttpUtility.HtmlEncode(BusinessLayer.User.GetUserNameById(_handledByUserId.Value, cmd));
 
                 tblShowFrom.Visible = true;
             }
@@ -404,7 +404,7 @@ namespace HelpDesk
 				{
 					BoundColumn column = new BoundColumn();
 					column.HeaderText = customFieldName;
-					column.DataField = customFieldNameVariableSafe;
+					column.DataField = customFieldName;
 					column.HeaderStyle.Wrap = false;
 					gridIssues.Columns.Add(column);
 				}
