@@ -115,7 +115,17 @@ namespace HelpDesk.Tests
                 StringAssert.EndsWith("NewIssue.aspx", guest.Url);
                 Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdIssues WHERE Subject=@p0", subject), Is.EqualTo(0));
 
-                // the code in the picture can't be read here: the administrator turns the captcha off
+                // the code read from the picture files one ticket; the same form sent again files none
+                string solved = Unique("Guest solved the code"), form = guest.Page("NewIssue.aspx"), code = guest.Captcha();
+                var fields = new[] { ("selCategory", "1"), ("tbEmail", email), ("tbSubj", solved), ("tbBody", "help"), ("tbImgCode", code) };
+                guest.Submit("btnAdd", fields);
+                StringAssert.EndsWith("Thanks.aspx", guest.Url);
+                guest.Last = form;
+                guest.Url = "NewIssue.aspx";
+                guest.Submit("btnAdd", fields);
+                Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdIssues WHERE Subject=@p0", solved), Is.EqualTo(1));
+
+                // the administrator turns the captcha off
                 SetSettings(admin, new Dictionary<string, bool> { ["cbAllowGuestSubmission"] = true, ["cbDisableCaptcha"] = true });
                 guest.Page("NewIssue.aspx");
                 StringAssert.DoesNotContain("CaptchaImage.ashx", guest.Last);

@@ -25,6 +25,7 @@ namespace HelpDesk {
 				if (User is System.Security.Principal.WindowsPrincipal) {
 					// double-check the ASPX.NET authentication has truly failed...
 					Response.StatusCode = 401;
+					Response.End();
 					return;
 				}
 
@@ -119,6 +120,8 @@ namespace HelpDesk {
 					tbImgCode.BorderColor = System.Drawing.Color.Red;
 					return;
 				}
+				// a solved code is good for one ticket
+				Session["CaptchaImageText"] = CryptoUtils.GenerateRandomCode(6);
 				if (tbEmail.Text.Trim().Length == 0) {
 					tbEmail.BorderColor = System.Drawing.Color.Red;
 					return;
