@@ -174,6 +174,14 @@ namespace HelpDesk.Tests
                 t.Submit("btnAddComment", ("tbNewComment", Unique("Trying another driver")));
                 StringAssert.Contains(note, t.Last);
                 StringAssert.DoesNotContain(note, v.Page("ViewIssue.aspx?IssueID=" + id));
+
+                // so does the ticket's assignee, who is no technician of its category
+                var assignee = NewUser("assignee");
+                HelpDesk.BusinessLayer.TicketUtils.AssignTicketToUser(id, assignee.id, 1);
+                var a = SignIn(assignee);
+                a.Page("ViewIssue.aspx?IssueID=" + id);
+                a.Submit("btnAddComment", ("tbNewComment", Unique("New screen ordered")));
+                StringAssert.Contains(note, a.Last);
             }
             finally
             {
@@ -189,6 +197,18 @@ namespace HelpDesk.Tests
             admin.Page("ViewIssue.aspx?IssueID=" + id);
             admin.Submit("btnTake");
             Assert.That(TestEnvironment.Execute("SELECT AssignedToUserID FROM hdIssues WHERE IssueID=@p0", id), Is.EqualTo(1));
+            // while a mandatory field is empty the close is refused and the page says why
+            int field = HelpDesk.BusinessLayer.CustomFields.AddField(Unique("Serial"), HelpDesk.BusinessLayer.CustomFieldType.Text, 0, false, true, false);
+            try
+            {
+                admin.Submit("btnClose");
+                StringAssert.Contains("alert('Error: Cannot close the ticket", admin.Last);
+                Assert.That(Status(id), Is.Not.EqualTo(3));
+            }
+            finally
+            {
+                HelpDesk.BusinessLayer.CustomFields.DeleteField(field);
+            }
             admin.Submit("btnClose");
             StringAssert.EndsWith("ActiveTickets.aspx", admin.Url);
             Assert.That(Status(id), Is.EqualTo(3));

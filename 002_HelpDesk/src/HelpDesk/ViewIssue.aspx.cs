@@ -491,6 +491,7 @@ namespace HelpDesk
                 {
                     cn.Open();
                     _isPerformerInThisCategory = CheckIsPerformerInThisCategory();
+                    _isPerforumerOfThisIssue = TicketUtils.GetTicketAssigneeId(_issueID) == CurrentUserID;
                     GetComments();
                     GetSubcribers();
                     GetCommentTemplates();
@@ -517,7 +518,8 @@ namespace HelpDesk
             }
             catch (ApplicationException ex)
             {
-                ClientScript.RegisterStartupScript(this.GetType(), "closeErr", string.Format("alert('Error: {0}');", ex.Message), true);
+                ScriptManager.RegisterStartupScript(this, this.GetType(), "closeErr", string.Format("alert('Error: {0}');", ex.Message), true);
+                return;
             }
             Response.Redirect("ActiveTickets.aspx", true);
         }
