@@ -243,6 +243,7 @@ namespace HelpDesk
                 }
                 result += ">" + HttpUtility.HtmlEncode(dr["CategoryName"].ToString()) + "</option>";
             }
+            dr.Close();
             if (sectionID != "")
                 result += "</optgroup>";
             if (!isOpenedBefore) cmd.Connection.Close();
