@@ -181,6 +181,11 @@ namespace HelpDesk.Tests
                 int red = Id("SELECT OptionID FROM hdCustomFieldOptions WHERE FieldID=@p0 AND OptionValue='Red'", fieldId);
                 Ok(admin.Post("Admin/EditCustomFieldOption", "optionId", red.ToString(), "optionValue", "Green"), "edit option");
                 Assert.That(admin.Page("Admin/CustomFieldOptions?fieldId=" + fieldId), Does.Contain("value=\"Green\"").And.Contain("value=\"Blue\""));
+                // a ticket's value of the drop-down, then the field becomes a date: the ticket still shows
+                int ticket = admin.NewTicket("Field type " + suffix, 1);
+                HelpDesk.BusinessLayer.CustomFields.SetFieldValue(ticket, fieldId, red);
+                Location(admin.Post("Admin/EditCustomField/" + fieldId, "FieldName", name, "Type", "2", "catSelect", "1"));
+                admin.Page("Ticket/ViewTicket/" + ticket);
                 Assert.That(admin.Page("AdminCustomFields.aspx"), Does.Contain(name));
                 Assert.That(Location(admin.PostBack("AdminCustomFields.aspx", admin.Page("AdminCustomFields.aspx"), P + "tbFieldName", "x", P + "btnAddField", "Add")),
                     Does.EndWith("trial.aspx"), "the older screen's add stays a trial page");

@@ -102,6 +102,9 @@ namespace HelpDesk.Tests
 
                 Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.OK));
                 Assert.That(TestEnvironment.Execute("SELECT Value FROM hdCustomFieldValues WHERE IssueID=@p0 AND FieldID=@p1", id, field), Is.EqualTo("AT-77"));
+
+                Get($"API/SetCustomFieldValue?{Secret}&ticketId={id}&fieldId={field}&fieldValue=" + Uri.EscapeDataString("Инв-77"));
+                Assert.That(TestEnvironment.Execute("SELECT Value FROM hdCustomFieldValues WHERE IssueID=@p0 AND FieldID=@p1", id, field), Is.EqualTo("Инв-77"));
             }
             finally
             {

@@ -36,7 +36,7 @@ namespace HelpDesk.BusinessLayer
 				switch(fType)
 				{
 				case CustomFieldType.Text:
-					valType = SqlDbType.VarChar;
+					valType = SqlDbType.NVarChar;
 					break;
 				case CustomFieldType.SelectionCombo:
 					valType = SqlDbType.Int;
@@ -592,11 +592,11 @@ namespace HelpDesk.BusinessLayer
                     CustomFieldType currentType = (CustomFieldType)Convert.ToInt32(oType);
 
                     // When the type changes, stored data that may not fit the new type is removed.
-                    // Switching to a drop-down drops the old values, since they would not be valid
-                    // option IDs; any other type drops the options.
+                    // Switching to a drop-down or a date drops the old values, since they would not
+                    // be valid option IDs or dates; any other type drops the options.
                     if (currentType != type)
                     {
-                        if (type == CustomFieldType.SelectionCombo)
+                        if (type == CustomFieldType.SelectionCombo || type == CustomFieldType.Date)
                         {
                             //delete values inserted directly, because text comparison is not accurate enough (values are not upped on delete)
                             cmd.CommandText = "DELETE FROM hdCustomFieldValues WHERE FieldID=" + fieldId;
