@@ -36,14 +36,14 @@ namespace HelpDesk.BusinessLayer
 
         private static void InitInstancesCollection()
         {
-            // Locking on the type object serialises rebuilds of the collection, but the readers of
-            // _instanceSettingsList take no lock, and the field is replaced with a new dictionary
-            // before it is filled.
+            // Locking on the type object serialises rebuilds of the collection; the readers of
+            // _instanceSettingsList take no lock, so the field is replaced with the new dictionary
+            // only once it is filled, and they see either the old one or the new one whole.
             lock (typeof(Settings)) //prevent two threads at once, which could create problems
             {
                 // Each rebuild makes a fresh dictionary and reloads every instance, so unsaved
                 // changes held in the old InstanceSettings objects are dropped.
-                _instanceSettingsList = new Dictionary<int, InstanceSettings>();
+                Dictionary<int, InstanceSettings> instanceSettingsList = new Dictionary<int, InstanceSettings>();
                 // One connection is opened for the whole loop and passed in, so each
                 // InstanceSettings reuses it and does not open or close its own.
                 SqlConnection cn = new SqlConnection(DBUtils._connStr);
@@ -51,8 +51,9 @@ namespace HelpDesk.BusinessLayer
                 // Dictionary.Add throws on a duplicate key, so the instance IDs are expected to be
                 // distinct.
                 foreach (int instanceId in Instance.GetInstanceIDs())
-                    _instanceSettingsList.Add(instanceId, new InstanceSettings(instanceId, cn));
+                    instanceSettingsList.Add(instanceId, new InstanceSettings(instanceId, cn));
                 cn.Close();
+                _instanceSettingsList = instanceSettingsList;
             }
         }
 
