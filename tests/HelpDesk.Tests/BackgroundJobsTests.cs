@@ -141,6 +141,14 @@ namespace HelpDesk.Tests
             var copy = TestEnvironment.Execute("SELECT ScheduledIssueID FROM hdScheduledIssues WHERE OriginalIssueID=@p0", original);
             Assert.That(TestEnvironment.Execute("SELECT Subject FROM hdIssues WHERE IssueID=@p0", copy), Is.EqualTo("Back up the server"));
             Assert.That(TestEnvironment.Execute("SELECT PrevRepeatsCount FROM hdIssueSchedule WHERE IssueID=@p0", original), Is.EqualTo(1));
+
+            // a check that fails (the ticket's instance has no settings) leaves the next check running
+            TestEnvironment.Execute("UPDATE hdIssues SET InstanceID=999 WHERE IssueID=@p0", original);
+            try { Tick<TicketScheduler>(TicketScheduler.Start); }
+            finally { TestEnvironment.Execute("UPDATE hdIssues SET InstanceID=0 WHERE IssueID=@p0", original); }
+            TestEnvironment.Execute("UPDATE hdIssueSchedule SET FirstRecurrenceDate=@p0 WHERE IssueID=@p1", DateTime.Now.AddDays(-8), original);
+            Tick<TicketScheduler>(TicketScheduler.Start);
+            Assert.That(TestEnvironment.Execute("SELECT PrevRepeatsCount FROM hdIssueSchedule WHERE IssueID=@p0", original), Is.EqualTo(2));
         }
 
         [Test]

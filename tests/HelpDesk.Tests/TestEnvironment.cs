@@ -46,6 +46,9 @@ namespace HelpDesk.Tests
                 // settings screen can't set it)
                 AppDomain.CurrentDomain.AssemblyResolve += (s, e) => e.Name.Split(',')[0] == "App_GlobalResources" ? typeof(TestEnvironment).Assembly : null;
                 System.Configuration.ConfigurationManager.ConnectionStrings.Add(new System.Configuration.ConnectionStringSettings("DBConnectionString", ConnectionString));
+                // the SMS sender reads this assembly's App.config once: now, before the program's error log touches System.Web,
+                // after which Mono reads appSettings from the web configuration, which doesn't have them
+                System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(HelpDesk.BusinessLayer.SendSms).TypeHandle);
                 Execute("UPDATE hdSettings SET AutoLoginSharedSecret=@p0 WHERE InstanceID=0", SharedSecret);
             }
             catch

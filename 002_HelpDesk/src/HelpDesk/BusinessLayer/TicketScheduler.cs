@@ -73,9 +73,15 @@ namespace HelpDesk.BusinessLayer {
 			lock (typeof(TicketScheduler)) {
 				_checkInProgress = true;
 
-				CreateScheduledTickets();
-
-				_checkInProgress = false;
+				try {
+					CreateScheduledTickets();
+				} catch (Exception ex) {
+					// A failed check is logged and reported, and the next tick checks again.
+					ExceptionHandler.LogException("Error in scheduling job", ex);
+					ExceptionHandler.SendErrorReport(ex);
+				} finally {
+					_checkInProgress = false;
+				}
 			}
 		}
 
