@@ -213,6 +213,20 @@ screen log
         }
 
         [Test]
+        public void FailedImapCheckClosesItsConnection()
+        {
+            var settings = Settings.GetParticularInstanceSettingsObject(0);
+            var wrong = new MailServerSettings(null, "127.0.0.1", TestEnvironment.ImapPort, "imap@localhost", "wrong-password", false, 0, null, true);
+            settings.MailServers.Add(wrong);
+            try { MailChecker.OnTimer(null); }
+            finally { settings.MailServers.Remove(wrong); }
+
+            // connections to the IMAP port still established (state 01) in /proc/net/tcp
+            string port = ":" + TestEnvironment.ImapPort.ToString("X4");
+            Assert.That(File.ReadLines("/proc/net/tcp").Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Count(f => f[2].EndsWith(port) && f[3] == "01"), Is.EqualTo(0));
+        }
+
+        [Test]
         public void MailCheckerDropsBouncesAndUnknownSendersUnlessAllowed()
         {
             TestEnvironment.DeliverMail("pop@localhost", "From: MAILER-DAEMON@localhost\nTo: pop@localhost\nSubject: Undelivered Mail Returned to Sender\n\nbounced\n");

@@ -261,8 +261,16 @@ namespace HelpDesk.BusinessLayer
                 imap4Client.ConnectSsl(server, port);
             else
             imap4Client.Connect(server, port);
-            imap4Client.LoginFast(login, password);
-            imap4Client.ServerCapabilities = imap4Client.Command("capability");
+            try
+            {
+                imap4Client.LoginFast(login, password);
+                imap4Client.ServerCapabilities = imap4Client.Command("capability");
+            }
+            catch
+            {
+                imap4Client.Disconnect(); // a refused login must not leave the connection open
+                throw;
+            }
 
             return imap4Client;
         }
@@ -278,27 +286,33 @@ namespace HelpDesk.BusinessLayer
             int newIssuesCategoryID)
         {
             ActiveUp.Net.Mail.Imap4Client imap4Client = GetImapClient(server, port, useSSL, login, password);
-            ActiveUp.Net.Mail.Mailbox mailbox = imap4Client.SelectMailbox("inbox");
-            int count = mailbox.MessageCount;
-            for (int i = 0; i < count; i++)
+            try
             {
-                try
+                ActiveUp.Net.Mail.Mailbox mailbox = imap4Client.SelectMailbox("inbox");
+                int count = mailbox.MessageCount;
+                for (int i = 0; i < count; i++)
                 {
-                    int uid = i + 1;
-                    ActiveUp.Net.Mail.Message message = mailbox.Fetch.MessageObject(uid);
-                    if (message == null) continue;
+                    try
+                    {
+                        int uid = i + 1;
+                        ActiveUp.Net.Mail.Message message = mailbox.Fetch.MessageObject(uid);
+                        if (message == null) continue;
 
-                    ProcessImapEmail(message, instanceId, allowEmailsFromUnregisteredUsers, newIssuesCategoryID, login);
-                    mailbox.DeleteMessage(uid, true);
-                    i--;
-                    count--;
-                }
-                catch (Exception ex)
-                {
-                    LogMailCheckerError(instanceId, ex);
+                        ProcessImapEmail(message, instanceId, allowEmailsFromUnregisteredUsers, newIssuesCategoryID, login);
+                        mailbox.DeleteMessage(uid, true);
+                        i--;
+                        count--;
+                    }
+                    catch (Exception ex)
+                    {
+                        LogMailCheckerError(instanceId, ex);
+                    }
                 }
             }
-            imap4Client.Disconnect(); // an open session per check would soon reach the server's connection limit
+            finally
+            {
+                imap4Client.Disconnect(); // an open session per check would soon reach the server's connection limit
+            }
         }
 
         static void ProcessEmail(
