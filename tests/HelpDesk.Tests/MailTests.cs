@@ -169,6 +169,7 @@ screen log
 --b1--
 ");
             TestEnvironment.DeliverMail("pop@localhost", "From: pop-user@localhost\nTo: pop@localhost\nSubject: RE: #Ticket#" + old + ": Old question\n\nIt is back again.\n");
+            TestEnvironment.DeliverMail("pop@localhost", "From: pop-user@localhost\nTo: pop@localhost\nSubject: Mouse sticks\nContent-Type: Text/Plain\n\nThe wheel sticks.\n");
 
             MailChecker.OnTimer(null);
 
@@ -176,6 +177,7 @@ screen log
             Assert.That(id, Is.Not.Null);
             Assert.That(TestEnvironment.Execute("SELECT Body FROM hdIssues WHERE IssueID=@p0", id), Does.Contain("It flickers every minute."));
             Assert.That(TestEnvironment.Execute("SELECT FileName FROM hdFileAttachments WHERE IssueID=@p0", id), Is.EqualTo("screen.txt"));
+            Assert.That(TestEnvironment.Execute("SELECT Body FROM hdIssues WHERE Subject='Mouse sticks' AND UserID=@p0", sender), Does.Contain("The wheel sticks."), "media type in other letter case");
             Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdComments WHERE IssueID=@p0 AND Body LIKE '%It is back again.%'", old), Is.EqualTo(1));
             Assert.That(TestEnvironment.Execute("SELECT StatusID FROM hdIssues WHERE IssueID=@p0", old), Is.Not.EqualTo(3), "reopened");
             Assert.That(Directory.GetFiles(Mailbox("pop@localhost"), "*.test", SearchOption.AllDirectories), Is.Empty, "deleted from the mailbox");

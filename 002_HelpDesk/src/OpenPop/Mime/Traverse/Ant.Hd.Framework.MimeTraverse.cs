@@ -22,9 +22,9 @@ namespace OpenPop.Mime.Traverse
 				throw new ArgumentNullException("messagePart");
 
 			List<MessagePart> messageParts = new List<MessagePart>();
-			// Case-sensitive match, so "Text/Plain" does not match "text/plain". A multipart
+			// Media types are case-insensitive, so "Text/Plain" matches "text/plain". A multipart
 			// container can itself match.
-			if(messagePart.ContentType.MediaType.Equals(question))
+			if(messagePart.ContentType.MediaType.Equals(question, StringComparison.OrdinalIgnoreCase))
 				messageParts.Add(messagePart);
 
 			// if multipart then iterate all childs

@@ -53,7 +53,7 @@ namespace OpenPop.Mime.Traverse
 				throw new System.ArgumentNullException("messagePart");
 
 			// Does this MessagePart match the wanted MessageParts?
-		    if (messagePart.ContentType.MediaType.Equals(question))
+		    if (messagePart.ContentType.MediaType.Equals(question, System.StringComparison.OrdinalIgnoreCase))
 				return messagePart;
 
 			// Look through submessages
