@@ -347,6 +347,9 @@ namespace HelpDesk.Tests
             var admin = new Visitor("admin", "admin");
             string page = admin.Page("AdminEditUser.aspx?UserID=" + id);
             Assert.That(Regex.Match(page, "<input[^>]*name=\"ctl00\\$ContentPlaceHolder1\\$btnDelete\"[^>]*>").Value, Does.Contain("disabled"));
+            string script = Regex.Match(page, "<script src=\"([^\"]*jquery\\.autocomplete\\.js)\"").Groups[1].Value;
+            Assert.That(script, Does.EndWith("js/jquery.autocomplete.js"));
+            Assert.That(admin.Get(script).StatusCode, Is.EqualTo(HttpStatusCode.OK), "the company box's script loads: " + script);
             Assert.That(Regex.Match(page, "<input[^>]*name=\"ctl00\\$ContentPlaceHolder1\\$btnChangePassword\"[^>]*>").Value, Does.Contain("disabled"));
             var response = admin.PostBack("AdminEditUser.aspx?UserID=" + id, page, P + "txPhone", "777", P + "tbNotes", "from the page", P + "llLang$ddlLang", "de-DE", P + "btnSave", "Save");
             Assert.That(response.Headers.Location?.OriginalString, Is.EqualTo("/Admin/Users"));

@@ -14,7 +14,7 @@ namespace HelpDesk
 		protected void Page_Load(object sender, EventArgs e)
 		{
 			//however it's really suggested to register it in the .master page header
-			Page.ClientScript.RegisterClientScriptInclude("autocomplete", "~/js/jquery.autocomplete.js");
+			Page.ClientScript.RegisterClientScriptInclude("autocomplete", ResolveClientUrl("~/js/jquery.autocomplete.js"));
 		}
 
 		public string CompanyName
