@@ -79,6 +79,8 @@ namespace HelpDesk.Tests
             Assert.That(TestEnvironment.Execute("SELECT Title FROM hdSettings WHERE InstanceID=0"), Is.EqualTo("Desk " + suffix));
             Assert.That(TestEnvironment.Execute("SELECT MailCheckerInterval FROM hdSettings WHERE InstanceID=0"), Is.EqualTo(420));
             Assert.That(admin.Page("AdminSettings.aspx"), Does.Contain("value=\"Desk " + suffix + "\""));
+            Ok(admin.PostBack("AdminSettings.aspx", admin.Page("AdminSettings.aspx"), P + "llLang$ddlLang", "de-DE", P + "btnResetDesign", "Reset design to default"),
+                "reset design with another language picked");
 
             Ok(admin.PostBack("AdminSettings.aspx", admin.Page("AdminSettings.aspx"), P + "tbInstanceDescr", title, P + "btnSave", "Save"), "restore");
         }

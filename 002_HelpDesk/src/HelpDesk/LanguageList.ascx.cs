@@ -26,7 +26,7 @@ namespace HelpDesk
 			{
 				System.Web.UI.WebControls.ListItem li = ddlLang.Items.FindByValue(value);
 				if(li != null)
-					li.Selected = true;
+					ddlLang.SelectedIndex = ddlLang.Items.IndexOf(li);
 			}
 		}
 
