@@ -57,6 +57,9 @@ namespace HelpDesk.Tests
             var seen = SetupFormDriver.Run(site, null, "rbSkipAuth", "btnNext", "rbManual", "btnNext");
             Assert.That(seen.Single(), Does.StartWith("Success: Please remember to edit the \"Web.config\" file"));
             Assert.That(WebConfig(site), Is.EqualTo(before));
+
+            seen = SetupFormDriver.Run(site, null, "rbWin", @"tbAdminUsername=TESTDOM\jane", "btnNext", "rbManual", "btnNext");
+            Assert.That(seen.Single(), Does.StartWith("Success: Please remember to edit the \"Web.config\" file"), "Windows sign-in with a manual database");
         }
 
         [Test]

@@ -274,9 +274,10 @@ namespace HDCustomAction
                         "Success" , MessageBoxButtons.OK , MessageBoxIcon.Information);
 				}
                 // Runs after the database step whatever its outcome; Forms needs no edit because
-                // it is the default in the file.
+                // it is the default in the file. The manual option has no connection, so the
+                // Windows admin user is then left to the manual setup as well.
                 if (!rbSkipAuth.Checked) ModifyWebConfigAuthentication(rbWin.Checked);
-                if (rbWin.Checked) AddWinAdminUser(tbAdminUsername.Text);
+                if (rbWin.Checked && !rbManual.Checked) AddWinAdminUser(tbAdminUsername.Text);
 
 				this.Close();
 			}
