@@ -171,8 +171,8 @@ namespace HelpDesk
 			bool deleted = BusinessLayer.User.DeleteUser(_editedUserID);
 			if (!deleted)
 				lblErrorDeleting.Visible = true;
-
-			Response.Redirect("~/Admin/Users", true);
+			else
+				Response.Redirect("~/Admin/Users", true);
 		}
 
 		protected void btnChangePassword_Click(object sender, EventArgs e)

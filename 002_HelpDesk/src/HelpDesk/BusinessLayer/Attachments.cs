@@ -219,9 +219,9 @@ namespace HelpDesk.BusinessLayer
 		public static string GetAttachmentImage(object fileName)
 		{
 			string file = fileName.ToString();
-			// The extension starts after the first dot, so "a.b.pdf" gives "b.pdf" and gets the
-			// default icon. A name with no dot uses the whole lowercased name.
-			string ext = file.Substring(file.IndexOf(".") + 1).ToLower();
+			// The extension starts after the last dot, so "a.b.pdf" gives "pdf". A name with no
+			// dot uses the whole lowercased name.
+			string ext = file.Substring(file.LastIndexOf(".") + 1).ToLower();
 			string smallPic = "";
 
 			switch (ext) {
