@@ -380,10 +380,48 @@ namespace HelpDesk.Tests
             Assert.That(Rows(user.Page("Tickets?mode=ShowAll")), Does.Not.Contain(foreign));
             Assert.That(Rows(user.Page("Tickets/Search?query=Secret")), Does.Not.Contain(foreign));
             Assert.That(user.Get("Ticket/Print/" + foreign).Content.ReadAsStringAsync().Result, Does.Not.Contain("Secret body " + suffix));
+            Other().Post("Ticket/AddComment?ticketId=" + foreign, "tbNewComment", "Secret comment " + suffix);
+            Assert.That(user.Post("Ticket/RefreshComments", "ticketId", foreign.ToString()).Content.ReadAsStringAsync().Result, Does.Not.Contain("Secret comment " + suffix));
+            Assert.That(user.Post("Ticket/RefreshToolbar", "ticketId", foreign.ToString()).Content.ReadAsStringAsync().Result, Does.Not.Contain("Print"));
+            foreach (var action in new[] { "ChangeStatus", "TakeOver", "Close" })
+                user.Post("Ticket/" + action, "ticketId", foreign.ToString(), "newStatusId", "2");
+            user.Post("Tickets/BulkAction?actionName=close", "cbDel" + foreign, "1");
+            Assert.That(Status(foreign), Is.EqualTo(1), "nor change its status");
+            Sql("UPDATE hdIssues SET StatusID=3 WHERE IssueID=@p0", foreign);
+            user.Post("Ticket/Reopen", "ticketId", foreign.ToString());
+            Assert.That(Status(foreign), Is.EqualTo(3), "nor reopen it");
+            Assert.That(user.Get("Ticket/Forward/" + foreign).Content.ReadAsStringAsync().Result, Does.Not.Contain("Secret body " + suffix));
+            user.Post("Ticket/Forward/" + foreign, "TicketId", foreign.ToString(), "To", "someone" + suffix + "@localhost", "Subject", "Fwd " + suffix, "Body", "Have a look");
+            Assert.That(Sql("SELECT COUNT(*) FROM hdComments WHERE IssueID=@p0 AND Body LIKE 'Forwarded to%'", foreign), Is.EqualTo(0), "nor forward it");
 
             // once subscribed (a technician put the user in copy) the ticket opens
             Sql("INSERT INTO hdIssueSubscribers (IssueID, UserID) VALUES (@p0, @p1)", foreign, userId);
             Assert.That(user.Page("Ticket/ViewTicket/" + foreign), Does.Contain("Secret body " + suffix));
+            Assert.That(user.Ajax("Ticket/RefreshComments", "ticketId", foreign.ToString()), Does.Contain("Secret comment " + suffix));
+        }
+
+        [Test]
+        public void TicketsAndCommentsAreDeletedAsTheToolbarAndTheEditPageOfferIt()
+        {
+            int foreign = NewTicket(Other(), "Keep me " + suffix);
+            Other().Post("Ticket/AddComment?ticketId=" + foreign, "tbNewComment", "Kept comment " + suffix);
+            int comment = Convert.ToInt32(Sql("SELECT CommentID FROM hdComments WHERE Body=@p0", "Kept comment " + suffix));
+            int spammer = UserUtils.AddNewUser("tkspam" + suffix, "pw-tkspam", "tkspam" + suffix + "@localhost", "Sam", "Spam", "", "", "", 0, false);
+            int spam = Convert.ToInt32(Sql("INSERT INTO hdIssues (InstanceID, UserID, CategoryID, Subject, Body) VALUES (0, @p0, 1, 'Spam', '') SELECT @@IDENTITY", spammer));
+            var user = User();
+            user.Post("Ticket/DeleteComment", "commentId", comment.ToString());
+            Assert.That(Sql("SELECT COUNT(*) FROM hdComments WHERE CommentID=@p0", comment), Is.EqualTo(1), "another user's comment stays");
+            user.Post("Ticket/DeleteTicket", "ticketId", foreign.ToString());
+            user.Post("Tickets/BulkAction?actionName=delete", "cbDel" + foreign, "1");
+            user.Post("Ticket/MarkSpam", "ticketId", spam.ToString());
+            Assert.That(Sql("SELECT COUNT(*) FROM hdIssues WHERE IssueID IN (@p0, @p1)", foreign, spam), Is.EqualTo(2), "another user's tickets stay");
+            Assert.That(Convert.ToBoolean(Sql("SELECT Disabled FROM hdUsers WHERE UserID=@p0", spammer)), Is.False, "nor is their author disabled");
+
+            // the author deletes his own comment and ticket (the settings don't restrict it)
+            Other().Ajax("Ticket/DeleteComment", "commentId", comment.ToString());
+            Other().Ajax("Ticket/DeleteTicket", "ticketId", foreign.ToString());
+            Assert.That(Sql("SELECT COUNT(*) FROM hdComments WHERE CommentID=@p0", comment), Is.EqualTo(0));
+            Assert.That(Sql("SELECT COUNT(*) FROM hdIssues WHERE IssueID=@p0", foreign), Is.EqualTo(0));
         }
 
         [Test]

@@ -13,6 +13,7 @@ using System.Data.SqlClient;
 using System.Net.Mail;
 using System.Net.Mime;
 using HelpDesk.Resources;
+using Dapper;
 
 namespace HelpDesk.Controllers
 {
@@ -50,6 +51,9 @@ namespace HelpDesk.Controllers
 		// toolbar refresh  
 		public ActionResult RefreshToolbar(int ticketId)
 		{
+			if (!TicketUtils.CheckTicketViewPermissionsForCurrentUserId(ticketId))
+				return null;
+
 			var viewModel = ViewTicketModel.CreateModel(ticketId, Instance.CurrentInstanceID);
 			return PartialView("_TicketToolbar", viewModel);
 		}
@@ -63,6 +67,9 @@ namespace HelpDesk.Controllers
 		//Refresh comments (new comment added!)
 		public ActionResult RefreshComments(int ticketId)
 		{
+			if (!TicketUtils.CheckTicketViewPermissionsForCurrentUserId(ticketId))
+				return null;
+
 			return PartialView("_TicketComments", new TicketCommentsModel(ticketId));
 		}
 
@@ -75,6 +82,9 @@ namespace HelpDesk.Controllers
 		//change status
 		public ActionResult ChangeStatus(int ticketId, int newStatusId)
 		{
+			if (!TicketUtils.CheckTicketViewPermissionsForCurrentUserId(ticketId))
+				return null;
+
 			var viewModel = ViewTicketModel.CreateModel(ticketId, Instance.CurrentInstanceID);
 			viewModel.ChangeStatus(newStatusId);
 			return PartialView("_TicketToolbar", viewModel);
@@ -82,6 +92,9 @@ namespace HelpDesk.Controllers
 
 		public ActionResult TakeOver(int ticketId)
 		{
+			if (!TicketUtils.CheckTicketViewPermissionsForCurrentUserId(ticketId))
+				return null;
+
 			var viewModel = ViewTicketModel.CreateModel(ticketId, Instance.CurrentInstanceID);
 			viewModel.TakeOver();
 			return PartialView("_TicketToolbar", viewModel);
@@ -89,6 +102,9 @@ namespace HelpDesk.Controllers
 
 		public ActionResult Reopen(int ticketId)
 		{
+			if (!TicketUtils.CheckTicketViewPermissionsForCurrentUserId(ticketId))
+				return null;
+
 			var viewModel = ViewTicketModel.CreateModel(ticketId, Instance.CurrentInstanceID);
 			viewModel.Reopen();
 			return PartialView("_TicketToolbar", viewModel);
@@ -103,6 +119,11 @@ namespace HelpDesk.Controllers
 
 		public ActionResult DeleteComment(int commentId)
 		{
+			// only an administrator or the comment's author, as on the comment's edit page
+			using (var conn = DBUtils.GetNewOpenConnection())
+				if (!UserUtils.IsCurrentUserAdmin() && conn.Query<int?>("SELECT UserID FROM hdComments WHERE CommentID=@commentId", new { commentId }).FirstOrDefault() != UserUtils.CurrentUserID)
+					return Json(new {});
+
 			TicketComments.DeleteCommentByID(commentId);
 
 			return Json(new {});
@@ -111,6 +132,9 @@ namespace HelpDesk.Controllers
 		//Closes ticket (if required)
 		public ActionResult Close(int ticketId)
 		{
+			if (!TicketUtils.CheckTicketViewPermissionsForCurrentUserId(ticketId))
+				return null;
+
 			bool success;
 			try
 			{
@@ -131,6 +155,10 @@ namespace HelpDesk.Controllers
 		//Deletes ticket
 		public ActionResult DeleteTicket(int? ticketId)
 		{
+			// as the toolbar offers it: an administrator, or the ticket's author unless the settings restrict deletion
+			if (!UserUtils.IsCurrentUserAdmin() && (Settings.RestrictIssueDeletion || TicketUtils.GetTicketBasicInfo(ticketId.Value)?.UserID != UserUtils.CurrentUserID))
+				return null;
+
 			TicketUtils.DeleteIssue(ticketId.Value);
 
 			var urlHelper = new UrlHelper(this.Request.RequestContext);
@@ -141,6 +169,9 @@ namespace HelpDesk.Controllers
 		//Marks ticket as spam and remove the use who submitted it
 		public ActionResult MarkSpam(int ticketId)
 		{
+			if (!UserUtils.IsCurrentUserAdmin())
+				return null;
+
 			var ticketInfo = TicketUtils.GetTicketBasicInfo(ticketId);
 			var authorId = ticketInfo.UserID;
 
@@ -355,6 +386,12 @@ namespace HelpDesk.Controllers
 		[HttpGet]
 		public ActionResult Forward(int id)
 		{
+			if (!TicketUtils.CheckTicketViewPermissionsForCurrentUserId(id))
+			{
+				ExceptionHandler.RenderErrorPage(LangStrings.NoTicketsFound, false);
+				return null;
+			}
+
 			return View(new TicketForwardModel(id));
 		}
 
@@ -362,6 +399,12 @@ namespace HelpDesk.Controllers
 		[HttpPost]
 		public ActionResult Forward(TicketForwardModel model, int id)
 		{
+			if (!TicketUtils.CheckTicketViewPermissionsForCurrentUserId(id))
+			{
+				ExceptionHandler.RenderErrorPage(LangStrings.NoTicketsFound, false);
+				return null;
+			}
+
 			model.TicketId = id;
 			model.ToUserIds = VariousUtils.GetCheckedIdsAfterPostback(System.Web.HttpContext.Current.Request, "cbSubs");
 

@@ -298,6 +298,7 @@ namespace HelpDesk.Controllers
             switch (actionName)
             {
                 case "delete":
+                    if (!UserUtils.IsCurrentUserAdmin()) break; //the list offers bulk actions to administrators only
                     foreach (var id in checkedIds)
                     {
                         TicketUtils.DeleteIssue(id);
@@ -308,7 +309,8 @@ namespace HelpDesk.Controllers
                     {
                         foreach (var id in checkedIds)
                         {
-                            TicketUtils.CloseIssue(id, UserUtils.CurrentUserID);
+                            if (TicketUtils.CheckTicketViewPermissionsForCurrentUserId(id))
+                                TicketUtils.CloseIssue(id, UserUtils.CurrentUserID);
                         }
 
                         break;
