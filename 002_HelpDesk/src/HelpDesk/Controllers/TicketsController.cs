@@ -35,6 +35,7 @@ namespace HelpDesk.Controllers
             if (!currUser.IsAuthenticated)
             {
                 System.Web.Security.FormsAuthentication.RedirectToLoginPage();
+                filterContext.Result = new EmptyResult(); //the redirect is the answer: the action doesn't run
             }
             else
             {
