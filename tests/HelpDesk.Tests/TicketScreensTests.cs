@@ -212,7 +212,7 @@ namespace HelpDesk.Tests
         {
             var admin = Admin();
             string word = "zebra" + suffix;
-            int id = NewTicket(admin, "Search " + word, "Body", "1");
+            int id = NewTicket(admin, "Search 12\" " + word, "Body", "1");
             var response = admin.Get("Tickets/Search?query=" + id);
             Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.Found));
             Assert.That(response.Headers.Location.OriginalString, Does.EndWith("/Ticket/ViewTicket/" + id));
@@ -226,7 +226,7 @@ namespace HelpDesk.Tests
             var lines = response.Content.ReadAsStringAsync().Result.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
             Assert.That(lines.Length, Is.EqualTo(2));
             Assert.That(lines[0], Does.StartWith("Ticket ID,Ticket subject,From"));
-            Assert.That(lines[1], Does.StartWith(id + ",\"Search " + word + "\"").And.Contain("\"High\""));
+            Assert.That(lines[1], Does.StartWith(id + ",\"Search 12\"\" " + word + "\",").And.Contain("\"High\""));
 
             response = admin.Post("Tickets/Search", "isAdvancedSearch", "true", "searchQuery", word, "priorityId", "-1", "resultsInCSV", "false");
             Assert.That(Rows(response.Content.ReadAsStringAsync().Result), Is.Empty, "the priority filter");

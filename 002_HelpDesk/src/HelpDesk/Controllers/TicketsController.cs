@@ -492,17 +492,17 @@ namespace HelpDesk.Controllers
                     { 
                         data.Append(String.Join(",", new[] {
                                         rep.IssueID.ToString(),
-                                        "\"" + rep.Subject + "\"", 
-                                        "\"" + rep.FirstName + " " + rep.LastName + "\"", 
-                                        "\"" + rep.UserName + "\"", 
-                                        "\"" + rep.CompanyName + "\"",
+                                        "\"" + rep.Subject?.Replace("\"", "\"\"") + "\"", 
+                                        "\"" + (rep.FirstName + " " + rep.LastName).Replace("\"", "\"\"") + "\"", 
+                                        "\"" + rep.UserName?.Replace("\"", "\"\"") + "\"", 
+                                        "\"" + rep.CompanyName?.Replace("\"", "\"\"") + "\"",
                                         "\"" + rep.IssueDate.ToString() + "\"",
                                         "\"" + rep.LastUpdated.ToString() + "\"",
                                         "\"" + TicketUtils.GetPriorityDescription((TicketPriority)Convert.ToInt64(rep.Priority)) + "\"",
-                                        "\"" + rep.Status + "\"",
-                                        "\"" + rep.Category + "\"",
-                                        "\"" + rep.TechFirstName + " " + rep.TechLastName + "\"",
-                                        "\"" + rep.Technician + "\""
+                                        "\"" + rep.Status?.Replace("\"", "\"\"") + "\"",
+                                        "\"" + rep.Category?.Replace("\"", "\"\"") + "\"",
+                                        "\"" + (rep.TechFirstName + " " + rep.TechLastName).Replace("\"", "\"\"") + "\"",
+                                        "\"" + rep.Technician?.Replace("\"", "\"\"") + "\""
                             } )+ "\r\n");
                     }
                 }
