@@ -250,6 +250,17 @@ namespace HelpDesk.Tests
             Admin().Ajax("Ticket/AddComment?ticketId=" + id, "tbNewComment", "Internal note " + suffix, "cbTechsOnly", "1");
             Assert.That(Admin().Page("Ticket/ViewTicket/" + id), Does.Contain("Internal note " + suffix));
             Assert.That(user.Page("Ticket/ViewTicket/" + id), Does.Not.Contain("Internal note " + suffix));
+
+            // a general request (category 0) opens too
+            Sql("UPDATE hdIssues SET CategoryID=0 WHERE IssueID=@p0", id);
+            Assert.That(user.Page("Ticket/ViewTicket/" + id), Does.Contain("Here is the log"));
+        }
+
+        [Test]
+        public void TimeSpentOfMoreThanADayKeepsItsHours()
+        {
+            int id = NewTicket(Admin(), "Long job " + suffix);
+            Assert.That(Admin().Ajax("Ticket/SaveTime", "ticketId", id.ToString(), "time", "25:30:00"), Does.Contain("\"time\":\"25:30:00\""));
         }
 
         [Test]

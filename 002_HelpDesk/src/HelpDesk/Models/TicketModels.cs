@@ -95,9 +95,9 @@ using NorviNix; namespace HelpDesk.Models {
                     // requester and should not be shared between users.
                     ticketInfo.IsCurrentUserTechInThisCategory = TicketUtils.IsTechInCategory(UserUtils.CurrentUserID, ticketInfo.CategoryID);
                     ticketInfo.SubmittedByCurrentUser = ticketInfo.UserID == UserUtils.CurrentUserID;
-                    // FirstOrDefault returns null when the ticket's category is not in the list,
-                    // and reading ForTechsOnly on null then throws.
-                    ticketInfo.IsCurrentCategoryForTechsOnly = TicketUtils.GetCategories(Instance.CurrentInstanceID, CategoriesListType.AllCategories).Where(c => c.CategoryID == ticketInfo.CategoryID).FirstOrDefault().ForTechsOnly;
+                    // FirstOrDefault returns null when the ticket's category is not in the list (0, a
+                    // general request, or a deleted one); such a ticket is not for techs only.
+                    ticketInfo.IsCurrentCategoryForTechsOnly = TicketUtils.GetCategories(Instance.CurrentInstanceID, CategoriesListType.AllCategories).Where(c => c.CategoryID == ticketInfo.CategoryID).FirstOrDefault()?.ForTechsOnly ?? false;
                     // This matches knowledge-base article IDs against the ticket ID, so it assumes
                     // a KB article reuses the ID of its ticket.
                     ticketInfo.IsInKb = dapperDBCOn.Query("SELECT ArticleID FROM KBArticles WHERE ArticleID=@ticketId", new { ticketId }).Any();
@@ -305,9 +305,9 @@ using NorviNix; namespace HelpDesk.Models {
            
                 t = TimeSpan.FromSeconds(totalSeconds);
                 
-                // Format "hh" is the hours component only, so days are dropped: 90000 seconds (25
-                // hours) is shown as "01:00:00".
-                return t.ToString(@"hh\:mm\:ss");
+                // Whole hours, days included, as the ticket details show them: 90000 seconds (25
+                // hours) is shown as "25:00:00".
+                return ((int)t.TotalHours).ToString("00") + t.ToString(@"\:mm\:ss");
             }
         }
 
