@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
@@ -17,7 +18,7 @@ namespace HelpDesk.Models
          /// Shared across all requests, so each user's tech status is looked up once per process
          /// and stays cached until restart.
          /// </summary>
-         static Dictionary<int, bool> _techsCache;
+         static readonly ConcurrentDictionary<int, bool> _techsCache = new ConcurrentDictionary<int, bool>();
         
         public int CommentID { get; set; }
         public int IssueID { get; set; }
@@ -86,17 +87,12 @@ namespace HelpDesk.Models
 
         private static bool IsTechUser(int userId)
         {
-            if (_techsCache == null) _techsCache = new Dictionary<int, bool>();
             if (_techsCache.ContainsKey(userId)) return _techsCache[userId]; 
 
             var result = UserUtils.IsTech(userId);
             // Two requests can miss the cache at once and both add the same id; the second add is
             // ignored since the value is the same.
-            try
-            {
-                _techsCache.Add(userId, result);
-            }
-            catch (ArgumentException) {}//the key may be there, that's OK
+            _techsCache.TryAdd(userId, result);
             return result;
         }
     }
