@@ -328,7 +328,9 @@ namespace HelpDesk.Tests
             var owner = NewUser("followed");
             int id = SubmitTicket(SignIn(owner), Unique("Mouse lags"));
             string call = "{\"userId\":" + owner.id + ",\"ticketId\":" + id + "}";
-            SignIn(NewUser("passerby")).PostJson("ViewIssue.aspx/RemoveSubscriber", call);
+            var passerby = SignIn(NewUser("passerby"));
+            passerby.PostJson("ViewIssue.aspx/RemoveSubscriber", call);
+            passerby.Post("Ticket/RemoveSubscriber", "ticketId", id.ToString(), "userId", owner.id.ToString());
             Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdIssueSubscribers WHERE IssueID=@p0 AND UserID=@p1", id, owner.id), Is.EqualTo(1));
             Assert.That(new Visitor().PostJson("ViewIssue.aspx/RemoveSubscriber", call).StatusCode, Is.EqualTo(HttpStatusCode.OK));
             Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdIssueSubscribers WHERE IssueID=@p0 AND UserID=@p1", id, owner.id), Is.EqualTo(0));

@@ -252,6 +252,10 @@ namespace HelpDesk.Controllers
 		//removes selected subscriber from ticket
 		public ActionResult RemoveSubscriber(int ticketId, int userId)
 		{
+			// as the comments list: technicians who may see the ticket get the remove links
+			if (!UserUtils.IsCurrentUserTech() || !TicketUtils.CheckTicketViewPermissionsForCurrentUserId(ticketId))
+				return null;
+
 			TicketSubscribers.RemoveSubscriber(ticketId, userId);
 
 			return Json(new { });
