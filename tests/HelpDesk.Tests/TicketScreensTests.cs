@@ -367,6 +367,10 @@ namespace HelpDesk.Tests
             Assert.That(mail, Is.Not.Null, "the forward reached the SMTP receiver");
             Assert.That(mail, Does.Contain(to).And.Contain(tech + "@localhost").And.Contain("Please have a look"));
             Assert.That(admin.Page("Ticket/ViewTicket/" + id), Does.Contain("Forwarded to: " + to + ", " + tech + "@localhost"));
+
+            // a ticket of no category (a general request) is forwarded too
+            TestEnvironment.Execute("UPDATE hdIssues SET CategoryID=0 WHERE IssueID=@p0", id);
+            Assert.That(admin.Page("Ticket/Forward/" + id), Does.Contain("The text to forward"));
         }
 
         [Test]

@@ -39,12 +39,12 @@ namespace HelpDesk.Models
 
 			using (var db = DBUtils.GetNewOpenConnection())
 			{
-				// First() throws when no row matches. Because both joins are inner, a ticket whose
-				// user or category row is missing also yields no row.
+				// First() throws when no row matches. Because the users join is inner, a ticket whose
+				// user row is missing also yields no row; one of no category has no From address.
 				var issue = db.Query(@"SELECT hdIssues.Subject, hdIssues.Body, hdUsers.Email, hdIssues.IssueDate, hdCategories.FromAddress
 					FROM hdIssues
 					INNER JOIN hdUsers ON hdIssues.UserID = hdUsers.UserID
-					JOIN hdCategories ON hdCategories.CategoryID = hdIssues.CategoryID 
+					LEFT JOIN hdCategories ON hdCategories.CategoryID = hdIssues.CategoryID 
 					WHERE IssueID=@IssueID", new { IssueID = ticketId }).First();
 
 				//Subject:
