@@ -162,6 +162,8 @@ namespace HelpDesk.Tests
             Assert.That(Ok(admin.PostBack("AdminCategories.aspx", page, P + "tbCatName", wfCategory, P + "btnAddCat", "Add"), "add"), Does.Contain(wfCategory));
             string edit = admin.Page("AdminEditCategory.aspx?CategoryID=" + categoryId);
             Assert.That(Location(admin.PostBack("AdminEditCategory.aspx?CategoryID=" + categoryId, edit, P + "btnSave", "Save")), Does.EndWith("trial.aspx"));
+            int foreign = Id("INSERT INTO hdCategories (Name, InstanceID, ForTechsOnly, OrderByNumber) VALUES (@p0, 1, 0, 0) SELECT @@IDENTITY", "Foreign " + suffix);
+            Assert.That(admin.Get("AdminEditCategory.aspx?CategoryID=" + foreign).Content.ReadAsStringAsync().Result, Does.Not.Contain("Foreign " + suffix), "a category of another instance");
         }
 
         [Test]

@@ -29,6 +29,22 @@ namespace HelpDesk
 				return;
 			}
 
+			// A category of another instance ends the response the same way, so it is neither shown
+			// nor are its permissions changed.
+			cmd.Parameters.Clear();
+			cmd.CommandText = "SELECT COUNT(*) FROM hdCategories WHERE CategoryID=@CategoryID AND InstanceID=@InstanceID";
+			cmd.Parameters.AddWithValue("@CategoryID", _categoryID);
+			cmd.Parameters.AddWithValue("@InstanceID", BusinessLayer.Instance.CurrentInstanceID);
+			cn.Open();
+			int ownCategories = Convert.ToInt32(cmd.ExecuteScalar());
+			cn.Close();
+			cmd.Parameters.Clear();
+			if (ownCategories == 0)
+			{
+				Response.End();
+				return;
+			}
+
 			// Only the first load binds. On postback the controls keep their view state, and each
 			// command handler rebinds the two user lists itself.
 			if(!IsPostBack)
