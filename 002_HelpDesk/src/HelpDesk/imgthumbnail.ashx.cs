@@ -27,7 +27,10 @@ namespace HelpDesk
             }
 
             Bitmap thumbnail;
-            if (HttpRuntime.Cache["Thumbnail" + _fileID] == null)
+            // The cache key holds the instance, so a thumbnail is served from the cache only to the
+            // instance whose attachment it was made from.
+            string cacheKey = "Thumbnail" + Instance.CurrentInstanceID + "_" + _fileID;
+            if (HttpRuntime.Cache[cacheKey] == null)
             {
                 FileAttachment fileAttachment = Attachments.GetAttachment(_fileID, Instance.CurrentInstanceID);
 
@@ -51,7 +54,7 @@ namespace HelpDesk
                 MemoryStream memoryStream = new MemoryStream();
                 thumbnail.Save(memoryStream, ImageFormat.Jpeg);
                 HttpRuntime.Cache.Add(
-                  "Thumbnail" + _fileID, 
+                  cacheKey, 
                   memoryStream.ToArray(),
                   null,
                   System.Web.Caching.Cache.NoAbsoluteExpiration,
@@ -62,7 +65,7 @@ namespace HelpDesk
             else
             {
                 // we got our thumbnail in cache, use it
-                MemoryStream memoryStream = new MemoryStream((byte[])HttpRuntime.Cache["Thumbnail" + _fileID]);
+                MemoryStream memoryStream = new MemoryStream((byte[])HttpRuntime.Cache[cacheKey]);
                 thumbnail = new Bitmap(memoryStream);
             }
 
@@ -99,8 +102,9 @@ namespace HelpDesk
             {
                 MemoryStream memoryStream = new MemoryStream();
                 memoryStream.Write(imgData, 0, imgData.Length);
+                // The bitmap reads from the stream while it is in use, so the stream is closed only
+                // after the bitmap is disposed.
                 Bitmap srcImage = new Bitmap(memoryStream);
-                memoryStream.Close();
 
                 decimal lnRatio;
                 int lnNewWidth = 0;
@@ -132,6 +136,7 @@ namespace HelpDesk
                 g.DrawImage(srcImage, 0, 0, lnNewWidth, lnNewHeight);
 
                 srcImage.Dispose();
+                memoryStream.Close();
             }
             catch
             {
