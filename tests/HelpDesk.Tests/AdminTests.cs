@@ -39,6 +39,13 @@ namespace HelpDesk.Tests
 
         static int Id(string sql, params object[] values) => Convert.ToInt32(TestEnvironment.Execute(sql, values));
 
+        /// <summary>Presses the button of the page's form that posts to the action, with that form's anti-forgery token.</summary>
+        internal static HttpResponseMessage PostForm(Visitor admin, string page, string action)
+        {
+            string form = Regex.Match(admin.Page(page), "<form action=\"/" + Regex.Escape(action) + "\".*?</form>", RegexOptions.Singleline).Value;
+            return admin.Post(action, "__RequestVerificationToken", WebUtility.HtmlDecode(Regex.Match(form, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]*)\"").Groups[1].Value));
+        }
+
         [Test]
         public void AdminHomeOfBothGenerationsLinksEveryScreenWithoutTheUnreachableUpdateLink()
         {
@@ -196,7 +203,7 @@ namespace HelpDesk.Tests
             }
             finally
             {
-                Location(admin.Get("Admin/DeleteCustomField/" + fieldId));
+                Location(PostForm(admin, "Admin/ViewCustomFields", "Admin/DeleteCustomField/" + fieldId));
             }
             Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdCustomFields WHERE FieldID=@p0", fieldId), Is.EqualTo(0));
         }

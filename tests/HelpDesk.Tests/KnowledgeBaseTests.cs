@@ -239,8 +239,11 @@ namespace HelpDesk.Tests
             Assert.That(admin.Post("Admin/AddNews", "Subject", "To delete " + suffix, "Body", "b").Headers.Location.OriginalString, Does.EndWith("/Admin/News"));
             int id = Convert.ToInt32(TestEnvironment.Execute("SELECT NewsID FROM hdNews WHERE Subject=@p0", "To delete " + suffix));
             Assert.That(admin.Page("Admin/News"), Does.Contain("/Admin/DeleteNews/" + id));
-            Assert.That(User().Get("Admin/DeleteNews/" + id).Headers.Location.OriginalString, Does.Contain("/User/Login"));
-            Assert.That(admin.Get("Admin/DeleteNews/" + id).Headers.Location.OriginalString, Does.EndWith("/Admin/News"));
+            Assert.That(User().Post("Admin/DeleteNews/" + id).Headers.Location.OriginalString, Does.Contain("/User/Login"));
+            Assert.That(admin.Get("Admin/DeleteNews/" + id).StatusCode, Is.Not.EqualTo(HttpStatusCode.Found), "a plain link deletes nothing");
+            Assert.That(admin.Post("Admin/DeleteNews/" + id).StatusCode, Is.Not.EqualTo(HttpStatusCode.Found), "nor a post without the form's token");
+            Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdNews WHERE NewsID=@p0", id), Is.EqualTo(1));
+            Assert.That(AdminTests.PostForm(admin, "Admin/News", "Admin/DeleteNews/" + id).Headers.Location.OriginalString, Does.EndWith("/Admin/News"));
             Assert.That(TestEnvironment.Execute("SELECT COUNT(*) FROM hdNews WHERE NewsID=@p0", id), Is.EqualTo(0));
             Assert.That(User().Page("KB/NewsItem/" + id), Does.Contain(WebUtility.HtmlEncode(HelpDesk.Resources.LangStrings.NoNewsFound)));
         }

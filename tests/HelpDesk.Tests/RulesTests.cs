@@ -66,7 +66,7 @@ namespace HelpDesk.Tests
             }
             finally
             {
-                AdminTests.Location(admin.Get("Admin/DeleteRule/" + rule));
+                AdminTests.Location(AdminTests.PostForm(admin, "Admin/Rules", "Admin/DeleteRule/" + rule));
             }
             Assert.That(admin.Page("Admin/Rules"), Does.Not.Contain("Category " + suffix + " to the tech"));
         }
@@ -94,7 +94,7 @@ namespace HelpDesk.Tests
             }
             finally
             {
-                AdminTests.Location(admin.Get("Admin/DeleteRule/" + rule));
+                AdminTests.Location(AdminTests.PostForm(admin, "Admin/Rules", "Admin/DeleteRule/" + rule));
             }
         }
 

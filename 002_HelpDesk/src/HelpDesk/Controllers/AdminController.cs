@@ -222,6 +222,7 @@ namespace HelpDesk.Controllers
 			return View(model);
 		}
 
+		[HttpPost, ValidateAntiForgeryToken]
 		public ActionResult DeleteCustomFieldOption(int optionId)
 		{
 			CustomFields.DeleteFieldOption(optionId);
@@ -294,6 +295,7 @@ namespace HelpDesk.Controllers
 			return RedirectToAction("EditRule", new { id = newRule.RuleID });
 		}
 
+		[HttpPost, ValidateAntiForgeryToken]
 		public ActionResult DeleteRule(int id)
 		{
 			AutomationRule.DeleteRuleById(id, HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
@@ -322,6 +324,7 @@ namespace HelpDesk.Controllers
 		}
 
 
+		[HttpPost, ValidateAntiForgeryToken]
 		public ActionResult DeleteNews(int id)
 		{
 			HelpDesk.BusinessLayer.News.DeleteNews(id);
@@ -364,12 +367,14 @@ namespace HelpDesk.Controllers
 			return RedirectToAction("Categories");
 		}
 
+		[HttpPost, ValidateAntiForgeryToken]
 		public ActionResult DeleteCat(int id)
 		{
 			TicketUtils.DeleteCategory(id);
 			return RedirectToAction("Categories");
 		}
 
+		[HttpPost, ValidateAntiForgeryToken]
 		public ActionResult DeleteSection(int id)
 		{
 			TicketUtils.DeleteSection(id);
@@ -496,6 +501,7 @@ namespace HelpDesk.Controllers
 			return RedirectToAction("ViewCustomFields");
 		}
 
+		[HttpPost, ValidateAntiForgeryToken]
 		public ActionResult DeleteCustomField(int id)
 		{
 			CustomFields.DeleteField(id);
