@@ -119,6 +119,13 @@ namespace HelpDesk.Tests
             Assert.That(img.Success, "the chart image goes through getgooglechart.ashx");
             // the image itself comes from the outside chart service, which is not reachable here
             Assert.That(WebUtility.UrlDecode(WebUtility.HtmlDecode(img.Groups[1].Value)), Does.Contain("chd=t:1,0,3|0,0,1"));
+            // a start after the end gives an empty chart, not an error
+            response = admin.PostBack("DynamicsReport.aspx", page, Browser.P + "tbDateFrom", today.ToString("yyyy-MM-dd"), Browser.P + "tbDateTo", olderDay.ToString("yyyy-MM-dd"),
+                Browser.P + "btnBuild", "Build");
+            Assert.That(response.StatusCode, Is.EqualTo(HttpStatusCode.OK));
+            // the proxy refuses local addresses, also when written as IPv4-mapped IPv6 ones
+            string local = TestEnvironment.BaseUrl.Replace("127.0.0.1", "[::ffff:127.0.0.1]") + "Login.aspx";
+            Assert.That(admin.Get("getgooglechart.ashx?url=" + Uri.EscapeDataString(local)).StatusCode, Is.EqualTo(HttpStatusCode.BadRequest));
         }
 
         [Test]

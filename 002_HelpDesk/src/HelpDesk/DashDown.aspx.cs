@@ -35,11 +35,15 @@ namespace HelpDesk
         {
             for (int hops = 0; hops <= 50; hops++)
             {
-                if (!IsPublicHttpUri(target))
+                IPAddress[] addresses;
+                if (!IsPublicHttpUri(target, out addresses))
                 {
                     throw new HttpException(400, "Bad Request");
                 }
-                var request = (HttpWebRequest)WebRequest.Create(target);
+                // The request goes to an address just checked, not to a second look-up of the
+                // name, which could answer another one; the Host header keeps the name.
+                var request = (HttpWebRequest)WebRequest.Create(new UriBuilder(target) { Host = addresses[0].ToString() }.Uri);
+                request.Host = target.Authority;
                 request.AllowAutoRedirect = false;
                 using (var remote = (HttpWebResponse)request.GetResponse())
                 {
@@ -61,14 +65,18 @@ namespace HelpDesk
             throw new HttpException(400, "Bad Request");
         }
 
-        private static bool IsPublicHttpUri(Uri uri)
+        private static bool IsPublicHttpUri(Uri uri, out IPAddress[] addresses)
         {
+            addresses = null;
             if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
             {
                 return false;
             }
-            foreach (IPAddress address in Dns.GetHostAddresses(uri.DnsSafeHost))
+            addresses = Dns.GetHostAddresses(uri.DnsSafeHost);
+            foreach (IPAddress resolved in addresses)
             {
+                // An IPv4-mapped IPv6 address is checked as the IPv4 address it stands for.
+                IPAddress address = resolved.IsIPv4MappedToIPv6 ? resolved.MapToIPv4() : resolved;
                 if (IPAddress.IsLoopback(address) || address.Equals(IPAddress.Any) || address.Equals(IPAddress.IPv6Any)
                     || address.IsIPv6LinkLocal || address.IsIPv6SiteLocal)
                 {

@@ -252,12 +252,12 @@ namespace HelpDesk
                              IntervalName = g.Key.GroupInterval,
                          };
 
-            // Aggregate without a seed throws on an empty sequence; the date list is never empty
-            // as long as the start date is not after the end date.
-            chartString = query3.Select(row => row.IssuesCount.ToString()).Aggregate((current, next) => current + "," + next);
-            chartLabelsString = query3.Select(row => row.IntervalName).Aggregate((current, next) => current + "|" + next);
+            // A start date after the end date leaves the date list empty, which gives empty strings
+            // and a maximum of 0.
+            chartString = query3.Select(row => row.IssuesCount.ToString()).DefaultIfEmpty("").Aggregate((current, next) => current + "," + next);
+            chartLabelsString = query3.Select(row => row.IntervalName).DefaultIfEmpty("").Aggregate((current, next) => current + "|" + next);
 
-            maxValue = query3.Max(row => row.IssuesCount);
+            maxValue = query3.Select(row => row.IssuesCount).DefaultIfEmpty(0).Max();
         }
     }
 }
