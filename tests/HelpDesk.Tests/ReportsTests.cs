@@ -153,6 +153,19 @@ namespace HelpDesk.Tests
                 var rows = Rows(page);
                 Assert.That(rows, Does.Contain(olderDay.ToShortDateString() + "|1.5"));
                 Assert.That(rows, Does.Contain(olderDay.ToShortDateString() + "|3"));
+                // the figures stay numbers with a point where the server's culture writes a comma
+                var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                try
+                {
+                    var model = new HelpDesk.Models.SpeedReportModel { DateFrom = olderDay, DateTo = olderDay, Categories = new List<int> { categoryId } };
+                    model.GetData();
+                    Assert.That(model.ChartJsonResponse, Does.EndWith(", 1.5]"));
+                }
+                finally
+                {
+                    System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                }
             }
             finally
             {

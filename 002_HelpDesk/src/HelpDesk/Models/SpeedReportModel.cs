@@ -123,10 +123,10 @@ namespace HelpDesk.Models
             }
             if (group_all_respond.Any())
             {
-                // Minutes are converted to hours with up to two decimals, e.g. 90 minutes becomes
-                // "1.5". The output is the comma-joined inner pairs without outer brackets, while
-                // the empty case is "[]".
-                ChartJsonResponse = group_all_respond.Select(row => "[\"" + row.DateName + "\", " + (row.ResponseTime / 60.0).ToString("0.##") + "]").Aggregate((current, next) => current + "," + next);
+                // Minutes are converted to hours with up to two decimals and a decimal point in any
+                // culture, e.g. 90 minutes becomes "1.5". The output is the comma-joined inner pairs
+                // without outer brackets, while the empty case is "[]".
+                ChartJsonResponse = group_all_respond.Select(row => "[\"" + row.DateName + "\", " + (row.ResponseTime / 60.0).ToString("0.##", CultureInfo.InvariantCulture) + "]").Aggregate((current, next) => current + "," + next);
             }
             else
             {
@@ -135,7 +135,7 @@ namespace HelpDesk.Models
 
             if (group_all_resolve.Any())
             {
-                ChartJsonResolution = group_all_resolve.Select(row => "[\"" + row.DateName + "\", " + (row.ResolutionTime / 60.0).ToString("0.##") + "]").Aggregate((current, next) => current + "," + next);
+                ChartJsonResolution = group_all_resolve.Select(row => "[\"" + row.DateName + "\", " + (row.ResolutionTime / 60.0).ToString("0.##", CultureInfo.InvariantCulture) + "]").Aggregate((current, next) => current + "," + next);
             }
             else
             {
