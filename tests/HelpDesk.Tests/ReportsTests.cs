@@ -190,6 +190,18 @@ namespace HelpDesk.Tests
             Assert.That(excel.Content.Headers.ContentType.MediaType, Is.EqualTo("application/vnd.ms-excel"));
             string sheet = excel.Content.ReadAsStringAsync().Result;
             Assert.That(sheet, Does.Contain("report closed " + suffix).And.Not.Contain("report plain " + suffix));
+
+            // a label with a quote and a comma keeps its row
+            TestEnvironment.Execute("UPDATE hdCategories SET Name=@p0 WHERE CategoryID=@p1", "Say \"hi\", " + category, categoryId);
+            try
+            {
+                page = admin.Post("Reporting/Summary", "dateFrom", from, "catSelect", categoryId.ToString(), "btnSearch", "Search").Content.ReadAsStringAsync().Result;
+                Assert.That(Rows(page), Does.Contain("Say \"hi\", " + category + "|4"));
+            }
+            finally
+            {
+                TestEnvironment.Execute("UPDATE hdCategories SET Name=@p0 WHERE CategoryID=@p1", category, categoryId);
+            }
         }
 
         [Test]

@@ -205,8 +205,8 @@ namespace HelpDesk.Models
                 {
                     selectQuery += " AND CONTAINS(hdIssues.*, @ftQuery)";
                     // The text is wrapped in double quotes so CONTAINS treats it as a single
-                    // phrase and not as full-text operators.
-                    dbParams.Add("@ftQuery", "\"" + ContainingText + "\"");
+                    // phrase and not as full-text operators; a double quote inside it is doubled.
+                    dbParams.Add("@ftQuery", "\"" + ContainingText.Replace("\"", "\"\"") + "\"");
                 }
                 else
                 {
@@ -269,7 +269,8 @@ namespace HelpDesk.Models
             }
 
             // Builds a JS array of [label, count] pairs, e.g. [["Sales / Billing", 4],["Support",
-            // 2]]. Labels are inserted as they are, with no escaping.
+            // 2]]. Labels are written as JavaScript strings (quotes, backslashes and markup
+            // escaped).
             CategoryChartJson = "[";
             StatusChartJson = "[";
             // When there are no tickets both strings stay as "[]".
@@ -280,7 +281,7 @@ namespace HelpDesk.Models
                 {
                     if (first) CategoryChartJson += ",";
                     else first = true;
-                    CategoryChartJson += string.Format("[\"{0}\", {1}]", key, _dictCategories[key]);
+                    CategoryChartJson += string.Format("[\"{0}\", {1}]", System.Web.HttpUtility.JavaScriptStringEncode(key), _dictCategories[key]);
                 }
 
                 first = false;
@@ -288,7 +289,7 @@ namespace HelpDesk.Models
                 {
                     if (first) StatusChartJson += ",";
                     else first = true;
-                    StatusChartJson += string.Format("[\"{0}\", {1}]", key, _dictStatus[key]);
+                    StatusChartJson += string.Format("[\"{0}\", {1}]", System.Web.HttpUtility.JavaScriptStringEncode(key), _dictStatus[key]);
                 }
             }
             CategoryChartJson += "]";
