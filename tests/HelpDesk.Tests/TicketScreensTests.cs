@@ -86,6 +86,10 @@ namespace HelpDesk.Tests
             int waiting = NewTicket(User(), "Waiting " + suffix), taken = NewTicket(User(), "Taken " + suffix);
             admin.Ajax("Ticket/TakeOver", "ticketId", taken.ToString());
             Assert.That(Rows(admin.Page("Tickets?mode=Unanswered")), Does.Contain(waiting).And.Not.Contain(taken));
+
+            // the handling user's name shows as text
+            int handler = UserUtils.AddNewUser("tkhandler" + suffix, "pw", "tkhandler" + suffix + "@localhost", "<b>Hal</b>", "Handler", "", "", "", 0, false);
+            Assert.That(Admin().Page("Tickets?mode=ShowAll&handledByUserId=" + handler), Does.Contain("&lt;b&gt;Hal&lt;/b&gt; Handler"));
         }
 
         [Test]

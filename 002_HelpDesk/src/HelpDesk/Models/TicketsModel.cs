@@ -112,7 +112,7 @@ namespace HelpDesk.Models
         public string GetFromHtmlString()
         {
             if(HandledByUserId != null)
-                return LangStrings.HandledBy + " " +UserUtils.GetUserNameById((HandledByUserId.Value));
+                return LangStrings.HandledBy + " " + HttpUtility.HtmlEncode(UserUtils.GetUserNameById((HandledByUserId.Value)));
             if (!String.IsNullOrEmpty(this.TicketsByTagName))
             {
                 var tagId = TagUtils.GetTagID(this.TicketsByTagName, Instance.CurrentInstanceID);
