@@ -94,12 +94,14 @@ namespace HelpDesk.Tests
         {
             var admin = new Browser();
             string model = Unique("Exported");
+            Add(admin, model + " quoted", location: "Room \"2\", east");
             string page = Add(admin, model, quantity: "3");
             var response = admin.PostBack("Assets.aspx", page, P + "btnExportToCSV", "Export to CSV");
             Assert.That(response.Content.Headers.ContentType.MediaType, Is.EqualTo("text/csv"));
             string csv = response.Content.ReadAsStringAsync().Result;
             Assert.That(csv, Does.StartWith("ModelName,Quantity,SerialNumber,Location,Comments,Manufacturer,ManufacturerID,Supplier,Type\r\n"));
             Assert.That(csv, Does.Contain(model + ",3,SN-" + model + ",Room 1,,Generic," + Seeded("hdAssetManufacturers", "ManufacturerID", "Generic") + ",Local reseller,Computer\r\n"));
+            Assert.That(csv, Does.Contain(model + " quoted,2,SN-" + model + " quoted,\"Room \"\"2\"\", east\",,Generic,"));
         }
 
         [Test]

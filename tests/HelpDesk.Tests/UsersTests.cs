@@ -262,9 +262,10 @@ namespace HelpDesk.Tests
             Assert.That(response.Headers.Location?.OriginalString, Is.EqualTo("/Admin/Users"));
             new Visitor(first, "pw-" + first);
             TestEnvironment.Execute("UPDATE hdUsers SET Phone='555-0199', Location='Desk 9' WHERE UserName=@p0", first);
+            TestEnvironment.Execute("UPDATE hdUsers SET Location=@p1 WHERE UserName=@p0", second, "Desk \"9\",\r\nwest");
 
             string csv = Text(admin.Get("Admin/UsersCsv"));
-            Assert.That(csv, Does.Contain($"{first},{first}@localhost,Ann,Able,{company},555-0199,Desk 9\r\n").And.Contain($"{second},{second}@localhost,Ben,Baker,{company}"));
+            Assert.That(csv, Does.Contain($"{first},{first}@localhost,Ann,Able,{company},555-0199,Desk 9\r\n").And.Contain($"{second},{second}@localhost,Ben,Baker,{company},,\"Desk \"\"9\"\",\r\nwest\"\r\n"));
             Assert.That(admin.Page("Admin/Users?listMode=1&sort=Email"), Does.Contain("name=\"cbDel" + UserId("admin") + "\""));
 
             Assert.That(admin.Post("Admin/BulkDeleteUsers", "cbDel" + UserId(first), "1").Headers.Location?.OriginalString, Is.EqualTo("/Admin/Users"));

@@ -187,7 +187,7 @@ namespace HelpDesk
 						sqlDataReader["ManufacturerID"].ToString(),
 						sqlDataReader["Supplier"].ToString(),
 						sqlDataReader["Type"].ToString()
-					});
+					}.Select(field => NorviNix.StringUtils.ToCsvField(field)));
                     Response.Write(text);
                     Response.Write("\r\n");
                 }

@@ -588,6 +588,15 @@ namespace NorviNix
 			return "https://www.gravatar.com/avatar/" + hash + "?s=" + size + "&d=mm";
 		}
 
+		/// <summary>
+		/// A field of a CSV line: quoted, with its quotes doubled, when it holds a comma, a quote or a line break;
+		/// as it is otherwise.
+		/// </summary>
+		public static string ToCsvField(this string s)
+		{
+			return s != null && s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
+		}
+
 		#endregion
 	}
 }

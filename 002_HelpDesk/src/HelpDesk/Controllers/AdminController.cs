@@ -164,7 +164,7 @@ namespace HelpDesk.Controllers
 			var csvString = new StringBuilder();
 			foreach (var user in model.Users)
 			{
-				csvString.Append(string.Join(",",
+				csvString.Append(string.Join(",", new[] {
 
 					user.Username,
 					user.Email,
@@ -173,7 +173,7 @@ namespace HelpDesk.Controllers
 					user.CompanyName,
 					user.Phone,
 					user.Location
-			));
+			}.Select(field => field.ToCsvField())));
 				csvString.Append("\r\n");
 			}
 
