@@ -234,6 +234,23 @@ namespace HelpDesk.Tests
 
             response = admin.Post("Tickets/Search", "isAdvancedSearch", "true", "searchQuery", word, "priorityId", "-1", "resultsInCSV", "false");
             Assert.That(Rows(response.Content.ReadAsStringAsync().Result), Is.Empty, "the priority filter");
+
+            // a text field's filter matches past the 30th character, also while the grid shows the field whose id the filtered one's starts with
+            int shown = CustomFields.AddField("Shown " + suffix, CustomFieldType.Text, 0, false, false, false), filtered = shown * 10 + 1;
+            Sql("SET IDENTITY_INSERT hdCustomFields ON INSERT INTO hdCustomFields (FieldID, InstanceID, Type, FieldName) VALUES (@p0, 0, @p1, @p2) SET IDENTITY_INSERT hdCustomFields OFF",
+                filtered, (int)CustomFieldType.Text, "Filtered " + suffix);
+            Sql("INSERT INTO hdCustomFieldValues (IssueID, FieldID, Value) VALUES (@p0, @p1, @p2)", id, filtered, "a value of more than thirty letters and " + word);
+            try
+            {
+                Assert.That(Rows(admin.Show(admin.Post("Tickets/Search", "isAdvancedSearch", "true", "resultsInCSV", "false", "CustomFieldValue" + filtered, word))), Is.EqualTo(new[] { id }));
+                Sql("UPDATE hdCustomFields SET ShowInGrid=1 WHERE FieldID=@p0", shown);
+                Assert.That(Rows(admin.Show(admin.Post("Tickets/Search", "isAdvancedSearch", "true", "resultsInCSV", "false", "CustomFieldValue" + filtered, word))), Is.EqualTo(new[] { id }));
+            }
+            finally
+            {
+                CustomFields.DeleteField(shown);
+                CustomFields.DeleteField(filtered);
+            }
         }
 
         [Test]

@@ -189,19 +189,21 @@ namespace HelpDesk.Models
                     // The CTEs are put in front of the SELECT built above, and the Ranking column
                     // is appended to its column list. Comment matches count at half weight and are
                     // summed per issue, so an issue ranked 80 with a comment ranked 40 scores 80 +
-                    // 20 = 100. Each CTE keeps at most 100 matches.
+                    // 20 = 100. Each CTE keeps its 100 best-ranked matches.
                     sqlQuery = @"WITH MatchingIssues AS
 									(SELECT TOP 100 dbo.hdIssues.IssueID,
 									[RANK]
 									FROM CONTAINSTABLE(dbo.hdIssues, (*), @ftQuery, 1000) AS FTMATCH
 									INNER JOIN dbo.hdIssues (nolock) ON dbo.hdIssues.IssueID = FTMATCH.[KEY]
-									where hdIssues.InstanceID = @instanceId),
+									where hdIssues.InstanceID = @instanceId
+									ORDER BY [RANK] DESC),
 								MatchingComments AS
 									(SELECT TOP 100 dbo.hdComments.IssueID, [RANK]
 									FROM CONTAINSTABLE(dbo.hdComments, (Body), @ftQuery, 1000) AS FTMATCH
 									JOIN dbo.hdComments ON dbo.hdComments.CommentID = FTMATCH.[KEY]
 									join dbo.hdIssues ON hdIssues.IssueID = hdComments.IssueID
-									where hdIssues.InstanceID = @instanceId),
+									where hdIssues.InstanceID = @instanceId
+									ORDER BY [RANK] DESC),
 								BothRanked AS
 									(SELECT IssueID, [RANK] 
 									FROM MatchingIssues
@@ -260,25 +262,25 @@ namespace HelpDesk.Models
                 }
                 else
                 {
-                    where += "\r\n AND (cast(hdCustomFieldValues_" + fieldId.ToString() + ".Value as varchar) LIKE '%' + @cfValue" + fieldId.ToString() + " + '%')";
+                    where += "\r\n AND (cast(hdCustomFieldValues_" + fieldId.ToString() + ".Value as varchar(max)) LIKE '%' + @cfValue" + fieldId.ToString() + " + '%')";
                     parameters.Add("@cfValue" + fieldId.ToString(), Convert.ToString(customFieldValues[fieldId]));
                 }
             }
 
             foreach (var field in Grid.CustomFields.Where(x => x.ShowInGrid))
             {
-                // The "1" suffix keeps these display joins apart from the filter joins on the same
-                // field. The left join keeps tickets with no value, which then get a null in
-                // column cf{FieldID}.
-                from += " LEFT JOIN hdCustomFieldValues hdCustomFieldValues_" + field.FieldID.ToString() + "1 ON hdCustomFieldValues_" + field.FieldID.ToString() + "1.IssueID = hdIssues.IssueID AND hdCustomFieldValues_" + field.FieldID.ToString() + "1.FieldID=" + field.FieldID.ToString()+" ";
+                // The "_1" suffix keeps these display joins apart from the filter joins, also from
+                // those of a field whose id is this one's with a 1 after it (11 after 1). The left
+                // join keeps tickets with no value, which then get a null in column cf{FieldID}.
+                from += " LEFT JOIN hdCustomFieldValues hdCustomFieldValues_" + field.FieldID.ToString() + "_1 ON hdCustomFieldValues_" + field.FieldID.ToString() + "_1.IssueID = hdIssues.IssueID AND hdCustomFieldValues_" + field.FieldID.ToString() + "_1.FieldID=" + field.FieldID.ToString()+" ";
                 if (field.Type == CustomFieldType.SelectionCombo)
                 {
-                    from += " LEFT JOIN hdCustomFieldOptions hdCustomFieldOptions_" + field.FieldID.ToString() + "1 ON hdCustomFieldOptions_" + field.FieldID.ToString() + "1.FieldID=" + field.FieldID.ToString() + " AND hdCustomFieldOptions_" + field.FieldID.ToString() + "1.OptionID=cast(hdCustomFieldValues_" + field.FieldID.ToString() + "1.Value as int) ";
-                    sqlQuery += " , hdCustomFieldOptions_" + field.FieldID.ToString() + "1.OptionValue AS cf" + field.FieldID.ToString() + " ";
+                    from += " LEFT JOIN hdCustomFieldOptions hdCustomFieldOptions_" + field.FieldID.ToString() + "_1 ON hdCustomFieldOptions_" + field.FieldID.ToString() + "_1.FieldID=" + field.FieldID.ToString() + " AND hdCustomFieldOptions_" + field.FieldID.ToString() + "_1.OptionID=cast(hdCustomFieldValues_" + field.FieldID.ToString() + "_1.Value as int) ";
+                    sqlQuery += " , hdCustomFieldOptions_" + field.FieldID.ToString() + "_1.OptionValue AS cf" + field.FieldID.ToString() + " ";
                 }
                 else
                 {
-                    sqlQuery += ", hdCustomFieldValues_" + field.FieldID.ToString() + "1.Value AS cf" + field.FieldID.ToString() + " ";
+                    sqlQuery += ", hdCustomFieldValues_" + field.FieldID.ToString() + "_1.Value AS cf" + field.FieldID.ToString() + " ";
                 }
             }
 
