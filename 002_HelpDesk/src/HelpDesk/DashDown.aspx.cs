@@ -40,9 +40,10 @@ namespace HelpDesk
                 {
                     throw new HttpException(400, "Bad Request");
                 }
-                // The request goes to an address just checked, not to a second look-up of the
-                // name, which could answer another one; the Host header keeps the name.
-                var request = (HttpWebRequest)WebRequest.Create(new UriBuilder(target) { Host = addresses[0].ToString() }.Uri);
+                // A plain http request goes to an address just checked, not to a second look-up of
+                // the name, which could answer another one; the Host header keeps the name. An https
+                // request keeps the name, which its certificate check needs.
+                var request = (HttpWebRequest)WebRequest.Create(target.Scheme == Uri.UriSchemeHttp ? new UriBuilder(target) { Host = addresses[0].ToString() }.Uri : target);
                 request.Host = target.Authority;
                 request.AllowAutoRedirect = false;
                 using (var remote = (HttpWebResponse)request.GetResponse())
