@@ -1,5 +1,6 @@
 using System;
 using System.Data.SqlClient;
+using System.Linq;
 using System.Web;
 using System.Web.Security;
 using System.Web.UI;
@@ -31,15 +32,7 @@ namespace HelpDesk
 
 			// A category of another instance ends the response the same way, so it is neither shown
 			// nor are its permissions changed.
-			cmd.Parameters.Clear();
-			cmd.CommandText = "SELECT COUNT(*) FROM hdCategories WHERE CategoryID=@CategoryID AND InstanceID=@InstanceID";
-			cmd.Parameters.AddWithValue("@CategoryID", _categoryID);
-			cmd.Parameters.AddWithValue("@InstanceID", BusinessLayer.Instance.CurrentInstanceID);
-			cn.Open();
-			int ownCategories = Convert.ToInt32(cmd.ExecuteScalar());
-			cn.Close();
-			cmd.Parameters.Clear();
-			if (ownCategories == 0)
+			if (!BusinessLayer.TicketUtils.GetCategories(BusinessLayer.Instance.CurrentInstanceID, BusinessLayer.CategoriesListType.AllCategories).Any(c => c.CategoryID == _categoryID))
 			{
 				Response.End();
 				return;
