@@ -1,4 +1,4 @@
-// Issue 10: the admin configuration screens of both generations (admin home, general and e-mail settings, incoming mail
+// The admin configuration screens of both generations (admin home, general and e-mail settings, incoming mail
 // servers, categories and sections, custom fields, custom statuses, the support widget, billing, the IIS/AD script), over
 // HTTP against the copied site, as an admin would use them, with TestEnvironment's SMTP receiver and dovecot. What a test
 // adds that other fixtures could meet (mailboxes, fields) it removes again through the same screens.

@@ -1,4 +1,4 @@
-// Issue 13: the asset inventory (Assets.aspx), the asset search, and assets on tickets and users, over HTTP against
+// The asset inventory (Assets.aspx), the asset search, and assets on tickets and users, over HTTP against
 // the copied site, with the asset types, manufacturers and suppliers the product's script seeds.
 using System;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Issue 8: the knowledge base and news screens of both generations (KBController, Admin/News, KBase.aspx,
+// The knowledge base and news screens of both generations (KBController, Admin/News, KBase.aspx,
 // ViewKBIssue.aspx, SearchKB.aspx, News.aspx, NewsView.aspx), over HTTP against the copied site.
 using System;
 using System.Collections.Generic;

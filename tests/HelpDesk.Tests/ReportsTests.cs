@@ -1,4 +1,4 @@
-// Issue 12: the reports of both generations (Reports.aspx and the other WebForms report pages, the Reporting
+// The reports of both generations (Reports.aspx and the other WebForms report pages, the Reporting
 // controller's views), over HTTP against the copied site, on tickets this fixture files through the site.
 using System;
 using System.Collections.Generic;

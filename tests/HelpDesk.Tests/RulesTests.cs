@@ -1,4 +1,4 @@
-// Issue 11: automation rules. Rules made in the site's editor (Admin/NewRule, EditRule, SaveRule with the JSON of its
+// Automation rules. Rules made in the site's editor (Admin/NewRule, EditRule, SaveRule with the JSON of its
 // conditions and actions) run when a ticket is filed or closed through the site; the overdue and not-updated rules run
 // from the hourly escalation timer, here one tick of it in this process, and fire once per ticket. Each rule is limited
 // to a category or subject of its own and deleted afterwards, so the other fixtures' tickets never meet it.

@@ -1,4 +1,4 @@
-// Issue 5: signing in and out, the sign-in gate of admin pages and the trial page, over HTTP against the copied site.
+// Signing in and out, the sign-in gate of admin pages and the trial page, over HTTP against the copied site.
 using System;
 using System.Collections.Generic;
 using System.Net;

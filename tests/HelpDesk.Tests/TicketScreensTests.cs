@@ -1,4 +1,4 @@
-// Issue 7: the MVC ticket screens (TicketsController, TicketController and their views): the list with its modes, filters,
+// The MVC ticket screens (TicketsController, TicketController and their views): the list with its modes, filters,
 // more rows and bulk actions, new tickets (also a guest's), search with CSV, viewing and commenting, the workflow actions,
 // forwarding and printing, over HTTP against the copied site.
 using System;

@@ -1,4 +1,4 @@
-// Issue 9: users and companies in both generations (registration, lost password, own profile, user admin, profiles,
+// Users and companies in both generations (registration, lost password, own profile, user admin, profiles,
 // companies with the CRM link, the CRM id lookup of WebService.asmx), over HTTP against the copied site, with the CRM web
 // service stand-in of stubs/CrmService and TestEnvironment's SMTP receiver.
 using System;
