@@ -119,7 +119,7 @@ namespace HelpDesk.Tests
             Convert.ToInt32(TestEnvironment.Execute("INSERT INTO hdCompanies (Name, InstanceID, CRMID) VALUES (@p0, 0, @p1) SELECT @@IDENTITY", name, crmId));
         static string Text(HttpResponseMessage response) => response.Content.ReadAsStringAsync().Result;
 
-        // ---- J4 self-registration ----
+        // ---- self-registration ----
 
         [Test, Order(1)]
         public void RegistrationOffRefusesBothForms()
@@ -195,7 +195,7 @@ namespace HelpDesk.Tests
             Assert.That(UserId(name), Is.EqualTo(0));
         }
 
-        // ---- J5 lost password ----
+        // ---- lost password ----
 
         static string NewPasswordMailedTo(string name)
         {
@@ -233,7 +233,7 @@ namespace HelpDesk.Tests
             Assert.That(page, Does.Contain("No user with this email was found.").And.Not.Contain("A new password has been sent"));
         }
 
-        // ---- J6 own profile ----
+        // ---- own profile ----
 
         [Test]
         public void OwnProfileSavesAndANewUserNameStaysSignedIn()
@@ -250,7 +250,7 @@ namespace HelpDesk.Tests
             Assert.That(page, Does.Not.Contain("name=\"role\""), "no admin fields on the own profile");
         }
 
-        // ---- J24 user admin ----
+        // ---- user admin ----
 
         [Test]
         public void AdminImportsExportsAndBulkDeletesUsers()
@@ -284,7 +284,7 @@ namespace HelpDesk.Tests
             Assert.That(page, Does.Contain("<a href='ViewUser.aspx?UserID=" + UserId(name) + "'>" + name + "</a>"));
         }
 
-        // ---- J25 create a user ----
+        // ---- create a user ----
 
         [Test]
         public void AdminCreatesUsersInBothGenerations()
@@ -312,7 +312,7 @@ namespace HelpDesk.Tests
             Assert.That(TestEnvironment.Execute("SELECT UserID FROM hdIssues WHERE Subject=@p0", "For " + owner), Is.EqualTo(UserId(owner)));
         }
 
-        // ---- J26 edit a user ----
+        // ---- edit a user ----
 
         [Test]
         public void AdminEditsAUserRolePermissionsAndPassword()
@@ -361,7 +361,7 @@ namespace HelpDesk.Tests
             Assert.That(UserUtils.IsTech(id), Is.True);
         }
 
-        // ---- J27 user profiles ----
+        // ---- user profiles ----
 
         [Test]
         public void ProfileShowsContactsToTechsOnly()
@@ -383,7 +383,7 @@ namespace HelpDesk.Tests
             Assert.That(admin.Get("User/DBAvatar/" + id + "?email=" + name + "@localhost").Headers.Location?.Host, Is.EqualTo("www.gravatar.com"), "no avatar in the database");
         }
 
-        // ---- J28 companies, J55 CRM id lookup ----
+        // ---- companies, CRM id lookup ----
 
         [Test]
         public void CompaniesShowTheirUsersAndTheirCrmCompanies()
