@@ -8,7 +8,7 @@ using NUnit.Framework;
 
 namespace HelpDesk.Tests
 {
-    // J57: the setup form, driven through its own controls (TestEnvironment ran it with Forms and Option 1 for the run).
+    // The setup form, driven through its own controls (TestEnvironment ran it with Forms and Option 1 for the run).
     public class SetupFormTests
     {
         static string WebConfig(string site) => File.ReadAllText(Path.Combine(site, "web.config"));
