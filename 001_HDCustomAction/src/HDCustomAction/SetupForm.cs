@@ -98,9 +98,9 @@ namespace HDCustomAction
 			{
                 string dbPassword = Password.Generate(8);
 
-				using (StreamReader sw = File.OpenText(this.DBScriptPath))
+				using (StreamReader reader = File.OpenText(this.DBScriptPath))
 				{
-					string sqlscript = sw.ReadToEnd() ;
+					string sqlscript = reader.ReadToEnd() ;
                     // Puts the generated password in place of the placeholder before running the
                     // script, so the login is created with it.
                     sqlscript = sqlscript.Replace("HDPassword1",dbPassword);
@@ -110,9 +110,9 @@ namespace HDCustomAction
                 // built, so a table script failure still leaves a usable password on disk.
                 this.ModifyWebConfigConnectionString(dbPassword);
 
-				using (StreamReader sw = File.OpenText(this.TblScriptPath))
+				using (StreamReader reader = File.OpenText(this.TblScriptPath))
 				{
-					string sqlscript = sw.ReadToEnd() ;
+					string sqlscript = reader.ReadToEnd() ;
                     // The tables script does not select a database itself, so a use line and a
                     // batch break are added in front of it.
                     sqlscript = "use JitbitHelpDesk\r\ngo\r\n" + sqlscript;
@@ -132,14 +132,14 @@ namespace HDCustomAction
     
 		private void ModifyWebConfigConnectionString(string dbPassword)
 		{
-			using (StreamReader sw = File.OpenText(this.WebConfigPath))
+			using (StreamReader reader = File.OpenText(this.WebConfigPath))
 			{
-				string WebConfStr = sw.ReadToEnd();
+				string WebConfStr = reader.ReadToEnd();
 				// The reader is closed first so the file is free before the writer truncates and
 				// rewrites it.
-				sw.Close();
+				reader.Close();
                 
-				using (StreamWriter web = new StreamWriter(WebConfigPath))
+				using (StreamWriter writer = new StreamWriter(WebConfigPath))
 				{		
 					// Only the exact placeholder text is replaced. Once the file has been edited,
 					// a later run finds no match and leaves the old server and password in place.
@@ -147,7 +147,7 @@ namespace HDCustomAction
                     // This must match the placeholder used in the database script, so the SQL
                     // login and the connection string get the same password.
                     WebConfStr = WebConfStr.Replace("password=HDPassword1\"" , "password="+dbPassword+"\""); 
-					web.Write(WebConfStr);
+					writer.Write(WebConfStr);
 				}
 			}	
 		}
@@ -156,14 +156,14 @@ namespace HDCustomAction
 		{
             if (!isWindows) return;
 
-			using (StreamReader sw = File.OpenText(this.WebConfigPath))
+			using (StreamReader reader = File.OpenText(this.WebConfigPath))
 			{
-				string WebConfStr = sw.ReadToEnd();
+				string WebConfStr = reader.ReadToEnd();
 				// The reader is closed first so the file is free before the writer truncates and
 				// rewrites it.
-				sw.Close();
+				reader.Close();
                 
-				using (StreamWriter web = new StreamWriter(WebConfigPath))
+				using (StreamWriter writer = new StreamWriter(WebConfigPath))
 				{		
                     // Uncomment the Forms block first, then comment it once, so a file where it is
                     // already commented ends up commented once instead of twice.
@@ -176,7 +176,7 @@ namespace HDCustomAction
                     // Enables the Windows block only if it is still in its exact commented form;
                     // if it is already active, nothing changes.
                     WebConfStr = WebConfStr.Replace("<!--<authentication mode=\"Windows\"/><identity impersonate=\"true\"/>-->" ,"<authentication mode=\"Windows\"/><identity impersonate=\"true\"/>");		
-					web.Write(WebConfStr);
+					writer.Write(WebConfStr);
 				}
 			}	
 		}
@@ -199,9 +199,9 @@ namespace HDCustomAction
                     this.ModifyWebConfigConnectionString(dbPassword);
                 }
 
-				using (StreamReader sw = File.OpenText(this.UpgradeScriptPath))
+				using (StreamReader reader = File.OpenText(this.UpgradeScriptPath))
 				{
-					sqlscript = sw.ReadToEnd();
+					sqlscript = reader.ReadToEnd();
                     // Same prefix as for the tables script: the upgrade runs against the help desk
                     // database, not master.
                     sqlscript = "use JitbitHelpDesk\r\ngo\r\n" + sqlscript;
