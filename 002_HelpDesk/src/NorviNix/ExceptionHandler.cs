@@ -50,7 +50,7 @@ namespace NorviNix
 
 		public static void SendErrorReport(string text)
 		{
-			SendErrorReport(text, (string[])null);
+			SendErrorReport(text, null);
 		}
 
 		/// <summary>
