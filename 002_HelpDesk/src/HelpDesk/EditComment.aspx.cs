@@ -63,8 +63,7 @@ namespace HelpDesk
             dr.Close();
 
             cmd.CommandText = "SELECT PublishToKB FROM hdIssues WHERE IssueID=" + _issueId;
-            object objPublishToKB = cmd.ExecuteScalar();
-            bool blPublishToKB = Convert.ToBoolean(objPublishToKB);
+            bool blPublishToKB = Convert.ToBoolean(cmd.ExecuteScalar());
 
             cbHiddenFromKB.Visible = blPublishToKB;
             cn.Close();
