@@ -118,15 +118,13 @@ namespace HelpDesk
                 {
                     lnRatio = (decimal)lnWidth / srcImage.Width;
                     lnNewWidth = lnWidth;
-                    decimal lnTemp = srcImage.Height * lnRatio;
-                    lnNewHeight = (int)lnTemp;
+                    lnNewHeight = (int)(srcImage.Height * lnRatio);
                 }
                 else
                 {
                     lnRatio = (decimal)lnHeight / srcImage.Height;
                     lnNewHeight = lnHeight;
-                    decimal lnTemp = srcImage.Width * lnRatio;
-                    lnNewWidth = (int)lnTemp;
+                    lnNewWidth = (int)(srcImage.Width * lnRatio);
                 }
 
                 bmpOut = new Bitmap(lnNewWidth, lnNewHeight);
