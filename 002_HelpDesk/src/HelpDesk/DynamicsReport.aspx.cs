@@ -209,14 +209,12 @@ namespace HelpDesk
             CultureInfo ciCurr = CultureInfo.CurrentCulture;
             // ISO-like week numbering: weeks start on Monday, and week 1 is the first week with at
             // least four days of the new year.
-            int weekNum = ciCurr.Calendar.GetWeekOfYear(dtPassed, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
-            return weekNum;
+            return ciCurr.Calendar.GetWeekOfYear(dtPassed, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
         }
         public static int GetDayNumber(DateTime dtPassed)
         {
             CultureInfo ciCurr = CultureInfo.CurrentCulture;
-            int dayNum = ciCurr.Calendar.GetDayOfYear(dtPassed);
-            return dayNum;
+            return ciCurr.Calendar.GetDayOfYear(dtPassed);
         }
 
         private void GetStringForGoogleCharts(DataTable dt, List<DateTime> dates, out string chartString, out string chartLabelsString, out int maxValue)
