@@ -22,13 +22,13 @@ namespace HelpDesk
             {
                 throw new HttpException(400, "Bad Request");
             }
-            byte[] imagePath = FetchRemote(target);
+            byte[] imageBytes = FetchRemote(target);
             HttpResponse response = context.Response;
             response.ClearContent();
             response.ClearHeaders();
             response.ContentType = "application/octet-stream";
-            response.AppendHeader("content-length", imagePath.Length.ToString());
-            response.BinaryWrite(imagePath);
+            response.AppendHeader("content-length", imageBytes.Length.ToString());
+            response.BinaryWrite(imageBytes);
         }
 
         private static byte[] FetchRemote(Uri target)
