@@ -160,16 +160,16 @@ namespace HelpDesk
 
             // Both series share one scale, so the larger maximum sets the axis range. When it is
             // 0, the grid step is 100/0.
-            int maxValue1 = (maxValue > maxValueClosed ? maxValue : maxValueClosed);
+            int axisMaxValue = (maxValue > maxValueClosed ? maxValue : maxValueClosed);
 
             // Labels come from the created series only; both series use the same dates and
             // grouping, so they line up.
             string chartData = string.Format(@"http://chart.apis.google.com/chart?chxt=y,x&chbh=a&chs=900x250&cht=bvg&chco=A2C180,3D7930&chd=t:{0}|{1}&chxr=0,0,{2},1&chxl=1:|{3}&chds=0,{2},0,{2}&chdl=Tickets+created|Tickets+closed&chg=0,{4}",
                                             chartStringCreated,
                                             chartStringClosed,
-                                            maxValue1,
+                                            axisMaxValue,
                                             chartLabelsString,
-                                            (100d / maxValue1).ToString("#.#"));
+                                            (100d / axisMaxValue).ToString("#.#"));
 
             // The chart is fetched through the local handler, with the full chart URL encoded as
             // one parameter.
