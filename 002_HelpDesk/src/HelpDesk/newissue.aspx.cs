@@ -170,8 +170,8 @@ namespace HelpDesk {
 		}
 
 		protected void custval_Category_ServerValidate(object source, ServerValidateEventArgs args) {
-			string categoryAccessId = Request.Form["selCategory"];
-			args.IsValid = categoryAccessId != null && categoryAccessId != "-1";
+			string selectedCategory = Request.Form["selCategory"];
+			args.IsValid = selectedCategory != null && selectedCategory != "-1";
 		}
 
 		protected string RenderCustomFieldInput(object fieldType, object fieldId) {
