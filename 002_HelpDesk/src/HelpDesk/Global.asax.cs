@@ -63,7 +63,7 @@ namespace HelpDesk
         {
             Exception exc = Server.GetLastError();
             // An oversized upload gets a plain text message, and no error report is sent.
-            if (IsMaxRequestExceededEexception(exc))
+            if (IsMaxRequestExceededException(exc))
             {
                 // Handle it
                 Server.ClearError();
@@ -118,7 +118,7 @@ namespace HelpDesk
             MailChecker.StopMailChecker();
         }
 
-        private static bool IsMaxRequestExceededEexception(Exception e)
+        private static bool IsMaxRequestExceededException(Exception e)
         {
             Exception inner;
             
