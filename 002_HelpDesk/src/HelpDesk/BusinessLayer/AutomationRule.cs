@@ -158,8 +158,7 @@ namespace HelpDesk.BusinessLayer {
 			}
 		}
 		public void ProcessRule(int ticketId) {
-			var ticketInfo = TicketUtils.GetTicketBasicInfo(ticketId);
-			this.ProcessRule(ticketInfo);
+			this.ProcessRule(TicketUtils.GetTicketBasicInfo(ticketId));
 		}
 		/// <summary>
 		/// Every condition must hold; an empty Conditions list lets the rule fire for any ticket.
