@@ -38,15 +38,15 @@ namespace HelpDesk.BusinessLayer {
 
 			_rules = new Dictionary<int, List<AutomationRule>>();
 			using (var dbConn = DBUtils.GetNewOpenConnection()) {
-				var rulesXml = dbConn.Query("SELECT RuleID, InstanceID, RuleXml FROM AutomationRules");
-				foreach (var ruleXml in rulesXml) {
-					if (!_rules.ContainsKey(ruleXml.InstanceID))
-						_rules.Add(ruleXml.InstanceID, new List<AutomationRule>());
-					List<AutomationRule> instanceRules = _rules[ruleXml.InstanceID];
-					AutomationRule rule = AutomationRule.FromXml(ruleXml.RuleXml);
+				var ruleRows = dbConn.Query("SELECT RuleID, InstanceID, RuleXml FROM AutomationRules");
+				foreach (var ruleRow in ruleRows) {
+					if (!_rules.ContainsKey(ruleRow.InstanceID))
+						_rules.Add(ruleRow.InstanceID, new List<AutomationRule>());
+					List<AutomationRule> instanceRules = _rules[ruleRow.InstanceID];
+					AutomationRule rule = AutomationRule.FromXml(ruleRow.RuleXml);
 					if (rule != null) {
-						rule.RuleID = ruleXml.RuleID;
-						rule.InstanceID = ruleXml.InstanceID;
+						rule.RuleID = ruleRow.RuleID;
+						rule.InstanceID = ruleRow.InstanceID;
 						instanceRules.Add(rule);
 					}
 				}
