@@ -306,7 +306,7 @@ namespace HelpDesk.BusinessLayer
 				return;
 			}
 			// This holds the issue ID, which AddCommentToIssue takes as its first argument.
-			int commentID = Convert.ToInt32(rdr["IssueID"]);
+			int issueID = Convert.ToInt32(rdr["IssueID"]);
 			string fileName = rdr["FileName"].ToString();
 			rdr.Close();
 
@@ -330,7 +330,7 @@ namespace HelpDesk.BusinessLayer
 			} catch { }
 			
 			//a message, informing that a file has been deleted:
-			TicketUtils.AddCommentToIssue(commentID, 0, description + " " + fileName, false, true, null, false, userID, false);
+			TicketUtils.AddCommentToIssue(issueID, 0, description + " " + fileName, false, true, null, false, userID, false);
 		}
 	}
 }

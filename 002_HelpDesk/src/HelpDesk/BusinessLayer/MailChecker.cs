@@ -11,7 +11,7 @@ namespace HelpDesk.BusinessLayer
     public static class MailChecker
     {
         static bool _checkInProgress = false;
-        static bool _refillInstanceColletion = false;
+        static bool _refillInstanceCollection = false;
 
         static Dictionary<int, int> _instanceIntervals = null;
         static Dictionary<int, int> _instanceErrorsCounters = null;
@@ -63,7 +63,7 @@ namespace HelpDesk.BusinessLayer
                 _checkInProgress = true;
                 try
                 {   
-                    if (_instanceIntervals == null || _refillInstanceColletion)
+                    if (_instanceIntervals == null || _refillInstanceCollection)
                     {                        
                         FillInstanceCollection();
                         _isMultiInstance = _instanceIntervals.Count > 1;
@@ -199,7 +199,7 @@ namespace HelpDesk.BusinessLayer
 
         public static void ResetInstanceCollection()
         {
-            _refillInstanceColletion = true;
+            _refillInstanceCollection = true;
         }
 
         private static void FillInstanceCollection()
@@ -210,7 +210,7 @@ namespace HelpDesk.BusinessLayer
             {
                 _instanceIntervals.Add(ids[i], 0);
             }
-            _refillInstanceColletion = false;
+            _refillInstanceCollection = false;
         }
 
         #region ==================  POP  =================================
@@ -484,8 +484,8 @@ namespace HelpDesk.BusinessLayer
             }
             else
             {
-                var planTextPart = msg.FindFirstPlainTextVersion();
-                if (planTextPart != null) body = planTextPart.GetBodyAsText();
+                var plainTextPart = msg.FindFirstPlainTextVersion();
+                if (plainTextPart != null) body = plainTextPart.GetBodyAsText();
             }
 
             var attachments = msg.FindAllAttachments().Select(att => new TicketAttachment(att.FileName, att.Body)).ToList();

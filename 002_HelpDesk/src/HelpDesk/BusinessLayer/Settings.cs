@@ -493,8 +493,8 @@ namespace HelpDesk.BusinessLayer
                     int iid = _instanceId;
                     // A NULL NewTicketsCategoryID becomes a null int? rather than 0, so a missing
                     // category can be told apart from category 0.
-                    int? categoyid = !(myReader["NewTicketsCategoryID"] is DBNull) ? (int?)myReader["NewTicketsCategoryID"] : default(int?);
-                    MailServerSettings tmp = new MailServerSettings(id, hostname,  port, login, pw, ssl, iid, categoyid, (bool)myReader["IsImap"]);
+                    int? categoryId = !(myReader["NewTicketsCategoryID"] is DBNull) ? (int?)myReader["NewTicketsCategoryID"] : default(int?);
+                    MailServerSettings tmp = new MailServerSettings(id, hostname,  port, login, pw, ssl, iid, categoryId, (bool)myReader["IsImap"]);
                     MailServers.Add(tmp);
                 }
                 myReader.Close();
