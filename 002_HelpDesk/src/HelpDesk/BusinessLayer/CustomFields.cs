@@ -49,8 +49,7 @@ namespace HelpDesk.BusinessLayer
 				// Checks for an existing row because each ticket holds at most one value per field
 				// here.
 				cmd.CommandText = string.Format("SELECT IssueID FROM hdCustomFieldValues WHERE IssueID={0} AND FieldID={1}", issueId, fieldId);
-				object tmp = cmd.ExecuteScalar();
-				if(tmp == null)
+				if(cmd.ExecuteScalar() == null)
 				{
 					cmd.CommandText = "INSERT INTO hdCustomFieldValues (IssueID, FieldID, Value) VALUES (@IssueID, @FieldID, @Value)";
 				}

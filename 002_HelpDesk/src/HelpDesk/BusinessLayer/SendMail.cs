@@ -237,8 +237,7 @@ namespace HelpDesk.BusinessLayer
 					// An invalid reply-to address is ignored and the message goes out without one.
 					try
 					{
-						var ma = new MailAddress(_replyto);
-						em.ReplyTo = ma;
+						em.ReplyTo = new MailAddress(_replyto);
 					}
 					catch
 					{

@@ -63,8 +63,7 @@ namespace HelpDesk.BusinessLayer
         /// </summary>
         internal static void UpdateSettings()
         {
-            InstanceSettings currentInstanceSettings = _instanceSettingsList[Instance.CurrentInstanceID];
-            currentInstanceSettings.UpdateSettings();
+            _instanceSettingsList[Instance.CurrentInstanceID].UpdateSettings();
         }
 
         /// <summary>
@@ -494,8 +493,7 @@ namespace HelpDesk.BusinessLayer
                     // A NULL NewTicketsCategoryID becomes a null int? rather than 0, so a missing
                     // category can be told apart from category 0.
                     int? categoryId = !(myReader["NewTicketsCategoryID"] is DBNull) ? (int?)myReader["NewTicketsCategoryID"] : default(int?);
-                    MailServerSettings tmp = new MailServerSettings(id, hostname,  port, login, pw, ssl, iid, categoryId, (bool)myReader["IsImap"]);
-                    MailServers.Add(tmp);
+                    MailServers.Add(new MailServerSettings(id, hostname,  port, login, pw, ssl, iid, categoryId, (bool)myReader["IsImap"]));
                 }
                 myReader.Close();
                 // The connection is closed only when this constructor opened it; a connection
