@@ -258,7 +258,7 @@ namespace HelpDesk.BusinessLayer
 			sb.Replace("#Category#", ticket.Category ?? "");
 			sb.Replace("#Priority#", TicketUtils.GetPriorityDescription(ticket.Priority));
 			sb.Replace("#Status#", ticket.Status ?? "");
-			sb.Replace("#From#", UserUtils.GetUserFullName((object)ticket.UserName, ticket.FirstName, ticket.LastName));
+			sb.Replace("#From#", UserUtils.GetUserFullName(ticket.UserName, ticket.FirstName, ticket.LastName));
 			sb.Replace("#Company#", ticket.Company ?? "");
 			string result = sb.ToString();
 			if (result.Contains("#Custom_Fields#"))
