@@ -84,7 +84,7 @@ namespace NorviNix
 				try
 				{
 					// sent synchronously on this worker, so a failure comes back here and is not reported again
-					SendMail.Send(to, subject, bodyText, "", instanceId: 0, sendSyncronously: true);
+					SendMail.Send(to, subject, bodyText, "", instanceId: 0, sendSynchronously: true);
 				}
 				catch (Exception mailEx)
 				{

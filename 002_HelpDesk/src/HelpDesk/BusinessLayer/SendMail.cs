@@ -15,7 +15,7 @@ namespace HelpDesk.BusinessLayer
 		/// Smart one-liner sender. A non-empty fromOverride (e.g. the FromAddress of a ticket's
 		/// category) replaces the sender address the instance's settings give.
 		/// </summary>
-		public static void Send(string[] to, string subject, string body, string fromName, int? instanceId = null, bool sendSyncronously = false, List<Attachment> attachments = null, string fromOverride = null)
+		public static void Send(string[] to, string subject, string body, string fromName, int? instanceId = null, bool sendSynchronously = false, List<Attachment> attachments = null, string fromOverride = null)
 		{
 			// With no recipients this returns before any settings are read.
 			if (to == null || to.Length == 0)
@@ -87,7 +87,7 @@ namespace HelpDesk.BusinessLayer
 
 			var asm = new AsyncSendMail(smtpServerName, smtpAuth, smtpUsername, smtpPassword, smtpPort, useSSL, to, fromAddress, fromName, subject, body, replyTo, sendHtmlEmails, attachments);
 
-			if (!sendSyncronously)
+			if (!sendSynchronously)
 			{
 				// Asynchronous sends run on a new thread that logs and reports its own errors.
 				// Synchronous sends let exceptions reach the caller.
