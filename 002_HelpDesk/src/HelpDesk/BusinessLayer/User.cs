@@ -330,8 +330,7 @@ namespace HelpDesk.BusinessLayer
 				cmd.Connection.Close();
 			}
 
-			bool result = val != null && (bool)val;
-			return result;
+			return val != null && (bool)val;
 		}
 
 		private static bool IsEnabled(int userID)
@@ -350,10 +349,7 @@ namespace HelpDesk.BusinessLayer
 				cmd.Connection.Close();
 			}
 
-            {
-                bool result = val != null && !(bool)val;
-                return result;
-            }
+            return val != null && !(bool)val;
 		}
 
 		public static bool IsCurrentUserAdmin()
