@@ -433,8 +433,7 @@ using NorviNix; namespace HelpDesk.BusinessLayer
         /// <param name="ticketIds">ticket ids</param>
         public static void MergeTickets(List<int> ticketIds, int userId)
         {
-            var setCount = ticketIds.Count;
-            if (setCount < 2) // nothing to merge
+            if (ticketIds.Count < 2) // nothing to merge
             {
                 return;
             }
@@ -549,8 +548,7 @@ using NorviNix; namespace HelpDesk.BusinessLayer
         /// <param name="ticketIds">ticket ids</param>
         public static void LinkTickets(List<int> ticketIds)
         {
-            int setCount = ticketIds.Count;
-            if (setCount < 2) // nothing to link
+            if (ticketIds.Count < 2) // nothing to link
             {
                 return;
             }
@@ -645,14 +643,12 @@ using NorviNix; namespace HelpDesk.BusinessLayer
             {
                 conn.Open();
 
-                object instanceIdResult;
                 // When the instance is not passed it is read from the ticket. A missing ticket
                 // gives null, which Convert.ToInt32 turns into 0.
                 if (instanceId == null)
                 {
                     cmd.CommandText = "SELECT InstanceID FROM hdIssues WHERE IssueID=" + ticketId;
-                    instanceIdResult = cmd.ExecuteScalar();
-                    instanceId = Convert.ToInt32(instanceIdResult);
+                    instanceId = Convert.ToInt32(cmd.ExecuteScalar());
                 }
 
                 // Closing is refused with an exception before any update while mandatory custom
