@@ -93,8 +93,7 @@ namespace HelpDesk.BusinessLayer
 
 		public static void TagTicket(string tagName, int ticketId, int instanceId){
 			
-			var tag = AddOrGetTag(tagName, instanceId);
-			var tagId = tag.TagID;
+			var tagId = AddOrGetTag(tagName, instanceId).TagID;
 			
 			//insert if not exists
 			using(var conn = DBUtils.GetNewOpenConnection())
@@ -109,8 +108,7 @@ namespace HelpDesk.BusinessLayer
 		
 		public static void TagKBArticle(string tagName, int articleId, int instanceId){
 			
-            var tag = AddOrGetTag(tagName, instanceId);
-            var tagId = tag.TagID;
+            var tagId = AddOrGetTag(tagName, instanceId).TagID;
 
 			//insert if not exists
 			using(var conn = DBUtils.GetNewOpenConnection())
