@@ -259,7 +259,7 @@ namespace HelpDesk.BusinessLayer
 			if (string.IsNullOrEmpty(name))
 				return null;
 
-			object CompanyID = null;
+			object companyId = null;
 
 			using (SqlCommand cmd = DBUtils.GetNewCommandObject(null))
 			{
@@ -268,13 +268,13 @@ namespace HelpDesk.BusinessLayer
 				cmd.CommandText = "SELECT CompanyID FROM hdCompanies WHERE Name=@Name AND InstanceID=@InstanceID";
 				cmd.Parameters.AddWithValue("@Name", name);
 				cmd.Parameters.AddWithValue("@InstanceID",instanceId);
-				CompanyID = cmd.ExecuteScalar();
+				companyId = cmd.ExecuteScalar();
 
 				cmd.Connection.Close();
 
 			}
 
-			return CompanyID as int?;
+			return companyId as int?;
 		}
 
 		public static int? GetOrCreateCompanyByName(int instanceID, string name)
@@ -296,9 +296,9 @@ namespace HelpDesk.BusinessLayer
 				return null;
 			
 			//check if we already have this company:
-			var exitstingCompanyId = GetCompanyIDByName(instanceId, companyName);
-			if (exitstingCompanyId != null) 
-				return exitstingCompanyId;
+			var existingCompanyId = GetCompanyIDByName(instanceId, companyName);
+			if (existingCompanyId != null) 
+				return existingCompanyId;
 
 			int companyId = 0;
 
@@ -333,10 +333,10 @@ namespace HelpDesk.BusinessLayer
 
 				foreach (var user in cn.Query<UserInfo>(q))
 				{
-					string email, firstName, lastName, phone, location, company, notFoundAttibutes, department;
+					string email, firstName, lastName, phone, location, company, notFoundAttributes, department;
 					byte[] thumbNail;
 
-					if (ADUtils.GetUserPropertiesFromAD(user.Username, out email, out firstName, out lastName, out phone, out location, out notFoundAttibutes, out company, out thumbNail, out department))
+					if (ADUtils.GetUserPropertiesFromAD(user.Username, out email, out firstName, out lastName, out phone, out location, out notFoundAttributes, out company, out thumbNail, out department))
 					{
 						var companyId = CreateCompany(HelpDesk.BusinessLayer.Instance.CurrentInstanceID, company);
 						UpdateUser(user.UserID, user.Username, email, firstName, lastName, null, phone, location, "", null, companyId, department, null, null, null, null);
@@ -557,8 +557,8 @@ namespace HelpDesk.BusinessLayer
 			{
 				int instanceId = cn.Query<int>("SELECT InstanceID FROM hdUsers where UserID=@UserID", new { UserID = userID }).First(); 
 
-				int v = (UserHelpers.GetUserIDByUsername(username, instanceId));
-				if (v != 0 && v != userID)
+				int userIdByUsername = UserHelpers.GetUserIDByUsername(username, instanceId);
+				if (userIdByUsername != 0 && userIdByUsername != userID)
 					throw new ArgumentException("Username already taken");
 				
 				var parameters = new DynamicParameters();
@@ -646,11 +646,11 @@ namespace HelpDesk.BusinessLayer
 				{
 					int instanceId = Convert.ToInt32(instanceIdObj);
 
-					int userId = UserHelpers.GetUserIDByEmail(newEmail, instanceId);//email uniqueness per instance
+					int userIdByNewEmail = UserHelpers.GetUserIDByEmail(newEmail, instanceId);//email uniqueness per instance
 
-					if (userId == 0 || userId == userID)
+					if (userIdByNewEmail == 0 || userIdByNewEmail == userID)
 					{
-						if (userId != userID)
+						if (userIdByNewEmail != userID)
 						{
 							cmd.CommandText = "UPDATE hdUsers SET Email=@Email WHERE UserID=" + userID;
 							cmd.Parameters.Clear();
@@ -791,11 +791,11 @@ namespace HelpDesk.BusinessLayer
 
 				cmd.Connection.Open();
 
-				int i = Convert.ToInt32(cmd.ExecuteScalar());
+				int count = Convert.ToInt32(cmd.ExecuteScalar());
 
 				cmd.Connection.Close();
 
-				return i;
+				return count;
 			}
 		}
 
@@ -809,11 +809,11 @@ namespace HelpDesk.BusinessLayer
 
 				cmd.Connection.Open();
 
-				int i = Convert.ToInt32(cmd.ExecuteScalar());
+				int count = Convert.ToInt32(cmd.ExecuteScalar());
 
 				cmd.Connection.Close();
 
-				return i;
+				return count;
 			}
 		}
 
