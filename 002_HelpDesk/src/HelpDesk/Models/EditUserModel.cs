@@ -1,4 +1,4 @@
-using NorviNix; namespace HelpDesk.Models
+namespace HelpDesk.Models
 {
     using System.Collections.Generic;
     using System.ComponentModel.DataAnnotations;

@@ -1,4 +1,4 @@
-using NorviNix; namespace HelpDesk.Models {
+namespace HelpDesk.Models {
     using System;
     using System.Collections;
     using System.Collections.Generic;
