@@ -82,7 +82,7 @@ namespace HelpDesk.Models
                 if (userID == 0) userID = UserUtils.CurrentUserID;
             }
 
-            var ticketID = TicketUtils.AddNewTicket(userID, CategoryID, Subject.Replace("<", "&lt;").Replace(">", "&gt;"), Body.Replace("<", "&lt;").Replace(">", "&gt;"), (TicketPriority)PriorityID, Instance.CurrentInstanceID, null, (userID == UserUtils.CurrentUserID) ? (int?)null : (int?)UserUtils.CurrentUserID, null, CustomFields.ReadCustomFieldsFromPostBack(context), null, null, SuppressConfirmation);
+            var ticketID = TicketUtils.AddNewTicket(userID, CategoryID, Subject.Replace("<", "&lt;").Replace(">", "&gt;"), Body.Replace("<", "&lt;").Replace(">", "&gt;"), (TicketPriority)PriorityID, Instance.CurrentInstanceID, null, (userID == UserUtils.CurrentUserID) ? (int?)null : UserUtils.CurrentUserID, null, CustomFields.ReadCustomFieldsFromPostBack(context), null, null, SuppressConfirmation);
 
             Attachments.ExtractTicketlessAttachments(Body, ticketID, HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 

@@ -323,7 +323,7 @@ namespace HelpDesk.Models {
             
             //if date is valid DateTime and not in the past
             if (DateTime.TryParse(date, out dateTime) && dateTime.Date >= DateTime.Now.Date) {
-                TicketUtils.ChangeTicketDueDate(ticketId, UserUtils.CurrentUserID, (DateTime?)dateTime);
+                TicketUtils.ChangeTicketDueDate(ticketId, UserUtils.CurrentUserID, dateTime);
                 savedDueDate = dateTime.ToShortDateString();
             }
                 //remove the due date
