@@ -75,13 +75,13 @@ namespace HelpDesk.Models
 		}
 
 		/// <summary>
-		/// Mirror of MoveCategoryUp. The variable named prevCat holds the following category here.
+		/// Mirror of MoveCategoryUp.
 		/// </summary>
 		public void MoveCategoryDown(int categoryId)
 		{
 			SaveCurrentOrderOfSectinsCategories();
-			var prevCat = Categories.FindNextItem(x => x.CategoryID == categoryId);
-			if (prevCat != null)
+			var nextCat = Categories.FindNextItem(x => x.CategoryID == categoryId);
+			if (nextCat != null)
 			{
 				using (var dbConnection = DBUtils.GetNewOpenConnection())
 				{
@@ -90,7 +90,7 @@ namespace HelpDesk.Models
 						new {CategoryID = categoryId});
 					dbConnection.Execute(
 						"UPDATE hdCategories SET OrderByNumber = OrderByNumber-1 WHERE CategoryID=@NextCategoryID",
-						new {NextCategoryID = prevCat.CategoryID});
+						new {NextCategoryID = nextCat.CategoryID});
 				}
 			}
 		}

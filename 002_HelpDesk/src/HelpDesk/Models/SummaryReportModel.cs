@@ -276,19 +276,19 @@ namespace HelpDesk.Models
             // When there are no tickets both strings stay as "[]".
             if (Tickets.Any())
             {
-                var first = false;
+                var needsComma = false;
                 foreach (var key in _dictCategories.Keys)
                 {
-                    if (first) CategoryChartJson += ",";
-                    else first = true;
+                    if (needsComma) CategoryChartJson += ",";
+                    else needsComma = true;
                     CategoryChartJson += string.Format("[\"{0}\", {1}]", System.Web.HttpUtility.JavaScriptStringEncode(key), _dictCategories[key]);
                 }
 
-                first = false;
+                needsComma = false;
                 foreach (var key in _dictStatus.Keys)
                 {
-                    if (first) StatusChartJson += ",";
-                    else first = true;
+                    if (needsComma) StatusChartJson += ",";
+                    else needsComma = true;
                     StatusChartJson += string.Format("[\"{0}\", {1}]", System.Web.HttpUtility.JavaScriptStringEncode(key), _dictStatus[key]);
                 }
             }
