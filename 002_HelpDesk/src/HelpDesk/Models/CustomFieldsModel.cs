@@ -23,14 +23,14 @@ namespace HelpDesk.Models
 		/// Despite its name, this reorders custom fields. Array position i gets OrderByNumber i +
 		/// 1. Updates are limited to the current instance and run as one batch.
 		/// </summary>
-		public static void ChangeCategoriesOrderAfterDragAndDrop(string[] array)
+		public static void ChangeCategoriesOrderAfterDragAndDrop(string[] orderedFieldIds)
 		{
 			var query = "";
 			var parameters = new DynamicParameters();
-			for (var i = 0; i < array.Length; i++)
+			for (var i = 0; i < orderedFieldIds.Length; i++)
 			{
 				query += string.Format("UPDATE hdCustomFields SET OrderByNumber = {0} WHERE FieldId = @id{1} AND InstanceID = @InstanceID ", i + 1, i);
-				parameters.Add("id" + i, array[i]);
+				parameters.Add("id" + i, orderedFieldIds[i]);
 			}
 			parameters.Add("InstanceID", Instance.CurrentInstanceID);
 

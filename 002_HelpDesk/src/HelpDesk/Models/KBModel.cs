@@ -110,18 +110,18 @@ namespace HelpDesk.Models
 		/// Sets each article's OrderByNumber to its 1-based position in the array, e.g. ids
 		/// {"7","3"} give article 7 order 1 and article 3 order 2.
 		/// </summary>
-		public static void ChangeArticlesOrderAfterDragAndDrop(string[] array)
+		public static void ChangeArticlesOrderAfterDragAndDrop(string[] orderedArticleIds)
 		{
 			string query = "";
 			var args = new DynamicParameters();
 			args.Add("@InstanceID", HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
 
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < orderedArticleIds.Length; i++)
 			{
 				// All updates are sent as one batch; each id gets its own numbered parameter, and
 				// InstanceID stops updates to other instances' articles.
 				query += string.Format("UPDATE KBArticles SET OrderByNumber = {0} WHERE ArticleId = @ArticleId{0} AND InstanceID = @InstanceID ", i + 1);
-				args.Add("@ArticleId" + (i + 1), array[i]);
+				args.Add("@ArticleId" + (i + 1), orderedArticleIds[i]);
 			}
 
 
