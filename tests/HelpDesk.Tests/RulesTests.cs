@@ -111,7 +111,7 @@ namespace HelpDesk.Tests
         {
             var rule = AutomationRule.AddNewRule(0);
             rule.RuleName = name;
-            rule.UpdateActionsAndContidionsFromJson(conditions, actions);
+            rule.UpdateActionsAndConditionsFromJson(conditions, actions);
             rule.Type = trigger;
             rule.SaveToDb();
             return rule;

@@ -199,7 +199,7 @@ namespace HelpDesk.BusinessLayer {
 				action.Execute(ticket);
 			}
 		}
-		public void UpdateActionsAndContidionsFromJson(string jsonConditions, string jsonActions) {
+		public void UpdateActionsAndConditionsFromJson(string jsonConditions, string jsonActions) {
 			// Both lists are emptied before parsing, so a failure part way leaves the rule in
 			// memory partly rebuilt and not saved.
 			Conditions.Clear();

@@ -30,7 +30,7 @@ namespace HelpDesk.Models
 		public void SaveRule(string name, string hdnConditions, string hdnActions, int TriggerType)
 		{
 			Rule.RuleName = name;
-			Rule.UpdateActionsAndContidionsFromJson(hdnConditions, hdnActions);
+			Rule.UpdateActionsAndConditionsFromJson(hdnConditions, hdnActions);
 			Rule.Type = (HelpDesk.BusinessLayer.TriggerType)TriggerType;
 			Rule.InstanceID = Instance.CurrentInstanceID;
 			Rule.SaveToDb();
