@@ -69,7 +69,7 @@ namespace HelpDesk
     /// Each row's position in the grid is stored as its OrderByNumber, so the saved order is the
     /// order currently displayed.
     /// </summary>
-    private void SaveCurrentOrderOfSectinsCategories()
+    private void SaveCurrentOrderOfSectionsCategories()
     {
         cn.Open();
         foreach (DataGridItem item in gridCategories.Items)

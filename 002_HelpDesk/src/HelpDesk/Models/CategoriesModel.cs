@@ -27,7 +27,7 @@ namespace HelpDesk.Models
 		/// Renumbers both lists to 1..n in the loaded order, so the ±1 swaps below always land on
 		/// adjacent positions. Stored numbers 5, 5, 9 become 1, 2, 3.
 		/// </summary>
-		void SaveCurrentOrderOfSectinsCategories()
+		void SaveCurrentOrderOfSectionsCategories()
 		{
 			using (var dbConnection = DBUtils.GetNewOpenConnection())
 			{
@@ -58,7 +58,7 @@ namespace HelpDesk.Models
 		/// </summary>
 		public void MoveCategoryUp(int categoryId)
 		{
-			SaveCurrentOrderOfSectinsCategories();
+			SaveCurrentOrderOfSectionsCategories();
 			var prevCat = Categories.FindPreviousItem(x => x.CategoryID == categoryId);
 			if (prevCat != null)
 			{
@@ -79,7 +79,7 @@ namespace HelpDesk.Models
 		/// </summary>
 		public void MoveCategoryDown(int categoryId)
 		{
-			SaveCurrentOrderOfSectinsCategories();
+			SaveCurrentOrderOfSectionsCategories();
 			var nextCat = Categories.FindNextItem(x => x.CategoryID == categoryId);
 			if (nextCat != null)
 			{
@@ -101,7 +101,7 @@ namespace HelpDesk.Models
 		/// </summary>
 		public void MoveSectionUp(int sectionId)
 		{
-			SaveCurrentOrderOfSectinsCategories();
+			SaveCurrentOrderOfSectionsCategories();
 			var prevSection = Sections.FindPreviousItem(x => x.SectionID == sectionId);
 			if (prevSection != null)
 			{
@@ -118,7 +118,7 @@ namespace HelpDesk.Models
 
 		public void MoveSectionDown(int sectionId)
 		{
-			SaveCurrentOrderOfSectinsCategories();
+			SaveCurrentOrderOfSectionsCategories();
 			var nextSection = Sections.FindNextItem(x => x.SectionID == sectionId);
 			if (nextSection != null)
 			{
