@@ -332,7 +332,7 @@ namespace HelpDesk
 			tblFilter.Visible = !noIssues || IsPostBack;
 		}
 		#region Issues grid handling
-        void BindIssuesGrid(int topNTickets = 50)
+        void BindIssuesGrid(int topNTickets = PAGE_SIZE)
         {
             if (Request.QueryString["CategoryID"] != null && Request.QueryString["CategoryID"].Trim().Length != 0)
             {
@@ -522,7 +522,7 @@ namespace HelpDesk
 				int status = (int)row["StatusID"];
 				if (IsTech)
 				{
-					if (status != 3)
+					if (status != (int)TicketStatusHardCoded.Closed)
 					{
 						object dueDate = row["DueDate"];
 						if (dueDate != DBNull.Value)
@@ -539,7 +539,7 @@ namespace HelpDesk
 					}
 				}
 
-				if (status == 1)
+				if (status == (int)TicketStatusHardCoded.New)
 					// status "NEW"
 					e.Item.Cells[2].Font.Bold = true;
 			}

@@ -91,13 +91,13 @@ namespace HelpDesk
             ActiveMenuElement = MenuElements.Tickets;
 
             cbTechsOnly.Visible = _isPerformerInThisCategory || IsAdmin;
-            btnReOpen.Visible = _statusID == 3
+            btnReOpen.Visible = _statusID == (int)TicketStatusHardCoded.Closed
                                && (_isUser || _isPerformerInThisCategory || IsAdmin);
-            btnTake.Visible = (_isPerformerInThisCategory || IsAdmin) && _statusID == 1;
-            btnClose.Visible = _statusID != 1 && _statusID != 3
+            btnTake.Visible = (_isPerformerInThisCategory || IsAdmin) && _statusID == (int)TicketStatusHardCoded.New;
+            btnClose.Visible = _statusID != (int)TicketStatusHardCoded.New && _statusID != (int)TicketStatusHardCoded.Closed
                                 && (_isPerformerInThisCategory || IsAdmin)
-                               || (_statusID != 3 && _isUser && !Settings.RestrictIssueClosing);
-            if (_isUser && _statusID == 1)
+                               || (_statusID != (int)TicketStatusHardCoded.Closed && _isUser && !Settings.RestrictIssueClosing);
+            if (_isUser && _statusID == (int)TicketStatusHardCoded.New)
                 btnClose.OnClientClick = "return confirm('Are you sure?');";
             btnDelete.Visible = IsAdmin || (_isUser && !Settings.RestrictIssueDeletion);
             if (_isInKB)
@@ -107,19 +107,19 @@ namespace HelpDesk
             btnAssign.Visible = _isPerformerInThisCategory || IsAdmin;
             btnChangeCategory.Visible = _isPerformerInThisCategory || IsAdmin;
             btnAddComment.Enabled = _isUser || _isPerformerInThisCategory || _isSubscriberOfThisIssue || IsAdmin;
-            if (_statusID == 3)
+            if (_statusID == (int)TicketStatusHardCoded.Closed)
                 btnAddComment.OnClientClick = "if(!confirm('The ticket is closed. Are you sure?')) return false;" + btnAddComment.OnClientClick;
 
             cbTechsOnly.Enabled = btnAddComment.Enabled && (_isPerformerInThisCategory || IsAdmin);
             aNewSubscriber.Visible = _isPerformerInThisCategory || IsAdmin;
-            tbNewComment.Enabled = _statusID != 3 && (_isUser || _isPerformerInThisCategory || _isSubscriberOfThisIssue || IsAdmin);
+            tbNewComment.Enabled = _statusID != (int)TicketStatusHardCoded.Closed && (_isUser || _isPerformerInThisCategory || _isSubscriberOfThisIssue || IsAdmin);
             spanNewUser.Visible = IsAdmin;
-            if ((_statusID == 1) && (_isPerformerInThisCategory || IsAdmin) && !_isPerforumerOfThisIssue)
+            if ((_statusID == (int)TicketStatusHardCoded.New) && (_isPerformerInThisCategory || IsAdmin) && !_isPerforumerOfThisIssue)
                 btnAddComment.OnClientClick = "PromptToTakeOver();" + btnAddComment.OnClientClick;
 
             trRepeat.Visible = IsTech;
-            rptCustomButtons.Visible = _statusID != 1 && _statusID != 3 && (_isPerformerInThisCategory || IsAdmin);
-            btnInProcess.Visible = _statusID != 1 && _statusID != 2 && _statusID != 3;
+            rptCustomButtons.Visible = _statusID != (int)TicketStatusHardCoded.New && _statusID != (int)TicketStatusHardCoded.Closed && (_isPerformerInThisCategory || IsAdmin);
+            btnInProcess.Visible = _statusID != (int)TicketStatusHardCoded.New && _statusID != (int)TicketStatusHardCoded.Inprocess && _statusID != (int)TicketStatusHardCoded.Closed;
             btnDelKB.Visible = _isInKB && (_isPerformerInThisCategory || IsAdmin) && !Settings.DisableKB;
             btnKB.Visible = !btnDelKB.Visible && (_isPerformerInThisCategory || IsAdmin) && !Settings.DisableKB;
             btnKBTechsOnly.Visible = btnKB.Visible;
@@ -286,7 +286,7 @@ namespace HelpDesk
             rptCustomFields.Visible = rptCustomFields.Items.Count > 0;
             GetCommentTemplates();
             //status buttons
-            if (_statusID != 1 && _statusID != 3)
+            if (_statusID != (int)TicketStatusHardCoded.New && _statusID != (int)TicketStatusHardCoded.Closed)
             {
                 cmd.CommandText = @"SELECT StatusID, ButtonCaption FROM hdStatus WHERE StatusID>3 AND StatusID<>"
                                 + _statusID + " AND InstanceID=" + Instance.CurrentInstanceID;
