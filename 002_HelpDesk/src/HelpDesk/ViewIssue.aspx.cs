@@ -26,7 +26,7 @@ namespace HelpDesk
         private bool _isSubscriberOfThisIssue;
         private bool _isInKB;
         private bool _isUser;
-        private bool _isPerforumerOfThisIssue;
+        private bool _isPerformerOfThisIssue;
         private int _escalationsCount;
         private bool _escalationsDisabled;
         private int? _performerId;
@@ -114,7 +114,7 @@ namespace HelpDesk
             aNewSubscriber.Visible = _isPerformerInThisCategory || IsAdmin;
             tbNewComment.Enabled = _statusID != (int)TicketStatusHardCoded.Closed && (_isUser || _isPerformerInThisCategory || _isSubscriberOfThisIssue || IsAdmin);
             spanNewUser.Visible = IsAdmin;
-            if ((_statusID == (int)TicketStatusHardCoded.New) && (_isPerformerInThisCategory || IsAdmin) && !_isPerforumerOfThisIssue)
+            if ((_statusID == (int)TicketStatusHardCoded.New) && (_isPerformerInThisCategory || IsAdmin) && !_isPerformerOfThisIssue)
                 btnAddComment.OnClientClick = "PromptToTakeOver();" + btnAddComment.OnClientClick;
 
             trRepeat.Visible = IsTech;
@@ -258,7 +258,7 @@ namespace HelpDesk
                 lblDueDate.Text = txDueDate.Text = hiddenOldDate.Value = dueDateValue;
                 _isInKB = (bool)r["PublishToKB"];
                 _performerId = r["AssignedToUserID"] is DBNull ? null : (int?)r["AssignedToUserID"];
-                _isPerforumerOfThisIssue = _performerId.HasValue && _performerId.Value == CurrentUserID;
+                _isPerformerOfThisIssue = _performerId.HasValue && _performerId.Value == CurrentUserID;
                 _isUser = (submitterId == CurrentUserID);
                 _statusID = (int)r["StatusID"];
                 _escalationsCount = (int)r["EscalationsCount"];
@@ -277,7 +277,7 @@ namespace HelpDesk
             GetCategoryInfo(categoryId);
             GetAssigneeInfo(assigneeId);
             GetComments();
-            GetSubcribers();
+            GetSubscribers();
             GetRelatedTickets();
             lblScheduled.Visible = (TicketScheduler.GetScheduledTicketOriginal(_issueID) != null);
             lblNotScheduled.Visible = !lblScheduled.Visible;
@@ -339,7 +339,7 @@ namespace HelpDesk
                     ddlTemplates.Visible = false;
             }
         }
-        private void GetSubcribers()
+        private void GetSubscribers()
         {
             DataTable dt = TicketSubscribers.GetTicketSubscribers(_issueID, cmd);
             rptSubscribers.DataSource = dt;
@@ -393,7 +393,7 @@ namespace HelpDesk
 				FROM hdComments
 				LEFT OUTER JOIN hdUsers ON hdComments.UserID = hdUsers.UserID
 				WHERE hdComments.IssueID=" + _issueID;
-            if (!_isPerformerInThisCategory && !IsAdmin && !_isPerforumerOfThisIssue)
+            if (!_isPerformerInThisCategory && !IsAdmin && !_isPerformerOfThisIssue)
                 cmd.CommandText += " AND ForTechsOnly=0";
             cmd.CommandText += " ORDER BY hdComments.CommentID DESC";
             SqlDataReader r = cmd.ExecuteReader();
@@ -491,9 +491,9 @@ namespace HelpDesk
                 {
                     cn.Open();
                     _isPerformerInThisCategory = CheckIsPerformerInThisCategory();
-                    _isPerforumerOfThisIssue = TicketUtils.GetTicketAssigneeId(_issueID) == CurrentUserID;
+                    _isPerformerOfThisIssue = TicketUtils.GetTicketAssigneeId(_issueID) == CurrentUserID;
                     GetComments();
-                    GetSubcribers();
+                    GetSubscribers();
                     GetCommentTemplates();
                     cn.Close();
                 }
