@@ -432,8 +432,7 @@ namespace HelpDesk
 				WHERE hdIssues.IssueID =" + _issueID + " AND hdCategoryPermissions.UserID="
                              + CurrentUserID;
 
-            object ob = cmd.ExecuteScalar();
-            return (ob != null);
+            return cmd.ExecuteScalar() != null;
         }
         protected void btnAddComment_Click(object sender, EventArgs e)
         {
