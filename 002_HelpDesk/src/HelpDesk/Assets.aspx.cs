@@ -116,43 +116,39 @@ namespace HelpDesk
             cn.Open();
             cmd.Parameters.Clear();
             cmd.CommandText = "SELECT hdAssets.ItemID, hdAssets.ModelName, hdAssets.Quantity, hdAssets.SerialNumber, hdAssets.Location, hdAssets.Comments,\r\n                hdAssetManufacturers.Name as Manufacturer, hdAssets.ManufacturerID,\r\n                hdAssetSuppliers.Name as Supplier, hdAssets.SupplierID,\r\n                hdAssetTypes.Name as Type, hdAssets.TypeID\r\n                FROM hdAssets\r\n                INNER JOIN hdAssetManufacturers ON hdAssets.ManufacturerID = hdAssetManufacturers.ManufacturerID\r\n                INNER JOIN hdAssetSuppliers ON hdAssets.SupplierID = hdAssetSuppliers.SupplierID\r\n                INNER JOIN hdAssetTypes ON hdAssets.TypeID = hdAssetTypes.TypeID\r\n                WHERE hdAssets.InstanceID=@InstanceID";
-            cmd.Parameters.AddWithValue("@InstanceID", (object)HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
+            cmd.Parameters.AddWithValue("@InstanceID", HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
             bool flag = false;
             if (ddlTypesFilter.SelectedValue != "0")
             {
                 flag = true;
-                System.Data.SqlClient.SqlCommand sqlCommand = cmd;
-                sqlCommand.CommandText = sqlCommand.CommandText + " AND hdAssets.TypeID=" + (object)int.Parse(ddlTypesFilter.SelectedValue);
+                cmd.CommandText += " AND hdAssets.TypeID=" + int.Parse(ddlTypesFilter.SelectedValue);
             }
             if (ddlManufacturersFilter.SelectedValue != "0")
             {
                 flag = true;
-                System.Data.SqlClient.SqlCommand sqlCommand2 = cmd;
-                sqlCommand2.CommandText = sqlCommand2.CommandText + " AND hdAssets.ManufacturerID=" + (object)int.Parse(ddlManufacturersFilter.SelectedValue);
+                cmd.CommandText += " AND hdAssets.ManufacturerID=" + int.Parse(ddlManufacturersFilter.SelectedValue);
             }
             if (ddlSuppliersFilter.SelectedValue != "0")
             {
                 flag = true;
-                System.Data.SqlClient.SqlCommand sqlCommand3 = cmd;
-
-                sqlCommand3.CommandText = sqlCommand3.CommandText + " AND hdAssets.SupplierID=" + (object)int.Parse(ddlSuppliersFilter.SelectedValue);
+                cmd.CommandText += " AND hdAssets.SupplierID=" + int.Parse(ddlSuppliersFilter.SelectedValue);
             }
             if (tbNameFilter.Text.Trim().Length > 0)
             {
                 flag = true;
-                cmd.Parameters.AddWithValue("@ModelName", (object)("%" + tbNameFilter.Text.Trim() + "%"));
+                cmd.Parameters.AddWithValue("@ModelName", "%" + tbNameFilter.Text.Trim() + "%");
                 cmd.CommandText += " AND hdAssets.ModelName LIKE @ModelName";
             }
             if (tbLocationFilter.Text.Trim().Length > 0)
             {
                 flag = true;
-                cmd.Parameters.AddWithValue("@Location", (object)("%" + tbLocationFilter.Text.Trim() + "%"));
+                cmd.Parameters.AddWithValue("@Location", "%" + tbLocationFilter.Text.Trim() + "%");
                 cmd.CommandText += " AND hdAssets.Location LIKE @Location";
             }
             System.Data.SqlClient.SqlDataReader sqlDataReader = cmd.ExecuteReader();
             if (!csv)
             {
-                gridAssets.DataSource = (object)sqlDataReader;
+                gridAssets.DataSource = sqlDataReader;
                 gridAssets.DataBind();
             }
             else if (sqlDataReader.HasRows)
