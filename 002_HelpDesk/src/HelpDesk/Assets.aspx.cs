@@ -117,31 +117,31 @@ namespace HelpDesk
             cmd.Parameters.Clear();
             cmd.CommandText = "SELECT hdAssets.ItemID, hdAssets.ModelName, hdAssets.Quantity, hdAssets.SerialNumber, hdAssets.Location, hdAssets.Comments,\r\n                hdAssetManufacturers.Name as Manufacturer, hdAssets.ManufacturerID,\r\n                hdAssetSuppliers.Name as Supplier, hdAssets.SupplierID,\r\n                hdAssetTypes.Name as Type, hdAssets.TypeID\r\n                FROM hdAssets\r\n                INNER JOIN hdAssetManufacturers ON hdAssets.ManufacturerID = hdAssetManufacturers.ManufacturerID\r\n                INNER JOIN hdAssetSuppliers ON hdAssets.SupplierID = hdAssetSuppliers.SupplierID\r\n                INNER JOIN hdAssetTypes ON hdAssets.TypeID = hdAssetTypes.TypeID\r\n                WHERE hdAssets.InstanceID=@InstanceID";
             cmd.Parameters.AddWithValue("@InstanceID", HelpDesk.BusinessLayer.Instance.CurrentInstanceID);
-            bool flag = false;
+            bool isFiltered = false;
             if (ddlTypesFilter.SelectedValue != "0")
             {
-                flag = true;
+                isFiltered = true;
                 cmd.CommandText += " AND hdAssets.TypeID=" + int.Parse(ddlTypesFilter.SelectedValue);
             }
             if (ddlManufacturersFilter.SelectedValue != "0")
             {
-                flag = true;
+                isFiltered = true;
                 cmd.CommandText += " AND hdAssets.ManufacturerID=" + int.Parse(ddlManufacturersFilter.SelectedValue);
             }
             if (ddlSuppliersFilter.SelectedValue != "0")
             {
-                flag = true;
+                isFiltered = true;
                 cmd.CommandText += " AND hdAssets.SupplierID=" + int.Parse(ddlSuppliersFilter.SelectedValue);
             }
             if (tbNameFilter.Text.Trim().Length > 0)
             {
-                flag = true;
+                isFiltered = true;
                 cmd.Parameters.AddWithValue("@ModelName", "%" + tbNameFilter.Text.Trim() + "%");
                 cmd.CommandText += " AND hdAssets.ModelName LIKE @ModelName";
             }
             if (tbLocationFilter.Text.Trim().Length > 0)
             {
-                flag = true;
+                isFiltered = true;
                 cmd.Parameters.AddWithValue("@Location", "%" + tbLocationFilter.Text.Trim() + "%");
                 cmd.CommandText += " AND hdAssets.Location LIKE @Location";
             }
@@ -195,7 +195,7 @@ namespace HelpDesk
                 Response.End();
                 return;
             }
-            gridAssets.Visible = tblFilter.Visible = (btnExportToCSV.Visible = ((gridAssets.Items.Count > 0) ? true : flag));
+            gridAssets.Visible = tblFilter.Visible = (btnExportToCSV.Visible = ((gridAssets.Items.Count > 0) ? true : isFiltered));
         }
 
         protected void btnExportToCSV_Click(object sender, EventArgs e)
@@ -252,12 +252,12 @@ namespace HelpDesk
             if (ddlTypesNew.SelectedValue == "-1")
             {
                 // add a new type
-                string v = tbNewType.Text;
-                if (v.Trim().Length == 0)
+                string typeName = tbNewType.Text;
+                if (typeName.Trim().Length == 0)
                 {
                     return;
                 }
-                typeID = HelpDesk.BusinessLayer.Assets.AddType(v);
+                typeID = HelpDesk.BusinessLayer.Assets.AddType(typeName);
             }
             else
             {
@@ -267,12 +267,12 @@ namespace HelpDesk
             if (ddlManufacturersNew.SelectedValue == "-1")
             {
                 // add a new manufacturer
-                string v = tbNewManufacturer.Text;
-                if (v.Trim().Length == 0)
+                string manufacturerName = tbNewManufacturer.Text;
+                if (manufacturerName.Trim().Length == 0)
                 {
                     return;
                 }
-                manufacturerID = HelpDesk.BusinessLayer.Assets.AddManufacturer(v);
+                manufacturerID = HelpDesk.BusinessLayer.Assets.AddManufacturer(manufacturerName);
             }
             else
             {
@@ -282,12 +282,12 @@ namespace HelpDesk
             if (ddlSuppliersNew.SelectedValue == "-1")
             {
                 // add a new supplier
-                string v = tbNewSupplier.Text;
-                if (v.Trim().Length == 0)
+                string supplierName = tbNewSupplier.Text;
+                if (supplierName.Trim().Length == 0)
                 {
                     return;
                 }
-                supplierID = HelpDesk.BusinessLayer.Assets.AddSupplier(v);
+                supplierID = HelpDesk.BusinessLayer.Assets.AddSupplier(supplierName);
             }
             else
             {
