@@ -115,7 +115,7 @@ namespace HelpDesk.Controllers
         [APIAuthorize]
         public ActionResult GetAvailableStatuses(int id)
         {
-            var pipka = ViewTicketModel.GetStatuses().ToList();
+            var statuses = ViewTicketModel.GetStatuses().ToList();
             var ticket = TicketUtils.GetTicketBasicInfo(id);
             var isTech = TicketUtils.IsTechInCategory(UserUtils.CurrentUserID, ticket.CategoryID);
             var isOwner = (ticket.UserID == UserUtils.CurrentUserID);
@@ -124,29 +124,29 @@ namespace HelpDesk.Controllers
             {
                 if (ticket.StatusID == 1) //only "Takeover-In-process"
                 {
-                    pipka.Clear();
-                    pipka.Add(new TicketStatus() { ButtonCaption = "Takeover", Name = "In process", StatusID = 2 });
+                    statuses.Clear();
+                    statuses.Add(new TicketStatus() { ButtonCaption = "Takeover", Name = "In process", StatusID = 2 });
                 }
             }
 
             if (ticket.StatusID != 3 && ticket.StatusID != 2 && ticket.StatusID != 1) //"back to inprocess"
                 if (isOwner || isTech || UserUtils.IsCurrentUserAdmin())
-                    pipka.Add(new TicketStatus() { ButtonCaption = "Back to in-process", Name = "In process", StatusID = 2 });
+                    statuses.Add(new TicketStatus() { ButtonCaption = "Back to in-process", Name = "In process", StatusID = 2 });
 
             if (ticket.StatusID == 3) // Only "Reopen"
             {
                 if (isOwner || isTech || UserUtils.IsCurrentUserAdmin())
                 {
-                    pipka.Clear();
-                    pipka.Add(new TicketStatus() { ButtonCaption = "Reopen", Name = "In process", StatusID = 2 });
+                    statuses.Clear();
+                    statuses.Add(new TicketStatus() { ButtonCaption = "Reopen", Name = "In process", StatusID = 2 });
                 }
             }
 
             if (ticket.StatusID != 1 && ticket.StatusID != 3)
                 if (isTech || UserUtils.IsCurrentUserAdmin() || ticket.UserID == UserUtils.CurrentUserID)
-                    pipka.Add(new TicketStatus() { ButtonCaption = "Close", Name = "Closed", StatusID = 3 });
+                    statuses.Add(new TicketStatus() { ButtonCaption = "Close", Name = "Closed", StatusID = 3 });
 
-            return Json(pipka, JsonRequestBehavior.AllowGet);
+            return Json(statuses, JsonRequestBehavior.AllowGet);
         }
 
         [HttpPost, APIAuthorize]
