@@ -122,29 +122,29 @@ namespace HelpDesk.Controllers
 
             if (isTech || UserUtils.IsCurrentUserAdmin())
             {
-                if (ticket.StatusID == 1) //only "Takeover-In-process"
+                if (ticket.StatusID == (int)TicketStatusHardCoded.New) //only "Takeover-In-process"
                 {
                     statuses.Clear();
-                    statuses.Add(new TicketStatus() { ButtonCaption = "Takeover", Name = "In process", StatusID = 2 });
+                    statuses.Add(new TicketStatus() { ButtonCaption = "Takeover", Name = "In process", StatusID = (int)TicketStatusHardCoded.Inprocess });
                 }
             }
 
-            if (ticket.StatusID != 3 && ticket.StatusID != 2 && ticket.StatusID != 1) //"back to inprocess"
+            if (ticket.StatusID != (int)TicketStatusHardCoded.Closed && ticket.StatusID != (int)TicketStatusHardCoded.Inprocess && ticket.StatusID != (int)TicketStatusHardCoded.New) //"back to inprocess"
                 if (isOwner || isTech || UserUtils.IsCurrentUserAdmin())
-                    statuses.Add(new TicketStatus() { ButtonCaption = "Back to in-process", Name = "In process", StatusID = 2 });
+                    statuses.Add(new TicketStatus() { ButtonCaption = "Back to in-process", Name = "In process", StatusID = (int)TicketStatusHardCoded.Inprocess });
 
-            if (ticket.StatusID == 3) // Only "Reopen"
+            if (ticket.StatusID == (int)TicketStatusHardCoded.Closed) // Only "Reopen"
             {
                 if (isOwner || isTech || UserUtils.IsCurrentUserAdmin())
                 {
                     statuses.Clear();
-                    statuses.Add(new TicketStatus() { ButtonCaption = "Reopen", Name = "In process", StatusID = 2 });
+                    statuses.Add(new TicketStatus() { ButtonCaption = "Reopen", Name = "In process", StatusID = (int)TicketStatusHardCoded.Inprocess });
                 }
             }
 
-            if (ticket.StatusID != 1 && ticket.StatusID != 3)
+            if (ticket.StatusID != (int)TicketStatusHardCoded.New && ticket.StatusID != (int)TicketStatusHardCoded.Closed)
                 if (isTech || UserUtils.IsCurrentUserAdmin() || ticket.UserID == UserUtils.CurrentUserID)
-                    statuses.Add(new TicketStatus() { ButtonCaption = "Close", Name = "Closed", StatusID = 3 });
+                    statuses.Add(new TicketStatus() { ButtonCaption = "Close", Name = "Closed", StatusID = (int)TicketStatusHardCoded.Closed });
 
             return Json(statuses, JsonRequestBehavior.AllowGet);
         }
