@@ -34,7 +34,7 @@ namespace HelpDesk.Controllers
 			// The referer is appended to the report only when the request carries one.
 			var referer = Request.UrlReferrer!=null ? "\n\nReferer: " + Request.UrlReferrer.ToString() : "";
 
-			ExceptionHandler.SendErrorReport(ex.ToString() + referer,(string[])null);
+			ExceptionHandler.SendErrorReport(ex.ToString() + referer,null);
 
             //call standard behavior, will show ASP.NET's yellow default error screen
             base.OnException(filterContext);
