@@ -10,7 +10,6 @@ using HelpDesk.BusinessLayer;
 using HelpDesk.Models;
 using NorviNix;
 using NorviNix.Csv;
-using NorviNix;
 using HelpDesk.Resources;
 
 namespace HelpDesk.Controllers

@@ -1,4 +1,4 @@
-using NorviNix; namespace HelpDesk.Controllers
+namespace HelpDesk.Controllers
 {
 	using System;
 	using System.Collections.Generic;
@@ -10,7 +10,6 @@ using NorviNix; namespace HelpDesk.Controllers
 	using HelpDesk.Resources;
 	using NorviNix;
 	using HelpDesk.Models.DataModel;
-	using NorviNix;
 
 
 
