@@ -24,10 +24,10 @@ namespace HelpDesk.Controllers
 
 		public ActionResult Category(string id)
 		{
-			var categotyId = id.Substring(0, id.IndexOf("-"));
+			var categoryId = id.Substring(0, id.IndexOf("-"));
 			var model = new KBModel
 			{
-				ActiveCategoryID = int.Parse(categotyId)
+				ActiveCategoryID = int.Parse(categoryId)
 			};
 
 			return View("Category", model);

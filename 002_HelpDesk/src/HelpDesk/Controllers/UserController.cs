@@ -565,7 +565,7 @@ namespace HelpDesk.Controllers
 			{
 				int userId;
 				string password;
-				string realpasswordOrHash = "";
+				string errorMessage = "";
 				if (UserUtils.GetUserIdAndPswByUsername(username, Instance.CurrentInstanceID, out userId, out password))
 				{
 					if (CryptoUtils.MD5Hash(password).ToLower() == pswHash.ToLower() || password.ToLower() == pswHash.ToLower())
@@ -575,15 +575,15 @@ namespace HelpDesk.Controllers
 						LoginUtils.FormsAuthLogin(username, false, System.Web.HttpContext.Current);
 						return Redirect(url);
 					}
-					realpasswordOrHash = "Invalid parameters passed. Wait 5 minutes and try again.";
+					errorMessage = "Invalid parameters passed. Wait 5 minutes and try again.";
 				}
 				else
 				{
-					realpasswordOrHash = "Invalid parameters passed. Wait 5 minutes and try again.";
+					errorMessage = "Invalid parameters passed. Wait 5 minutes and try again.";
 				}
 
 				LoginUtils.LogInvalidLoginAttempt(System.Web.HttpContext.Current, userWide:true);
-				return Content(realpasswordOrHash);
+				return Content(errorMessage);
 
 			}
 
