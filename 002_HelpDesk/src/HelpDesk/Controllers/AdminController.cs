@@ -510,7 +510,7 @@ namespace HelpDesk.Controllers
 		public ActionResult ChangeFieldsOrder()
 		{
 			var allNewOrder = Request.Form["customFields[]"].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-			CustomFieldsModel.ChangeCategoriesOrderAfterDragAndDrop(allNewOrder);
+			CustomFieldsModel.ChangeCustomFieldsOrderAfterDragAndDrop(allNewOrder);
 
 			return Content(string.Empty);
 		}

@@ -23,7 +23,7 @@ namespace HelpDesk.Models
 		/// Despite its name, this reorders custom fields. Array position i gets OrderByNumber i +
 		/// 1. Updates are limited to the current instance and run as one batch.
 		/// </summary>
-		public static void ChangeCategoriesOrderAfterDragAndDrop(string[] orderedFieldIds)
+		public static void ChangeCustomFieldsOrderAfterDragAndDrop(string[] orderedFieldIds)
 		{
 			var query = "";
 			var parameters = new DynamicParameters();
