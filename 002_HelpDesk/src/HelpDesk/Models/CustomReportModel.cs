@@ -53,7 +53,7 @@ namespace HelpDesk.Models
 		{
 			string joins = "";
 			string groupField = "";
-			string agregateField = "";
+			string aggregateFields = "";
 
 			switch(this.GroupBy)
 			{
@@ -85,18 +85,18 @@ namespace HelpDesk.Models
 				case AggregateByType.Duration:
 					// Minutes from creation to resolution; tickets with no ResolvedDate give NULL
 					// and are left out of AVG and SUM.
-					agregateField = " AVG(datediff(minute, hdIssues.IssueDate, hdIssues.ResolvedDate)) as AVG, SUM(datediff(minute, hdIssues.IssueDate, hdIssues.ResolvedDate)) as SUM ";
+					aggregateFields = " AVG(datediff(minute, hdIssues.IssueDate, hdIssues.ResolvedDate)) as AVG, SUM(datediff(minute, hdIssues.IssueDate, hdIssues.ResolvedDate)) as SUM ";
 					break;
 				case AggregateByType.ResponseTime:
-					agregateField = " AVG(datediff(minute, hdIssues.IssueDate, hdIssues.StartDate)) as AVG, SUM(datediff(minute, hdIssues.IssueDate, hdIssues.StartDate)) as SUM ";
+					aggregateFields = " AVG(datediff(minute, hdIssues.IssueDate, hdIssues.StartDate)) as AVG, SUM(datediff(minute, hdIssues.IssueDate, hdIssues.StartDate)) as SUM ";
 					break;
 				case AggregateByType.TicketsCount:
 					// Both columns hold the same count so every grouping has the AVG and SUM
 					// columns the view reads, and the time conversion below skips this case.
-					agregateField = " COUNT(hdIssues.IssueID) as AVG, COUNT(hdIssues.IssueID) as SUM ";
+					aggregateFields = " COUNT(hdIssues.IssueID) as AVG, COUNT(hdIssues.IssueID) as SUM ";
 					break;
 				case AggregateByType.TimeSpent:
-					agregateField = " AVG(hdIssues.TimeSpentInSeconds) as AVG, SUM(hdIssues.TimeSpentInSeconds) as SUM ";
+					aggregateFields = " AVG(hdIssues.TimeSpentInSeconds) as AVG, SUM(hdIssues.TimeSpentInSeconds) as SUM ";
 					break;
 			}
 
@@ -106,7 +106,7 @@ namespace HelpDesk.Models
 
 				// The date bounds are exclusive on both ends, so a ticket created exactly at
 				// DateFrom midnight is not counted.
-				string query = "SELECT " + groupField + " AS DataName, " + agregateField + " FROM hdIssues " + joins + " WHERE hdIssues.InstanceID=" +
+				string query = "SELECT " + groupField + " AS DataName, " + aggregateFields + " FROM hdIssues " + joins + " WHERE hdIssues.InstanceID=" +
 					Instance.CurrentInstanceID + " AND hdIssues.IssueDate > @DateFrom AND hdIssues.IssueDate < @DateTo ";
 				args.Add("@DateFrom", this.DateFrom.Date);
 				// The end is pushed to 23:59:59 of the DateTo day whatever time DateTo carries, so
